@@ -8,6 +8,9 @@ using D3D = Microsoft.DirectX.Direct3D;
 
 namespace Planet.ALife
 {
+    /// <summary>レンダリング更新</summary>
+    public delegate void RenderUpdateEventHandler();
+
     ///<summary>ALife環境の管理を行うクラス</summary>
     public class clsALife
     {

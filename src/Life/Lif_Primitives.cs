@@ -149,7 +149,7 @@ namespace Planet.ALife {
         public string owlProgram {
             get {
                 if (mOwl == null) {
-                    return Planet.ALife.Lib.newOwlProgram;
+                    return Planet.Lib.newOwlProgram;
                 }
                 return mOwl.Program;
             }
@@ -215,11 +215,11 @@ namespace Planet.ALife {
                 }
             }
         }
-        public Planet.ALife.Lib.owlMsg NameToOwlMsg(string Name) {
+        public Planet.Lib.owlMsg NameToOwlMsg(string Name) {
             if (owlEnable) {
                 return mOwl.NameToOwlMsg(Name);
             } else {
-                return Planet.ALife.Lib.owlMsg.COMMAND_NOT_FOUND;
+                return Planet.Lib.owlMsg.COMMAND_NOT_FOUND;
             }
         }
 
@@ -1236,7 +1236,7 @@ namespace Planet.ALife {
         }
 
         public void LadyDrawMorph(Planet.ALife.ladyGraphicsPanel GPanel, int PrimNo,
-            float MorphTime, float drawLevel, int cmdRev, Planet.ALife.Lib.PrimMaterial MonoMat) {
+            float MorphTime, float drawLevel, int cmdRev, Planet.Lib.PrimMaterial MonoMat) {
             mCore.ALifeShader.SetTechnique(ALifeEffect.Technique.Blend);
 
             ColPrimitive[PrimNo].LadyDrawMorph(GPanel,
@@ -1262,7 +1262,7 @@ namespace Planet.ALife {
             return ColPrimitive[PrimNo];
         }
 
-        public Planet.ALife.Lib.PrimMaterial GetPrimMat(int PrimNo) {
+        public Planet.Lib.PrimMaterial GetPrimMat(int PrimNo) {
             return ColPrimitive[PrimNo].PrimMat;
         }
 

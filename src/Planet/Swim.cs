@@ -424,7 +424,7 @@ namespace Planet.ALife
                     {
                         case Ecosphere.TopWater:
                         case Ecosphere.UnderWater:   //水上・水中
-                            if (DoAction < MotionKind.Swim ||
+                            if (DoAction < MotionKind.Fly ||
                                 DoAction == MotionKind.Diving)
                             {
                                 DoAction = MotionKind.Fly; //移動準備モード
@@ -757,7 +757,7 @@ namespace Planet.ALife
 
         //誕生時の動き
         private void BornAnimation(float StepTime, out Vector3 vctMouth)
-        {
+        {   Vector3 tmpV0;
             //節分担割合
             float x = 1.0f / (State.BoneSwim + 1);
 

@@ -1,5 +1,5 @@
 using System.IO;
-using Lib;
+using static Planet.Lib;
 namespace Planet.ALife
 {
 	internal class ladyInterpreter

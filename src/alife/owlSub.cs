@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.IO;
 using Microsoft.DirectX;
-using Lib;
+using static Planet.Lib;
 
 namespace Planet
 {

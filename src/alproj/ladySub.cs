@@ -4,7 +4,7 @@ using System.Drawing;	/// To use Point
 using System.Windows.Forms;	/// To use Messagebox
 using Microsoft.DirectX;
 using Direct3D=Microsoft.DirectX.Direct3D;
-using Lib = Planet.ALifeLib;
+using Lib = Planet.Lib;
 
 
 namespace Planet.ALife

@@ -167,6 +167,7 @@ namespace Planet.ALife
             LandingFood,
             Bait,
             Port,
+            None,
         }
 
         protected enum PreparKind

@@ -29,7 +29,7 @@ namespace Planet.ALife
         private float msngSubTime; 
         #endregion
         #region コンストラクター
-        internal clsInsect(clsCore Core, clsLife.lifPrimitives LPrms, clsInsect orgInsect) : base(Core, LPrms, orgInsect)
+        internal clsInsect(clsCore Core, lifPrimitives LPrms, clsInsect orgInsect) : base(Core, LPrms, orgInsect)
         {
             State = orgInsect.State;
         }

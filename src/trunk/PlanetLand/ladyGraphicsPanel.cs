@@ -4,10 +4,6 @@ using System.Drawing.Imaging;
 using System.Drawing.Text;
 using DX = Microsoft.DirectX;
 using DXDX = Microsoft.DirectX.Direct3D;
-using ALife;
-using ALife.Physics;
-using ALife.Display;
-using Lib = ALife.Library;
 
 namespace Planet.ALife
 {

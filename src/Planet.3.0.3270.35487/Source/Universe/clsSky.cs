@@ -728,7 +728,7 @@ namespace Planet
 				Device.RenderState.FogColor = mCore.FogColorSky;
 				Effect.SetValue(LightAmbient, ColorOperator.Modulate(ColorOperator.Modulate(mCore.SunAmbient, mCore.SkyAmbient), mCore.LightDiffuse[0]));
 				Effect.SetValue(ZenithColor, mCore.ZenithColor);
-				if (!mCore.boolSphere && mCore.CameraMode == eCameraMode.WalkThrough && mCore.CameraEcolayer == Ecolayer.UnderWater)
+				if (!mCore.boolSphere && mCore.CameraMode == clsCore.CAMERA_MODE.WalkThrough && mCore.CameraEcolayer == Ecolayer.UnderWater)
 				{
 					float FlashLight = Vector3.Dot(mCore.CameraPlaceUp, mCore.LightDir[0]);
 					float Depth = mCore.Camera.WalkThroughCameraDepth * mCore.PlanetRadius / mCore.BackPlane;

@@ -6,8 +6,7 @@ using Planet;
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
 
-using gsFlexor = System.Collections.Generic.KeyValuePair<int, Planet.ALife.ladyFlexor>;
-using Lib;
+using static Planet.Lib;
 
 namespace Planet.ALife {
     public partial class ladyGraphicsPanel {
@@ -32,7 +31,6 @@ namespace Planet.ALife {
 
         protected DrawCommand DrawCmd;
 
-        public virtual float Bendy { get; set; }
 
         public int NectarCount {
             get { return DrawCmd.NectarCount; }

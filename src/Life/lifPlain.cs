@@ -1,0 +1,9 @@
+using System;
+
+namespace Planet.ALife
+{
+    internal class lifPlain : lifPrimitive
+    {
+        public lifPlain(ALifeEffect e, lifPrimitives p) : base(e, p) { throw new NotImplementedException(); }
+    }
+}
