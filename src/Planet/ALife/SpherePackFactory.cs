@@ -33,17 +33,165 @@ namespace Planet.ALife
         public bool boolSphereDemo;
         public float MaxRootSize, MaxLeafSize, SuperSphereGravy;
 
-        public SpherePackFactory(float rootSize, float leafSize, float gravy) { throw new NotImplementedException(); }
-        public void Process() { throw new NotImplementedException(); }
-        public void AddSphere(SpherePack pack) { throw new NotImplementedException(); }
-        public void AddIntegrate(SpherePack pack) { throw new NotImplementedException(); }
-        public void AddRecompute(SpherePack pack) { throw new NotImplementedException(); }
-        public void Remove(SpherePack pack) { throw new NotImplementedException(); }
-        public void AllRender() { throw new NotImplementedException(); }
-        public void FrustumTest(Frustum f) { throw new NotImplementedException(); }
-        public void RayTrace(Vector3 p1, Vector3 p2) { throw new NotImplementedException(); }
-        public void RangeTest(Vector3 center, float radius) { throw new NotImplementedException(); }
-        public void ViewTest(clsClip clip) { throw new NotImplementedException(); }
+        private SpherePack mRoot;                   // ルートツリーの根
+        private SpherePack mLeaf;                   // リーフツリーの根
+        private SpherePackFifo mIntegrate;          // 統合待ち
+        private SpherePackFifo mRecompute;          // 再計算待ち
+
+        public SpherePackFactory(float rootSize, float leafSize, float gravy)
+        {
+            MaxRootSize = rootSize;
+            MaxLeafSize = leafSize;
+            SuperSphereGravy = gravy;
+            mIntegrate = new SpherePackFifo();
+            mRecompute = new SpherePackFifo();
+            // 削除されない二つの根
+            mRoot = new SpherePack(this, null, new Vector3(0, 0, 0), 6553600f);
+            mRoot.SetSpherePackFlag(SpherePackFlag.SPF_SUPERSPHERE | SpherePackFlag.SPF_ROOTNODE | SpherePackFlag.SPF_ROOT_TREE);
+            mLeaf = new SpherePack(this, null, new Vector3(0, 0, 0), 1638400f);
+            mLeaf.SetSpherePackFlag(SpherePackFlag.SPF_SUPERSPHERE | SpherePackFlag.SPF_ROOTNODE | SpherePackFlag.SPF_LEAF_TREE);
+        }
+
+        /// <summary>再計算と統合を行う</summary>
+        public void Process()
+        {
+            // 子の抜けたスーパー球を再計算
+            while (mRecompute.GetCount() > 0)
+            {
+                SpherePack pack = mRecompute.Pop();
+                pack.FifoRecompute = null;
+                if (pack.Recompute(SuperSphereGravy)) Remove(pack);
+            }
+            // 統合待ちをツリーに入れる
+            while (mIntegrate.GetCount() > 0)
+            {
+                SpherePack pack = mIntegrate.Pop();
+                pack.FifoIntegrate = null;
+                if (pack.HasSpherePackFlag(SpherePackFlag.SPF_ROOT_TREE))
+                    Integrate(pack, mRoot, MaxRootSize);
+                else
+                    Integrate(pack, mLeaf, MaxLeafSize);
+            }
+        }
+
+        /// <summary>命の球をリーフツリーに加える</summary>
+        public void AddSphere(SpherePack pack)
+        {
+            pack.SpherePackInit(this);
+            pack.SetSpherePackFlag(SpherePackFlag.SPF_LEAF_TREE);
+            AddIntegrate(pack);
+        }
+
+        public void AddIntegrate(SpherePack pack)
+        {
+            if (pack.HasSpherePackFlag(SpherePackFlag.SPF_ROOT_TREE))
+                mRoot.AddChild(pack);
+            else
+                mLeaf.AddChild(pack);
+            pack.SetSpherePackFlag(SpherePackFlag.SPF_INTEGRATE);
+            mIntegrate.Push(pack);
+            pack.FifoIntegrate = mIntegrate;
+        }
+
+        public void AddRecompute(SpherePack pack)
+        {
+            if (!pack.HasSpherePackFlag(SpherePackFlag.SPF_RECOMPUTE))
+            {
+                if (pack.ChildCount > 0)
+                {
+                    pack.SetSpherePackFlag(SpherePackFlag.SPF_RECOMPUTE);
+                    mRecompute.Push(pack);
+                    pack.FifoRecompute = mRecompute;
+                }
+                else
+                {
+                    Remove(pack);
+                }
+            }
+        }
+
+        /// <summary>最寄りのスーパー球に入れる（無ければ新しく作る）</summary>
+        private void Integrate(SpherePack pack, SpherePack supersphere, float nodeSize)
+        {
+            SpherePack nearest1 = null;             // 完全に包まれるスーパー球
+            float neardist1 = 1e9f;
+            SpherePack nearest2 = null;             // 最も小さく広げて入れるスーパー球
+            float neardist2 = 1e9f;
+            for (SpherePack search = supersphere.Children; search != null; search = search.NextSibling)
+            {
+                if (!search.HasSpherePackFlag(SpherePackFlag.SPF_SUPERSPHERE) || search.ChildCount == 0) continue;
+                float dist = pack.DistanceSquared(search);
+                float d = (float)Math.Sqrt(dist) + pack.Radius - search.Radius;
+                if (nearest1 != null)
+                {
+                    if (dist < neardist1 && d <= 0) { neardist1 = dist; nearest1 = search; }
+                }
+                else if (d < neardist2)
+                {
+                    if (d < 0) { neardist1 = dist; nearest1 = search; }
+                    else { neardist2 = d; nearest2 = search; }
+                }
+            }
+            if (nearest1 == null && nearest2 != null && neardist2 + nearest2.Radius + SuperSphereGravy <= nodeSize)
+            {
+                // 広げて入れる
+                nearest1 = nearest2;
+                nearest1.Radius = neardist2 + nearest2.Radius + SuperSphereGravy;
+            }
+            pack.Unlink();
+            if (nearest1 != null)
+            {
+                nearest1.AddChild(pack);
+                pack.ComputeBindingDistance(nearest1);
+                nearest1.Recompute(SuperSphereGravy);
+                if (nearest1.HasSpherePackFlag(SpherePackFlag.SPF_LEAF_TREE))
+                    nearest1.LinkRoot.NewPosRadius(nearest1.Center, nearest1.Radius);
+            }
+            else
+            {
+                // 新しいスーパー球で包む
+                SpherePack parent = new SpherePack(this, null, pack.Center, pack.Radius + SuperSphereGravy);
+                parent.SetSpherePackFlag(SpherePackFlag.SPF_SUPERSPHERE | (supersphere.HasSpherePackFlag(SpherePackFlag.SPF_ROOT_TREE) ? SpherePackFlag.SPF_ROOT_TREE : SpherePackFlag.SPF_LEAF_TREE));
+                parent.AddChild(pack);
+                supersphere.AddChild(parent);
+                pack.ComputeBindingDistance(parent);
+                if (parent.HasSpherePackFlag(SpherePackFlag.SPF_LEAF_TREE))
+                {
+                    // ルートツリー側のリンク球を作って相互に結ぶ
+                    SpherePack link = new SpherePack(this, parent, parent.Center, parent.Radius);
+                    link.SetSpherePackFlag(SpherePackFlag.SPF_ROOT_TREE);
+                    parent.LinkRoot = link;
+                    AddIntegrate(link);
+                }
+            }
+            pack.ClearSpherePackFlag(SpherePackFlag.SPF_INTEGRATE);
+        }
+
+        public void Remove(SpherePack pack)
+        {
+            // 根は削除しない
+            if (pack.HasSpherePackFlag(SpherePackFlag.SPF_ROOTNODE)) return;
+            if (pack.HasSpherePackFlag(SpherePackFlag.SPF_SUPERSPHERE) && pack.HasSpherePackFlag(SpherePackFlag.SPF_LEAF_TREE))
+                Remove(pack.LinkRoot);
+            pack.Unlink();
+        }
+
+        // 全描画
+        public void AllRender() { mRoot.AllRender(); }
+        public void FrustumTest(Frustum f) { mRoot.VisibilityTest(f, ViewState.VS_PARTIAL); }
+
+        // レイトレース
+        public void RayTrace(Vector3 p1, Vector3 p2)
+        {
+            Vector3 dir = p2 - p1;
+            float dist = dir.Length();
+            dir.Normalize();
+            mRoot.RayTrace(p1, dir, dist);
+        }
+
+        // 球と球の衝突判定
+        public void RangeTest(Vector3 center, float radius) { mRoot.RangeTest(center, radius, ViewState.VS_PARTIAL, false); }
+        public void ViewTest(clsClip clip) { mRoot.ViewTest(ViewState.VS_PARTIAL, clip, false); }
         public void DrawCallback(SpherePack pack) { DrawCallbackEvent?.Invoke(pack); }
         public void DrawCircle(float x, float y, float r, Color c) { DrawCircleEvent?.Invoke(x, y, r, c); }
         public void RayCallback(SpherePack pack) { RayCallbackEvent?.Invoke(pack); }
