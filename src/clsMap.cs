@@ -661,8 +661,7 @@ namespace Planet
                 n.grdDig += m;
             }
             c.grdRock = Math.Max(0, c.grdRock - core.RockErosion * flow);
-            if (c.grdDig < 0) c.SetCellFlag(CELLFLAG.DIG);
-            else c.ClearCellFlag(CELLFLAG.DIG);
+            if (flow > 0) c.SetCellFlag(CELLFLAG.DIG);  // 水に削られた
         }
 
         /// <summary>海辺：水のあるセルと接する所まで水面を張る</summary>
