@@ -14,8 +14,8 @@ namespace Microsoft.DirectX.Direct3D
     [Flags] public enum CreateFlags { HardwareVertexProcessing = 0x40 }
     public enum Cull { None = 1, Clockwise = 2, CounterClockwise = 3, Counterclockwise = 3 } // second spelling: clsSky.cs
     public enum DeclarationMethod { Default = 0 }
-    public enum DeclarationType { Float2 = 1, Float3 = 2, Float4 = 3, Unused = 17 }
-    public enum DeclarationUsage { Position = 0, Normal = 3, TextureCoordinate = 5, Tangent = 6, BiNormal = 7, Color = 10 }
+    public enum DeclarationType { Float1 = 0, Float2 = 1, Float3 = 2, Float4 = 3, Ubyte4 = 5, Unused = 17 }
+    public enum DeclarationUsage { Position = 0, BlendWeight = 1, BlendIndices = 2, Normal = 3, TextureCoordinate = 5, Tangent = 6, BiNormal = 7, Color = 10 }
     public enum DepthFormat { D16 = 80 }
     public enum DeviceType { Hardware = 1 }
     [Flags] public enum FX { None = 0 }
@@ -152,11 +152,13 @@ namespace Microsoft.DirectX.Direct3D
         public void End() { }
         public void CommitChanges() { }
 
+        public void SetValue(EffectHandle parameter, bool value) => values[parameter.Name] = value;
         public void SetValue(EffectHandle parameter, int value) => values[parameter.Name] = value;
         public void SetValue(EffectHandle parameter, float value) => values[parameter.Name] = value;
         public void SetValue(EffectHandle parameter, Vector4 value) => values[parameter.Name] = value;
         public void SetValue(EffectHandle parameter, ColorValue value) => values[parameter.Name] = value;
         public void SetValue(EffectHandle parameter, Matrix value) => values[parameter.Name] = value;
+        public void SetValue(EffectHandle parameter, Matrix[] value) => values[parameter.Name] = value;
         public void SetValue(EffectHandle parameter, BaseTexture value) => values[parameter.Name] = value;
 
         public unsafe void SetValue(EffectHandle parameter, void* data, int dataSize)
