@@ -1,9 +1,13 @@
-using System;
-
 namespace Planet.ALife
 {
+    /// <summary>
+    /// プリミティブ木の根（形を持たない）
+    /// </summary>
     internal class lifPlain : lifPrimitive
     {
-        public lifPlain(ALifeEffect e, lifPrimitives p) : base(e, p) { throw new NotImplementedException(); }
+        public lifPlain(ALifeEffect myEffect, lifPrimitives myPrimitives)
+            : base(myEffect, myPrimitives)
+        {
+        }
     }
 }
