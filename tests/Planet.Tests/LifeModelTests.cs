@@ -128,6 +128,12 @@ namespace Planet.Tests
             for (int i = 0; i < body.Length; i++) Assert.True((rest["LVT1"][i] - body[i]).Length() < 1e-4f);
             Assert.Contains(rest["LVT1"], p => (p - new Vector3(body[5].X, body[5].Y, -body[5].Z)).Length() < 1e-4f);
             for (int i = 0; i < fin.Length; i++) Assert.True((rest["LVT2"][i] - fin[i] - new Vector3(0f, 0.16f, 0f)).Length() < 1e-4f);
+            // the farthest level keeps the corners: head and tail at back and belly
+            planet.ALife.Model(0).DrawLevel = 1f;
+            Frames(planet, 1);
+            Assert.Equal(new[] { body[0], body[V - 1], body[H * V - V], body[H * V - 1] }, Shape(planet)["LVT1"].Select(p => new Vector3(
+                (float)System.Math.Round(p.X, 4), (float)System.Math.Round(p.Y, 4), (float)System.Math.Round(p.Z, 4))));
+            planet.ALife.Model(0).DrawLevel = 0f;
 
             clsSwim.SwimState state = planet.ALife.Model(0).SwimState.Copy();
             for (int i = 0; i < state.BoneT.Length; i++) state.BoneT[i] = 1f;
