@@ -19,14 +19,11 @@ namespace Planet.Tests
         internal sealed class Prim
         {
             public lifPrimitive.Kind Kind = lifPrimitive.Kind.Texture;
-            public short Key = 1, Parent, Level;
-            public bool Mirror, Unit, Both, Reverse, Visible = true;
-            public Color Diffuse = Color.White;
-            public float Transparency;
+            public short Key = 1, Parent;
+            public bool Unit;                           // closed by its mirror image across its largest Z
             public Vector3 Center;
-            public Vector3[][] Frames;                  // morph shapes, [0] the base shape
-            public short[] MorphL = { 0 }, MorphR = { 0 };
-            public bool Swim = true, FinSwim, Flutter;  // Swim models only
+            public Vector3[][] Frames;                  // shapes, [0] the base shape
+            public bool FinSwim;                        // Swim models: strokes with the fins
             public short[] Faces;                       // lifTexture: the triangles, the same at every level
             public Action<BinaryWriter> Extra;          // other kinds' own fields (lifSphere, lifFishFin, lifFishBody ...)
         }
@@ -122,17 +119,17 @@ namespace Planet.Tests
             var max = new Vector3(v0.Max(v => v.X), v0.Max(v => v.Y), v0.Max(v => v.Z));
 
             w.Write((short)p.Kind);
-            w.Write(p.Level);
-            Flags(w, p.Mirror, p.Unit, false, p.Both, p.Reverse, false);    // mirror, unit, unit edit, both, reverse, TexUse
-            w.Write(p.Diffuse.ToArgb());
+            w.Write((short)0);                          // level
+            Flags(w, false, p.Unit, false, false, false, false);    // mirror, unit, unit edit, both, reverse, TexUse
+            w.Write(Color.White.ToArgb());              // diffuse
             w.Write(0.2f);                              // ambient
-            w.Write(p.Transparency);
+            w.Write(0f);                                // transparency
             w.Write(Color.Black.ToArgb());              // specular
             w.Write(0.2f);                              // shininess
             w.Write(Color.Black.ToArgb());              // emissive
             w.Write(p.Parent);
             w.Write(p.Key);
-            Flags(w, p.Visible);
+            Flags(w, true);                             // visible
             Vec(w, p.Center);
             foreach (float f in new[] { 1f, 0f, 0f, 0f, 1f, 0f, 0f, 0f, 1f }) w.Write(f);     // rotation
             foreach (Vector3 axis in new[] { new Vector3(1, 0, 0), new Vector3(0, 1, 0), new Vector3(0, 0, 1) })
@@ -147,11 +144,8 @@ namespace Planet.Tests
             foreach (float f in new[] { 0.5f, 0.5f, 0.5f, 0.5f, 1f, 1f }) w.Write(f);           // texture points, ratios
             Flags(w, false);                            // texture expand
 
-            // lifAnimation.LifeOpen: morph shape numbers, then no keys for each action
-            w.Write((short)p.MorphL.Length);
-            foreach (short n in p.MorphL) w.Write(n);
-            w.Write((short)p.MorphR.Length);
-            foreach (short n in p.MorphR) w.Write(n);
+            // lifAnimation.LifeOpen: morph shape numbers left and right, then no keys for each action
+            foreach (short n in new short[] { 1, 0, 1, 0 }) w.Write(n);
             for (int i = 0; i < Actions.Length * 8; i++) w.Write((short)0);
 
             Vec(w, min);                                // bounding box
@@ -162,11 +156,11 @@ namespace Planet.Tests
             w.Write((short)v0.Length);
             foreach (Vector3[] frame in p.Frames)
             {
-                w.Write(p.Level);
+                w.Write((short)0);                      // level
                 Flags(w, false, false, false);          // texture UV, morph expand, morph data
                 foreach (Vector3 v in frame) Vec(w, v);
             }
-            if (Kind == clsALife.Kind.Swim) Flags(w, p.Swim, p.FinSwim, p.Flutter, false);
+            if (Kind == clsALife.Kind.Swim) Flags(w, true, p.FinSwim, false, false);    // swim, fin swim, flutter, water colour
 
             if (p.Extra != null)
             {
@@ -174,7 +168,7 @@ namespace Planet.Tests
             }
             else if (p.Faces != null)
             {
-                for (int level = p.Level; level <= 4; level++)
+                for (int level = 0; level <= 4; level++)
                 {
                     w.Write((short)v0.Length);
                     for (short i = 0; i < v0.Length; i++) w.Write(i);
