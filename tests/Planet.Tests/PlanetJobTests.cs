@@ -167,9 +167,10 @@ namespace Planet.Tests
             planet.CameraMode = clsCore.CAMERA_MODE.WalkThrough;
             for (int i = 0; i < 100; i++) planet.Render(0.05f);
             Vector3 seen = Vector3.TransformCoordinate(life.Center, planet.ViewMatrix);
-            Assert.True(seen.Z < 0f);               // in front of the camera ...
-            Assert.InRange(Math.Abs(seen.X / seen.Z), 0f, 0.1f);    // ... in the middle of the view
-            Assert.InRange(Math.Abs(seen.Y / seen.Z), 0f, 0.1f);
+            Assert.InRange(seen.Length(), 0f, planet.WalkThroughSpace + life.FullLength);  // close behind it ...
+            Assert.True(seen.Z < 0f);                                   // ... looking at it
+            Assert.InRange(Math.Abs(seen.X / seen.Z), 0f, 0.01f);
+            Assert.InRange(Math.Abs(seen.Y / seen.Z), 0f, 0.2f);
             planet.Dispose();
         }
 
@@ -275,6 +276,8 @@ namespace Planet.Tests
             planet.Genesis(2, 100f, 5f, 10f, 0f, 1, 1, false, false, 35f);
             planet.WaterVisible = true;
             planet.MapPictureFileName = Path.Combine(dir, "island.png");
+            SynchronizationContext context = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(null);     // the worker reports to the pool, not to xunit
             var worker = new BackgroundWorker { WorkerReportsProgress = true, WorkerSupportsCancellation = true };
             Exception error = null;
             var done = new ManualResetEventSlim();
@@ -282,6 +285,7 @@ namespace Planet.Tests
             worker.RunWorkerCompleted += (s, e) => { error = e.Error; done.Set(); };
             worker.RunWorkerAsync();
             Assert.True(done.Wait(TimeSpan.FromMinutes(3)));
+            SynchronizationContext.SetSynchronizationContext(context);
             Assert.Null(error);
             Assert.EndsWith("を保存しました。", planet.MapPictureMessage);
 
@@ -312,10 +316,9 @@ namespace Planet.Tests
             clsLife fish = planet.ALife.Model(0).Add(-1);
             fish.CreateLife(new Vector3(0f, 0f, 0f), false);
             planet.ALife.Animation2D(0.5f, "Left");
-            Vector3 left = fish.plaPosition;
+            Assert.Equal(1f, fish.PostureMatrix.M11, 4);
             planet.ALife.Animation2D(0.5f, "Right");
-            Assert.NotEqual(0f, left.X);
-            Assert.Equal(-left.X, fish.plaPosition.X, 4);   // the other end of the swim
+            Assert.Equal(-1f, fish.PostureMatrix.M11, 4);     // turned round at the other end
 
             planet.LifeVisible = true;
             planet.SetViewMatrix(new Vector3(0f, 0f, 5f), new Vector3(0f, 0f, 0f), new Vector3(0f, 1f, 0f));
