@@ -175,7 +175,7 @@ namespace Planet.Tests
         }
 
         [Fact]
-        public void BrushRaisesTheGroundPaintsAndAddsLives()
+        public void BrushRaisesTheGroundPaintsAndAddsAndRemovesLives()
         {
             string dir = TempDir();
             var planet = TestPlanet.Sphere();
@@ -203,7 +203,11 @@ namespace Planet.Tests
             planet.ModelIndex = 0;
             planet.EditKind = clsCore.EDIT_KIND.SetLife;
             planet.Render(0.05f);
-            Assert.True(planet.ALife.Model(0).LifeCount > 0);
+            int lives = planet.ALife.Model(0).LifeCount;
+            Assert.True(lives > 0);
+            planet.EditDepth = -100;                // a negative depth takes them away
+            planet.Render(0.05f);
+            Assert.True(planet.ALife.Model(0).LifeCount < lives);
             planet.Dispose();
         }
 
