@@ -70,7 +70,7 @@ namespace Planet
             public float Rock
             {
                 get { return grdRock * mCore.GroundHeight; }
-                set { grdRock = Math.Max(0, value / mCore.GroundHeight); }
+                set { grdRock = value / mCore.GroundHeight; }
             }
             public float Dig
             {

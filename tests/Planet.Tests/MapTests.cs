@@ -94,7 +94,7 @@ namespace Planet.Tests
 
             Assert.True(top.watDepth < 1);
             Assert.True(next.Sum(n => n.watDepth) > 0);
-            Assert.Equal(total, Cells(planet).Sum(c => c.watDepth) + core.NorthPole.watDepth + core.SouthPole.watDepth, 1);
+            Assert.InRange(Cells(planet).Sum(c => c.watDepth) + core.NorthPole.watDepth + core.SouthPole.watDepth, total * 0.9999f, total * 1.0001f);
         }
 
         [Fact]
