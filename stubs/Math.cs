@@ -121,7 +121,7 @@ namespace Microsoft.DirectX
         public static Matrix RotationZ(float angle) => From(N.Matrix4x4.CreateRotationZ(angle));
 
         public static Matrix RotationAxis(Vector3 axis, float angle) =>
-            From(N.Matrix4x4.CreateFromAxisAngle(N.Vector3.Normalize(axis.ToNumerics()), angle));
+            From(N.Matrix4x4.CreateFromAxisAngle(Vector3.Normalize(axis).ToNumerics(), angle));
 
         public static Matrix RotationQuaternion(Quaternion q) => From(N.Matrix4x4.CreateFromQuaternion(q.ToNumerics()));
 
