@@ -348,16 +348,8 @@ namespace Planet.ALife
 				Brain.StackPt = genSub.localCount;
 			}
 
-			try
-			{
-				Dkind k;
-				RunSub(s, null, out k);
-			}
-			catch
-			{
-				if (Brain.Exception == 0) Brain.Exception = 1;
-				if (Brain.Position == -1) Brain.Position = Pc;
-			}
+			Dkind k;
+			RunSub(s, null, out k);
 			if (Brain.Exception != 0 && Brain.Error == "")
 			{
 				Brain.Error = ErrorText(Brain.Exception);
@@ -509,7 +501,15 @@ namespace Planet.ALife
 				{
 					break;
 				}
-				Statement(cmd, subNow);
+				try
+				{
+					Statement(cmd, subNow);
+				}
+				catch
+				{
+					// 式のエラー・演算エラーはその文で止める
+					if (mBrain.Exception == 0) mBrain.Exception = 1;
+				}
 				if (mBrain.Exception != 0 && mBrain.Position == -1)
 				{
 					mBrain.Position = intPt;
@@ -1164,8 +1164,7 @@ namespace Planet.ALife
 						break;
 				}
 			}
-			k = Dkind.Sngle;
-			return new Vector3(0, 0, 0);
+			throw new InvalidOperationException(ErrorText(mBrain.Exception));
 		}
 
 		private float popSingle(owlSub subNow)

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using Microsoft.DirectX;
 using static Planet.Lib;
 
 namespace Planet.Tests
@@ -9,7 +8,7 @@ namespace Planet.Tests
     /// Assembles a compiled owl program as owlInterpreter.Load reads it: per sub a kind byte and the owlSub.Load header
     /// (message routines then their name), ENDD, Int32 code length, the shared code (each sub body ended by SUB_END).
     /// Code items: owlCmd / owlLifeDot / byte are one byte, float or int is NUM_VAL + Single, string is STR_VAL +
-    /// string, an Ex is an expression ended by ENDD, a nested Code is an Int16 length and its bytes.
+    /// string, an Ex is an expression ended by ENDD, a nested Code is an Int16 length and its bytes, an object[] is its items.
     /// </summary>
     internal sealed class OwlWriter
     {
@@ -19,20 +18,22 @@ namespace Planet.Tests
 
             public Code(params object[] items)
             {
-                var w = new BinaryWriter(Bytes);
-                foreach (object o in items)
+                Put(new BinaryWriter(Bytes), items);
+            }
+
+            private static void Put(BinaryWriter w, object o)
+            {
+                switch (o)
                 {
-                    switch (o)
-                    {
-                        case owlCmd c: w.Write((byte)c); break;
-                        case owlLifeDot d: w.Write((byte)d); break;
-                        case byte b: w.Write(b); break;
-                        case float f: w.Write((byte)owlCmd.NUM_VAL); w.Write(f); break;
-                        case int i: w.Write((byte)owlCmd.NUM_VAL); w.Write((float)i); break;
-                        case string s: w.Write((byte)owlCmd.STR_VAL); w.Write(s); break;
-                        case Ex e: w.Write(new Code(e.Items).Bytes.ToArray()); w.Write((byte)owlCmd.ENDD); break;
-                        case Code k: w.Write((short)k.Bytes.Length); w.Write(k.Bytes.ToArray()); break;
-                    }
+                    case owlCmd c: w.Write((byte)c); break;
+                    case owlLifeDot d: w.Write((byte)d); break;
+                    case byte b: w.Write(b); break;
+                    case float f: w.Write((byte)owlCmd.NUM_VAL); w.Write(f); break;
+                    case int i: w.Write((byte)owlCmd.NUM_VAL); w.Write((float)i); break;
+                    case string s: w.Write((byte)owlCmd.STR_VAL); w.Write(s); break;
+                    case Ex e: Put(w, e.Items); w.Write((byte)owlCmd.ENDD); break;
+                    case Code k: w.Write((short)k.Bytes.Length); w.Write(k.Bytes.ToArray()); break;
+                    case object[] a: foreach (object x in a) Put(w, x); break;
                 }
             }
         }
@@ -46,13 +47,8 @@ namespace Planet.Tests
         /// <summary>An expression, a length-prefixed expression, a block ended by ENDD or by ENDD_LOOP.</summary>
         public static Ex X(params object[] items) => new Ex(items);
         public static Code Cond(params object[] items) => new Code(new Ex(items));
-        public static Code Body(params object[] items) => new Code(Append(items, owlCmd.ENDD));
-        public static Code Loop(params object[] items) => new Code(Append(items, owlCmd.ENDD_LOOP));
-        private static object[] Append(object[] items, owlCmd end)
-        {
-            var l = new List<object>(items) { end };
-            return l.ToArray();
-        }
+        public static Code Body(params object[] items) => new Code(items, owlCmd.ENDD);
+        public static Code Loop(params object[] items) => new Code(items, owlCmd.ENDD_LOOP);
 
         private sealed class Sub
         {
