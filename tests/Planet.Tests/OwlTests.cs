@@ -119,6 +119,30 @@ namespace Planet.Tests
         }
 
         [Fact]
+        public void CreatedLifeRunsInTheSameFrameAndDeletesTheOther()
+        {
+            // me = receiver; if lifecount < 2: create me.x, me.position + me.forward * 5
+            // else: foreach life x in me.x: if x <> me: delete x
+            object[] me = { owlCmd.VAL_NO, (byte)0 }, x = { owlCmd.VAL_NO, (byte)1 };
+            var main = new Code(owlCmd.SETT, owlCmd.VAR_LIFE, (byte)0, owlLifeDot.XYZ, X(owlCmd.SYSTEM_NO, owlCmd.RECEIVER),
+                owlCmd.IF_THEN, Cond(owlCmd.SYSTEM_NO, owlCmd.LIFECOUNT, 2, owlCmd.LOWER),
+                    Body(owlCmd.CREATE, X(me, owlLifeDot.DotX), X(me, owlLifeDot.Position, me, owlLifeDot.Forward, 5, owlCmd.MAL, owlCmd.PLUS)),
+                owlCmd.ELSEE, Body(owlCmd.FOREACHLIFE, owlCmd.VAR_LIFE, (byte)1, X(me, owlLifeDot.DotX), owlCmd.FOREACHLIFE_CHECK,
+                    Loop(owlCmd.IF_THEN, Cond(x, owlLifeDot.XYZ, me, owlLifeDot.XYZ, owlCmd.NOTEQUAL), Body(owlCmd.DELETE, X(x, owlLifeDot.XYZ)), owlCmd.IF_ENDIF)),
+                owlCmd.IF_ENDIF);
+            var prog = new OwlWriter()
+                .Add(owlCmd.SUB_GENERAL, null)
+                .Add(owlCmd.SUB_ROUTINE, main, new object[] { owlCmd.VAR_LIFE, owlCmd.VAR_LIFE });
+            var planet = Planet(prog, out clsLife life);
+            lifPrimitives model = planet.ALife.Model(0);
+            planet.Render(0.05f);
+            Assert.Equal(1, model.LifeCount);
+            Assert.NotEqual(life.ID, model.Life(0).ID);
+            Assert.Equal(0, model.Life(0).Brain.Exception);
+            planet.Dispose();
+        }
+
+        [Fact]
         public void MachineEntersUpdatesAndLeavesStatesAndShowsTheirText()
         {
             // frames += 1; machine { state (frames < 3): enter/update/exit show; state (frames >= 3): enter show, update show sysstate; wait 0.08 }
