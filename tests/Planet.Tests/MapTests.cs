@@ -151,6 +151,18 @@ namespace Planet.Tests
         }
 
         [Fact]
+        public void TileLevelAcrossALoopIsTheShiftedCopysLevel()
+        {
+            var looped = Plane(true);
+            clsMap.TILE_INFO tile = looped.Map[0].GTile[0, 0];
+            tile.DetailLevel[0] = clsMap.LEVEL.LEVEL_3;
+            tile.DetailLevel[2] = clsMap.LEVEL.LEVEL_1;  // 右隣のループ写し
+            Assert.Equal(clsMap.LEVEL.LEVEL_1, looped.Map[1].GroundTileLevel(1, 0, 0));
+            Assert.Equal(clsMap.LEVEL.LEVEL_3, looped.Map[1].GroundTileLevel(1, 0, 1));
+            Assert.Equal(clsMap.LEVEL.LEVEL_3, Plane(false).Map[1].GroundTileLevel(1, 0, 0));  // 開放端
+        }
+
+        [Fact]
         public void MapHeightIsInterpolatedBetweenCells()
         {
             var planet = TestPlanet.Sphere();
