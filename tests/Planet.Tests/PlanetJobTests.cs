@@ -312,13 +312,12 @@ namespace Planet.Tests
             var planet = new clsPlanet { boolUniverseUse = false };
             planet.WPFDxCreate(false, 64, 48, false);
             planet.GenesisNull();
-            planet.SettingHeight(Ecosphere.UnderWater);
-            Assert.Equal(10f, planet.SettingWaterHeight);
-            Assert.Equal(-100f, planet.SettingGroundHeight);
+            planet.SettingHeight(Ecosphere.UnderWater);     // a made-up sea over the origin
 
             Assert.True(planet.ALife.LifeFileOpen(0, LifeFile(dir, clsALife.Kind.Swim), -1));
             clsLife fish = planet.ALife.Model(0).Add(-1);
             fish.CreateLife(new Vector3(0f, 0f, 0f), false);
+            Assert.Equal(Ecosphere.UnderWater, fish.EcosphereWhere);
             planet.ALife.Animation2D(0.5f, "Left");
             Assert.Equal(1f, fish.PostureMatrix.M11, 4);
             planet.ALife.Animation2D(0.5f, "Right");
