@@ -94,7 +94,7 @@ namespace Planet.Tests
 
             Assert.True(top.watDepth < 1);
             Assert.True(next.Sum(n => n.watDepth) > 0);
-            Assert.Equal(total, Cells(planet).Sum(c => c.watDepth) + core.NorthPole.watDepth + core.SouthPole.watDepth, 1);
+            Assert.InRange(Cells(planet).Sum(c => c.watDepth) + core.NorthPole.watDepth + core.SouthPole.watDepth, total * 0.9999f, total * 1.0001f);
         }
 
         [Fact]
@@ -148,6 +148,18 @@ namespace Planet.Tests
             Assert.Same(looped.Map[2].Cell[3, 0], looped.Map[0].ConnectCell(3, F));
             var open = Plane(false);
             Assert.Same(open.Map[1].Cell[F - 1, 2], open.Map[1].ConnectCell(F, 2));
+        }
+
+        [Fact]
+        public void TileLevelAcrossALoopIsTheShiftedCopysLevel()
+        {
+            var looped = Plane(true);
+            clsMap.TILE_INFO tile = looped.Map[0].GTile[0, 0];
+            tile.DetailLevel[0] = clsMap.LEVEL.LEVEL_3;
+            tile.DetailLevel[2] = clsMap.LEVEL.LEVEL_1;  // 右隣のループ写し
+            Assert.Equal(clsMap.LEVEL.LEVEL_1, looped.Map[1].GroundTileLevel(1, 0, 0));
+            Assert.Equal(clsMap.LEVEL.LEVEL_3, looped.Map[1].GroundTileLevel(1, 0, 1));
+            Assert.Equal(clsMap.LEVEL.LEVEL_3, Plane(false).Map[1].GroundTileLevel(1, 0, 0));  // 開放端
         }
 
         [Fact]
