@@ -105,7 +105,12 @@ namespace Planet.Tests
             planet.ModelIndex = 0;
             planet.ALife.AddLife(new Vector3(0f, 105f, 0f));
             Vector3 start = model.Life(0).plaPosition;
-            Frames(planet, 20);
+            planet.LifeVisible = planet.boolLifeUpdate = true;
+            for (int i = 0; i < 20; i++)
+            {
+                planet.Render(0.05f);
+                planet.Present();
+            }
             Assert.NotEqual(start, model.Life(0).plaPosition);
         }
 
