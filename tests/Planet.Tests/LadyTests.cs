@@ -12,12 +12,12 @@ namespace Planet.Tests
 {
     public class LadyTests
     {
-        // 一般サブ: 茎 2、草、屈曲（サブ 1）、テープ 3、茎 1。屈曲サブ: 上へ 90 度曲げる
+        // General sub: stem 2, a nectar, a flexor (sub 1), tape 3, stem 1. Flexor sub: bend up 90 degrees.
         private static readonly byte[] Program = Lady(
             Sub(L.SUB_GENERAL, L.FORWARD, 2f, L.NECTAR, 1f, L.FLEXOR, (byte)1, 0f, 0f, L.TAPE, 3f, 0f, 1f, 0f, 0f, L.FORWARD, 1f),
             Sub(L.SUB_FLEXOR, L.BENDUP, 90f));
 
-        // 茎 2、だぼ（サブ 1、中心 (0,0.5,0)、半径 0.5、食物連鎖 2）、その先の茎 1。だぼサブ: 切り離して動かす
+        // Stem 2, a separator (sub 1, centre (0,0.5,0), radius 0.5, food chain 2) carrying stem 1. Separator sub: come apart and move.
         private static readonly byte[] FruitProgram = Lady(
             Sub(L.SUB_GENERAL, L.FORWARD, 2f, L.SEPARATOR, (byte)1, 0f, 0.5f, 0f, 0.5f, 2f, 0f, 0f, L.FORWARD, 1f),
             Sub(L.SUB_SEPARATOR, L.MOVE));
@@ -104,16 +104,16 @@ namespace Planet.Tests
             Assert.Equal(5, tree.CommandNum);
             Assert.Equal(new[] { DT.Root, DT.Line, DT.Nectar, DT.Flexor, DT.Tape, DT.Line }, tree.Command.Take(6).Select(d => d.Type).ToArray());
             Assert.Equal(new[] { 0, 0, 1, 1, 3, 4 }, tree.Command.Take(6).Select(d => d.ParentIndex).ToArray());
-            // 茎 (0,2,0) の先で、テープと次の茎が屈曲で -Z へ倒れる
+            // Past the stem (0,2,0) the flexor lays the tape and the next stem over towards -Z
             Near(new Vector3(0f, 2f, 0f), tree.Command[1].Position1);
             Near(new Vector3(0f, 2f, -3f), tree.Command[4].Position1);
             Near(new Vector3(0f, 2f, -4f), tree.Command[5].Position1);
-            // テープの頂点は長さ 3 に沿う（残りは 0）、バウンディングはテープの先まで
+            // The tape's vertices run along its length 3 (unused ones are 0); the bounds reach the tape's end
             Assert.Equal(0f, tree.verts.Min(v => v.v.Y), 4);
             Assert.Equal(3f, tree.verts.Max(v => v.v.Y), 4);
             Near(new Vector3(0f, 0f, 0f), tree.SizeMin);
             Near(new Vector3(0f, 5f, 0f), tree.SizeMax);
-            // 草は茎の先（世界座標）
+            // The nectar sits at the stem's tip, in planet coordinates
             Assert.Equal(1, lady.PartsCount);
             Near(Vector3.TransformCoordinate(new Vector3(0f, 2f, 0f), lady.Frame), lady.Nectar(0).Position);
         }
@@ -157,7 +157,7 @@ namespace Planet.Tests
                 Assert.Equal(saved.Command[i].ParentIndex, tree.Command[i].ParentIndex);
                 Assert.Equal(saved.Command[i].boolPrune, tree.Command[i].boolPrune);
             }
-            // 食べられた草と屈曲はプログラムでは作り直せない
+            // The eaten nectar and the bend are not what the program rebuilds
             Assert.Equal(0, tree.NectarRemain);
             Assert.True(tree.Nectar[0].Index < 0);
             Quaternion bend = saved.Command[4].RotateQuaternion, opened4 = tree.Command[4].RotateQuaternion;
