@@ -8,12 +8,7 @@ using Xunit;
 
 namespace Planet.Tests
 {
-    /// <summary>Not beside other tests: the sphere-tree view is static in clsPlanet (SphereDemo, BufferGrap, which Dispose frees).</summary>
-    [CollectionDefinition("SphereDemo", DisableParallelization = true)]
-    public class SphereDemoCollection { }
-
     /// <summary>The sphere tree of the lives (SpherePackFactory), through a planet's ALife.Factory.</summary>
-    [Collection("SphereDemo")]
     public class SpherePackTests
     {
         // 半径100の惑星の上110に命を置く（命の球は半径5）

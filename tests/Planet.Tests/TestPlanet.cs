@@ -1,5 +1,8 @@
 using Planet;
 
+// One test at a time: clsPlanet keeps static state (the sphere-tree view), and GDI+ under Mono is not safe for planets built in parallel.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Planet.Tests
 {
     /// <summary>The host's part in the tests: a clsPlanet with its device, and a small planet.</summary>
