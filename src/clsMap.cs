@@ -49,7 +49,7 @@ namespace Planet
             public Vector3 vecTopping;  // 玉石・花・雪
             public Vector3 vecStoneColor = new Vector3(0.5f, 0.5f, 0.5f);
             public Vector2 watStream, windStream;
-            public ColorValue colSurface = new ColorValue(1, 1, 1);
+            public ColorValue colSurface = new ColorValue(1f, 1f, 1f);
 
             /// <summary>以後作るセルの惑星</summary>
             public static void ValueSet(clsCore core) { sCore = core; }
