@@ -79,5 +79,154 @@ namespace Planet.Tests
             Frames(planet, 1);
             planet.Dispose();
         }
+
+        // 生き物として動く種（陸を歩く）
+        private static LifeWriter Walker(clsALife.Kind kind = clsALife.Kind.Simple)
+        {
+            LifeWriter w = Species(kind, "Stop", "Walk", "Fly");
+            w.State.EcosphereBase = Ecosphere.Land;
+            return w;
+        }
+
+        private static lifPrimitives Living(clsPlanet planet, int index, LifeWriter species, bool flock, params Location[] places)
+        {
+            Assert.True(planet.ALife.LifeStreamOpen(index, species.Stream()));
+            lifPrimitives model = planet.ALife.Model(index);
+            model.OriginLife = model.OriginAnimated = true;
+            model.OriginBoolFlock = flock;
+            planet.ModelIndex = index;
+            foreach (Location p in places) planet.ALife.AddLife(planet.mapLocationToPlanet(p));
+            Assert.Equal(places.Length, model.LifeCount);
+            return model;
+        }
+
+        private static Location[] Around(float x, float y, int count, float step) =>
+            Enumerable.Range(0, count).Select(i => new Location(3, x + step * (i % 3), y + step * (i / 3), 0f)).ToArray();
+
+        // 各フレームの移動距離の合計と最大
+        private static float Path(clsPlanet planet, lifPrimitives model, int count) => Steps(planet, model, count).Sum();
+
+        private static float[] Steps(clsPlanet planet, lifPrimitives model, int count)
+        {
+            var steps = new System.Collections.Generic.List<float>();
+            for (int i = 0; i < count; i++)
+            {
+                Vector3[] before = model.colLife.Values.Select(l => l.plaPosition).ToArray();
+                Frames(planet, 1);
+                steps.AddRange(model.colLife.Values.Select((l, k) => (l.plaPosition - before[k]).Length()));
+            }
+            return steps.ToArray();
+        }
+
+        private static float Spread(lifPrimitives model)
+        {
+            Vector3 c = model.colLife.Values.Aggregate(new Vector3(), (a, l) => a + l.plaPosition) * (1f / model.LifeCount);
+            return model.colLife.Values.Max(l => (l.plaPosition - c).Length());
+        }
+
+        [Fact]
+        public void LivesWalkAtTheSpeedTheirStateSetsAndStandStillWithoutLifeUpdate()
+        {
+            var planet = TestPlanet.Sphere();
+            lifPrimitives model = Living(planet, 0, Walker(), false, Around(0.2f, 0.5f, 3, 0.15f));
+            planet.LifeVisible = planet.boolLifeUpdate = true;
+            Frames(planet, 40);
+            float cruise = Steps(planet, model, 40).Max();     // the top speed
+            Assert.True(cruise > 0f);
+
+            // a copy of the state is the host's to edit: the lives keep the old one until SetLifeState
+            clsLife.LifeState state = model.CommonState.Copy();
+            state.Speed[(int)Ecosphere.Land] *= 0.5f;
+            Assert.Equal(0.5f, model.CommonState.Speed[(int)Ecosphere.Land]);
+            planet.ALife.SetLifeState(0, state);
+            Frames(planet, 20);
+            Assert.InRange(Steps(planet, model, 40).Max() / cruise, 0.4f, 0.6f);
+
+            planet.boolLifeUpdate = false;
+            Vector3[] still = model.colLife.Values.Select(l => l.plaPosition).ToArray();
+            Frames(planet, 10);
+            Assert.Equal(still, model.colLife.Values.Select(l => l.plaPosition));
+            planet.Dispose();
+        }
+
+        [Fact]
+        public void LivesFlyOnlyWhereTheirStateAllowsTheSky()
+        {
+            var planet = TestPlanet.Sphere();
+            LifeWriter Flier(clsALife.Kind kind, bool sky)
+            {
+                LifeWriter w = Species(kind, "Stop", "Walk", "Fly");
+                w.State.EcosphereBase = Ecosphere.Sky;      // each starts in the air
+                w.State.EcosphereEnable[(int)Ecosphere.Sky] = sky;
+                return w;
+            }
+            lifPrimitives insects = Living(planet, 0, Flier(clsALife.Kind.Insect, true), false, Around(0.2f, 0.5f, 3, 0.15f));
+            lifPrimitives birds = Living(planet, 1, Flier(clsALife.Kind.Simple, true), false, Around(0.2f, 0.2f, 3, 0.15f));
+            lifPrimitives stones = Living(planet, 2, Flier(clsALife.Kind.Simple, false), false, Around(0.2f, 0.8f, 3, 0.15f));
+            Assert.All(stones.colLife.Values, l => Assert.True(l.mapPosition.Z + l.Bottom > System.Math.Max(l.GroundHeight, l.WaterHeight) + 1f));
+            planet.LifeVisible = planet.boolLifeUpdate = true;
+            float path = Path(planet, insects, 100);
+            Assert.True(path > insects.LifeCount * 100f);
+            Assert.All(insects.colLife.Values.Concat(birds.colLife.Values), l =>
+            {
+                Assert.Equal(Ecosphere.Sky, l.EcosphereWhere);
+                Assert.True(l.mapPosition.Z + l.Bottom > System.Math.Max(l.GroundHeight, l.WaterHeight));
+            });
+            Assert.All(stones.colLife.Values, l => Assert.NotEqual(Ecosphere.Sky, l.EcosphereWhere));
+            planet.Dispose();
+        }
+
+        [Fact]
+        public void SetInsectStateSetsHowOftenInsectsHover()
+        {
+            var planet = TestPlanet.Sphere();
+            LifeWriter flier = Species(clsALife.Kind.Insect, "Stop", "Walk", "Fly");
+            flier.State.EcosphereBase = Ecosphere.Sky;
+            flier.State.EcosphereEnable[(int)Ecosphere.Sky] = true;
+            flier.Insect.HoverRatio = 1f;
+            lifPrimitives model = Living(planet, 0, flier, false, Around(0.2f, 0.5f, 3, 0.15f));
+            planet.LifeVisible = planet.boolLifeUpdate = true;
+            int Hovering(int frames)
+            {
+                int n = 0;
+                for (int i = 0; i < frames; i++)
+                {
+                    Frames(planet, 1);
+                    n += model.colLife.Values.Count(l => l.DoAction == clsLife.MotionKind.Hover);
+                }
+                return n;
+            }
+            Assert.True(Hovering(100) > 0);
+            clsInsect.InsectState state = ((clsInsect)model.Life(0)).State.Copy();
+            state.HoverRatio = 0f;
+            planet.ALife.SetInsectState(0, state);
+            Hovering(100);      // the hovers under way end
+            Assert.Equal(0, Hovering(100));
+            planet.Dispose();
+        }
+
+        [Fact]
+        public void AFlockKeepsTogetherWhereLoneLivesScatter()
+        {
+            float Scatter(bool flock)
+            {
+                var planet = TestPlanet.Sphere();
+                LifeWriter w = Walker();
+                w.State.RealSize = 0.2f;
+                lifPrimitives model = Living(planet, 0, w, flock, Around(0.2f, 0.5f, 6, 0.02f));
+                model.egyUnity[0] = 20f;            // 群れの中心へ
+                planet.LifeVisible = planet.boolLifeUpdate = true;
+                float start = Spread(model), most = 0f;
+                for (int i = 0; i < 10; i++)
+                {
+                    Frames(planet, 20);
+                    most = System.Math.Max(most, Spread(model));
+                }
+                planet.Dispose();
+                return most / start;
+            }
+            Assert.InRange(Scatter(true), 0f, 6f);
+            Assert.True(Scatter(false) > 10f);
+        }
     }
 }

@@ -97,6 +97,7 @@ namespace Planet.ALife
             public LifeState Copy()
             {
                 LifeState state = (LifeState)Clone();
+                state.EcosphereEnable = new bool[8]; state.Speed = new float[8]; state.TurnH = new float[8]; state.TurnV = new float[8];
                 for (int i = 0; i < EcosphereEnable.Length; i++)
                 {
                     state.EcosphereEnable[i] = EcosphereEnable[i];
