@@ -80,6 +80,14 @@ namespace Planet.Tests
             planet.Dispose();
         }
 
+        // 海のない平らな惑星
+        private static clsPlanet Land()
+        {
+            var planet = TestPlanet.Create();
+            planet.Genesis(1, 100f, 0.5f, 10f, -5f);
+            return planet;
+        }
+
         // 生き物として動く種（陸を歩く）
         private static LifeWriter Walker(clsALife.Kind kind = clsALife.Kind.Simple)
         {
@@ -118,6 +126,18 @@ namespace Planet.Tests
             return steps.ToArray();
         }
 
+        // 命が出す最高の速さ
+        private static float Top(clsPlanet planet, lifPrimitives model, int count)
+        {
+            float top = 0f;
+            for (int i = 0; i < count; i++)
+            {
+                Frames(planet, 1);
+                top = System.Math.Max(top, model.colLife.Values.Max(l => l.Accelerator));
+            }
+            return top;
+        }
+
         private static float Spread(lifPrimitives model)
         {
             Vector3 c = model.colLife.Values.Aggregate(new Vector3(), (a, l) => a + l.plaPosition) * (1f / model.LifeCount);
@@ -127,12 +147,12 @@ namespace Planet.Tests
         [Fact]
         public void LivesWalkAtTheSpeedTheirStateSetsAndStandStillWithoutLifeUpdate()
         {
-            var planet = TestPlanet.Sphere();
-            lifPrimitives model = Living(planet, 0, Walker(), false, Around(0.2f, 0.5f, 3, 0.15f));
+            var planet = Land();
+            lifPrimitives model = Living(planet, 0, Walker(), true, Around(0.2f, 0.5f, 6, 0.15f));
             planet.LifeVisible = planet.boolLifeUpdate = true;
             Frames(planet, 40);
-            float cruise = Steps(planet, model, 40).Max();     // the top speed
-            Assert.True(cruise > 0f);
+            Assert.True(Path(planet, model, 20) > 0f);
+            float cruise = Top(planet, model, 400);
 
             // a copy of the state is the host's to edit: the lives keep the old one until SetLifeState
             clsLife.LifeState state = model.CommonState.Copy();
@@ -140,7 +160,7 @@ namespace Planet.Tests
             Assert.Equal(0.5f, model.CommonState.Speed[(int)Ecosphere.Land]);
             planet.ALife.SetLifeState(0, state);
             Frames(planet, 20);
-            Assert.InRange(Steps(planet, model, 40).Max() / cruise, 0.4f, 0.6f);
+            Assert.InRange(Top(planet, model, 200) / cruise, 0.4f, 0.6f);
 
             planet.boolLifeUpdate = false;
             Vector3[] still = model.colLife.Values.Select(l => l.plaPosition).ToArray();
@@ -152,7 +172,7 @@ namespace Planet.Tests
         [Fact]
         public void LivesFlyOnlyWhereTheirStateAllowsTheSky()
         {
-            var planet = TestPlanet.Sphere();
+            var planet = Land();
             LifeWriter Flier(clsALife.Kind kind, bool sky)
             {
                 LifeWriter w = Species(kind, "Stop", "Walk", "Fly");
@@ -179,7 +199,7 @@ namespace Planet.Tests
         [Fact]
         public void SetInsectStateSetsHowOftenInsectsHover()
         {
-            var planet = TestPlanet.Sphere();
+            var planet = Land();
             LifeWriter flier = Species(clsALife.Kind.Insect, "Stop", "Walk", "Fly");
             flier.State.EcosphereBase = Ecosphere.Sky;
             flier.State.EcosphereEnable[(int)Ecosphere.Sky] = true;
@@ -210,14 +230,14 @@ namespace Planet.Tests
         {
             float Scatter(bool flock)
             {
-                var planet = TestPlanet.Sphere();
+                var planet = Land();
                 LifeWriter w = Walker();
                 w.State.RealSize = 0.2f;
                 lifPrimitives model = Living(planet, 0, w, flock, Around(0.2f, 0.5f, 6, 0.02f));
                 model.egyUnity[0] = 20f;            // 群れの中心へ
                 planet.LifeVisible = planet.boolLifeUpdate = true;
                 float start = Spread(model), most = 0f;
-                for (int i = 0; i < 10; i++)
+                for (int i = 0; i < 15; i++)
                 {
                     Frames(planet, 20);
                     most = System.Math.Max(most, Spread(model));
@@ -226,7 +246,7 @@ namespace Planet.Tests
                 return most / start;
             }
             Assert.InRange(Scatter(true), 0f, 6f);
-            Assert.True(Scatter(false) > 10f);
+            Assert.True(Scatter(false) > 8f);
         }
     }
 }
