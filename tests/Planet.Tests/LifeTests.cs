@@ -236,17 +236,14 @@ namespace Planet.Tests
                 lifPrimitives model = Living(planet, 0, w, flock, Around(0.2f, 0.5f, 6, 0.02f));
                 model.egyUnity[0] = 20f;            // 群れの中心へ
                 planet.LifeVisible = planet.boolLifeUpdate = true;
-                float start = Spread(model), most = 0f;
-                for (int i = 0; i < 15; i++)
-                {
-                    Frames(planet, 20);
-                    most = System.Math.Max(most, Spread(model));
-                }
+                float start = Spread(model);
+                Frames(planet, 300);
+                float end = Spread(model);
                 planet.Dispose();
-                return most / start;
+                return end / start;
             }
             Assert.InRange(Scatter(true), 0f, 6f);
-            Assert.True(Scatter(false) > 8f);
+            Assert.True(Scatter(false) > 12f);
         }
     }
 }
