@@ -197,6 +197,28 @@ namespace Planet.Tests
         }
 
         [Fact]
+        public void AFishSwimsUnderTheWater()
+        {
+            var planet = TestPlanet.Create();
+            planet.Genesis(1, 100f, 0.5f, 10f, 5f);     // 平らな海底の上に深さ5の海
+            LifeWriter fish = Species(clsALife.Kind.Swim, "Stop", "Swim");
+            fish.State.EcosphereEnable[(int)Ecosphere.Land] = false;
+            fish.State.EcosphereEnable[(int)Ecosphere.UnderWater] = true;
+            fish.State.EcosphereBase = Ecosphere.UnderWater;
+            fish.State.RealSize = 0.2f;
+            fish.State.Physical.Gravity = 1f;           // neither floats nor sinks
+            lifPrimitives model = Living(planet, 0, fish, false, Around(0.2f, 0.5f, 3, 0.15f));
+            planet.LifeVisible = planet.boolLifeUpdate = true;
+            Assert.True(Path(planet, model, 200) > model.LifeCount * 50f);
+            Assert.All(model.colLife.Values, l =>
+            {
+                Assert.Equal(Ecosphere.UnderWater, l.EcosphereWhere);
+                Assert.InRange(l.mapPosition.Z, l.GroundHeight - l.Bottom, l.WaterHeight - l.Top);
+            });
+            planet.Dispose();
+        }
+
+        [Fact]
         public void SetInsectStateSetsHowOftenInsectsHover()
         {
             var planet = Land();
