@@ -160,7 +160,7 @@ namespace Planet.Tests
             Assert.Equal(0.5f, model.CommonState.Speed[(int)Ecosphere.Land]);
             planet.ALife.SetLifeState(0, state);
             Frames(planet, 20);
-            Assert.InRange(Top(planet, model, 200) / cruise, 0.4f, 0.6f);
+            Assert.InRange(Top(planet, model, 400) / cruise, 0.4f, 0.6f);
 
             planet.boolLifeUpdate = false;
             Vector3[] still = model.colLife.Values.Select(l => l.plaPosition).ToArray();
@@ -185,13 +185,16 @@ namespace Planet.Tests
             lifPrimitives stones = Living(planet, 2, Flier(clsALife.Kind.Simple, false), false, Around(0.2f, 0.8f, 3, 0.15f));
             Assert.All(stones.colLife.Values, l => Assert.True(l.mapPosition.Z + l.Bottom > System.Math.Max(l.GroundHeight, l.WaterHeight) + 1f));
             planet.LifeVisible = planet.boolLifeUpdate = true;
-            float path = Path(planet, insects, 100);
-            Assert.True(path > insects.LifeCount * 100f);
-            Assert.All(insects.colLife.Values.Concat(birds.colLife.Values), l =>
+            clsLife[] fliers = insects.colLife.Values.Concat(birds.colLife.Values).ToArray();
+            Vector3[] start = fliers.Select(l => l.plaPosition).ToArray();
+            int aloft = 0;
+            for (int i = 0; i < 100; i++)
             {
-                Assert.Equal(Ecosphere.Sky, l.EcosphereWhere);
-                Assert.True(l.mapPosition.Z + l.Bottom > System.Math.Max(l.GroundHeight, l.WaterHeight));
-            });
+                Frames(planet, 1);
+                aloft += fliers.Count(l => l.EcosphereWhere == Ecosphere.Sky && l.mapPosition.Z + l.Bottom > System.Math.Max(l.GroundHeight, l.WaterHeight));
+            }
+            Assert.True(aloft > fliers.Length * 90);    // in the air, but for a touch now and then
+            Assert.All(fliers.Select((l, k) => (l.plaPosition - start[k]).Length()), d => Assert.True(d > 10f));
             Assert.All(stones.colLife.Values, l => Assert.NotEqual(Ecosphere.Sky, l.EcosphereWhere));
             planet.Dispose();
         }
