@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
@@ -16,9 +15,22 @@ namespace Planet
 
         public struct TILE_INFO
         {
-            public bool[] VisibleLD, VisibleRU; public LEVEL[] DetailLevel;
-            public Vector3 Center, CenterLD, CenterRU, NormalLD, NormalRU;
-            public float RadiusLD, RadiusRU, SideCheckLD, SideCheckRU, MaxLD, MaxRU, MinLD, MinRU;
+            public bool[] VisibleLD;
+            public bool[] VisibleRU;
+            public LEVEL[] DetailLevel;
+            public Vector3 Center;
+            public Vector3 CenterLD;
+            public Vector3 CenterRU;
+            public Vector3 NormalLD;
+            public Vector3 NormalRU;
+            public float RadiusLD;
+            public float RadiusRU;
+            public float SideCheckLD;
+            public float SideCheckRU;
+            public float MaxLD;
+            public float MaxRU;
+            public float MinLD;
+            public float MinRU;
         }
 
         /// <summary>
@@ -40,7 +52,9 @@ namespace Planet
             internal float watFlow;  // 今回流れ出た水[m]
             public bool boolWater;
             public float skyCloud;
-            public float Temperature, Rain, Snow;
+            public float Temperature;
+            public float Rain;
+            public float Snow;
             public int intFlower;
             public CELLFLAG cellFlag;
             public Vector3 GroundNormal = new Vector3(0, 1, 0);
@@ -48,7 +62,8 @@ namespace Planet
             public Vector3 vecStuff = new Vector3(0, 1, 0);  // 岩・草・浜
             public Vector3 vecTopping;  // 玉石・花・雪
             public Vector3 vecStoneColor = new Vector3(0.5f, 0.5f, 0.5f);
-            public Vector2 watStream, windStream;
+            public Vector2 watStream;
+            public Vector2 windStream;
             public ColorValue colSurface = new ColorValue(1f, 1f, 1f);
 
             /// <summary>以後作るセルの惑星</summary>
@@ -124,23 +139,45 @@ namespace Planet
                 w.Write(grdRock);
                 w.Write(grdBase);
                 w.Write(watDepth);
-                w.Write(watStream.X); w.Write(watStream.Y);
-                w.Write(colSurface.Red); w.Write(colSurface.Green); w.Write(colSurface.Blue); w.Write(colSurface.Alpha);
-                w.Write(vecStuff.X); w.Write(vecStuff.Y); w.Write(vecStuff.Z);
-                w.Write(vecTopping.X); w.Write(vecTopping.Y); w.Write(vecTopping.Z);
-                w.Write(vecStoneColor.X); w.Write(vecStoneColor.Y); w.Write(vecStoneColor.Z);
+                w.Write(watStream.X);
+                w.Write(watStream.Y);
+                w.Write(colSurface.Red);
+                w.Write(colSurface.Green);
+                w.Write(colSurface.Blue);
+                w.Write(colSurface.Alpha);
+                w.Write(vecStuff.X);
+                w.Write(vecStuff.Y);
+                w.Write(vecStuff.Z);
+                w.Write(vecTopping.X);
+                w.Write(vecTopping.Y);
+                w.Write(vecTopping.Z);
+                w.Write(vecStoneColor.X);
+                w.Write(vecStoneColor.Y);
+                w.Write(vecStoneColor.Z);
                 w.Write(intFlower);
                 w.Write(skyCloud);
                 w.Write((int)cellFlag);
             }
         }
 
-        public int MapNo; public cellData[,] Cell; public TILE_INFO[,] GTile, WTile;
-        public clsMap LeftMap, RightMap, UpMap, DownMap; public WAY LeftWay, RightWay, UpWay, DownWay;
-        public Vector3 topLeftDown, topRightUp;
+        public int MapNo;
+        public cellData[,] Cell;
+        public TILE_INFO[,] GTile;
+        public TILE_INFO[,] WTile;
+        public clsMap LeftMap;
+        public clsMap RightMap;
+        public clsMap UpMap;
+        public clsMap DownMap;
+        public WAY LeftWay;
+        public WAY RightWay;
+        public WAY UpWay;
+        public WAY DownWay;
+        public Vector3 topLeftDown;
+        public Vector3 topRightUp;
 
         private clsCore mCore;
-        private Matrix mLD, mRU;
+        private Matrix mLD;
+        private Matrix mRU;
         private bool[] mLoop = new bool[5];  // WAY毎のループ接続
 
         // 隣接６方向(左,左上,上,右,右下,下)と面座標での向き
@@ -184,7 +221,8 @@ namespace Planet
         // ループ数に合わせてタイル情報を確保
         private void TileResize(ref TILE_INFO[,] tile)
         {
-            int T = mCore.TileCount, n = mCore.loopNum;
+            int T = mCore.TileCount;
+            int n = mCore.loopNum;
             if (tile == null) tile = new TILE_INFO[T, T];
             for (int i = 0; i < T; i++)
             {
@@ -225,7 +263,8 @@ namespace Planet
         // 面の外の座標を隣の面へ移す（開放端は端に寄せてnull、極点はpole）
         private clsMap Step(ref int x, ref int y, ref int shift, out cellData pole)
         {
-            int F = mCore.FaceWidth, t;
+            int F = mCore.FaceWidth;
+            int t;
             pole = null;
             if (x >= F)
             {
@@ -272,7 +311,8 @@ namespace Planet
         /// <summary>面の外(-1～FaceWidth)も隣の面・極点から取るセル</summary>
         public cellData ConnectCell(int x, int y)
         {
-            int F = mCore.FaceWidth, shift = 0;
+            int F = mCore.FaceWidth;
+            int shift = 0;
             clsMap map = this;
             while (x < 0 || y < 0 || x >= F || y >= F)
             {
@@ -290,7 +330,9 @@ namespace Planet
         // 隣のタイルの詳細レベル(開放端は最高)
         private LEVEL TileLevel(bool water, int w, int h, int shiftNo)
         {
-            int F = mCore.FaceWidth, x = w * 8 + 4, y = h * 8 + 4;
+            int F = mCore.FaceWidth;
+            int x = w * 8 + 4;
+            int y = h * 8 + 4;
             clsMap map = this;
             while (x < 0 || y < 0 || x >= F || y >= F)
             {
@@ -304,30 +346,43 @@ namespace Planet
         /// <summary>タイル半分の中心・内向き法線・半径</summary>
         public void CellTileCenterSet(ref TILE_INFO tile, Vector3 v0, Vector3 v1, Vector3 v2, Vector3 v3, bool leftDown)
         {
-            Vector3 a = leftDown ? v2 : v1, b = leftDown ? v3 : v0, c = leftDown ? v0 : v3;
+            Vector3 a = leftDown ? v2 : v1;
+            Vector3 b = leftDown ? v3 : v0;
+            Vector3 c = leftDown ? v0 : v3;
             Vector3 center = Vector3.Scale(a + b + c, 1 / 3f);
             Vector3 normal = Vector3.Normalize(Vector3.Cross(b - a, c - a));
             if (Vector3.Dot(normal, mCore.boolSphere ? center : new Vector3(0, 1, 0)) > 0) normal = -normal;
+            Vector3[] corner = new Vector3[] { v0, v1, v2, v3 };
             float radius = 0;
-            foreach (Vector3 v in new Vector3[] { v0, v1, v2, v3 }) radius = Math.Max(radius, (v - center).Length());
+            for (int i = 0; i < corner.Length; i++) radius = Math.Max(radius, (corner[i] - center).Length());
             if (leftDown)
             {
-                tile.CenterLD = center; tile.NormalLD = normal; tile.RadiusLD = radius;
+                tile.CenterLD = center;
+                tile.NormalLD = normal;
+                tile.RadiusLD = radius;
             }
             else
             {
-                tile.CenterRU = center; tile.NormalRU = normal; tile.RadiusRU = radius;
+                tile.CenterRU = center;
+                tile.NormalRU = normal;
+                tile.RadiusRU = radius;
             }
         }
 
         /// <summary>地面と水面の高さ[m]（x,yは0～1、三角形で補間）</summary>
         public void CalHeight(ref float groundHeight, ref float waterHeight, float x, float y)
         {
-            float fx = x * mCore.FaceWidth, fy = y * mCore.FaceWidth;
-            int i = (int)Math.Floor(fx), j = (int)Math.Floor(fy);
-            float u = fx - i, v = fy - j;
-            cellData c0 = ConnectCell(i, j), c1 = u >= v ? ConnectCell(i + 1, j) : ConnectCell(i, j + 1), c2 = ConnectCell(i + 1, j + 1);
-            float a = Math.Max(u, v), b = Math.Min(u, v);
+            float fx = x * mCore.FaceWidth;
+            float fy = y * mCore.FaceWidth;
+            int i = (int)Math.Floor(fx);
+            int j = (int)Math.Floor(fy);
+            float u = fx - i;
+            float v = fy - j;
+            cellData c0 = ConnectCell(i, j);
+            cellData c1 = u >= v ? ConnectCell(i + 1, j) : ConnectCell(i, j + 1);
+            cellData c2 = ConnectCell(i + 1, j + 1);
+            float a = Math.Max(u, v);
+            float b = Math.Min(u, v);
             groundHeight = c0.GroundHeight + a * (c1.GroundHeight - c0.GroundHeight) + b * (c2.GroundHeight - c1.GroundHeight);
             waterHeight = c0.WaterHeight + a * (c1.WaterHeight - c0.WaterHeight) + b * (c2.WaterHeight - c1.WaterHeight);
         }
@@ -341,7 +396,9 @@ namespace Planet
         /// <summary>ローカル空間での法線</summary>
         public Vector3 GetNormal(Location loc, Matrix posMatrixInv)
         {
-            int F = mCore.FaceWidth, w = (int)Math.Round(loc.X * F), h = (int)Math.Round(loc.Y * F);
+            int F = mCore.FaceWidth;
+            int w = (int)Math.Round(loc.X * F);
+            int h = (int)Math.Round(loc.Y * F);
             Vector3 n = ConnectCell(w, h).GroundNormal;
             if (w > h)
             {
@@ -359,12 +416,20 @@ namespace Planet
 
         public void FileOpen(BinaryReader r)
         {
-            foreach (cellData c in Cell) c.FileOpen(r);
+            int F = mCore.FaceWidth;
+            for (int y = 0; y < F; y++)
+            {
+                for (int x = 0; x < F; x++) Cell[x, y].FileOpen(r);
+            }
         }
 
         public void FileSave(BinaryWriter w)
         {
-            foreach (cellData c in Cell) c.FileSave(w);
+            int F = mCore.FaceWidth;
+            for (int y = 0; y < F; y++)
+            {
+                for (int x = 0; x < F; x++) Cell[x, y].FileSave(w);
+            }
         }
 
         #region セル処理の共通部
@@ -376,41 +441,38 @@ namespace Planet
             return next;
         }
 
-        // すべてのセルを隣接セルとともに処理
-        private void Each(Action<cellData, cellData[]> f)
-        {
-            int F = mCore.FaceWidth;
-            for (int y = 0; y < F; y++)
-            {
-                for (int x = 0; x < F; x++) f(Cell[x, y], Next(x, y));
-            }
-        }
-
-        // 両極を周囲５セルとともに処理
-        private static void Poles(clsCore core, Action<cellData, cellData[]> f)
+        // 極点の周囲５セル
+        private static cellData[] PoleNext(clsCore core, bool north)
         {
             int F = core.FaceWidth;
-            cellData[] north = new cellData[5], south = new cellData[5];
+            cellData[] next = new cellData[5];
             for (int i = 0; i < 5; i++)
             {
-                north[i] = core.Map[i * 2 + 1].Cell[F - 1, 0];
-                south[i] = core.Map[i * 2].Cell[0, F - 1];
+                if (north) next[i] = core.Map[i * 2 + 1].Cell[F - 1, 0];
+                else next[i] = core.Map[i * 2].Cell[0, F - 1];
             }
-            f(core.NorthPole, north);
-            f(core.SouthPole, south);
+            return next;
         }
 
-        private static IEnumerable<cellData> AllCells(clsCore core)
+        // すべてのセル(球は極点を含む)
+        private static cellData[] AllCells(clsCore core)
         {
-            foreach (clsMap map in core.Map)
+            int F = core.FaceWidth;
+            cellData[] all = new cellData[core.Map.Length * F * F + (core.boolSphere ? 2 : 0)];
+            int count = 0;
+            for (int i = 0; i < core.Map.Length; i++)
             {
-                foreach (cellData c in map.Cell) yield return c;
+                for (int y = 0; y < F; y++)
+                {
+                    for (int x = 0; x < F; x++) all[count++] = core.Map[i].Cell[x, y];
+                }
             }
             if (core.boolSphere)
             {
-                yield return core.NorthPole;
-                yield return core.SouthPole;
+                all[count++] = core.NorthPole;
+                all[count++] = core.SouthPole;
             }
+            return all;
         }
 
         // 位置 (球:単位方向、平面:全体を0～1とした座標)
@@ -422,18 +484,22 @@ namespace Planet
                 if (w > h) return Vector3.TransformNormal(Lib.sphereMath.Swelling(1 - w / F, 1 - h / F), mRU);
                 return Vector3.TransformNormal(Lib.sphereMath.Swelling(w / F, h / F), mLD);
             }
-            float gx = MapNo % mCore.PlaneSizeX * F + w, gz = MapNo / mCore.PlaneSizeX * F + h;
+            float gx = MapNo % mCore.PlaneSizeX * F + w;
+            float gz = MapNo / mCore.PlaneSizeX * F + h;
             return new Vector3((gx - 0.5f * gz) / (mCore.PlaneSizeX * F), gz / (mCore.PlaneSizeZ * F), 0);
         }
 
         // オクターブの合成 -1～1 (平面は周期bmX,bmYでループ)
         private static float NoiseSum(clsCore.NOISE_SET[] noise, Vector3 p, float time, bool sphere)
         {
-            float sum = 0, pow = 0;
-            foreach (clsCore.NOISE_SET n in noise)
+            float sum = 0;
+            float pow = 0;
+            for (int i = 0; i < noise.Length; i++)
             {
+                clsCore.NOISE_SET n = noise[i];
                 if (n.Noise == null || n.Pow == 0) continue;
-                float bx = n.Noise.bmX, by = n.Noise.bmY;
+                float bx = n.Noise.bmX;
+                float by = n.Noise.bmY;
                 if (sphere)
                 {
                     Vector3 r = Vector3.TransformNormal(p, n.mtxRot);
@@ -444,6 +510,7 @@ namespace Planet
             }
             return pow == 0 ? 0 : Math.Max(-1, Math.Min(1, sum * 2 / pow));
         }
+
 
         #endregion
 
@@ -457,20 +524,24 @@ namespace Planet
         /// <summary>平均の隆起を最初の基準に保つ</summary>
         public static void totalBaseEnd(clsCore core)
         {
-            int count = 0;
-            foreach (cellData c in AllCells(core)) count++;
-            float average = core.TotalBaseSum / count;
+            cellData[] all = AllCells(core);
+            float average = core.TotalBaseSum / all.Length;
             if (core.TotalBase == 0 && core.TotalBaseShift == 0) core.TotalBase = average;
             core.TotalBaseShift = core.TotalBase - average;
-            foreach (cellData c in AllCells(core)) c.grdNoise = Math.Max(-1, Math.Min(1, c.grdNoise + core.TotalBaseShift));
+            for (int i = 0; i < all.Length; i++) all[i].grdNoise = Math.Max(-1, Math.Min(1, all[i].grdNoise + core.TotalBaseShift));
         }
 
         public void HeightNoise(clsCore.NOISE_SET[] noise, float time)
         {
-            foreach (cellData c in Cell)
+            int F = mCore.FaceWidth;
+            for (int h = 0; h < F; h++)
             {
-                c.grdNoise = NoiseSum(noise, c.Latitude, time, true);
-                mCore.TotalBaseSum += c.grdNoise;
+                for (int w = 0; w < F; w++)
+                {
+                    Cell[w, h].grdNoise = NoiseSum(noise, Cell[w, h].Latitude, time, true);
+                    mCore.TotalBaseSum += Cell[w, h].grdNoise;
+                    SurfaceStart(Cell[w, h]);
+                }
             }
         }
 
@@ -483,17 +554,18 @@ namespace Planet
                 {
                     Cell[w, h].grdNoise = NoiseSum(noise, NoisePosition(w, h), time, false);
                     mCore.TotalBaseSum += Cell[w, h].grdNoise;
+                    SurfaceStart(Cell[w, h]);
                 }
             }
         }
 
         public static void HeightNoisePole(clsCore core, clsCore.NOISE_SET[] noise, float time)
         {
-            foreach (cellData c in new cellData[] { core.NorthPole, core.SouthPole })
-            {
-                c.grdNoise = NoiseSum(noise, c.Latitude, time, true);
-                core.TotalBaseSum += c.grdNoise;
-            }
+            core.NorthPole.grdNoise = NoiseSum(noise, core.NorthPole.Latitude, time, true);
+            core.SouthPole.grdNoise = NoiseSum(noise, core.SouthPole.Latitude, time, true);
+            core.TotalBaseSum += core.NorthPole.grdNoise + core.SouthPole.grdNoise;
+            SurfaceStart(core.NorthPole);
+            SurfaceStart(core.SouthPole);
         }
 
         /// <summary>面座標での法線と岩の高さ</summary>
@@ -516,34 +588,87 @@ namespace Planet
 
         public static void GroundNormalPole(clsCore core)
         {
-            Poles(core, (c, next) =>
-            {
-                c.GroundNormal = new Vector3(0, 1, 0);
-                c.grdRockHeight = c.grdHeight + c.grdRock;
-            });
+            core.NorthPole.GroundNormal = new Vector3(0, 1, 0);
+            core.NorthPole.grdRockHeight = core.NorthPole.grdHeight + core.NorthPole.grdRock;
+            core.SouthPole.GroundNormal = new Vector3(0, 1, 0);
+            core.SouthPole.grdRockHeight = core.SouthPole.grdHeight + core.SouthPole.grdRock;
         }
 
         /// <summary>岩石崩れ：slopeより急な差を隣へ崩す</summary>
         public void Landslide(float slope)
         {
-            Each((c, next) => Slide(c, next, slope));
+            int F = mCore.FaceWidth;
+            for (int y = 0; y < F; y++)
+            {
+                for (int x = 0; x < F; x++) Slide(Cell[x, y], Next(x, y), slope);
+            }
         }
 
         public static void LandslidePole(clsCore core, float slope)
         {
-            Poles(core, (c, next) => Slide(c, next, slope));
+            Slide(core.NorthPole, PoleNext(core, true), slope);
+            Slide(core.SouthPole, PoleNext(core, false), slope);
         }
 
+        // 崩れは発生確率の分だけ(毎回その割合を崩す)、堆積平滑化はしない
         private static void Slide(cellData c, cellData[] next, float slope)
         {
-            foreach (cellData n in next)
+            clsCore core = c.mCore;
+            float rate = 0.5f * Math.Min(1, core.SlideRockContent) * Math.Min(1, core.SlideFrequency);
+            for (int k = 0; k < next.Length; k++)
             {
+                cellData n = next[k];
                 float d = c.grdHeight - n.grdHeight - slope;
                 if (n == c || d <= 0) continue;
-                float m = d * 0.5f * Math.Min(1, c.mCore.SlideRockContent);
-                c.grdDig -= m;
-                n.grdDig += m;
+                c.grdDig -= d * rate;
+                n.grdDig += d * rate;
             }
+        }
+
+        #endregion
+
+        #region 地表
+
+        // 新規・リセット(基準がクリアされている)なら、気候を求めて地表を目標そのものにする
+        private static void SurfaceStart(cellData c)
+        {
+            clsCore core = c.mCore;
+            if (core.TotalBase != 0 || core.TotalBaseShift != 0) return;
+            c.TemperatureCalc();
+            SurfaceSet(c, Math.Max(c.watDepth, SeaDepth(c)), true);
+        }
+
+        /// <summary>
+        /// 地表の色・材質・トッピングを目標へ寄せる(firstは目標そのもの)
+        /// 色：水中は深さで浅瀬～深水、陸は湿り気で草原～沼沢、乾いて暑いほど砂漠～高地(高さ)へ
+        /// 材質(岩・草・浜)：岩、雨、侵食から　トッピング(玉石・花・雪)：侵食、草地の面積、雪から
+        /// </summary>
+        private static void SurfaceSet(cellData c, float depth, bool first)
+        {
+            clsCore core = c.mCore;
+            float river = core.RiverLevel * core.GroundHeight;
+            float weather = first ? 1 : core.WeatherBlend;
+            if (depth > river)
+            {
+                float deep = Math.Min(1, depth / (core.UnderwaterDepth * core.GroundHeight));
+                float under = first ? 1 : core.UnderwaterBlend;
+                c.colSurface = ColorOperator.Lerp(c.colSurface, ColorOperator.Lerp(core.Shallow, core.Deep, deep), under);
+            }
+            else
+            {
+                float wet = Math.Min(1, c.Rain + (depth > 0 ? depth / river : 0));
+                float dry = Math.Max(0, Math.Min(1, c.Temperature)) * (1 - wet);
+                float high = Math.Max(0, Math.Min(1, c.grdHeight));
+                float desert = first ? 1 : core.DesertBlend;
+                c.colSurface = ColorOperator.Lerp(c.colSurface, ColorOperator.Lerp(core.Grass, core.Swamp, wet), weather);
+                c.colSurface = ColorOperator.Lerp(c.colSurface, ColorOperator.Lerp(core.Desert, core.Highland, high), desert * dry);
+            }
+            float eroded = Math.Max(0, -c.grdDig);
+            Vector3 stuff = Vector3.Normalize(new Vector3(c.grdRock * core.StuffRockPow, core.StuffGrassPow + c.Rain, eroded * core.StuffBeachPow));
+            c.vecStuff = Vector3.Normalize(Vector3.Lerp(c.vecStuff, stuff, weather));
+            float stone = Math.Min(1, eroded * core.ToppingStonePow);
+            float flower = Math.Min(1, core.ToppingFlowerPow * core.OneUnit * core.OneUnit * stuff.Y);
+            c.vecTopping = Vector3.Lerp(c.vecTopping, new Vector3(stone, flower, Math.Min(1, c.Snow)), weather);
         }
 
         #endregion
@@ -553,7 +678,11 @@ namespace Planet
         /// <summary>海面以下を海で満たす</summary>
         public void SeaFlat()
         {
-            foreach (cellData c in Cell) Sea(c);
+            int F = mCore.FaceWidth;
+            for (int y = 0; y < F; y++)
+            {
+                for (int x = 0; x < F; x++) Sea(Cell[x, y]);
+            }
         }
 
         public static void SeaFlatPole(clsCore core)
@@ -564,61 +693,80 @@ namespace Planet
 
         private static void Sea(cellData c)
         {
-            clsCore core = c.mCore;
-            c.watDepth = Math.Max(0, core.SeaLevel + c.grdBase * core.GroundHeight - c.GroundHeight);
+            c.watDepth = SeaDepth(c);
             c.watStream = new Vector2();
-            core.TotalWater += c.watDepth;
+            c.mCore.TotalWater += c.watDepth;
+        }
+
+        // 液体基準の海面までの深さ[m]
+        private static float SeaDepth(cellData c)
+        {
+            clsCore core = c.mCore;
+            return Math.Max(0, core.SeaLevel + c.grdBase * core.GroundHeight - c.GroundHeight);
         }
 
         /// <summary>水と地盤の総量を記録</summary>
         public static void totalCheckStart(clsCore core)
         {
+            cellData[] all = AllCells(core);
             core.TotalWaterAgo = 0;
             core.TotalDigAgo = 0;
-            foreach (cellData c in AllCells(core))
+            for (int i = 0; i < all.Length; i++)
             {
-                core.TotalWaterAgo += c.watDepth;
-                core.TotalDigAgo += c.grdDig;
+                core.TotalWaterAgo += all[i].watDepth;
+                core.TotalDigAgo += all[i].grdDig;
             }
         }
 
-        /// <summary>誤差を戻して総量を保つ</summary>
+        /// <summary>誤差を戻して総量を保つ(雨と乾燥の分はFlowで記録に加える)</summary>
         public static void totalCheckEnd(clsCore core)
         {
-            int count = 0;
+            cellData[] all = AllCells(core);
             core.TotalWaterSum = 0;
             core.TotalDigSum = 0;
-            foreach (cellData c in AllCells(core))
+            for (int i = 0; i < all.Length; i++)
             {
-                core.TotalWaterSum += c.watDepth;
-                core.TotalDigSum += c.grdDig;
-                count++;
+                core.TotalWaterSum += all[i].watDepth;
+                core.TotalDigSum += all[i].grdDig;
             }
             float rate = core.TotalWaterSum > 0 ? core.TotalWaterAgo / core.TotalWaterSum : 1;
-            float dig = (core.TotalDigAgo - core.TotalDigSum) / count;
-            foreach (cellData c in AllCells(core))
+            float dig = (core.TotalDigAgo - core.TotalDigSum) / all.Length;
+            for (int i = 0; i < all.Length; i++)
             {
-                c.watDepth *= rate;
-                c.grdDig += dig;
+                all[i].watDepth *= rate;
+                all[i].grdDig += dig;
             }
         }
 
-        /// <summary>水面の高い方から低い方へ流す</summary>
+        /// <summary>雨と乾燥、水面の高い方から低い方へ流す</summary>
         public void UpdateStream()
         {
-            Each(Flow);
+            int F = mCore.FaceWidth;
+            for (int y = 0; y < F; y++)
+            {
+                for (int x = 0; x < F; x++) Flow(Cell[x, y], Next(x, y));
+            }
         }
 
         public static void UpdateStreamPole(clsCore core)
         {
-            Poles(core, Flow);
+            Flow(core.NorthPole, PoleNext(core, true));
+            Flow(core.SouthPole, PoleNext(core, false));
         }
 
+        // 雨が降り、河川の水位以下(陸)は乾く　水位以下は地下水としてGroundWaterSpeedで、以上はStreamSpeedで流れる
         private static void Flow(cellData c, cellData[] next)
         {
             clsCore core = c.mCore;
+            float river = core.RiverLevel * core.GroundHeight;
+            float rain = Math.Max(0, c.Rain + core.RainShift) * core.RainVolume * core.GroundHeight;
+            c.watDepth += rain;
+            float dry = c.watDepth > river ? 0 : Math.Min(c.watDepth, core.DryVolume * core.GroundHeight);
+            c.watDepth -= dry;
+            core.TotalWaterAgo += rain - dry;
             Vector2 stream = new Vector2();
-            float level = c.GroundHeight + c.watDepth, rate = core.StreamSpeed;
+            float level = c.GroundHeight + c.watDepth;
+            float rate = c.watDepth > river ? core.StreamSpeed : core.GroundWaterSpeed;
             c.watFlow = 0;
             for (int k = 0; k < next.Length; k++)
             {
@@ -635,28 +783,47 @@ namespace Planet
             c.watStream = Vector2.Add(Vector2.Scale(c.watStream, core.StreamKeep), Vector2.Scale(stream, 1 - core.StreamKeep));
         }
 
-        /// <summary>侵食：流れと標高差で削り、低い方へ堆積</summary>
+        /// <summary>侵食：流れと標高差で削り、低い方へ堆積　地表を目標へ寄せる</summary>
         public void UpdateDig()
         {
-            Each(DigCell);
+            int F = mCore.FaceWidth;
+            for (int y = 0; y < F; y++)
+            {
+                for (int x = 0; x < F; x++)
+                {
+                    DigCell(Cell[x, y], Next(x, y));
+                    SurfaceSet(Cell[x, y], Cell[x, y].watDepth, false);
+                }
+            }
         }
 
         public static void UpdateDigPole(clsCore core)
         {
-            Poles(core, DigCell);
+            DigCell(core.NorthPole, PoleNext(core, true));
+            DigCell(core.SouthPole, PoleNext(core, false));
+            SurfaceSet(core.NorthPole, core.NorthPole.watDepth, false);
+            SurfaceSet(core.SouthPole, core.SouthPole.watDepth, false);
         }
 
+        // 堆積(掘削の正の分)はDepositionShiftで低い方へ移り、DepositionAdjustなら隣と均す
         private static void DigCell(cellData c, cellData[] next)
         {
             clsCore core = c.mCore;
             if (!core.boolDig || (c.cellFlag & CELLFLAG.NO_DIG) != 0) return;
             float flow = c.watFlow / core.GroundHeight;
             float e = Math.Min(1, core.Erosion * core.ErosionShift * flow + core.EdgeErosion);
-            foreach (cellData n in next)
+            for (int k = 0; k < next.Length; k++)
             {
+                cellData n = next[k];
+                if (n == c || (n.cellFlag & CELLFLAG.NO_DIG) != 0) continue;
                 float d = c.grdHeight - n.grdHeight;
-                if (n == c || d <= 0 || (n.cellFlag & CELLFLAG.NO_DIG) != 0) continue;
-                float m = d * 0.5f * e / next.Length;
+                float m = 0;
+                if (d > 0)
+                {
+                    m = d * 0.5f * e / next.Length;
+                    if (c.grdDig > 0) m += Math.Min(c.grdDig, d * 0.5f) * core.DepositionShift / next.Length;
+                }
+                if (core.DepositionAdjust && c.grdDig > 0 && c.grdDig > n.grdDig) m += (c.grdDig - n.grdDig) * 0.5f * core.DepositionShift / next.Length;
                 c.grdDig -= m;
                 n.grdDig += m;
             }
@@ -664,24 +831,32 @@ namespace Planet
             if (flow > 0) c.SetCellFlag(CELLFLAG.DIG);  // 水に削られた
         }
 
-        /// <summary>海辺：水のあるセルと接する所まで水面を張る</summary>
+        /// <summary>海辺：河川の水位を超えて水のあるセルと接する所まで水面を張る</summary>
         public void WaterEdge()
         {
-            Each(Edge);
+            int F = mCore.FaceWidth;
+            for (int y = 0; y < F; y++)
+            {
+                for (int x = 0; x < F; x++) Edge(Cell[x, y], Next(x, y));
+            }
         }
 
         public static void WaterEdgePole(clsCore core)
         {
-            Poles(core, Edge);
+            Edge(core.NorthPole, PoleNext(core, true));
+            Edge(core.SouthPole, PoleNext(core, false));
         }
 
         private static void Edge(cellData c, cellData[] next)
         {
-            float ground = c.GroundHeight, edge = float.MaxValue;
-            c.boolWater = c.watDepth > 0;
-            foreach (cellData n in next)
+            float river = c.mCore.RiverLevel * c.mCore.GroundHeight;
+            float ground = c.GroundHeight;
+            float edge = float.MaxValue;
+            c.boolWater = c.watDepth > river;
+            for (int k = 0; k < next.Length; k++)
             {
-                if (n.watDepth > 0) edge = Math.Min(edge, n.GroundHeight + n.watDepth - ground);
+                cellData n = next[k];
+                if (n.watDepth > river) edge = Math.Min(edge, n.GroundHeight + n.watDepth - ground);
             }
             if (edge != float.MaxValue) c.boolWater = true;
             c.watEdge = edge != float.MaxValue ? Math.Min(edge, 0) : -c.mCore.GroundWater * c.mCore.GroundHeight;  // 地下水面
@@ -693,7 +868,11 @@ namespace Planet
 
         public void CloudNoise(clsCore.NOISE_SET[] noise, float time)
         {
-            foreach (cellData c in Cell) c.skyCloud = Math.Max(0, NoiseSum(noise, c.Latitude, time, true));
+            int F = mCore.FaceWidth;
+            for (int h = 0; h < F; h++)
+            {
+                for (int w = 0; w < F; w++) Cell[w, h].skyCloud = Math.Max(0, NoiseSum(noise, Cell[w, h].Latitude, time, true));
+            }
         }
 
         public void CloudNoisePlane(clsCore.NOISE_SET[] noise, float time)
@@ -733,16 +912,20 @@ namespace Planet
                 }
             }
         }
-
         /// <summary>雲の濃い方から薄い方への気流と温度</summary>
         public void WindStream()
         {
-            Each(Wind);
+            int F = mCore.FaceWidth;
+            for (int y = 0; y < F; y++)
+            {
+                for (int x = 0; x < F; x++) Wind(Cell[x, y], Next(x, y));
+            }
         }
 
         public static void WindStreamPole(clsCore core)
         {
-            Poles(core, Wind);
+            Wind(core.NorthPole, PoleNext(core, true));
+            Wind(core.SouthPole, PoleNext(core, false));
         }
 
         private static void Wind(cellData c, cellData[] next)

@@ -77,6 +77,8 @@ namespace Planet.Tests
         public void WaterStepKeepsTotalAndRunsDownhill()
         {
             var planet = TestPlanet.Sphere();
+            planet.RainVolume = 0;
+            planet.DryVolume = 0;
             clsMap map = planet.Map[3];
             clsMap.cellData top = map.Cell[4, 4];
             top.GroundHeight = 4.5f;
