@@ -236,18 +236,22 @@ namespace Planet.Tests
             {
                 image.Save(Path.Combine(dir, "rock.png"), System.Drawing.Imaging.ImageFormat.Png);
                 image.Save(Path.Combine(dir, "grass.png"), System.Drawing.Imaging.ImageFormat.Png);
+                image.Save(Path.Combine(dir, "mask.png"), System.Drawing.Imaging.ImageFormat.Png);
             }
             var planet = TestPlanet.Sphere();
             planet.FileSave(egg);
             planet.RockTexture = Path.Combine(dir, "rock.png");
             planet.GrassTexture = Path.Combine(dir, "grass.png");
+            planet.MaskTexture = Path.Combine(dir, "mask.png");
             Assert.Equal("rock.png", planet.RockTexture);
             planet.FileSave();
             File.Delete(Path.Combine(dir, "grass.png"));
+            File.Delete(Path.Combine(dir, "mask.png"));
 
             var reopened = TestPlanet.Create();
             string missing = reopened.FileOpen(egg);
             Assert.Contains("grass.png", missing);
+            Assert.Contains("mask.png", missing);
             Assert.DoesNotContain("rock.png", missing);
             Assert.Equal("rock.png", reopened.RockTexture);
             planet.Dispose();

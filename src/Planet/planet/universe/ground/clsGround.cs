@@ -529,6 +529,7 @@ namespace Planet
 			if(BeachTextureLoad() == false) ShortTexture += mCore.strBeachTexture + " ";
 			if(FlowerTextureLoad() == false) ShortTexture += mCore.strFlowerTexture + " ";
 			if(StoneTextureLoad() == false) ShortTexture += mCore.strStoneTexture + " ";
+			if(MaskTextureLoad() == false) ShortTexture += mCore.strMaskTexture + " ";
 
 			InitVBuffer();
 
