@@ -757,7 +757,8 @@ namespace Planet.ALife
 
         //誕生時の動き
         private void BornAnimation(float StepTime, out Vector3 vctMouth)
-        {   Vector3 tmpV0;
+        {
+            Vector3 tmpV0;
             //節分担割合
             float x = 1.0f / (State.BoneSwim + 1);
 

@@ -97,7 +97,11 @@ namespace Planet.ALife
             public LifeState Copy()
             {
                 LifeState state = (LifeState)Clone();
-                state.EcosphereEnable = new bool[8]; state.Speed = new float[8]; state.TurnH = new float[8]; state.TurnV = new float[8];
+                //参照型フィールドのクローン作成
+                state.EcosphereEnable = new bool[EcosphereEnable.Length];
+                state.Speed = new float[Speed.Length];
+                state.TurnH = new float[TurnH.Length];
+                state.TurnV = new float[TurnV.Length];
                 for (int i = 0; i < EcosphereEnable.Length; i++)
                 {
                     state.EcosphereEnable[i] = EcosphereEnable[i];
