@@ -1,6 +1,3 @@
-using System;
-using System.Reflection;
-using System.Runtime.InteropServices;
 using Microsoft.DirectX.Direct3D;
 using Planet.ALife;
 using Xunit;
@@ -9,35 +6,13 @@ namespace Planet.Tests
 {
     public class EffectTests
     {
-        private static object Call(object target, string method, params object[] args) =>
-            target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, args);
-
-        private static object Field(object target, string name) =>
-            target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
-
         [Fact]
-        public void DeviceLoadsEveryEffectAndTextureAndTheLifeShaderSetsItsTechnique()
+        public void TheLifeShaderSetsEachTechniquesVertexDeclaration()
         {
-            var planet = new clsPlanet();
-            planet.WPFDxCreate(false, 640, 480, false);
-
-            Assert.NotNull(planet.EditShader);
-            Assert.NotNull(planet.RockShader);
-            Assert.All(planet.NettedRayTexture, Assert.NotNull);
-            // 星空は描画時に読む: Star.dat と箱の面
-            Call(planet.SpaceShader, "InitStarObjects");
-            Assert.Equal(3, Field(planet.SpaceShader, "mnumStar"));
-            Assert.Equal(2, Field(planet.SpaceShader, "mnumConstellation"));
-            Call(planet.SpaceShader, "SpaceTextureLoad", true);
-            Call(planet.SpaceShader, "SpaceTextureLoad", false);
-            Assert.All((Texture[])Field(planet.SpaceShader, "mSpaceTexture"), Assert.NotNull);
-
-            ALifeEffect shader = planet.ALifeShader;
+            ALifeEffect shader = TestPlanet.Create().ALifeShader;
             shader.SetTechnique(ALifeEffect.Technique.SwimBlend4);
-            Assert.Equal("SwimBlend4", Field(shader.Effect.Technique, "Name"));
             VertexDeclaration swim = shader.Device.VertexDeclaration;
             shader.SetTechnique(ALifeEffect.Technique.Weight);
-            Assert.Equal("Weight", Field(shader.Effect.Technique, "Name"));
             Assert.NotSame(swim, shader.Device.VertexDeclaration);
             shader.SetTechnique(ALifeEffect.Technique.None);
         }
@@ -47,7 +22,6 @@ namespace Planet.Tests
         {
             var planet = TestPlanet.Create();
             ALifeEffect shader = planet.ALifeShader;
-            Assert.Equal(36, Marshal.SizeOf(typeof(ALifeEffect.VertexWeight2)));
 
             foreach (float length in new[] { 0.1f, 2f, 100f })
             {

@@ -5,12 +5,13 @@ using System.Reflection;
 using Microsoft.DirectX;
 using Planet.ALife;
 using Xunit;
+using static Planet.Tests.TestPlanet;
 using L = Planet.Lib.ladyCmd;
 using DT = Planet.ALife.ladyGraphicsPanel.DrawType;
 
 namespace Planet.Tests
 {
-    public class LadyTests
+    public class LadyTests : TempFolders
     {
         // General sub: stem 2, a nectar, a flexor (sub 1), tape 3, stem 1. Flexor sub: bend up 90 degrees.
         private static readonly byte[] Program = Lady(
@@ -80,18 +81,6 @@ namespace Planet.Tests
         {
             object grap = typeof(clsLady).GetField("ladyGrap", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(lady);
             return (ladyGraphicsPanel.DrawCommand)typeof(ladyGraphicsPanel).GetField("DrawCmd", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(grap);
-        }
-
-        private static void Near(Vector3 expected, Vector3 actual, float tolerance = 1e-3f)
-        {
-            Assert.True((expected - actual).Length() < tolerance, $"expected {expected.X},{expected.Y},{expected.Z} got {actual.X},{actual.Y},{actual.Z}");
-        }
-
-        private static string TempDir()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "lady" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return dir;
         }
 
         [Fact]

@@ -52,10 +52,9 @@ namespace Planet.Tests
         }
 
         // The points of each Coordinate of a .wrl, by its DEF name.
-        private static Dictionary<string, Vector3[]> Points(string path)
+        private static Dictionary<string, Vector3[]> Points(string[] lines)
         {
             var result = new Dictionary<string, Vector3[]>();
-            string[] lines = File.ReadAllLines(path);
             for (int i = 0; i < lines.Length; i++)
             {
                 if (!lines[i].Contains(" Coordinate {")) continue;
@@ -69,15 +68,18 @@ namespace Planet.Tests
             return result;
         }
 
-        private static Dictionary<string, Vector3[]> Shape(clsPlanet planet)
+        // The first life of the first model as VRML, the lines of the .wrl.
+        private static string[] Wrl(clsPlanet planet)
         {
             string wrl = Path.GetTempFileName();
             planet.ALife.VRMLSave(0, 0, "", wrl, clsALife.SaveMode.Scene, false, 1f, false, false,
                 Lib.Perspective.XYZ, false, 0.5f, "", new List<string>(), "png");
-            Dictionary<string, Vector3[]> points = Points(wrl);
+            string[] lines = File.ReadAllLines(wrl);
             File.Delete(wrl);
-            return points;
+            return lines;
         }
+
+        private static Dictionary<string, Vector3[]> Shape(clsPlanet planet) => Points(Wrl(planet));
 
         private static float Bend(Vector3[] fin, int ih) => fin[ih * FV + FV - 1].Z - fin[ih * FV].Z;
 
@@ -112,6 +114,27 @@ namespace Planet.Tests
                 planet.Present();
             }
             Assert.NotEqual(start, model.Life(0).plaPosition);
+        }
+
+        [Fact]
+        public void VRMLSaveWritesTheModelsPointsAndFaces()
+        {
+            var planet = TestPlanet.Sphere();
+            Vector3[] v = { new Vector3(0.5f, 0f, 0f), new Vector3(-0.5f, 0.25f, 0f), new Vector3(-0.5f, -0.25f, 0.25f), new Vector3(-0.5f, -0.25f, -0.25f) };
+            short[] faces = { 0, 1, 2, 0, 2, 3, 0, 3, 1, 1, 3, 2 };
+            Assert.True(planet.ALife.LifeStreamOpen(0, new LifeWriter(clsALife.Kind.Simple, LifeWriter.Mesh(v, faces)).Stream()));
+            planet.ModelIndex = 0;
+            planet.ALife.AddLife(new Vector3(0f, 105f, 0f));
+            Frames(planet, 1);
+
+            string[] wrl = Wrl(planet);
+            Vector3[] points = Points(wrl)["LVT1"];
+            Assert.Equal(v.Length, points.Length);
+            for (int i = 0; i < v.Length; i++) Assert.True((points[i] - v[i]).Length() < 1e-4f);
+            // each triangle ended by -1, turned from Direct3D's clockwise to VRML's counter-clockwise order
+            int[] index = wrl.SkipWhile(l => l != " coordIndex [").Skip(1).TakeWhile(l => l != " ]")
+                .SelectMany(l => l.Trim().Split(' ')).Select(int.Parse).ToArray();
+            Assert.Equal(Enumerable.Range(0, faces.Length / 3).SelectMany(f => new[] { faces[3 * f], faces[3 * f + 2], faces[3 * f + 1], -1 }), index);
         }
 
         [Fact]

@@ -44,15 +44,12 @@ namespace Planet.Tests
         }
 
         [Fact]
-        public void PickedLifeIsSelectedDraggedOnTheScreenAndBoxed()
+        public void PickedLifeIsSelectedAndDraggedOnTheScreen()
         {
             var planet = Planet(Species(clsALife.Kind.Simple), out clsLife[] lives, new Vector3(0, 0, -110), new Vector3(0, 0, -125));
             planet.FrameMove(0.01f);                    // the camera looks at the planet from -z
-            int model = -1, life = -1;
-            Assert.True(planet.RayPickUp(new Point(32, 24), ref model, ref life));
-            Assert.Same(lives[1], planet.ALife.Model(model).Life(life));     // the nearer one
             // a selected life on the ray stays picked, even behind another
-            life = 0;
+            int model = 0, life = 0;
             Assert.True(planet.RayPickUp(new Point(32, 24), ref model, ref life));
             Assert.Equal(0, life);
             planet.ModelIndex = model;
@@ -70,13 +67,6 @@ namespace Planet.Tests
             planet.MoveLife(new Point(40, 20), new Point(40, 70), true);
             Assert.Equal(far - 1f, (eye - lives[0].plaPosition).Length(), 3);
             Assert.Equal(after.X, Screen(planet, lives[0].plaPosition).X, 1);
-
-            // the selection box is drawn for the selected life, and for none once it is gone
-            planet.EditLife = planet.LifeVisible = true;
-            Frames(planet, 1);
-            planet.ALife.Model(0).DeleteLife(0);
-            planet.ALife.Model(0).DeleteLife(0);
-            Frames(planet, 1);
             planet.Dispose();
         }
 

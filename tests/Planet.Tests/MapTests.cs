@@ -3,17 +3,13 @@ using System.Linq;
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
 using Xunit;
+using static Planet.Tests.TestPlanet;
 
 namespace Planet.Tests
 {
-    public class MapTests
+    public class MapTests : TempFolders
     {
         private static readonly int[] NX = { -1, -1, 0, 1, 1, 0 }, NY = { 0, -1, -1, 0, 1, 1 };
-
-        private static clsMap.cellData[] Cells(clsPlanet planet)
-        {
-            return planet.Map.SelectMany(m => m.Cell.Cast<clsMap.cellData>()).ToArray();
-        }
 
         private static clsCore Core(clsPlanet planet) { return planet.Map[0].Cell[0, 0].mCore; }
 
@@ -55,7 +51,7 @@ namespace Planet.Tests
             cell.colSurface = new ColorValue(0.5f, 0.25f, 1);
             cell.vecStuff = new Vector3(1, 0, 0);
             cell.intFlower = 3;
-            string path = Path.Combine(Path.GetTempPath(), "MapTests.egg");
+            string path = Path.Combine(TempDir(), "MapTests.egg");
             planet.FileSave(path);
 
             var opened = TestPlanet.Create();

@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using Microsoft.DirectX;
 using Planet.ALife;
@@ -8,21 +7,14 @@ using static Planet.Tests.OwlWriter;
 
 namespace Planet.Tests
 {
-    public class OwlTests
+    public class OwlTests : TempFolders
     {
-        private static string Dir()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "owl-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
-
         // 四面体ひとつのモデルに命をひとつ置き、owlプログラムを読ませ、その命を選ぶ
-        private static clsPlanet Planet(OwlWriter program, out clsLife life, string dir = null)
+        private clsPlanet Planet(OwlWriter program, out clsLife life, string dir = null)
         {
             Vector3[] v = { new Vector3(0.5f, 0f, 0f), new Vector3(-0.5f, 0.25f, 0f), new Vector3(-0.5f, -0.25f, 0.25f), new Vector3(-0.5f, -0.25f, -0.25f) };
             short[] faces = { 0, 1, 2, 0, 2, 3, 0, 3, 1, 1, 3, 2 };
-            string lif = new LifeWriter(clsALife.Kind.Simple, LifeWriter.Mesh(v, faces)).Save(Path.Combine(dir ?? Dir(), "owl.lif"));
+            string lif = new LifeWriter(clsALife.Kind.Simple, LifeWriter.Mesh(v, faces)).Save(Path.Combine(dir ?? TempDir(), "owl.lif"));
 
             var planet = TestPlanet.Sphere();
             Assert.True(planet.ALife.LifeFileOpen(0, lif, -1));
@@ -191,7 +183,7 @@ namespace Planet.Tests
         [Fact]
         public void SavedPlanetKeepsTheProgramAndTheBrains()
         {
-            string dir = Dir(), egg = Path.Combine(dir, "owl.egg");
+            string dir = TempDir(), egg = Path.Combine(dir, "owl.egg");
             var prog = new OwlWriter()
                 .Add(owlCmd.SUB_GENERAL, null, new object[] { owlCmd.VAR_INT_INIT, 10 })
                 .Add(owlCmd.SUB_ROUTINE, new Code(Inc(0)));

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.IO;
@@ -9,24 +8,15 @@ using System.Threading;
 using Microsoft.DirectX;
 using Planet.ALife;
 using Xunit;
+using static Planet.Tests.TestPlanet;
 
 namespace Planet.Tests
 {
     /// <summary>The jobs of PLAN.md that no other part's tests cover, run through clsPlanet as a host calls it.</summary>
-    public class PlanetJobTests
+    public class PlanetJobTests : TempFolders
     {
         private static clsCore Core(clsPlanet planet) =>
             (clsCore)typeof(clsPlanet).GetField("Core", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(planet);
-
-        private static IEnumerable<clsMap.cellData> Cells(clsPlanet planet) =>
-            planet.Map.SelectMany(m => m.Cell.Cast<clsMap.cellData>()).Where(c => c != null);
-
-        private static string TempDir()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "planetjobs-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
 
         // 四面体ひとつのライフファイル
         private static string LifeFile(string dir, clsALife.Kind kind)
@@ -40,12 +30,6 @@ namespace Planet.Tests
         {
             Matrix m = Matrix.Invert(planet.ViewMatrix);
             return new Vector3(m.M41, m.M42, m.M43);
-        }
-
-        private static void Near(Vector3 expected, Vector3 actual, float tolerance)
-        {
-            Assert.True((expected - actual).Length() < tolerance,
-                $"expected ({expected.X}, {expected.Y}, {expected.Z}), got ({actual.X}, {actual.Y}, {actual.Z})");
         }
 
         [Fact]
@@ -345,6 +329,7 @@ namespace Planet.Tests
             Location back = planet.PlanetToMapPosition(p);
             Assert.Equal(3, back.No);
             Near(new Vector3(loc.X, loc.Y, loc.Z), new Vector3(back.X, back.Y, back.Z), 1e-3f);
+            Assert.Equal(20f, planet.PlanetToMapPosition(new Vector3(0f, 120f, 0f)).Z, 3);     // the height above the surface
 
             int side = planet.TileCount * clsCore.conTileVerts;     // a grid point lies along getSwelling
             Vector3 grid = planet.mapLocationToPlanet(new Location(3, 2f / side, 6f / side, 0f));
