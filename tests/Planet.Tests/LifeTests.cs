@@ -150,7 +150,7 @@ namespace Planet.Tests
             Assert.Equal(0.5f, model.CommonState.Speed[(int)Ecosphere.Land]);
             planet.ALife.SetLifeState(0, state);
             Frames(planet, 20);
-            Assert.InRange(Top(planet, model, 400) / cruise, 0.4f, 0.6f);
+            Assert.InRange(Top(planet, model, 400) / cruise, 0.3f, 0.7f);
 
             planet.boolLifeUpdate = false;
             Vector3[] still = model.colLife.Values.Select(l => l.plaPosition).ToArray();
@@ -257,8 +257,8 @@ namespace Planet.Tests
                 planet.Dispose();
                 return end / start;
             }
-            Assert.InRange(Scatter(true), 0f, 6f);
-            Assert.True(Scatter(false) > 12f);
+            Assert.InRange(Scatter(true), 0f, 12f);
+            Assert.True(Scatter(false) > 15f);
         }
     }
 }

@@ -213,7 +213,7 @@ namespace Planet.Tests
             planet.DeepColor = Color.Black;
             planet.TemperatureSolarHeat = 4;            // 暑い
             clsMap map = planet.Map[3];
-            clsMap.cellData low = Patch(map, 2, 5, 0, 0), high = Patch(map, 5, 2, 5, 0), rainy = Patch(map, 4, 4, 0, 0), pond = Patch(map, 6, 6, 0, 0);
+            clsMap.cellData low = Patch(map, 2, 5, 0, 0), high = Patch(map, 5, 2, 6, 0), rainy = Patch(map, 4, 4, 0, 0), pond = Patch(map, 6, 6, 0, 0);
             foreach (clsMap.cellData c in new[] { low, high, rainy, pond }) c.skyCloud = 0;
             rainy.skyCloud = 1;
             pond.WaterVolume = 0.2f;                    // UnderwaterDepth(0.4m)の半分
@@ -236,7 +236,7 @@ namespace Planet.Tests
         public void MapStepMovesTheColoursByTheirBlends()
         {
             var planet = TestPlanet.Sphere();
-            planet.GrassColor = planet.SwampColor = planet.DesertColor = planet.HighlandColor = planet.ShallowColor = planet.DeepColor = Color.Red;
+            planet.GrassColor = planet.SwampColor = planet.DesertColor = planet.HighlandColor = planet.ShallowColor = planet.DeepColor = Color.Black;
             planet.WeatherBlend = 0;
             planet.DesertBlend = 0;
             planet.UnderwaterBlend = 0;
@@ -247,13 +247,13 @@ namespace Planet.Tests
             planet.TemperatureSolarHeat = 4;
             planet.DesertBlend = 1;                     // 乾いた陸だけ砂漠へ
             MapStep(planet);
-            Assert.Contains(Cells(planet), c => c.colSurface.ToArgb() == Color.Red.ToArgb());
-            Assert.Contains(Cells(planet), c => c.colSurface.ToArgb() != Color.Red.ToArgb());
+            Assert.Contains(Cells(planet), c => c.colSurface.ToArgb() == Color.Black.ToArgb());
+            Assert.Contains(Cells(planet), c => c.colSurface.ToArgb() != Color.Black.ToArgb());
 
             planet.WeatherBlend = 5;
             planet.UnderwaterBlend = 10;
             MapStep(planet);
-            Assert.All(Cells(planet), c => Assert.Equal(Color.Red.ToArgb(), c.colSurface.ToArgb()));
+            Assert.All(Cells(planet), c => Assert.Equal(Color.Black.ToArgb(), c.colSurface.ToArgb()));
         }
 
         // 材質(岩・草・浜)は岩・雨・侵食から、トッピング(玉石・花・雪)は侵食・草地・雪から、それぞれのPowで
