@@ -281,7 +281,7 @@ namespace Planet.ALife
         {
           Vector3 Trans = DrawCmd.Command[mCommandIndex].Position1 + Vector3.TransformCoordinate(cmd.Center, Matrix.RotationQuaternion(cmd.Rotation));
           DrawCmd.Nectar[cmd.Pos.NectarIndex].Position = Vector3.TransformCoordinate(Trans, cmd.MatrixDrawTop);
-          DrawCmd.Nectar[cmd.Pos.NectarIndex].Direction = new Vector3(cmd.MatrixDrawTop.M21, cmd.MatrixDrawTop.M21, cmd.MatrixDrawTop.M21);
+          DrawCmd.Nectar[cmd.Pos.NectarIndex].Direction = new Vector3(cmd.MatrixDrawTop.M21, cmd.MatrixDrawTop.M22, cmd.MatrixDrawTop.M23);
         }
       }
       else
