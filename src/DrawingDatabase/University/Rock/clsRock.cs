@@ -507,7 +507,7 @@ namespace Planet
 
 		bool RockObjectTextureLoad()
 		{
-			if (musrRockTexture != null) musrRockTexture.Dispose();
+			if (musrRockTexture != null) { musrRockTexture.Dispose(); musrRockTexture = null; }
 
 			if (mCore.strRockObjectTexture != "")
 			{
