@@ -960,15 +960,17 @@ namespace Planet.ALife {
 
                     if (itmpComp >= 0 && itmpComp <= TexNum && Imagi >= 0 && Imagi <= TexNum &&
                         Bitmap[itmpComp] != null && Bitmap[Imagi] != null) {
-                        CompRect.X = CompRect.X * Bitmap[Imagi].Width;
-                        CompRect.Y = CompRect.Y * Bitmap[Imagi].Height;
-                        CompRect.Width = CompRect.Width * Bitmap[Imagi].Width;
-                        CompRect.Height = CompRect.Height * Bitmap[Imagi].Height;
-                        SrcRect.X = SrcRect.X * Bitmap[itmpComp].Width;
-                        SrcRect.Y = SrcRect.Y * Bitmap[itmpComp].Height;
-                        SrcRect.Width = SrcRect.Width * Bitmap[itmpComp].Width;
-                        SrcRect.Height = SrcRect.Height * Bitmap[itmpComp].Height;
-                        gr.DrawImage(Bitmap[Imagi], SrcRect, CompRect, GraphicsUnit.Pixel);
+                        RectangleF cmpR = CompRect;
+                        RectangleF srcR = SrcRect;
+                        cmpR.X = CompRect.X * Bitmap[Imagi].Width;
+                        cmpR.Y = CompRect.Y * Bitmap[Imagi].Height;
+                        cmpR.Width = CompRect.Width * Bitmap[Imagi].Width;
+                        cmpR.Height = CompRect.Height * Bitmap[Imagi].Height;
+                        srcR.X = SrcRect.X * Bitmap[itmpComp].Width;
+                        srcR.Y = SrcRect.Y * Bitmap[itmpComp].Height;
+                        srcR.Width = SrcRect.Width * Bitmap[itmpComp].Width;
+                        srcR.Height = SrcRect.Height * Bitmap[itmpComp].Height;
+                        gr.DrawImage(Bitmap[Imagi], srcR, cmpR, GraphicsUnit.Pixel);
                     }
 
                     gr.DrawImage(Bitmap[i], new Point(0, 0));
