@@ -253,7 +253,7 @@ namespace Planet.ALife
                         x = Pt[1].X - i * r2;
                         y = Pt[1].Y - i * s;
                         r = Convert.ToInt32(i / loopR * 255.4);
-                        grfMask.DrawEllipse(new Pen(Color.FromArgb(r, r, r)), x, y, i * 2 * r2, i * 2 * s);
+                        using (Pen pen = new Pen(Color.FromArgb(r, r, r))) grfMask.DrawEllipse(pen, x, y, i * 2 * r2, i * 2 * s);
                     }
                     x2 = Convert.ToInt32(Pt[1].X);
                     y2 = Convert.ToInt32(Pt[1].Y);
@@ -278,7 +278,7 @@ namespace Planet.ALife
                         x = Pt[1].X - i * r2;
                         y = Pt[1].Y - i * s;
                         r = Convert.ToInt32((1 - i / loopR) * 255.4);
-                        grfMask.DrawEllipse(new Pen(Color.FromArgb(r, r, r)), x, y, i * 2 * r2, i * 2 * s);
+                        using (Pen pen = new Pen(Color.FromArgb(r, r, r))) grfMask.DrawEllipse(pen, x, y, i * 2 * r2, i * 2 * s);
                     }
                     x2 = Convert.ToInt32(Pt[1].X);
                     y2 = Convert.ToInt32(Pt[1].Y);
@@ -310,7 +310,7 @@ namespace Planet.ALife
                             grfMask.FillEllipse(Brushes.Black , x, y, i * 2 * r2, i * 2 * s);
                             break;
                         }
-                        grfMask.DrawEllipse(new Pen(Color.FromArgb(r, r, r)), x, y, i * 2 * r2, i * 2 * s);
+                        using (Pen pen = new Pen(Color.FromArgb(r, r, r))) grfMask.DrawEllipse(pen, x, y, i * 2 * r2, i * 2 * s);
                     }
                     break;
             }
