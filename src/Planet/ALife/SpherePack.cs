@@ -375,10 +375,13 @@ namespace Planet.ALife
 			Vector3 dist = new Vector3(0,0,0);
 			float length = 0.0f;
 
-			if (!boolLink && state == ViewState.VS_PARTIAL)
+			if (!boolLink)
 			{
 				dist = Center - p;
 				length = dist.Length();
+			}
+			if (!boolLink && state == ViewState.VS_PARTIAL)
+			{
 				if ((length - distance) > Radius)
 				{
 					return; // Not in range.
