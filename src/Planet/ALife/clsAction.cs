@@ -144,8 +144,8 @@ namespace Planet
                 boolActive[Size - 1] = Active;
                 actGroup[Size - 1] = Group;
 
-                Array.Resize(ref ActionKindTable, Size);
-                ActionKindTable[Size - 1] = Size - 1;
+                Array.Resize(ref ActionKindTable, ActionKindTable.Length + 1);
+                ActionKindTable[ActionKindTable.Length - 1] = Size - 1;
                 ActionNum++;
             }
 
@@ -182,8 +182,8 @@ namespace Planet
                 boolActive[Size - 1] = boolActive[CopyIndex];
                 actGroup[Size - 1] = actGroup[CopyIndex];
 
-                Array.Resize(ref ActionKindTable, Size);
-                ActionKindTable[Size - 1] = Size - 1;
+                Array.Resize(ref ActionKindTable, ActionKindTable.Length + 1);
+                ActionKindTable[ActionKindTable.Length - 1] = Size - 1;
                 ActionNum++;
             }
 
@@ -258,7 +258,6 @@ namespace Planet
                     boolActive[i] = boolActive[i + 1];
 
                     actGroup[i] = actGroup[i + 1];
-                    ActionKindTable[i] = i;
                 }
                 Array.Resize(ref strActionName, Size);
                 Array.Resize(ref sngInterval, Size);
@@ -276,7 +275,13 @@ namespace Planet
 
                 Array.Resize(ref actGroup, Size);
 
-                Array.Resize(ref ActionKindTable, Size);
+                for (int i = 0; i < ActionKindTable.Length; i++)
+                {
+                    if (ActionKindTable[i] == RemoveIndex)
+                        ActionKindTable[i] = -1;
+                    else if (ActionKindTable[i] > RemoveIndex)
+                        ActionKindTable[i]--;
+                }
                 ActionNum--;
             }
 
@@ -295,6 +300,7 @@ namespace Planet
                 vctSide = new Vector3[ActionNum];
                 vctMouth = new Vector3[ActionNum];
                 actGroup = new ActionGroup[ActionNum];
+                boolActive = new bool[ActionNum];
 
                 ActionKindTable = new int[(int)ActionKind.ActionKindNum];
                 for (int i = 0; i < (int)ActionKind.ActionKindNum; i++)
@@ -319,6 +325,7 @@ namespace Planet
                     vctMouth[i] = new Vector3(fr.ReadSingle(), fr.ReadSingle(), fr.ReadSingle());
 
                     actGroup[i] = (ActionGroup)fr.ReadInt16();
+                    boolActive[i] = true;
                 }
             }
 
