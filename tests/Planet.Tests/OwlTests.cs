@@ -53,6 +53,24 @@ namespace Planet.Tests
             planet.Dispose();
         }
 
+        [Fact]
+        public void SettingTheCenterMovesTheLife()
+        {
+            // me = receiver; me.center = me.center + me.forward * 5
+            object[] me = { owlCmd.VAL_NO, (byte)0 };
+            var prog = new OwlWriter()
+                .Add(owlCmd.SUB_GENERAL, null)
+                .Add(owlCmd.SUB_ROUTINE, new Code(owlCmd.SETT, owlCmd.VAR_LIFE, (byte)0, owlLifeDot.XYZ, X(owlCmd.SYSTEM_NO, owlCmd.RECEIVER),
+                    owlCmd.SETT, owlCmd.VAR_LIFE, (byte)0, owlLifeDot.Center, X(me, owlLifeDot.Center, me, owlLifeDot.Forward, 5, owlCmd.MAL, owlCmd.PLUS)),
+                    new object[] { owlCmd.VAR_LIFE });
+            var planet = Planet(prog, out clsLife life);
+            Vector3 start = life.plaPosition;
+            planet.Render(0.05f);
+            Assert.Equal(0, life.Brain.Exception);
+            Assert.True((life.plaPosition - start).Length() > 4f);
+            planet.Dispose();
+        }
+
         // n += 1
         private static object[] Inc(byte n) => new object[] { owlCmd.SETT, owlCmd.GEN_INT, n, X(owlCmd.GEN_NO, n, 1, owlCmd.PLUS) };
 

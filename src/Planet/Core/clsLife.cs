@@ -3497,6 +3497,7 @@ namespace Planet.ALife
             if (this.EcosphereWhere != Ecosphere.UnderGround && this.EcosphereWhere != Ecosphere.UnderSeabed)
             {
                 float Bln = this.GroundHeight - this.Bottom;
+                this.mapPosition = this.mCore.PlanetToMapPosition(this.plaPosition);
                 if (this.mapPosition.Z <= Bln)
                 {
                     this.mapPosition.Z = Bln;
@@ -3678,7 +3679,7 @@ namespace Planet.ALife
             int partsID = Convert.ToInt32(vctLife.Z);
             if (!this.mCore.ALife.CheckLifeID(modelID, lifeID, partsID)) return false;
             clsLife boid = this.mCore.ALife.GetLife(modelID, lifeID);
-            if (this.boolLife)
+            if (boid.boolLife)
             {
                 if ((this.lifPrms.egyFoodChain & boid.lifPrms.egyEatChain) != 0)
                     return false;
