@@ -546,21 +546,22 @@ return	f																							;
 					//	どの面にも該当しない座標が指定された
 					System.Console.WriteLine("PlanetToMapLocation Error")	;
 					//	計算誤差を含んだとき、そうでないとき。
-					//	わずかな誤差は1.0E-37と，有効数字7桁に満たないので1.0E-5ほど値を動かしてやる
+					//	わずかな誤差は1.0E-37と，有効数字7桁に満たないので長さの1.0E-5倍ほど値を動かしてやる
+					float	nudge		=1.0E-5f*vecPlanet.Length()		;
 					if(vecPlanet.X < 0.0f){
-						vecPlanet.X=vecPlanet.X+1.0E-5f					;
+						vecPlanet.X=vecPlanet.X+nudge					;
 					}else{
-						vecPlanet.X=vecPlanet.X-1.0E-5f					;
+						vecPlanet.X=vecPlanet.X-nudge					;
 					}
 					if(vecPlanet.Y < 0.0f){
-						vecPlanet.Y=vecPlanet.Y+1.0E-5f					;
+						vecPlanet.Y=vecPlanet.Y+nudge					;
 					}else{
-						vecPlanet.Y=vecPlanet.Y-1.0E-5f					;
+						vecPlanet.Y=vecPlanet.Y-nudge					;
 					}
 					if(vecPlanet.Z < 0.0f){
-						vecPlanet.Z=vecPlanet.Z+1.0E-5f					;
+						vecPlanet.Z=vecPlanet.Z+nudge					;
 					}else{
-						vecPlanet.Z=vecPlanet.Z-1.0E-5f					;
+						vecPlanet.Z=vecPlanet.Z-nudge					;
 					}
 					vecDir=Vector3.Normalize(vecPlanet)				;
 				}
