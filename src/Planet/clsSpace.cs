@@ -80,6 +80,7 @@ namespace Planet
                         if (this.mCubeTexture[i] != null)
                         {
                             this.mCubeTexture[i].Dispose();
+                            this.mCubeTexture[i] = null;
                         }
                         FileStream file = File.Open(filePath + i.ToString() + strExtension, FileMode.Open);
                         if (this.mCore.WPFDx.boolExMode)
