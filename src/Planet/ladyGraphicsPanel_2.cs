@@ -322,7 +322,12 @@ namespace Planet.ALife
                         {
                             BasePosition = Base.Position;
                         }
-                        if (BasePosition.X == 0 & BasePosition.Z == 0) return;
+                        if (BasePosition.X == 0 & BasePosition.Z == 0)
+                        {
+                            BaseMatrix = Microsoft.DirectX.Matrix.Multiply(BaseMatrix, Microsoft.DirectX.Matrix.RotationQuaternion(Base.ForceQuaternion));
+                            Distance = Microsoft.DirectX.Vector3.TransformCoordinate(Distance, BaseMatrix);
+                            return;
+                        }
                         BaseDirection = Microsoft.DirectX.Vector3.TransformCoordinate(Base.ForceDirection, Microsoft.DirectX.Matrix.RotationY((float)-Math.Atan2(BasePosition.Z, BasePosition.X)));
                         break;
                     case 2:
@@ -335,7 +340,12 @@ namespace Planet.ALife
                         {
                             BasePosition = Base.Position;
                         }
-                        if (BasePosition.X == 0 & BasePosition.Z == 0) return;
+                        if (BasePosition.X == 0 & BasePosition.Z == 0)
+                        {
+                            BaseMatrix = Microsoft.DirectX.Matrix.Multiply(BaseMatrix, Microsoft.DirectX.Matrix.RotationQuaternion(Base.ForceQuaternion));
+                            Distance = Microsoft.DirectX.Vector3.TransformCoordinate(Distance, BaseMatrix);
+                            return;
+                        }
                         BaseDirection = Microsoft.DirectX.Vector3.TransformCoordinate(Base.ForceDirection, Microsoft.DirectX.Matrix.Multiply(Microsoft.DirectX.Matrix.RotationZ((float)Math.Atan2(BasePosition.Y, Math.Sqrt(Math.Pow(BasePosition.X, 2) + Math.Pow(BasePosition.Z, 2)))), Microsoft.DirectX.Matrix.RotationY((float)-Math.Atan2(BasePosition.Z, BasePosition.X))));
                         break;
                 }
