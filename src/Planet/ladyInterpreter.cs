@@ -598,6 +598,7 @@ namespace Planet.ALife
 			mladyGrap.AnimationTime = 0;
 
 			mintStackCt = 0;
+			mboolException = false;
 			mboolSeparator = false;
 			mboolFlexor = false;
 			mladyGrap.SkipReset();
@@ -1063,6 +1064,7 @@ namespace Planet.ALife
 						break;
 
 					case ladyCmd.SHOW:
+						p = true;
 						break;
 				}
 

@@ -108,6 +108,18 @@ namespace Planet.Tests
         }
 
         [Fact]
+        public void ShowKeepsTheProgramRunningAndAStoppedProgramRunsAgain()
+        {
+            var planet = TestPlanet.Sphere();
+            var lady = Plant(planet, WriteLifeFile(TempDir(), Lady(Sub(L.SUB_GENERAL, L.SHOW, L.FORWARD, 2f))));
+            Assert.Equal(new[] { DT.Root, DT.Line }, Tree(lady).Command.Take(2).Select(d => d.Type).ToArray());
+
+            lady.StopProgram();
+            lady.LadyRun(0);
+            Assert.Equal(2, Tree(lady).CommandNum);     // the run again adds its stem
+        }
+
+        [Fact]
         public void EatingANectarLowersTheRemainderAndResetRestoresIt()
         {
             var planet = TestPlanet.Sphere();
