@@ -431,7 +431,7 @@ namespace Planet
 
 		//地形テクスチャ読み込み
 		private bool GrassTextureLoad(){
-			if(musrGrass != null) musrGrass.Dispose();
+			if(musrGrass != null){ musrGrass.Dispose(); musrGrass = null; }
 			if(mCore.strGrassTexture != ""){
 				try{
 					Stream st = System.IO.File.Open(System.IO.Path.Combine(mCore.GetDirectoryName,mCore.strGrassTexture), FileMode.Open);
@@ -446,7 +446,7 @@ namespace Planet
 		}
 
 		private bool RockTextureLoad(){
-			if(musrRock != null) musrRock.Dispose();
+			if(musrRock != null){ musrRock.Dispose(); musrRock = null; }
 			if(mCore.strRockTexture != ""){
 				try{
 					Stream rk = System.IO.File.Open(System.IO.Path.Combine(mCore.GetDirectoryName,mCore.strRockTexture), FileMode.Open);
@@ -461,7 +461,7 @@ namespace Planet
 		}
 
 		private bool BeachTextureLoad(){
-			if(musrBeach != null) musrBeach.Dispose();
+			if(musrBeach != null){ musrBeach.Dispose(); musrBeach = null; }
 			if(mCore.strBeachTexture != ""){
 				try{
 					Stream bc = System.IO.File.Open(System.IO.Path.Combine(mCore.GetDirectoryName,mCore.strBeachTexture), FileMode.Open);
@@ -476,7 +476,7 @@ namespace Planet
 		}
 
 		private bool FlowerTextureLoad(){
-			if(musrFlower != null) musrFlower.Dispose();
+			if(musrFlower != null){ musrFlower.Dispose(); musrFlower = null; }
 			if(mCore.strFlowerTexture != ""){
 				try{
 					Stream fw = System.IO.File.Open(System.IO.Path.Combine(mCore.GetDirectoryName,mCore.strFlowerTexture), FileMode.Open);
@@ -491,7 +491,7 @@ namespace Planet
 		}
 
 		private bool StoneTextureLoad(){
-			if(musrStone != null) musrStone.Dispose();
+			if(musrStone != null){ musrStone.Dispose(); musrStone = null; }
 			if(mCore.strStoneTexture != ""){
 				try{
 					Stream st = System.IO.File.Open(System.IO.Path.Combine(mCore.GetDirectoryName,mCore.strStoneTexture), FileMode.Open);
@@ -506,7 +506,7 @@ namespace Planet
 		}
 
 		private bool MaskTextureLoad(){
-			if(musrMask != null) musrMask.Dispose();
+			if(musrMask != null){ musrMask.Dispose(); musrMask = null; }
 			if(mCore.strMaskTexture != ""){
 				try{
 					Stream st = System.IO.File.Open(System.IO.Path.Combine(mCore.GetDirectoryName,mCore.strMaskTexture), FileMode.Open);
