@@ -23,6 +23,9 @@ namespace Planet.ALife
 		private float mfltAspect = 1; // assuming square
 		private float mfltFront = 1; //really close
 		private float mfltBack = 1000;
+		private bool mblnOrtho = false;
+		private float mfltOrthoWidth;
+		private float mfltOrthoHeight;
 		
 		// needed for height correct per pixel lod
 		private Vector3 mcameraPosition;
@@ -124,6 +127,7 @@ namespace Planet.ALife
 			mfltAspect = aspect;
 			mfltFront = front;
 			mfltBack = back;
+			mblnOrtho = false;
 			mProjMatrix = Matrix.PerspectiveFovRH(fov, aspect, front, back);
 			Vector3 nearDist;
 			Vector3 nearLLeft;
@@ -162,6 +166,9 @@ namespace Planet.ALife
 			mfltBack = back;
 			
 			mProjMatrix = Matrix.OrthoRH(width, height, front, back);
+			mblnOrtho = true;
+			mfltOrthoWidth = width;
+			mfltOrthoHeight = height;
 			
 			float y;
 			float x;
@@ -186,7 +193,7 @@ namespace Planet.ALife
 		
 		public void SetProjMatrix(float width, float height, float front, float back)
 		{
-			float fov = (float) System.Math.Atan(height / 2) * 2.0f;
+			float fov = (float) System.Math.Atan(height / (2 * front)) * 2.0f;
 			float aspect = width / height;
 			
 			SetProjMatrixFov(fov, aspect, front, back);
@@ -196,7 +203,10 @@ namespace Planet.ALife
 		public void SetViewMatrix(Vector3 veye, Vector3 vat, Vector3 vUp)
 		{
 			mcameraPosition = veye; // use for height correct per pixle lod
-			ComputeClipPlanes(veye, vat, vUp, mfltFov, mfltAspect, mfltFront, mfltBack, gClipPlanesWorld);
+			if (mblnOrtho)
+				ComputeOrthoClipPlanes(veye, vat, vUp, mfltOrthoWidth, mfltOrthoHeight, mfltFront, mfltBack, gClipPlanesWorld);
+			else
+				ComputeClipPlanes(veye, vat, vUp, mfltFov, mfltAspect, mfltFront, mfltBack, gClipPlanesWorld);
 			mViewMatrix = Matrix.LookAtRH(veye, vat, vUp);
 		}
 		
@@ -247,6 +257,23 @@ namespace Planet.ALife
 			// intersect our viewing frustum.  The cullers can now figure out if an object's
 			// bounding box is visible inside our view by using these planes.
 			//
+		}
+		
+		private void ComputeOrthoClipPlanes(Vector3 veye, Vector3 vat, Vector3 vUp, float width, float height, float front, float back, Plane[] ClipPlanes)
+		{
+			gFront = front;
+			gBack = back;
+			mDirection = Vector3.Normalize(vat - veye);
+			Vector3 vRight = Vector3.Normalize(Vector3.Cross(mDirection, vUp));
+			Vector3 vTrueUp = Vector3.Cross(vRight, mDirection);
+			float x = width * 0.5f;
+			float y = height * 0.5f;
+			ClipPlanes[0] = Plane.FromPointNormal(veye + mDirection * front, mDirection);
+			ClipPlanes[1] = Plane.FromPointNormal(veye + mDirection * back, - mDirection);
+			ClipPlanes[2] = Plane.FromPointNormal(veye + vRight * x, - vRight);
+			ClipPlanes[3] = Plane.FromPointNormal(veye - vRight * x, vRight);
+			ClipPlanes[4] = Plane.FromPointNormal(veye + vTrueUp * y, - vTrueUp);
+			ClipPlanes[5] = Plane.FromPointNormal(veye - vTrueUp * y, vTrueUp);
 		}
 		
 		///
