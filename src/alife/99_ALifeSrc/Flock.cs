@@ -428,8 +428,8 @@ namespace Planet.ALife
 						} else if ((mBoidI.lifPrms.egyEatChain & mBoidTarget.lifPrms.egyFoodChain) != 0) {
 							boolOverlap = false;
 							//* 最も近くにある一塊の食べ物を登録
-							if (sngDistance < mDesFood) {
-								mDesFood = sngDistance;
+							if (sngDistance * sngDistance < mDesFood) {
+								mDesFood = sngDistance * sngDistance;
 								mBoidI.lifFood.SetID(mBoidTarget);
 							}
 							//* 遠くからでも餌部分に接近できるパラメータを伝える
