@@ -759,7 +759,7 @@ namespace Planet.ALife
                 v = new Vector3(0, 0, 0);
                 n = new Vector3(0, 0, 0);
                 Vw = Vector3.TransformCoordinate(Vector3.Lerp(verts0[intPV].v, verts1[intPV].v, MorphPow), mtxFrame);
-                Nw = Vector3.TransformCoordinate(Vector3.Lerp(verts0[intPV].n, verts1[intPV].n, MorphPow), mtxFrame);
+                Nw = Vector3.TransformNormal(Vector3.Lerp(verts0[intPV].n, verts1[intPV].n, MorphPow), mtxFrame);
                 int PV = PFace[Level].Vpt[intPV];
 
                 if (mPrims.SwimState.FinSwim == true)
@@ -2795,6 +2795,7 @@ namespace Planet.ALife
             {
                 intCnt = mVertexNum;
             }
+            intCnt = Math.Min(intCnt, PFace[PrimLevel].Vpt.Length);
             for (int i = 0; i < 10; i++)
             {
                 VC = Random1.Next(intCnt);
