@@ -416,7 +416,7 @@ namespace Planet.ALife
             else if (ModelCount == ModelIndex)
             {
                 // 新規登録
-                ModelAdd(ModelID);
+                ModelIndex = ModelAdd(ModelID);
             }
             else
             {
@@ -441,7 +441,7 @@ namespace Planet.ALife
             else if (ModelCount == ModelIndex)
             {
                 // 新規登録
-                ModelAdd(-1);
+                ModelIndex = ModelAdd(-1);
             }
             else
             {
@@ -1143,7 +1143,7 @@ namespace Planet.ALife
 
         ///<summary>登録モデルに新規モデルを追加する</summary>
         ///<param name="ModelID">モデルID</param>
-        private void ModelAdd(int ModelID)
+        private int ModelAdd(int ModelID)
         {
             lifPrimitives letALife = new lifPrimitives(this, mCore);
             if (ModelID >= 0)
@@ -1151,6 +1151,7 @@ namespace Planet.ALife
                 letALife.ID = ModelID;
             }
             mcolModel.Add(letALife.ID, letALife);         //転生する
+            return mcolModel.IndexOfKey(letALife.ID);
         }
 
         ///<summary>登録モデルの入れ替えを行う</summary>

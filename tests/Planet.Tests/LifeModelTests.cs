@@ -117,6 +117,25 @@ namespace Planet.Tests
         }
 
         [Fact]
+        public void ANewModelWithALowerIDIsLoadedIntoItself()
+        {
+            var planet = TestPlanet.Sphere();
+            Vector3[] fan = { new Vector3(0f, 0f, 0f), new Vector3(0.5f, 0f, 0f), new Vector3(0.5f, 0.5f, 0f), new Vector3(0f, 0.5f, 0f), new Vector3(-0.5f, 0.5f, 0f) };
+            string triangle = new LifeWriter(clsALife.Kind.Simple, Triangle()).Save(Path.GetTempFileName());
+            string quad = new LifeWriter(clsALife.Kind.Simple, LifeWriter.Mesh(fan.Take(4).ToArray(), new short[] { 0, 1, 2, 0, 2, 3 })).Save(Path.GetTempFileName());
+
+            Assert.True(planet.ALife.LifeFileOpen(0, triangle, 10));
+            Assert.True(planet.ALife.LifeFileOpen(1, quad, 5));
+            // the next ID given (2) is lower again
+            Assert.True(planet.ALife.LifeStreamOpen(2, new LifeWriter(clsALife.Kind.Simple, LifeWriter.Mesh(fan, new short[] { 0, 1, 2, 0, 2, 3, 0, 3, 4 })).Stream()));
+            File.Delete(triangle);
+            File.Delete(quad);
+            // the models stand in the order of their IDs, each with its own file
+            Assert.Equal(new[] { 2, 5, 10 }, Enumerable.Range(0, 3).Select(i => planet.ALife.Model(i).ID));
+            Assert.Equal(new[] { 5, 4, 3 }, Enumerable.Range(0, 3).Select(i => planet.ALife.Model(i).Primitive(1).levVertexCnt[4]));
+        }
+
+        [Fact]
         public void VRMLSaveWritesTheModelsPointsAndFaces()
         {
             var planet = TestPlanet.Sphere();
