@@ -12,7 +12,7 @@ using static Planet.Tests.TestPlanet;
 
 namespace Planet.Tests
 {
-    /// <summary>The jobs of PLAN.md that no other part's tests cover, run through clsPlanet as a host calls it.</summary>
+    /// <summary>The jobs that no other part's tests cover, run through clsPlanet as a host calls it.</summary>
     public class PlanetJobTests : TempFolders
     {
         private static clsCore Core(clsPlanet planet) =>
