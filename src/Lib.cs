@@ -262,12 +262,12 @@ return	f																							;
 				//	正二十面体の１２頂点の座標を計算
 		 		float	theta		=(float)Math.Asin(Math.Sqrt(2.0)/Math.Sqrt(5.0+Math.Sqrt(5.0)));
 				vecIcosa[ 0]		=new Vector3(0.0f,1.0f,0.0f)					;
-				vecIcosa[ 1]		=Vector3.TransformCoordinate(vecIcosa[0], Matrix.RotationX((float)theta*2))	;
+				vecIcosa[ 1]		=Vector3.TransformCoordinate(vecIcosa[0], Matrix.RotationX(theta*2))	;
 				for(int Index=1; Index<5; Index++){
 					vecIcosa[1+Index]=Vector3.TransformCoordinate(vecIcosa[1], Matrix.RotationY((float)(Math.PI*Index/2.5)));
 				}
 				vecIcosa[ 6]		=new Vector3(0.0f,-1.0f,0.0f)					;
-				vecIcosa[ 7]		=Vector3.TransformCoordinate(vecIcosa[6], Matrix.RotationX((float)theta*2))	;
+				vecIcosa[ 7]		=Vector3.TransformCoordinate(vecIcosa[6], Matrix.RotationX(theta*2))	;
 				for(int Index=1; Index<5; Index++)
 				{
 					vecIcosa[7+Index] 	= Vector3.TransformCoordinate(vecIcosa[7], Matrix.RotationY((float)(Math.PI*Index/2.5)))	;
@@ -313,7 +313,7 @@ return	f																							;
 				for(int Index=0; Index<5; Index++){
 					mtxIcosa[3+Index*4]=Matrix.RotationX(Phi)*Matrix.RotationY((float)(-Math.PI*(2*Index-1)/5.0))	;
 				}
-				for(int Index=0; Index<20; Index++){
+				for(int Index=0; Index<conIcosaFace; Index++){
 					mtxIcosaInv[Index]	=Matrix.Invert(mtxIcosa[Index])							;
 				}
 
@@ -601,23 +601,23 @@ mSwelling[ IndexL[QuadIndex,2]+1, IndexL[QuadIndex,3]+1]
 
 									//　４角形中の四角形に光線が交差したとき
 									if( ViewQuadIndex==3 && TriCount != 3 ){
-										x =(float)( IndexS[ TriXCount , 0 ]-Result.V)/ 4.0f						;
-										y =(float)( x + (IndexS[ TriXCount , 1 ]-IndexS[ TriXCount,0 ]-Result.U) / 4.0f )	;
+										x =( IndexS[ TriXCount , 0 ]-Result.V)/ 4.0f						;
+										y =x + (IndexS[ TriXCount , 1 ]-IndexS[ TriXCount,0 ]-Result.U) / 4.0f	;
 										return								;
 									}else 
 									if( ViewQuadIndex==3 && TriCount != 0 ){
-										x =(float)( IndexS[ TriXCount , 0 ]+Result.V)/ 4.0f						;
-										y =(float)( x + (IndexS[ TriXCount , 1 ]-IndexS[ TriXCount,0 ]+Result.U) / 4.0f )	;
+										x =( IndexS[ TriXCount , 0 ]+Result.V)/ 4.0f						;
+										y =x + (IndexS[ TriXCount , 1 ]-IndexS[ TriXCount,0 ]+Result.U) / 4.0f	;
 										return								;
 									}else 
 									if( ViewQuadIndex!=3 && TriCount != 3 ){
-										x =(float)( IndexS[ TriXCount , 0 ]+Result.V)/ 4.0f						;
-										y =(float)( x + (IndexS[ TriXCount , 1 ]-IndexS[ TriXCount,0 ]+Result.U) / 4.0f )	;
+										x =( IndexS[ TriXCount , 0 ]+Result.V)/ 4.0f						;
+										y =x + (IndexS[ TriXCount , 1 ]-IndexS[ TriXCount,0 ]+Result.U) / 4.0f	;
 										return								;
 									}else 
 									if( ViewQuadIndex!=3 && TriCount != 0 ){
-										x =(float)( IndexS[ TriXCount , 0 ]-Result.V)/ 4.0f						;
-										y =(float)( x + (IndexS[ TriXCount , 1 ]-IndexS[ TriXCount,0 ]-Result.U) / 4.0f )	;
+										x =( IndexS[ TriXCount , 0 ]-Result.V)/ 4.0f						;
+										y =x + (IndexS[ TriXCount , 1 ]-IndexS[ TriXCount,0 ]-Result.U) / 4.0f	;
 										return								;
 									}
 								}
@@ -695,8 +695,8 @@ mSwelling[ IndexL[QuadIndex,2]+1, IndexL[QuadIndex,3]+1]
 				return Vector3.Normalize(VecResult) ;	//　戻り値
 			}
 
-			public 	static Matrix[] mtxIcosa=new Matrix[20];	// すべての有効面の座標変換行列
-			public	static Matrix[] mtxIcosaInv=new Matrix[20];	// すべての有効面の座標変換行列の逆行列
+			public 	static Matrix[] mtxIcosa=new Matrix[conIcosaFace];	// すべての有効面の座標変換行列
+			public	static Matrix[] mtxIcosaInv=new Matrix[conIcosaFace];	// すべての有効面の座標変換行列の逆行列
 			internal static Vector3[,]	mSwelling=new Vector3[7,7];
 			internal	static	Matrix	MapPositionMatrix(Vector3 plaPosition)
 			{

@@ -186,7 +186,6 @@ namespace Planet
 		{
 			int bx0, bx1;
 			float rx0, rx1, sx, u, v;
-			float retVal;
 			
 			//                             modulo our input vector, matches period
 			//                             of our bm array. (* 1.4)
@@ -215,8 +214,7 @@ namespace Planet
 			
 			//
 			// Linearly interpolate and return the normalized value
-			retVal = lerp(sx, u, v);
-			return retVal; // return normalized 
+			return lerp(sx, u, v);
 		}
 		
 		/// <summary> /**
@@ -386,41 +384,41 @@ namespace Planet
 			// evaluate noise at each corner of bounding box
 			//
 			int i;
-			float qaz, arz, rqz, rrz, qwz, wrz, qs, rs;
+			float n00, n10, ny0, n01, n11, ny1, nz0, nz1;
 			i = (b00 + mintPtZ[bz0]) % mconNsBm;
-			qaz = (rx0 * msngRndX[i]) + (ry0 * msngRndY[i]) + (rz0 * msngRndZ[i]);
+			n00 = (rx0 * msngRndX[i]) + (ry0 * msngRndY[i]) + (rz0 * msngRndZ[i]);
 			i = (b10 + mintPtZ[bz0]) % mconNsBm;
-			arz = (rx1 * msngRndX[i]) + (ry0 * msngRndY[i]) + (rz0 * msngRndZ[i]);
-			rqz = lerp(sx, qaz, arz);
+			n10 = (rx1 * msngRndX[i]) + (ry0 * msngRndY[i]) + (rz0 * msngRndZ[i]);
+			ny0 = lerp(sx, n00, n10);
 			
 			i = (b01 + mintPtZ[bz0]) % mconNsBm;
-			rrz = (rx0 * msngRndX[i]) + (ry1 * msngRndY[i]) + (rz0 * msngRndZ[i]);
+			n01 = (rx0 * msngRndX[i]) + (ry1 * msngRndY[i]) + (rz0 * msngRndZ[i]);
 			i = (b11 + mintPtZ[bz0]) % mconNsBm;
-			qwz = (rx1 * msngRndX[i]) + (ry1 * msngRndY[i]) + (rz0 * msngRndZ[i]);
-			wrz = lerp(sx, rrz, qwz);
+			n11 = (rx1 * msngRndX[i]) + (ry1 * msngRndY[i]) + (rz0 * msngRndZ[i]);
+			ny1 = lerp(sx, n01, n11);
 			
-			qs = lerp(sy, rqz, wrz);
+			nz0 = lerp(sy, ny0, ny1);
 			
 			i = (b00 + mintPtZ[bz1]) % mconNsBm;
-			qaz = rx0 * msngRndX[i] + (ry0 * msngRndY[i]) + (rz1 * msngRndZ[i]);
+			n00 = rx0 * msngRndX[i] + (ry0 * msngRndY[i]) + (rz1 * msngRndZ[i]);
 			i = (b10 + mintPtZ[bz1]) % mconNsBm;
-			arz = rx1 * msngRndX[i] + (ry0 * msngRndY[i]) + (rz1 * msngRndZ[i]);
-			rqz = lerp(sx, qaz, arz);
+			n10 = rx1 * msngRndX[i] + (ry0 * msngRndY[i]) + (rz1 * msngRndZ[i]);
+			ny0 = lerp(sx, n00, n10);
 			
 			i = (b01 + mintPtZ[bz1]) % mconNsBm;
-			rrz = rx0 * msngRndX[i] + (ry1 * msngRndY[i]) + (rz1 * msngRndZ[i]);
+			n01 = rx0 * msngRndX[i] + (ry1 * msngRndY[i]) + (rz1 * msngRndZ[i]);
 			i = (b11 + mintPtZ[bz1]) % mconNsBm;
-			qwz = rx1 * msngRndX[i] + (ry1 * msngRndY[i]) + (rz1 * msngRndZ[i]);
-			wrz = lerp(sx, rrz, qwz);
+			n11 = rx1 * msngRndX[i] + (ry1 * msngRndY[i]) + (rz1 * msngRndZ[i]);
+			ny1 = lerp(sx, n01, n11);
 			
-			rs = lerp(sy, rqz, wrz);
+			nz1 = lerp(sy, ny0, ny1);
 			
 			//
 			// lerp between the two planes 
 			// and return a value between -1 and 1
 			//
 
-			return lerp(sz, qs, rs);
+			return lerp(sz, nz0, nz1);
 		}
 		
 		private float sCurve(float t)

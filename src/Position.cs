@@ -169,7 +169,7 @@ namespace Planet {
 			float WatB = WaterHeight - Bottom;
 			float Lnd = WatS + (Top - Bottom) * (1 - lifPrms.orgPhysical.Gravity) / (2 - lifPrms.orgPhysical.Gravity);	// 陸に上がっているとき下端も抵抗がないようにする
 			float Depth, Height, Brth;
-			bool Grmrflag = false;
+			bool boolLanding = false;
 
 			switch (EcosphereGoing) {
 
@@ -186,7 +186,7 @@ namespace Planet {
 
 				case Ecosphere.BottomWater:// 海底なら地面の高さに置く
 					mapPosition.Z = Grm;
-					Grmrflag = true;
+					boolLanding = true;
 					break;
 
 				case Ecosphere.Land:
@@ -195,7 +195,7 @@ namespace Planet {
 
 					if (mapPosition.Z <= Grm) {
 						mapPosition.Z = Grm;
-						Grmrflag = true;
+						boolLanding = true;
 					}
 
 					break;
@@ -209,18 +209,18 @@ namespace Planet {
 					mapPosition.Z = WatS - (Depth + Height) / 2;
 					if (mapPosition.Z   <  Grm) {
 						mapPosition.Z = Grm;
-						Grmrflag = true;
+						boolLanding = true;
 					}
 					break;
 
 				case Ecosphere.UnderGround: // 洞窟なら生息空間の範囲内で初期化
 				case Ecosphere.UnderSeabed: // 海底洞窟なら生息空間の範囲内で初期化
 					mapPosition.Z = Grm - mFullLength*0.8f;
-					Grmrflag = true;
+					boolLanding = true;
 					break;
 			}
 			SetLandToWater(WatB, WatS);
-			EcosphereWhere = GetEcosphere(Grmrflag, Grm);
+			EcosphereWhere = GetEcosphere(boolLanding, Grm);
 
 			plaPosition = mCore.mapLocationToPlanet(mapPosition);
 		}
@@ -231,17 +231,17 @@ namespace Planet {
 			float Grm = GroundHeight - Bottom;				//下への当たり判定の位置 PlayerはここにくるとShadowを出す
 			float WatS = WaterHeight - Top;
 			float WatB = WaterHeight - Bottom;
-			bool Grmrflag = false;
+			bool boolLanding = false;
 
 			// 地面に座っている時は、着地地点を変更する
 
 			if (EcosphereWhere == Ecosphere.Land || EcosphereWhere == Ecosphere.BottomWater) {
 				mapPosition.Z = Grm;
-				Grmrflag = true;
+				boolLanding = true;
 			}
 
 			SetLandToWater(WatB, WatS);			// LandToWater=着陸前にLandToWaterを求める
-			EcosphereWhere = GetEcosphere(Grmrflag, Grm);
+			EcosphereWhere = GetEcosphere(boolLanding, Grm);
 
 			if (mCore.hasMap) {
 				plaPosition = mCore.mapLocationToPlanet(mapPosition);	// EcosphereWhereが計算できて..3D高さが判明してから
@@ -255,7 +255,7 @@ namespace Planet {
 			float Grm = GroundHeight - Bottom;				//下への当たり判定の位置 PlayerはここにくるとShadowを出す
 			float WatS = WaterHeight - Top;
 			float WatB = WaterHeight - Bottom;
-			bool Grmrflag = false;
+			bool boolLanding = false;
 
 			if (StepTime != 0) {
 
@@ -263,11 +263,11 @@ namespace Planet {
 					if (mapPosition.Z <= Grm) {
 						Speed.Y = (Grm - PastY) / StepTime;
 						mapPosition.Z = Grm;
-						Grmrflag = true;
+						boolLanding = true;
 					}
 				} else if (EcosphereWhere == Ecosphere.UnderGround || EcosphereWhere == Ecosphere.UnderSeabed) {
 					if (mapPosition.Z <= Grm) {
-						Grmrflag = true;
+						boolLanding = true;
 					}
 				} else {
 					Vector3 Velocity = Speed;
@@ -287,7 +287,7 @@ namespace Planet {
 						}
 						if (0.0f >= Velocity.Y) {							// 空中では>0で上昇
 							LandToWater = 0;
-							Velocity += ResistPowCol(-Velocity, (float) Physical.Resist);
+							Velocity += ResistPowCol(-Velocity, Physical.Resist);
 							mapPosition.Z = (WatB + Velocity.Y * f0 - 0.001f * mFullLength);	// 交点からの着水の初速と時間から鏡像位置への降り際の瞬きを再計算
 						} else {
 							mapPosition.Z = (WatB - 0.001f*mFullLength);	// 上昇中に空中面と交点=着水は瞬きし接水面に目立たないように移動させる（EcosphereWhere != Ecosphere.Skyのときは次の計算ブロックで修正される）
@@ -295,7 +295,7 @@ namespace Planet {
 					}
 
 					if (mapPosition.Z < Grm) {
-						Grmrflag = true;
+						boolLanding = true;
 						float f0 = 0;
 
 						//  地面反射……地上からの忠実移動と、移動の過多によるとび出しは…略
@@ -334,7 +334,7 @@ namespace Planet {
 			else		 					Force = new Vector3(0, 0, 0);
 
 			if (StepTime != 0) {
-				return GetEcosphere(Grmrflag, Grm);
+				return GetEcosphere(boolLanding, Grm);
 			} else return EcosphereWhere;
 		}
 
@@ -459,8 +459,7 @@ namespace Planet {
 			Vector3 AxisY = new Vector3(mtxWay.M21, mtxWay.M22, mtxWay.M23);
 			Vector3 UpTan = PlaceUp - Vector3.Dot(PlaceUp, AxisX) * AxisX;
 			Vector3 Nor = Vector3.Cross(UpTan, AxisY);
-			float f1 = Vector3.Dot(UpTan, AxisY);
-			float f0 = (float) Math.Acos(f1 / Vector3.Length(UpTan));
+			float f0 = (float) Math.Acos(Vector3.Dot(UpTan, AxisY) / Vector3.Length(UpTan));
 			if (float.IsNaN(Nor.X) || float.IsNaN(f0) || Nor == new Vector3(0, 0, 0)) return mtxWay;				// 表示$%$?
 			mtxWay *= Matrix.RotationAxis(Nor, -f0 * sngRatio);
 			return mtxWay;

@@ -129,27 +129,27 @@ internal class clsBiology
             case SPHERE_STATE.SHOW_FRUSTUM:
                 if ( ( this.fcount & 255 ) == 0 )
                 {
-                    float a;
-                    float b;
+                    float x1;
+                    float y1;
 
-                    float e;
-                    float f;
-                    float i;
-                    float j;
+                    float z1;
+                    float x2;
+                    float y2;
+                    float z2;
                     {
-                        float k = (float)( ( this.mCore.Rnd.NextDouble() - 0.5 ) * 50.0 + 10.0 );
-                        float n = (float)( ( this.mCore.Rnd.NextDouble() - 0.5 ) * 50.0 + 10.0 );
-                        float p = (float)( ( this.mCore.Rnd.NextDouble() - 0.5 ) * 50.0 + 10.0 );
-                        a = (float)( ( this.mCore.Rnd.NextDouble() - 0.5 ) * 100.0 );
-                        b = (float)( ( this.mCore.Rnd.NextDouble() - 0.5 ) * 100.0 );
-                        e = (float)( ( this.mCore.Rnd.NextDouble() - 0.5 ) * 100.0 );
-                        f = a + k * 0.5f;
-                        i = b + n * 0.5f;
-                        j = e + p * 0.5f;
-                        a = a - k * 0.5f;
-                        b = b - n * 0.5f;
-                        e = e - p * 0.5f;
-                        this.mFrustum.Set( a, b, e, f, i, j );
+                        float sizeX = (float)( ( this.mCore.Rnd.NextDouble() - 0.5 ) * 50.0 + 10.0 );
+                        float sizeY = (float)( ( this.mCore.Rnd.NextDouble() - 0.5 ) * 50.0 + 10.0 );
+                        float sizeZ = (float)( ( this.mCore.Rnd.NextDouble() - 0.5 ) * 50.0 + 10.0 );
+                        x1 = (float)( ( this.mCore.Rnd.NextDouble() - 0.5 ) * 100.0 );
+                        y1 = (float)( ( this.mCore.Rnd.NextDouble() - 0.5 ) * 100.0 );
+                        z1 = (float)( ( this.mCore.Rnd.NextDouble() - 0.5 ) * 100.0 );
+                        x2 = x1 + sizeX * 0.5f;
+                        y2 = y1 + sizeY * 0.5f;
+                        z2 = z1 + sizeZ * 0.5f;
+                        x1 = x1 - sizeX * 0.5f;
+                        y1 = y1 - sizeY * 0.5f;
+                        z1 = z1 - sizeZ * 0.5f;
+                        this.mFrustum.Set( x1, y1, z1, x2, y2, z2 );
                     }
                 }
                 this.mHitCount = 0;

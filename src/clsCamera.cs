@@ -284,7 +284,7 @@ namespace Planet
         {
             if (StepTime != 0)
             {
-                clsPosition tmpPos2 = null;
+                clsPosition tmpTarget = null;
                 Vector3 tmpVect;
                 TargetSpeed = Vector3.Lerp(TargetSpeed, this.MoveVector, StepTime);
                 MoveVector = new Vector3(0, 0, 0);
@@ -301,28 +301,27 @@ namespace Planet
                     else
                     {
                         clsLife ChaseLife = mMainC.ALife.GetLife(mMainC.WalkThroughCameraModelID, mMainC.WalkThroughCameraLifeID);
-                        tmpPos2 = new clsPosition(mMainC);
+                        tmpTarget = new clsPosition(mMainC);
 
                         // 取得
                         if (mMainC.WalkThroughCameraPartsID != -1)
                         {
-                            tmpPos2.plaPosition = ChaseLife.GetPosition(mMainC.WalkThroughCameraPartsID);
+                            tmpTarget.plaPosition = ChaseLife.GetPosition(mMainC.WalkThroughCameraPartsID);
                         }
                         else
                         {
-                            tmpPos2.plaPosition = ChaseLife.Center;
+                            tmpTarget.plaPosition = ChaseLife.Center;
                         }
-                        tmpPos2.FullLength = ChaseLife.FullLength;
+                        tmpTarget.FullLength = ChaseLife.FullLength;
 
-                        Matrix tmpMtx = Matrix.Invert(ChaseLife.PostureMatrix);
-                        Vector3 tmpVect2 = Vector3.TransformNormal(ChaseLife.Speed, tmpMtx);
+                        Vector3 tmpVect2 = Vector3.TransformNormal(ChaseLife.Speed, Matrix.Invert(ChaseLife.PostureMatrix));
                         tmpVect2.Y = 0;
-                        tmpPos2.Speed = Vector3.TransformNormal(tmpVect2, ChaseLife.PostureMatrix);
-                        tmpPos2.SpeedPast = tmpPos2.Speed;
-                        tmpPos2.mapPosition = ChaseLife.mapPosition;
+                        tmpTarget.Speed = Vector3.TransformNormal(tmpVect2, ChaseLife.PostureMatrix);
+                        tmpTarget.SpeedPast = tmpTarget.Speed;
+                        tmpTarget.mapPosition = ChaseLife.mapPosition;
 
-                        mMainC.PositionMove(tmpPos2, StepTime, ChaseLife.CommonState.Physical);
-                        mMainC.LoopShiftNear(ref tmpPos2.plaPosition, mWalkThroughCamera.plaPosition);
+                        mMainC.PositionMove(tmpTarget, StepTime, ChaseLife.CommonState.Physical);
+                        mMainC.LoopShiftNear(ref tmpTarget.plaPosition, mWalkThroughCamera.plaPosition);
                     }
                 }
                 if (mMainC.WalkThroughChase == false)
@@ -350,22 +349,22 @@ namespace Planet
                         mMainC.PositionMove(mWalkThroughTarget, StepTime, mPhysical);
                     }
                     mMainC.LoopShiftNear(ref mWalkThroughTarget.plaPosition, mWalkThroughCamera.plaPosition);
-                    tmpPos2 = mWalkThroughTarget;
+                    tmpTarget = mWalkThroughTarget;
                 }
 
                 // カメラコロケーション移動
                 mMoveTarget.FullLength = mWalkThroughTarget.FullLength;
-                tmpVect = tmpPos2.plaPosition - mMoveTarget.plaPosition;
+                tmpVect = tmpTarget.plaPosition - mMoveTarget.plaPosition;
                 if (mMainC.boolSphere == true)
-                    CircuVector(mMoveTarget.plaPosition, tmpPos2.plaPosition, ref tmpVect);
+                    CircuVector(mMoveTarget.plaPosition, tmpTarget.plaPosition, ref tmpVect);
                 Vector3 Def = tmpVect + (tmpVect - mMoveTargetSpeed) * (1 / StepTime) * 0.2f;
                 mMoveTargetSpeed += Def * StepTime;
                 if (mMainC.WalkThroughChase&&!mMainC.boolLifeUpdate)
                     mMoveTarget.Speed = mMoveTargetSpeed;
                 else
                 {
-                    Matrix PMtx = Lib.FixedUpMatrix(mMoveTarget.PlaceUp, tmpPos2.Speed);
-                    Vector3 PVect = Vector3.TransformNormal(tmpPos2.Speed, Matrix.Invert(PMtx));
+                    Matrix PMtx = Lib.FixedUpMatrix(mMoveTarget.PlaceUp, tmpTarget.Speed);
+                    Vector3 PVect = Vector3.TransformNormal(tmpTarget.Speed, Matrix.Invert(PMtx));
                     PVect.Y = 0;
                     PVect.Z = 0;
                     PVect = Vector3.TransformNormal(PVect, PMtx);
@@ -387,8 +386,7 @@ namespace Planet
                 // 位置計算
                 if (mMainC.loopNum != 1)
                 {
-                    Location tmpMapLocate = mMainC.PlanetToMapPosition(mCameraStandPosition);
-                    mCameraStandPosition = mMainC.mapLocationToPlanet(tmpMapLocate);
+                    mCameraStandPosition = mMainC.mapLocationToPlanet(mMainC.PlanetToMapPosition(mCameraStandPosition));
                     mMainC.LoopShiftNear(ref mCameraStandPosition, mMoveTarget.plaPosition);
                 }
                 tmpVect = mMoveTarget.plaPosition - mCameraStandPosition;
@@ -439,8 +437,7 @@ namespace Planet
         private void CircuVector(Vector3 T1, Vector3 T2, ref Vector3 Distance)
         {
             Vector3 Cross = Vector3.Cross(T1, T2);
-            float Dot = Vector3.Dot(T1, T2);
-            float Angle = (float)Math.Acos(Dot / (Vector3.Length(T1) * Vector3.Length(T2)));
+            float Angle = (float)Math.Acos(Vector3.Dot(T1, T2) / (Vector3.Length(T1) * Vector3.Length(T2)));
             if (!((float.IsNaN(Cross.X)) || (float.IsNaN(Angle)) || (Cross == new Vector3(0, 0, 0))))
                 Distance = Vector3.TransformNormal(Distance, Matrix.RotationAxis(Cross, -Angle * 0.5f));
         }

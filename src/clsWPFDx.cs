@@ -25,7 +25,7 @@ public class clsWPFDx
             this.mboolExMode = value;
         }
     }
-    private Form WPFWorm;
+    private Form WPFForm;
     private PresentParameters mPresentParams;
     private int m_iWidth = 300;
     private int m_iHeight = 300;
@@ -117,8 +117,8 @@ public class clsWPFDx
                 mPresentParams.SwapEffect = SwapEffect.Discard;
                 mPresentParams.EnableAutoDepthStencil = true;
                 mPresentParams.AutoDepthStencilFormat = DepthFormat.D16;
-                this.WPFWorm = new Form();
-                DXDevice = new Device(0, DeviceType.Hardware, WPFWorm.Handle, CreateFlags.HardwareVertexProcessing, mPresentParams);
+                this.WPFForm = new Form();
+                DXDevice = new Device(0, DeviceType.Hardware, WPFForm.Handle, CreateFlags.HardwareVertexProcessing, mPresentParams);
                 this.DXSurface = this.DXDevice.GetRenderTarget(0);
             }
             DXDevice.RenderState.SourceBlend = Blend.SourceAlpha;             //αブレンドを半透明に合成
@@ -163,8 +163,7 @@ public class clsWPFDx
         {
             if ( mboolExMode )
             {
-                int a = clsWPFDx.CheckDeviceState();
-                if ( a != 0 )
+                if ( clsWPFDx.CheckDeviceState() != 0 )
                 {
                     return true;
                 }

@@ -82,8 +82,7 @@ namespace Planet.ALife
             DXTextureAlphaFormat = Format.A8R8G8B8;
             boolTrueSoftwareVertex = false;
 
-            Assembly Asy = Assembly.GetExecutingAssembly();
-            Effect = Effect.FromStream(Device, Asy.GetManifestResourceStream("Planet.ALife.ALifeEffect.fx"), null, null, ShaderFlags.None, null);
+            Effect = Effect.FromStream(Device, Assembly.GetExecutingAssembly().GetManifestResourceStream("Planet.ALife.ALifeEffect.fx"), null, null, ShaderFlags.None, null);
             LightDirection = Effect.GetParameter(null, "LightDirection");
             LightDiffuse = Effect.GetParameter(null, "LightDiffuse");
             LightAmbient = Effect.GetParameter(null, "LightAmbient");

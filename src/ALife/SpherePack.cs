@@ -195,12 +195,11 @@ namespace Planet.ALife
 				float MaxTotal = 0.0f;
 				for (SpherePack child = mChildren; child != null; child = child.NextSibling)
 				{
-					float LengthSquared = DistanceSquared(child);
-					float BonesBoundRadius = (float)System.Math.Sqrt(LengthSquared) +  child.Radius;
+					float ChildBoundRadius = (float)System.Math.Sqrt(DistanceSquared(child)) +  child.Radius;
 
-					if (BonesBoundRadius > MaxTotal)
+					if (ChildBoundRadius > MaxTotal)
 					{
-						MaxTotal = BonesBoundRadius;
+						MaxTotal = ChildBoundRadius;
 						if (MaxTotal + gravy >= Radius)
 						{ 
 							Center = SaveCenter;
@@ -485,8 +484,7 @@ namespace Planet.ALife
 			{
 				if (!HasSpherePackFlag(SpherePackFlag.SPF_INTEGRATE))
 				{
-					float distance = DistanceSquared(Parent);
-					if (distance >= mBindingDistance)
+					if (DistanceSquared(Parent) >= mBindingDistance)
 					{
 						if (!Parent.HasSpherePackFlag(SpherePackFlag.SPF_RECOMPUTE))
 						{
@@ -515,8 +513,7 @@ namespace Planet.ALife
 					ComputeBindingDistance(Parent);
 				}
 
-				float distance = DistanceSquared(Parent);
-				if (distance >= mBindingDistance)
+				if (DistanceSquared(Parent) >= mBindingDistance)
 				{
 					if (!Parent.HasSpherePackFlag(SpherePackFlag.SPF_RECOMPUTE))
 					{

@@ -117,7 +117,7 @@ namespace Planet.ALife
 		
 		///
 		/// <summary> *  Computes the correct 3D view transformation for a perspective viewing Frustum.
-		/// *  We take the same parameters as Gluperspective(fov, aspect, near, far) - field of
+		/// *  We take the same parameters as gluPerspective(fov, aspect, near, far) - field of
 		/// *  view angle (specified in radians in Direct3D), viewing area aspect ratio, distance
 		/// *  from the eye to the near and far clipping plane respectively.
 		/// </summary> 
@@ -137,7 +137,7 @@ namespace Planet.ALife
 			float x;
 			float y;
 			
-			float tang = (float) System.Math.Tan((double) (fov * 0.5)) * back;
+			float tang = (float) System.Math.Tan(fov * 0.5) * back;
 			y = tang;
 			x = tang * aspect;
 			
@@ -232,7 +232,7 @@ namespace Planet.ALife
 			float x;
 			float y;
 			
-			float tang = (float) System.Math.Tan((double) (fov * 0.5)) * back;
+			float tang = (float) System.Math.Tan(fov * 0.5) * back;
 			y = tang;
 			x = tang * aspect;
 			
@@ -297,7 +297,7 @@ namespace Planet.ALife
 			// work clip planes where viewing planes start
 			
 			float distance;
-			for (i = 2; i < 6; i++)
+			for (i = 2; i < gnumClipPlanes; i++)
 			{
 				// frustum planes in view space
 				distance = DotCoordinate(gClipPlanesView[i], SphereCenterInViewSpace);
@@ -317,7 +317,7 @@ namespace Planet.ALife
 			// returns true if sphere is visible otherwise false.
 			//
 			
-			for (int i = 0; i < 6; i++)
+			for (int i = 0; i < gnumClipPlanes; i++)
 			{
 				//** NOTE:
 				//** we use world space bounding volume as we go down the pipe
@@ -341,19 +341,19 @@ namespace Planet.ALife
 			
 			float MinDist = SphereRadius * 2;
 			
-			for (int i = 0; i < 6; i++)
+			for (int i = 0; i < gnumClipPlanes; i++)
 			{
 				//** NOTE:
 				//** we use world space bounding volume as we go down the pipe
 				//** direct 3d will automagically eliminate objects that
 				//** fall inside the viewport and require clipping
-				float o = DotCoordinate(gClipPlanesWorld[i], SphereCenterInWorldSpace);
+				float fDistance = DotCoordinate(gClipPlanesWorld[i], SphereCenterInWorldSpace);
 
-				if (o < - SphereRadius)
+				if (fDistance < - SphereRadius)
 					return ViewState.VS_OUTSIDE;
 
-				if (o < MinDist)
-					MinDist = o;
+				if (fDistance < MinDist)
+					MinDist = fDistance;
 			}
 			
 			if (MinDist < SphereRadius)

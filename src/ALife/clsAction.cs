@@ -331,20 +331,20 @@ namespace Planet
 
             private void setActionKind(int Index, string ActionName)
             {
-                int Size;
+                int Kind;
 
-                for (Size = 0; Size < ActionInit.Length; Size++)
+                for (Kind = 0; Kind < ActionInit.Length; Kind++)
                 {
-                    if (ActionInit[Size].Name == ActionName)
+                    if (ActionInit[Kind].Name == ActionName)
                     {
-                        ActionKindTable[Size] = Index;
+                        ActionKindTable[Kind] = Index;
                         return;
                     }
                 }
 
-                Size = ActionKindTable.Length;
-                Array.Resize(ref ActionKindTable, Size + 1);
-                ActionKindTable[Size] = Index;
+                Kind = ActionKindTable.Length;
+                Array.Resize(ref ActionKindTable, Kind + 1);
+                ActionKindTable[Kind] = Index;
             }
 
             public static ActionGroup GetGroup(string ActionName)
@@ -669,8 +669,7 @@ namespace Planet
                                 CompositionRatio = 1.0f;
                             }
 
-                            float RatioTmp = 1.0f - (1.0f - mAction.sngInterval[CurrentAction] / mAction.sngInterval[CompositionAction]) * CompositionRatio;
-                            sngStepSpeed *= RatioTmp;
+                            sngStepSpeed *= 1.0f - (1.0f - mAction.sngInterval[CurrentAction] / mAction.sngInterval[CompositionAction]) * CompositionRatio;
                         }
                     }
                 }
@@ -678,10 +677,10 @@ namespace Planet
                 //アクション情報の直接更新
                 public void ActionSet(ActionKind AKind, float sngTime)
                 {
-                    int sngTmp = mAction.ActionKindTable[(int)AKind];
-                    if (sngTmp != -1)
+                    int tmpAction = mAction.ActionKindTable[(int)AKind];
+                    if (tmpAction != -1)
                     {
-                        CurrentAction = sngTmp;
+                        CurrentAction = tmpAction;
                         CurrentTime = sngTime;
                         PastAction = -1;
                     }
