@@ -49,7 +49,7 @@ namespace Planet.ALife
                     TurnH[i] = 0.5f;
                     TurnV[i] = 0.5f;
                 }
-                EcosphereEnable[2] = true;
+                EcosphereEnable[(int)Ecosphere.Land] = true;
                 Physical.Gravity = 0.5f;
                 Physical.Elasticity = conStopTurn;
                 Physical.Resist = 0.4f;
@@ -338,7 +338,7 @@ namespace Planet.ALife
                 {
                     if (boid.lifPrms.LifeKind == clsALife.Kind.Lady)
                     {
-                        clsLady lady = (clsLady)(object)boid;
+                        clsLady lady = (clsLady)boid;
                         Lib.PartsPoint np = lady.Nectar(this.mTargetPartsID);
                         this.mDestPosition = np.Position;
                         this.mDestDir = Vector3.Normalize(np.Direction);
@@ -481,7 +481,7 @@ namespace Planet.ALife
                 {
                     if (boid.lifPrms.LifeKind == clsALife.Kind.Lady)
                     {
-                        clsLady lady = (clsLady)(object)boid;
+                        clsLady lady = (clsLady)boid;
                         Lib.PartsPoint np = lady.Nectar(this.mCharmPartsID);
                         this.mCharmCenter = np.Position;
                     }
@@ -567,16 +567,16 @@ namespace Planet.ALife
                     if (SwayBias < -1) { SwayBias = -1; SwayBiasStep = -SwayBiasStep; }
                     if (SwayBias > 1) { SwayBias = 1; SwayBiasStep = -SwayBiasStep; }
                     {
-                        float sngCruise2 = (boolSleep && SpeedGear == 0 && vecHabitat == new Vector3(0, 0, 0))
+                        float sngSwayCruise = (boolSleep && SpeedGear == 0 && vecHabitat == new Vector3(0, 0, 0))
                             ? lifPrms.CruiseTri[SpeedGear, this.mFlockModeReq]
                             : lifPrms.CruiseTri[SpeedGear, this.mFlockModeReq] + ((lifPrms.CruiseTri[SpeedGear + 1, this.mFlockModeReq] - lifPrms.CruiseTri[SpeedGear, this.mFlockModeReq]) * ((SwayBias + 1) * 0.5f));
                         if (this.vecAvoid.Length() < (this.mFullLength * 0.5f))
                         {
                             if (EcosphereWhere == Ecosphere.Land || EcosphereWhere == Ecosphere.BottomWater)
                             {
-                                if (sngCruise2 < 0 && this.vecHabitat != new Vector3(0, 0, 0) && SwayBiasStep < 0)
+                                if (sngSwayCruise < 0 && this.vecHabitat != new Vector3(0, 0, 0) && SwayBiasStep < 0)
                                     SwayBiasStep = -SwayBiasStep;
-                                StopOk = (sngCruise2 <= 0);
+                                StopOk = (sngSwayCruise <= 0);
                             }
                             else
                             {
@@ -595,8 +595,8 @@ namespace Planet.ALife
                         {
                             if (sngCruise > 0)
                             {
-                                sngCruise = (sngCruise * conStopTurn) + (sngCruise2 * 0.8f);
-                                if (sngCruise2 < 0) sngCruise = 0;
+                                sngCruise = (sngCruise * conStopTurn) + (sngSwayCruise * 0.8f);
+                                if (sngSwayCruise < 0) sngCruise = 0;
                             }
                             if (sngCruise > lifPrms.CruiseTri[3, this.mFlockModeReq]) sngCruise = lifPrms.CruiseTri[3, this.mFlockModeReq];
                             if (sngCruise < lifPrms.CruiseTri[0, this.mFlockModeReq]) sngCruise = lifPrms.CruiseTri[0, this.mFlockModeReq];
@@ -604,16 +604,16 @@ namespace Planet.ALife
                     }
                     if (this.EcosphereWhere == Ecosphere.Sky && this.EcosphereGoing != Ecosphere.Sky)
                     {
-                        bool blKind = false;
-                        if ((int)EcosphereGoing <= (int)Ecosphere.UnderGround)
+                        bool blGoingBelow = false;
+                        if (EcosphereGoing <= Ecosphere.UnderGround)
                         {
-                            if (WaterHeight < GroundHeight) blKind = true;
+                            if (WaterHeight < GroundHeight) blGoingBelow = true;
                         }
                         else
                         {
-                            if (WaterHeight > GroundHeight) blKind = true;
+                            if (WaterHeight > GroundHeight) blGoingBelow = true;
                         }
-                        if (blKind)
+                        if (blGoingBelow)
                         {
                             if (sngCruise < conApproach) sngCruise = conApproach;
                             if (sngCruise > lifPrms.CruiseTri[0, this.mFlockModeReq]) sngCruise = lifPrms.CruiseTri[0, this.mFlockModeReq];
@@ -1026,7 +1026,7 @@ namespace Planet.ALife
                 InitEcosphereWhere(lifPrms);
             this.mDestPosition = this.plaPosition;
             this.mDestDir = this.PlaceUp;
-            mCore.ALife.Factory.AddSphere((SpherePack)this);
+            mCore.ALife.Factory.AddSphere(this);
             switch (EcosphereGoing)
             {
                 case Ecosphere.Sky:
@@ -1150,7 +1150,7 @@ namespace Planet.ALife
                 this.vecEnemySum = new Vector3(fr.ReadSingle(), fr.ReadSingle(), fr.ReadSingle());
                 this.intEnemyCount = fr.ReadInt32();
             }
-            mCore.ALife.Factory.AddSphere((SpherePack)this);
+            mCore.ALife.Factory.AddSphere(this);
         }
 
         internal override void EggFileSave(BinaryWriter sw)
@@ -2160,7 +2160,7 @@ namespace Planet.ALife
         {
             if (this.mEcosphereStay == this.EcosphereGoing)
             {
-                if ((int)this.EcosphereGoing <= (int)Ecosphere.UnderGround)
+                if (this.EcosphereGoing <= Ecosphere.UnderGround)
                 {
                     if (PosHere.GroundHeight < PosHere.WaterHeight) PosHere.GroundHeight = PosHere.WaterHeight;
                     if (PosLeft.GroundHeight < PosLeft.WaterHeight) PosLeft.GroundHeight = PosLeft.WaterHeight;
@@ -2208,8 +2208,7 @@ namespace Planet.ALife
 
         internal Vector3 AltitudeCalc(Vector3 vecDes)
         {
-            Vector3 dir = Vector3.Normalize(vecDes);
-            return Vector3.Scale(PlaceUp, (this.sngAltitude - (Vector3.Dot(dir, PlaceUp) * 1.5f)) * this.FullLength);
+            return Vector3.Scale(PlaceUp, (this.sngAltitude - (Vector3.Dot(Vector3.Normalize(vecDes), PlaceUp) * 1.5f)) * this.FullLength);
         }
 
         private float HabitatAltitude(clsCore.PosHeight PosFront, clsCore.PosHeight PosHere)
@@ -2389,7 +2388,7 @@ namespace Planet.ALife
                 Vector3 vecB = new Vector3(0, 0, 0);
                 float sngH = 0;
                 Vector2 vecS = Vector2.Normalize(new Vector2(this.vecSlope.X, this.vecSlope.Z));
-                if ((int)this.EcosphereGoing >= (int)Ecosphere.Land)
+                if (this.EcosphereGoing >= Ecosphere.Land)
                 {
                     float FrontHab, RightHab, LeftHab;
                     FrontHab = PosHere.WaterHeight - PosHere.GroundHeight;
@@ -2398,7 +2397,7 @@ namespace Planet.ALife
                     if (FrontHab < 0) FrontHab = 0;
                     if (RightHab < 0) RightHab = 0;
                     if (LeftHab < 0) LeftHab = 0;
-                    if ((int)EcosphereGoing <= (int)Ecosphere.UnderGround)
+                    if (EcosphereGoing <= Ecosphere.UnderGround)
                     {
                         FrontHab = LeftHab + RightHab + FrontHab;
                         if (FrontHab > 0)
@@ -2453,8 +2452,8 @@ namespace Planet.ALife
                     this.mHabitatWayLimit -= StepTime;
                     return MapHabitatWay(out UpDownHabitat) * sngOldTurn;
                 }
-                int nmapTopograph = 0, fltTopographL = 0, fltTopographM = 0;
-                int nmapHeight = 0, fltHeightL = 0, fltHeightM = 0;
+                int nmapTopograph = 0, intTopographX = 0, intTopographY = 0;
+                int nmapHeight = 0, intHeightX = 0, intHeightY = 0;
                 int intX = (int)(this.mapPosition.X * mCore.FaceWidth);
                 int intY = (int)(this.mapPosition.Y * mCore.FaceWidth);
                 float fltHeightMin = float.MaxValue;
@@ -2489,24 +2488,24 @@ namespace Planet.ALife
                         if (curMap.DownMap != null) curMap = curMap.DownMap;
                     }
                     clsMap.cellData cell = curMap.Cell[intNewX, intNewY];
-                    if ((int)EcosphereGoing >= (int)Ecosphere.Land)
+                    if (EcosphereGoing >= Ecosphere.Land)
                     {
-                        if ((int)EcosphereGoing <= (int)Ecosphere.UnderGround)
+                        if (EcosphereGoing <= Ecosphere.UnderGround)
                         {
                             if (fltTopography < cell.GroundRockHeight)
                             {
                                 fltTopography = cell.GroundRockHeight;
                                 nmapTopograph = curMap.MapNo;
-                                fltTopographL = intNewX;
-                                fltTopographM = intNewY;
+                                intTopographX = intNewX;
+                                intTopographY = intNewY;
                             }
                             fltHabitat = HabitatSeaLevel(cell.GroundRockHeight - this.Bottom);
                             if (!float.IsNaN(fltHabitat) && fltHeightMin > Math.Abs(fltHabitat))
                             {
                                 fltHeightMin = Math.Abs(fltHabitat);
                                 nmapHeight = curMap.MapNo;
-                                fltHeightL = intNewX;
-                                fltHeightM = intNewY;
+                                intHeightX = intNewX;
+                                intHeightY = intNewY;
                             }
                         }
                         else
@@ -2515,8 +2514,8 @@ namespace Planet.ALife
                             {
                                 fltTopography = -cell.GroundRockHeight;
                                 nmapTopograph = curMap.MapNo;
-                                fltTopographL = intNewX;
-                                fltTopographM = intNewY;
+                                intTopographX = intNewX;
+                                intTopographY = intNewY;
                             }
                             if (EcosphereGoing == Ecosphere.UnderWater)
                             {
@@ -2525,8 +2524,8 @@ namespace Planet.ALife
                                 {
                                     fltHeightMin = Math.Abs(fltHabitat);
                                     nmapHeight = curMap.MapNo;
-                                    fltHeightL = intNewX;
-                                    fltHeightM = intNewY;
+                                    intHeightX = intNewX;
+                                    intHeightY = intNewY;
                                 }
                             }
                             else
@@ -2536,8 +2535,8 @@ namespace Planet.ALife
                                 {
                                     fltHeightMin = Math.Abs(fltHabitat);
                                     nmapHeight = curMap.MapNo;
-                                    fltHeightL = intNewX;
-                                    fltHeightM = intNewY;
+                                    intHeightX = intNewX;
+                                    intHeightY = intNewY;
                                 }
                             }
                         }
@@ -2549,8 +2548,8 @@ namespace Planet.ALife
                         {
                             fltHeightMin = Math.Abs(fltHabitat);
                             nmapHeight = curMap.MapNo;
-                            fltHeightL = intNewX;
-                            fltHeightM = intNewY;
+                            intHeightX = intNewX;
+                            intHeightY = intNewY;
                         }
                     }
                     if (fltHeightMin == 0)
@@ -2559,9 +2558,9 @@ namespace Planet.ALife
                     }
                 }
                 if (fltHeightMin == float.MaxValue)
-                    this.mmapHabitatWay = new Location(nmapTopograph, (float)fltTopographL / (float)mCore.FaceWidth, (float)fltTopographM / (float)mCore.FaceWidth, mapPosition.Z);
+                    this.mmapHabitatWay = new Location(nmapTopograph, (float)intTopographX / (float)mCore.FaceWidth, (float)intTopographY / (float)mCore.FaceWidth, mapPosition.Z);
                 else
-                    this.mmapHabitatWay = new Location(nmapHeight, (float)fltHeightL / (float)mCore.FaceWidth, (float)fltHeightM / (float)mCore.FaceWidth, mapPosition.Z);
+                    this.mmapHabitatWay = new Location(nmapHeight, (float)intHeightX / (float)mCore.FaceWidth, (float)intHeightY / (float)mCore.FaceWidth, mapPosition.Z);
                 this.mHabitatWayLimit = conHabitatWayLimit * (float)(mCore.Rnd.NextDouble() + 0.5f);
                 return MapHabitatWay(out UpDownHabitat) * sngOldTurn;
             }
@@ -2579,7 +2578,7 @@ namespace Planet.ALife
             }
             else
             {
-                if ((int)this.EcosphereGoing <= (int)Ecosphere.UnderGround)
+                if (this.EcosphereGoing <= Ecosphere.UnderGround)
                 {
                     UpDownHabitat = HabitatSeaLevel(this.mapPosition.Z);
                 }
@@ -3205,7 +3204,7 @@ namespace Planet.ALife
                     {
                         ActionEatSet(StepTime, clsAction.ActionKind.Walk, clsAction.ActionKind.Attack, clsAction.ActionKind.None, false);
                         if (this.mDestFood && this.lifPrms.Action.Active(clsAction.ActionKind.StopEat))
-                            this.mintActionMouth = this.lifPrms.Action.ActionKindTable[8];
+                            this.mintActionMouth = this.lifPrms.Action.ActionKindTable[(int)clsAction.ActionKind.StopEat];
                     }
                     if (this.ActionQue.CurrentActionCheck(clsAction.ActionKind.Walk))
                     {
@@ -3465,11 +3464,11 @@ namespace Planet.ALife
         #endregion
 
         #region sendMessage
-        internal void SendMessage(Lib.owlMsg EcosphereMsg)
+        internal void SendMessage(Lib.owlMsg msg)
         {
-            if (EcosphereMsg != Lib.owlMsg.COMMAND_NOT_FOUND)
+            if (msg != Lib.owlMsg.COMMAND_NOT_FOUND)
             {
-                mCore.ALife.SendMessageID(EcosphereMsg, lifPrms.ID, ID, -1, lifPrms.ID, ID, -1);
+                mCore.ALife.SendMessageID(msg, lifPrms.ID, ID, -1, lifPrms.ID, ID, -1);
             }
         }
         #endregion
@@ -3555,8 +3554,7 @@ namespace Planet.ALife
 
         internal void RightLeftBank(float sngR, float StepTime)
         {
-            Matrix MatR = Matrix.RotationAxis(this.WayVectorX, (float)(sngR * StepTime * Math.PI / 180));
-            this.WayMatrix *= MatR;
+            this.WayMatrix *= Matrix.RotationAxis(this.WayVectorX, (float)(sngR * StepTime * Math.PI / 180));
             this.WayMatrixInv = Matrix.Invert(this.WayMatrix);
             this.vecResult = Vector3.Scale(this.WayVectorX, this.vecResult.Length());
         }
@@ -3634,15 +3632,15 @@ namespace Planet.ALife
         {
             get
             {
-                Vector3 MatC = new Vector3(0, 0, 0);
+                Vector3 vecRotate = new Vector3(0, 0, 0);
                 Matrix pM = this.WayMatrix * this.PosMatrixInv;
-                MatC.X = (float)Math.Atan2(pM.M13, pM.M11);
-                if (pM.M22 < 0) MatC.X = Lib.ModPiM(MatC.X - ((float)Math.PI));
-                pM *= Matrix.RotationY(MatC.X);
-                MatC.Y = (float)Math.Atan2(-pM.M12, pM.M11);
-                pM *= Matrix.RotationZ(MatC.Y);
-                MatC.Z = (float)Math.Atan2(-pM.M23, pM.M22);
-                return MatC;
+                vecRotate.X = (float)Math.Atan2(pM.M13, pM.M11);
+                if (pM.M22 < 0) vecRotate.X = Lib.ModPiM(vecRotate.X - ((float)Math.PI));
+                pM *= Matrix.RotationY(vecRotate.X);
+                vecRotate.Y = (float)Math.Atan2(-pM.M12, pM.M11);
+                pM *= Matrix.RotationZ(vecRotate.Y);
+                vecRotate.Z = (float)Math.Atan2(-pM.M23, pM.M22);
+                return vecRotate;
             }
             set
             {
@@ -3654,14 +3652,14 @@ namespace Planet.ALife
         {
             get
             {
-                Vector3 Mat = this.Sun;
-                return (float)((Math.Atan2(Mat.X, Mat.Y) + Math.PI) * 180 / Math.PI);
+                Vector3 vecSun = this.Sun;
+                return (float)((Math.Atan2(vecSun.X, vecSun.Y) + Math.PI) * 180 / Math.PI);
             }
             set
             {
                 value = (float)(value * Math.PI / 180);
-                Vector3 Mat = this.Sun;
-                this.mCore.PlanetAngle = Lib.ModPi(this.mCore.PlanetAngle + (value - (float)(Math.Atan2(Mat.X, Mat.Y) + Math.PI)));
+                Vector3 vecSun = this.Sun;
+                this.mCore.PlanetAngle = Lib.ModPi(this.mCore.PlanetAngle + (value - (float)(Math.Atan2(vecSun.X, vecSun.Y) + Math.PI)));
             }
         }
         #endregion
@@ -3736,8 +3734,8 @@ namespace Planet.ALife
             if (boid.boolObstacle)
             {
                 if (boid.lifPrms.LifeKind == clsALife.Kind.Lady && partsID != -1 && partsID < boid.PartsCount
-                    && ((clsLady)(object)boid).Nectar(partsID).Index >= 0
-                    && (this.lifPrms.egyEatChain & ((clsLady)(object)boid).Nectar(partsID).FoodChain) != 0)
+                    && ((clsLady)boid).Nectar(partsID).Index >= 0
+                    && (this.lifPrms.egyEatChain & ((clsLady)boid).Nectar(partsID).FoodChain) != 0)
                     return true;
                 if ((this.lifPrms.egyEatChain & boid.lifPrms.egyFoodChain) != 0)
                     return true;

@@ -65,7 +65,7 @@ namespace Planet.ALife
 
         private void BuildLeaf(int intLevel)
         {
-            int Hexagon, HexagonNum;
+            int LevelVCBase, HexagonNum;
             int t, C, C1, C2, C3;
             int i, j, PC, Step;
             float X, Y;
@@ -124,25 +124,25 @@ namespace Planet.ALife
                     X = (float)(HexagonNum - 1) / (float)(c - 1);
                     Y = (float)(HexagonNum - 1) / (float)(NumGrid0 - 1);
 
-                    Hexagon = c * NumGrid0;
+                    LevelVCBase = c * NumGrid0;
                     if (mboolStalk)
                     {
                         if (intLevel == 1)
                         {
-                            C2 = Hexagon + ((c - 1) * 5 + 4 + 1);
+                            C2 = LevelVCBase + ((c - 1) * 5 + 4 + 1);
                             C3 = (c - 1) * (NumGrid0 - 1) * 2 + (c - 1) * 2 * 3 + 3 + (c - 1) * 2 - 1
                                 + 2;
                         }
                         else
                         {
-                            C2 = Hexagon + (c * 2 + 1);
+                            C2 = LevelVCBase + (c * 2 + 1);
                             C3 = (c - 1) * (NumGrid0 - 1) * 2 + (c - 1) * 2 + 1;
                         }
 
                     }
                     else
                     {
-                        C2 = Hexagon;
+                        C2 = LevelVCBase;
                         C3 = (c - 1) * (NumGrid0 - 1) * 2;
                     }
 
@@ -220,23 +220,23 @@ namespace Planet.ALife
                     {
                         c = HexagonNum;
                         NumGrid0 = HexagonNum;
-                        Hexagon = VCBase(HexagonNum, mleafKind);
+                        LevelVCBase = VCBase(HexagonNum, mleafKind);
                     }
                     else
                     {
                         switch (intLevel)
                         {
                             case 1:
-                                Hexagon = 61;
+                                LevelVCBase = 61;
                                 break;
                             case 2:
-                                Hexagon = 19;
+                                LevelVCBase = 19;
                                 break;
                             case 3:
-                                Hexagon = 7;
+                                LevelVCBase = 7;
                                 break;
                             default:
-                                Hexagon = 4;
+                                LevelVCBase = 4;
                                 break;
                         }
                     }
@@ -249,19 +249,19 @@ namespace Planet.ALife
                     {
                         if (intLevel == 1)
                         {
-                            C = Hexagon + ((c - 1) * 5 + 4 + 1);
+                            C = LevelVCBase + ((c - 1) * 5 + 4 + 1);
                             C2 = C2 + (c - 1) * 2 * 3 + 3 + (c - 1) * 2 - 1
                                 + 2;
                         }
                         else
                         {
-                            C = Hexagon + (c * 2 + 1);
+                            C = LevelVCBase + (c * 2 + 1);
                             C2 = C2 + (c - 1) * 2 + 1;
                         }
                     }
                     else
                     {
-                        C = Hexagon;
+                        C = LevelVCBase;
                     }
 
                     Array.Resize(ref PFace[intLevel].Vpt, C);
@@ -269,7 +269,7 @@ namespace Planet.ALife
 
                     if (HexagonNum == c)
                     {
-                        for (j = 0; j < Hexagon; ++j)
+                        for (j = 0; j < LevelVCBase; ++j)
                         {
                             SelectVertex(intLevel, j, j);
                         }
@@ -277,7 +277,7 @@ namespace Planet.ALife
                     else
                     {
                         VC = new VCLeaf(HexagonNum, mleafKind);
-                        for (t = 0; t < Hexagon; ++t)
+                        for (t = 0; t < LevelVCBase; ++t)
                         {
                             SelectVertex(intLevel, t, VC.LevelVC(intLevel, t));
                         }
@@ -355,10 +355,10 @@ namespace Planet.ALife
                 {
                     if (intLevel == 1)
                     {
-                        t = Hexagon;
+                        t = LevelVCBase;
                         for (i = 0; i < c - 1; ++i)
                         {
-                            if ((int)mleafKind == (int)LKind.Hexagon)
+                            if (mleafKind == LKind.Hexagon)
                             {
                                 if (c == HexagonNum)
                                 {
@@ -411,7 +411,7 @@ namespace Planet.ALife
                     }
                     else
                     {
-                        t = Hexagon;
+                        t = LevelVCBase;
 
                         C = VCBase(HexagonNum, mleafKind)
                             + ((HexagonNum - 1) * 7)
@@ -452,7 +452,7 @@ namespace Planet.ALife
                         SelectVertex(intLevel, t, C);
 
                     }
-                    t = Hexagon;
+                    t = LevelVCBase;
                     if (intLevel == 1)
                     {
                         VC = new VCLeaf(c, mleafKind);
@@ -463,33 +463,33 @@ namespace Planet.ALife
                                 PC = VC.PC(i, i - 1) + 1;
                                 if(PrimReverse)
                                 {
-                                    PFace[intLevel].F[PC * 3 + 1] = (short)(Hexagon + (i * 5));
+                                    PFace[intLevel].F[PC * 3 + 1] = (short)(LevelVCBase + (i * 5));
                                 }
                                 else
                                 {
-                                    PFace[intLevel].F[PC * 3 + 2] = (short)(Hexagon + (i * 5));
+                                    PFace[intLevel].F[PC * 3 + 2] = (short)(LevelVCBase + (i * 5));
                                 }
                             }
                             PC = VC.PC(i, i);
-                            PFace[intLevel].F[PC * 3] = (short)(Hexagon + (i * 5));
+                            PFace[intLevel].F[PC * 3] = (short)(LevelVCBase + (i * 5));
                             if (i != c - 2)
                             {
                                 if(PrimReverse)
                                 {
-                                    PFace[intLevel].F[PC * 3 + 2] = (short)(Hexagon + ((i + 1) * 5));
+                                    PFace[intLevel].F[PC * 3 + 2] = (short)(LevelVCBase + ((i + 1) * 5));
                                 }
                                 else
                                 {
-                                    PFace[intLevel].F[PC * 3 + 1] = (short)(Hexagon + ((i + 1) * 5));
+                                    PFace[intLevel].F[PC * 3 + 1] = (short)(LevelVCBase + ((i + 1) * 5));
                                 }
                             }
                         }
                         for (i = 0; i < c - 2; i++)
                         {
                             C = VC.VC(i, i);
-                            C1 = Hexagon + (i * 5);
+                            C1 = LevelVCBase + (i * 5);
                             C2 = VC.VC(i + 1, i + 1);
-                            C3 = Hexagon + ((i + 1) * 5);
+                            C3 = LevelVCBase + ((i + 1) * 5);
 
                             SelectFace(intLevel, j, (short)C, (short)C2, (short)C1);
                             j = j + 1;
@@ -498,7 +498,7 @@ namespace Planet.ALife
                         }
 
                         C = VC.VC(i, i);
-                        C1 = Hexagon + (i * 5);
+                        C1 = LevelVCBase + (i * 5);
                         C2 = VC.VC(i + 1, i + 1);
 
                         SelectFace(intLevel, j, (short)C, (short)C2, (short)C1);
@@ -532,16 +532,16 @@ namespace Planet.ALife
                         for (int k = 0; k <= 2; ++k)
                         {
                             C = t + k;
-                            C1 = Hexagon + 1 + k;
+                            C1 = LevelVCBase + 1 + k;
                             C2 = t + 1 + k;
-                            C3 = Hexagon + 2 + k;
+                            C3 = LevelVCBase + 2 + k;
                             SelectFace(intLevel, j, (short)C, (short)C1, (short)C2);
                             j = j + 1;
                             SelectFace(intLevel, j, (short)C3, (short)C2, (short)C1);
                             j = j + 1;
                         }
 
-                        C = Hexagon;
+                        C = LevelVCBase;
                         C1 = t;
                         C2 = 0;
                         C3 = t + 2 + 1;
@@ -607,7 +607,7 @@ namespace Planet.ALife
             int C0, C1, C2, C3;
             int HexagonNum = (GridNum - 1) * 3 - 2;
 
-            lifLeaf.VCLeaf VC = new VCLeaf((int)HexagonNum, leafKind);
+            lifLeaf.VCLeaf VC = new VCLeaf(HexagonNum, leafKind);
 
             if (leafKind == lifLeaf.LKind.Square)
             {
@@ -621,7 +621,7 @@ namespace Planet.ALife
 
             if (boolStalk)
             {
-                j = j + ((int)(HexagonNum - 1) * 2 - 1) * 6
+                j = j + ((HexagonNum - 1) * 2 - 1) * 6
                     + ((GridNum - 1) * 2 + 1) * 6;
             }
 
@@ -643,15 +643,15 @@ namespace Planet.ALife
                 {
                     if (boolHalf)
                     {
-                        j = j + ((int)HexagonNum - 1 - VC.SideCut)
+                        j = j + (HexagonNum - 1 - VC.SideCut)
                             * 4 * 2
-                            + (int)((HexagonNum - 1) / 2) * 4 * 2;
+                            + ((HexagonNum - 1) / 2) * 4 * 2;
                     }
                     else
                     {
-                        j = j + ((int)HexagonNum - 1 - VC.SideCut)
+                        j = j + (HexagonNum - 1 - VC.SideCut)
                             * 4 * 4
-                            + (int)((HexagonNum - 1) / 2) * 4 * 2;
+                            + ((HexagonNum - 1) / 2) * 4 * 2;
                     }
                 }
             }
@@ -659,7 +659,7 @@ namespace Planet.ALife
             Face = new short[j * 3];
 
             j = 0;
-            C0 = VCBase((int)HexagonNum, leafKind);
+            C0 = VCBase(HexagonNum, leafKind);
             for (int x = 0; x < HexagonNum - 1; ++x)
             {
                 for (int z = 0; z < HexagonNum - 1; ++z)
@@ -740,14 +740,14 @@ namespace Planet.ALife
                 {
                     C = VC.VC(x, x);
                     C1 = VC.VC(x + 1, x + 1);
-                    C2 = VCBase((int)HexagonNum, leafKind) + (x * 7);
-                    C3 = VCBase((int)HexagonNum, leafKind) + ((x + 1) * 7);
+                    C2 = VCBase(HexagonNum, leafKind) + (x * 7);
+                    C3 = VCBase(HexagonNum, leafKind) + ((x + 1) * 7);
                     if (x == HexagonNum - 2)
                     {
                         Lib.SetFace(Face, j, C, C1, C2);
                         ++j;
-                        C1 = VCBase((int)HexagonNum, leafKind) + (HexagonNum - 1) * 7;
-                        C2 = VCBase((int)HexagonNum, leafKind) + x * 7 + 1;
+                        C1 = VCBase(HexagonNum, leafKind) + (HexagonNum - 1) * 7;
+                        C2 = VCBase(HexagonNum, leafKind) + x * 7 + 1;
                         for (int xx = 0; xx <= 4; xx++)
                         {
                             C = C2;
@@ -762,8 +762,8 @@ namespace Planet.ALife
                         ++j;
                         Lib.SetFace(Face, j, C3, C2, C);
                         ++j;
-                        C2 = VCBase((int)HexagonNum, leafKind) + x * 7 + 1;
-                        C3 = VCBase((int)HexagonNum, leafKind) + (x + 1) * 7 + 1;
+                        C2 = VCBase(HexagonNum, leafKind) + x * 7 + 1;
+                        C3 = VCBase(HexagonNum, leafKind) + (x + 1) * 7 + 1;
                         for (int xx = 0; xx <= 4; xx++)
                         {
                             C = C2;
@@ -777,23 +777,23 @@ namespace Planet.ALife
                         }
                     }
                 }
-                C0 = VCBase((int)HexagonNum, leafKind)
-                    + (((int)HexagonNum - 1) * 7 + 1);
+                C0 = VCBase(HexagonNum, leafKind)
+                    + ((HexagonNum - 1) * 7 + 1);
                 for (int x = 0; x < GridNum - 1; ++x)
                 {
                     for (int z = 0; z <= 5; ++z)
                     {
                         if (x == 0)
                         {
-                            C = VCBase((int)HexagonNum, leafKind) + 1;
+                            C = VCBase(HexagonNum, leafKind) + 1;
                             C = C + z;
                             if (z == 5)
                             {
-                                C1 = VCBase((int)HexagonNum, leafKind) + 1;
+                                C1 = VCBase(HexagonNum, leafKind) + 1;
                             }
                             else
                             {
-                                C1 = VCBase((int)HexagonNum, leafKind) + 1;
+                                C1 = VCBase(HexagonNum, leafKind) + 1;
                                 C1 = C1 + 1;
                                 C1 = C1 + z;
                             }
@@ -857,16 +857,16 @@ namespace Planet.ALife
 
             if (boolSide)
             {
-                C0 = VCBase((int)HexagonNum, leafKind)
-                    + VCStalk((int)HexagonNum, boolStalk);
+                C0 = VCBase(HexagonNum, leafKind)
+                    + VCStalk(HexagonNum, boolStalk);
                 int z = 0;
                 for (int x = 1 + VC.SideCut; x < HexagonNum; ++x)
                 {
-                    PC = VC.PC(x - 1, (int)HexagonNum - 2);
-                    C1 = VC.VC(x - 1, (int)HexagonNum - 2);
-                    C2 = VC.VC(x, (int)HexagonNum - 2);
-                    C3 = VC.VC(x - 1, (int)HexagonNum - 1);
-                    C = VC.VC(x, (int)HexagonNum - 1);
+                    PC = VC.PC(x - 1, HexagonNum - 2);
+                    C1 = VC.VC(x - 1, HexagonNum - 2);
+                    C2 = VC.VC(x, HexagonNum - 2);
+                    C3 = VC.VC(x - 1, HexagonNum - 1);
+                    C = VC.VC(x, HexagonNum - 1);
                     if (x == 1)
                     {
                         C1 = C2;
@@ -885,7 +885,7 @@ namespace Planet.ALife
                     ++j;
                     if (x == 1)
                     {
-                        C1 = VC.VC(x - 1, (int)HexagonNum - 2);
+                        C1 = VC.VC(x - 1, HexagonNum - 2);
                         Lib.SetFace(Face, j, C2, C1, C3);
                         ++j;
                     }
@@ -898,14 +898,14 @@ namespace Planet.ALife
                 }
                 for (int x = 1; x < HexagonNum - VC.SideCut; ++x)
                 {
-                    PC = VC.PC(HexagonNum - 2, (int)HexagonNum - (x + 1));
-                    C1 = VC.VC(HexagonNum - 2, (int)HexagonNum - (x + 1));
-                    C2 = VC.VC(HexagonNum - 2, (int)HexagonNum - x);
-                    C3 = VC.VC(HexagonNum - 1, (int)HexagonNum - (x + 1));
-                    C = VC.VC(HexagonNum - 1, (int)HexagonNum - x);
+                    PC = VC.PC(HexagonNum - 2, HexagonNum - (x + 1));
+                    C1 = VC.VC(HexagonNum - 2, HexagonNum - (x + 1));
+                    C2 = VC.VC(HexagonNum - 2, HexagonNum - x);
+                    C3 = VC.VC(HexagonNum - 1, HexagonNum - (x + 1));
+                    C = VC.VC(HexagonNum - 1, HexagonNum - x);
                     if (boolStalk & x == 2)
                     {
-                        C2 = VCBase((int)HexagonNum, leafKind) + (((int)HexagonNum - 2) * 7);
+                        C2 = VCBase(HexagonNum, leafKind) + ((HexagonNum - 2) * 7);
                     }
                     if (x == HexagonNum - 1)
                     {
@@ -915,7 +915,7 @@ namespace Planet.ALife
                     {
                         if (boolStalk)
                         {
-                            C1 = VCBase((int)HexagonNum, leafKind) + (((int)HexagonNum - 2) * 7);
+                            C1 = VCBase(HexagonNum, leafKind) + ((HexagonNum - 2) * 7);
                             C2 = C1;
                         }
                         else
@@ -940,7 +940,7 @@ namespace Planet.ALife
                     ++j;
                     if (x == HexagonNum - 1)
                     {
-                        C1 = VC.VC(HexagonNum - 2, (int)HexagonNum - (x + 1));
+                        C1 = VC.VC(HexagonNum - 2, HexagonNum - (x + 1));
                         Lib.SetFace(Face, j, C1, C2, C3);
                         ++j;
                     }
@@ -955,11 +955,11 @@ namespace Planet.ALife
                 {
                     for (int x = 1 + VC.SideCut; x < HexagonNum; ++x)
                     {
-                        PC = VC.PC(0, (int)HexagonNum - (x + 1));
-                        C1 = VC.VC(1, (int)HexagonNum - (x + 1));
-                        C2 = VC.VC(1, (int)HexagonNum - x);
-                        C3 = VC.VC(0, (int)HexagonNum - (x + 1));
-                        C = VC.VC(0, (int)HexagonNum - x);
+                        PC = VC.PC(0, HexagonNum - (x + 1));
+                        C1 = VC.VC(1, HexagonNum - (x + 1));
+                        C2 = VC.VC(1, HexagonNum - x);
+                        C3 = VC.VC(0, HexagonNum - (x + 1));
+                        C = VC.VC(0, HexagonNum - x);
                         if (x == HexagonNum - 1)
                         {
                             C1 = C2;
@@ -1001,12 +1001,12 @@ namespace Planet.ALife
                         {
                             if (x == 1)
                             {
-                                C2 = VCBase((int)HexagonNum, leafKind) + (1 * 7);
-                                C3 = VCBase((int)HexagonNum, leafKind) + (0 * 7);
+                                C2 = VCBase(HexagonNum, leafKind) + (1 * 7);
+                                C3 = VCBase(HexagonNum, leafKind) + (0 * 7);
                             }
                             else if (x == 2)
                             {
-                                C1 = VCBase((int)HexagonNum, leafKind) + (1 * 7);
+                                C1 = VCBase(HexagonNum, leafKind) + (1 * 7);
                             }
                         }
                         if (x == 1)
@@ -1049,8 +1049,8 @@ namespace Planet.ALife
                 if (leafKind == lifLeaf.LKind.Hexagon)
                 {
                     z = 0;
-                    for (int x = (int)HexagonNum - 1 - ((int)HexagonNum - 1) / 2;
-                             x < (int)HexagonNum - 1; ++x)
+                    for (int x = HexagonNum - 1 - (HexagonNum - 1) / 2;
+                             x < HexagonNum - 1; ++x)
                     {
                         PC = VC.PC(z, x);
                         C1 = VC.VC(z + 1, x);
@@ -1070,8 +1070,8 @@ namespace Planet.ALife
                         ++z;
                     }
                     z = 0;
-                    for (int x = (int)HexagonNum - 1 - ((int)HexagonNum - 1) / 2;
-                           x < (int)HexagonNum - 1; ++x)
+                    for (int x = HexagonNum - 1 - (HexagonNum - 1) / 2;
+                           x < HexagonNum - 1; ++x)
                     {
                         PC = VC.PC(x, z + 1) - 1;
                         C1 = VC.VC(x, z + 1);
@@ -1175,7 +1175,7 @@ namespace Planet.ALife
                                 {
                                     u = (float)Back / (float)x;
 
-                                    if ((int)mleafKind == (int)LKind.Hexagon)
+                                    if (mleafKind == LKind.Hexagon)
                                     {
                                         if (x >= HexagonNum - VC.SideCut)
                                         {
@@ -1265,8 +1265,8 @@ namespace Planet.ALife
                         int VC1 = VCBase(HexagonNum, mleafKind) + VCStalk(HexagonNum, mboolStalk);
                         for (int x = 1 + VC.SideCut; x < HexagonNum; ++x)
                         {
-                            V0 = VC.VC(x - 1, (int)HexagonNum - 1);
-                            V1 = VC.VC(x, (int)HexagonNum - 1);
+                            V0 = VC.VC(x - 1, HexagonNum - 1);
+                            V1 = VC.VC(x, HexagonNum - 1);
                             SideThickness(LVertex, V0, V1, ref VC1, intV, N, r);
                         }
                         for (int x = 1; x < HexagonNum - VC.SideCut; ++x)
@@ -1298,8 +1298,8 @@ namespace Planet.ALife
                         if (mleafKind == lifLeaf.LKind.Hexagon)
                         {
                             int t = 0;
-                            for (int x = (int)HexagonNum - 1 - ((int)HexagonNum - 1) / 2;
-                                     x < (int)HexagonNum - 1; ++x)
+                            for (int x = HexagonNum - 1 - (HexagonNum - 1) / 2;
+                                     x < HexagonNum - 1; ++x)
                             {
                                 V0 = VC.VC(t, x);
                                 V1 = VC.VC(t + 1, x + 1);
@@ -1307,8 +1307,8 @@ namespace Planet.ALife
                                 ++t;
                             }
                             t = 0;
-                            for (int x = (int)HexagonNum - 1 - ((int)HexagonNum - 1) / 2;
-                                     x < (int)HexagonNum - 1; ++x)
+                            for (int x = HexagonNum - 1 - (HexagonNum - 1) / 2;
+                                     x < HexagonNum - 1; ++x)
                             {
                                 V0 = VC.VC(x, t);
                                 V1 = VC.VC(x + 1, t + 1);
@@ -1448,7 +1448,7 @@ namespace Planet.ALife
         }
 
         private void SideThickness(lifPrimitive.lifVertex LVertex, int VC0, int VC1,
-                ref int VCA, int VCBack, Vector3[] N, float ThickRelative)
+                ref int VCA, int VCBack, Vector3[] N, float LeafSize)
         {
             float t;
             Vector3 V;
@@ -1456,7 +1456,7 @@ namespace Planet.ALife
             {
                 t = (i + 1) / 5f;
                 V = Vector3.Scale(Vector3.Lerp(
-                    N[VC0], N[VC1], t), mThickSize * 0.02f * ThickRelative);
+                    N[VC0], N[VC1], t), mThickSize * 0.02f * LeafSize);
                 LVertex.V[VCA + VCBack] = LVertex.V[VCA] - V;
                 VCA = VCA + 1;
             }
@@ -1495,7 +1495,7 @@ namespace Planet.ALife
                 }
 
                 int HexagonNum = (mintGridNum - 1) * 3 - 2;
-                int Back, intF, Face;
+                int Back, intF, AddFaceNum;
                 int C0, C1;
 
                 VCLeaf VC = new VCLeaf(HexagonNum, mleafKind);
@@ -1508,37 +1508,37 @@ namespace Planet.ALife
 
                     if (mboolSide)
                     {
-                        Face = (HexagonNum - VC.SideCut - 1) * 2 * 5 * 2;
+                        AddFaceNum = (HexagonNum - VC.SideCut - 1) * 2 * 5 * 2;
                     }
                     else
                     {
-                        Face = (HexagonNum - VC.SideCut - 1) * 2 * 2;
+                        AddFaceNum = (HexagonNum - VC.SideCut - 1) * 2 * 2;
                     }
 
                     if (!mboolHalf)
                     {
-                        Face = Face * 2;
+                        AddFaceNum = AddFaceNum * 2;
                     }
                     else
                     {
-                        Face = Face + (HexagonNum - VC.SideCut - 1) * 2 * 2;
+                        AddFaceNum = AddFaceNum + (HexagonNum - VC.SideCut - 1) * 2 * 2;
                     }
 
-                    if ((int)mleafKind == (int)LKind.Hexagon)
+                    if (mleafKind == LKind.Hexagon)
                     {
                         if (mboolSide)
                         {
-                            Face = Face + (HexagonNum - 1
+                            AddFaceNum = AddFaceNum + (HexagonNum - 1
                                 - (HexagonNum - 1 - ((HexagonNum - 1) / 2))) * 2 * 5 * 2;
                         }
                         else
                         {
-                            Face = Face + (HexagonNum - 1
+                            AddFaceNum = AddFaceNum + (HexagonNum - 1
                                 - (HexagonNum - 1 - ((HexagonNum - 1) / 2))) * 2 * 2;
                         }
                     }
 
-                    Array.Resize(ref PFace[PLevel].F, (intF + Face) * 3);
+                    Array.Resize(ref PFace[PLevel].F, (intF + AddFaceNum) * 3);
 
                     for (int x = 1 + VC.SideCut; x < HexagonNum; ++x)
                     {
@@ -1622,8 +1622,8 @@ namespace Planet.ALife
                     if (mleafKind == lifLeaf.LKind.Hexagon)
                     {
                         int z = 0;
-                        for (int x = (int)HexagonNum - 1 - ((int)HexagonNum - 1) / 2;
-                                 x < (int)HexagonNum - 1; ++x)
+                        for (int x = HexagonNum - 1 - (HexagonNum - 1) / 2;
+                                 x < HexagonNum - 1; ++x)
                         {
                             C0 = VC.VC(z, x);
                             C1 = VC.VC(z + 1, x + 1);
@@ -1644,8 +1644,8 @@ namespace Planet.ALife
                             ++z;
                         }
                         z = 0;
-                        for (int x = (int)HexagonNum - 1 - ((int)HexagonNum - 1) / 2;
-                                 x < (int)HexagonNum - 1; ++x)
+                        for (int x = HexagonNum - 1 - (HexagonNum - 1) / 2;
+                                 x < HexagonNum - 1; ++x)
                         {
                             C0 = VC.VC(x, z);
                             C1 = VC.VC(x + 1, z + 1);
@@ -1712,24 +1712,24 @@ namespace Planet.ALife
                     }
 
                     VC = new VCLeaf(c, mleafKind);
-                    if ((int)mleafKind == (int)LKind.Square)
+                    if (mleafKind == LKind.Square)
                     {
-                        Face = ((c - 1) * 2 + (NumGrid0 - 1) * 2) * 2;
+                        AddFaceNum = ((c - 1) * 2 + (NumGrid0 - 1) * 2) * 2;
                     }
                     else
                     {
                         if (PLevel == 4)
                         {
-                            Face = 8;
+                            AddFaceNum = 8;
                         }
                         else
                         {
-                            Face = VC.SideCut * 2 * 3 * 2;
+                            AddFaceNum = VC.SideCut * 2 * 3 * 2;
                             if (c == 4)
                             {
                                 if (PLevel == 1 | PLevel == 2)
                                 {
-                                    Face = (VC.SideCut) * 2 * 2
+                                    AddFaceNum = (VC.SideCut) * 2 * 2
                                         + (VC.SideCut + 1) * 2 * 2 * 2;
                                 }
                             }
@@ -1737,16 +1737,16 @@ namespace Planet.ALife
                     }
 
                     intF = PFace[PLevel].F.Length / 3;
-                    Array.Resize(ref PFace[PLevel].F, (intF + Face) * 3);
+                    Array.Resize(ref PFace[PLevel].F, (intF + AddFaceNum) * 3);
 
-                    if (PLevel == 4 & (int)mleafKind == (int)LKind.Hexagon)
+                    if (PLevel == 4 & mleafKind == LKind.Hexagon)
                     {
                         ThickFace(1, 3, Back, PLevel, ref intF);
                         ThickFace(3, 2, Back, PLevel, ref intF);
                         ThickFace(0, 1, Back, PLevel, ref intF);
                         ThickFace(2, 0, Back, PLevel, ref intF);
                     }
-                    else if (PLevel == 6 & (int)mleafKind == (int)LKind.Hexagon)
+                    else if (PLevel == 6 & mleafKind == LKind.Hexagon)
                     {
                         ThickFace(4, 6, Back, PLevel, ref intF);
                         ThickFace(6, 5, Back, PLevel, ref intF);
@@ -1791,7 +1791,7 @@ namespace Planet.ALife
                         if (mleafKind == lifLeaf.LKind.Hexagon)
                         {
                             int z = 0;
-                            for (int x = (int)c - 1 - ((int)c - 1) / 2;
+                            for (int x = c - 1 - (c - 1) / 2;
                                      x < c - 1; ++x)
                             {
                                 C0 = VC.VC(z, x);
@@ -1800,7 +1800,7 @@ namespace Planet.ALife
                                 ++z;
                             }
                             z = 0;
-                            for (int x = (int)c - 1 - ((int)c - 1) / 2;
+                            for (int x = c - 1 - (c - 1) / 2;
                                      x < c - 1; ++x)
                             {
                                 C0 = VC.VC(x, z);
@@ -1814,7 +1814,7 @@ namespace Planet.ALife
             }
         }
         private void ThickCal(ref Microsoft.DirectX.Vector3 VF, ref Microsoft.DirectX.Vector3 VB,
-                    Vector3 N, float U, float V, float ThickRelative)
+                    Vector3 N, float U, float V, float LeafSize)
         {
             float thickH;
             float thickV;
@@ -1824,9 +1824,9 @@ namespace Planet.ALife
             LeafThickCal(U, V, out thickH, out thickV);
 
             ThickFront = Vector3.Scale(N, thickH * thickV
-                * ThickRelative);
+                * LeafSize);
             ThickBack = Vector3.Scale(N,
-                (thickH * thickV + mThickSize * 0.02f) * ThickRelative);
+                (thickH * thickV + mThickSize * 0.02f) * LeafSize);
             VB = VF - ThickBack;
             VF = VF + ThickFront;
         }
@@ -1890,8 +1890,7 @@ namespace Planet.ALife
 
         private void MorphExpandSet(int Index)
         {
-            Index = Index - 5;
-            MorphExpandCal(Index);
+            MorphExpandCal(Index - 5);
         }
 
         private void MorphExpandCal(int Index)
@@ -2471,8 +2470,8 @@ namespace Planet.ALife
                 if (mleafKind == lifLeaf.LKind.Hexagon)
                 {
                     n = 0;
-                    for (int i = (int)HexagonNum - 1 - ((int)HexagonNum - 1) / 2;
-                             i < (int)HexagonNum - 1; ++i)
+                    for (int i = HexagonNum - 1 - (HexagonNum - 1) / 2;
+                             i < HexagonNum - 1; ++i)
                     {
                         C0 = VC.VC(n + 1, i);
                         x = VC.VC(n, i);
@@ -2482,8 +2481,8 @@ namespace Planet.ALife
                     }
 
                     n = 0;
-                    for (int i = (int)HexagonNum - 1 - ((int)HexagonNum - 1) / 2;
-                             i < (int)HexagonNum - 1; ++i)
+                    for (int i = HexagonNum - 1 - (HexagonNum - 1) / 2;
+                             i < HexagonNum - 1; ++i)
                     {
                         C0 = VC.VC(i, n + 1);
                         x = VC.VC(i, n);
@@ -2629,7 +2628,7 @@ namespace Planet.ALife
                 mHV = HV;
                 mleafKind = leafKind;
 
-                if ((int)leafKind == (int)lifLeaf.LKind.Hexagon)
+                if (leafKind == lifLeaf.LKind.Hexagon)
                 {
                     mSideCut = (HV - 1) / 2;
 
@@ -2765,7 +2764,7 @@ namespace Planet.ALife
             {
                 int x = 0, y = 0;
                 int px, py;
-                int Back = 0;
+                int LevelSideCut = 0;
 
                 if (Level == 4)
                 {
@@ -2802,7 +2801,7 @@ namespace Planet.ALife
                         py = py - L1[i];
                         ++x;
                     }
-                    Back = 4;
+                    LevelSideCut = 4;
                 }
                 else if (Level == 2)
                 {
@@ -2818,7 +2817,7 @@ namespace Planet.ALife
                         py = py - L2[i];
                         ++x;
                     }
-                    Back = 2;
+                    LevelSideCut = 2;
                 }
                 else if (Level == 3)
                 {
@@ -2834,34 +2833,34 @@ namespace Planet.ALife
                         py = py - L3[i];
                         ++x;
                     }
-                    Back = 1;
+                    LevelSideCut = 1;
                 }
 
-                if (x > Back)
+                if (x > LevelSideCut)
                 {
-                    y = y + (x - Back);
+                    y = y + (x - LevelSideCut);
                 }
 
-                if ((x < Back & y < Back) | (x <= Back & y >= Back))
+                if ((x < LevelSideCut & y < LevelSideCut) | (x <= LevelSideCut & y >= LevelSideCut))
                 {
-                    px = (int)((float)x / (float)Back * mSideCut);
+                    px = (int)((float)x / (float)LevelSideCut * mSideCut);
                 }
-                else if (x < Back * 2)
+                else if (x < LevelSideCut * 2)
                 {
-                    px = (int)((float)(x - Back) / (float)Back * mSideCut) + mHV - 1 - mSideCut;
+                    px = (int)((float)(x - LevelSideCut) / (float)LevelSideCut * mSideCut) + mHV - 1 - mSideCut;
                 }
                 else
                 {
                     px = mHV - 1;
                 }
 
-                if ((y < Back & x < Back) | (y <= Back & x >= Back))
+                if ((y < LevelSideCut & x < LevelSideCut) | (y <= LevelSideCut & x >= LevelSideCut))
                 {
-                    py = (int)((float)y / (float)Back * mSideCut);
+                    py = (int)((float)y / (float)LevelSideCut * mSideCut);
                 }
-                else if (y < Back * 2)
+                else if (y < LevelSideCut * 2)
                 {
-                    py = (int)((float)(y - Back) / (float)Back * mSideCut) + mHV - 1 - mSideCut;
+                    py = (int)((float)(y - LevelSideCut) / (float)LevelSideCut * mSideCut) + mHV - 1 - mSideCut;
                 }
                 else
                 {
