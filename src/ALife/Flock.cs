@@ -74,8 +74,8 @@ namespace Planet.ALife
 			//* 群れの中心位置変数を初期化
 			aveCol.Clear();
 			//* すべてのモデル、すべての個体で以下の処理を行なう
-			foreach (lifPrimitives uvp1 in colModel.Values) {
-				foreach (clsLife lf1 in uvp1.colLife.Values) {
+			foreach (lifPrimitives model in colModel.Values) {
+				foreach (clsLife lf1 in model.colLife.Values) {
 					//* 群れの中心位置の計算（自分と味方の個体の位置情報をプラス）
 					lf1.BiggestLife = null;
 					if (lf1.boolLife) {
@@ -95,8 +95,8 @@ namespace Planet.ALife
 			}
 			aveCol.Update();
 			//* すべてのモデル、すべての個体で以下の処理を行なう
-			foreach (lifPrimitives uvp1 in colModel.Values) {
-				foreach (clsLife lf1 in uvp1.colLife.Values) {
+			foreach (lifPrimitives model in colModel.Values) {
+				foreach (clsLife lf1 in model.colLife.Values) {
 					if (lf1.boolLife) {	//* 生物は以下のように Flock してやる必要がある
 						//* 基準となる Life
 						mBoidI = lf1;
@@ -199,14 +199,14 @@ namespace Planet.ALife
 						//* 操作優先度に基づくベクトルを加算後代入
 						mBoidI.vecResult = vctMove;
 					}
-				}// end foreach clsLife lf1 in uvp1.colLife.Values
+				}// end foreach clsLife lf1 in model.colLife.Values
 			}
 			//* コールバック領域を明示してルーチンをハンドラ実行リストから解除
 			mALife.Factory.RangeCallbackEvent -= new SpherePackFactory.RangeCallbackHandler(FlockCallback);
 
 			//* 集計したサマリー情報から、頂点見立て情報が変更された個体に通知
-			foreach (lifPrimitives uvp1 in colModel.Values) {
-				foreach (clsLife lf1 in uvp1.colLife.Values) {
+			foreach (lifPrimitives model in colModel.Values) {
+				foreach (clsLife lf1 in model.colLife.Values) {
 					if (lf1.BiggestLife == null) {
 						lf1.lifBiggest.Clear();
 					} else {
@@ -269,124 +269,124 @@ namespace Planet.ALife
 		//* 送られ指示によって RangeTest() の引数に指定された delegate メソッド
 		public void FlockCallback(SpherePack Pack,Vector3 vctDirection,float sngDistance) {
 			if (Pack is clsLife) {
-				clsLife mBoidTarget = (clsLife)Pack;
+				clsLife boidTarget = (clsLife)Pack;
 				//* 動かず生き物以外の Life（例えば落し物等）も判定の対象にする、自分自身は対象外とする
-				if ((mBoidTarget.boolLife || mBoidTarget.boolObstacle) && (!mBoidI.Equals(mBoidTarget))) {
+				if ((boidTarget.boolLife || boidTarget.boolObstacle) && (!mBoidI.Equals(boidTarget))) {
 					//* 衝突逃亡物同士が一致する位置関係にあるときの特殊処理フラグ
 					if (sngDistance == 0) {
-						vctDirection = mBoidTarget.Center - mBoidI.Center;
+						vctDirection = boidTarget.Center - mBoidI.Center;
 						sngDistance = vctDirection.Length();
 					}
 					Vector3 norDirection = Vector3.Normalize(vctDirection);
 					//* 最も近くに居る Life の更新
 					if (sngDistance < mDesNearest) {
 						mDesNearest = sngDistance;
-						mBoidI.lifNearest.SetID(mBoidTarget);
+						mBoidI.lifNearest.SetID(boidTarget);
 					}
 					//* 見つけた環境の内もっとも小さいもの更新
-					if (mBoidTarget.Radius < mRadSmallest) {
-						mRadSmallest = mBoidTarget.Radius;
-						mBoidI.lifSmallest.SetID(mBoidTarget);
+					if (boidTarget.Radius < mRadSmallest) {
+						mRadSmallest = boidTarget.Radius;
+						mBoidI.lifSmallest.SetID(boidTarget);
 					}
 					//* 見つけた環境の内もっとも大きいもの更新（大きさの規則は他の理由で大きくなってしまった物が居るとなかなか切り替わらないのは平等ではない…）
-					if (mBoidTarget.BiggestLife == null) {
-						mBoidTarget.BiggestLife = mBoidI;
+					if (boidTarget.BiggestLife == null) {
+						boidTarget.BiggestLife = mBoidI;
 					} else {
-						if (mBoidTarget.BiggestLife.Radius < mBoidI.Radius) {
-							mBoidTarget.BiggestLife = mBoidI;
+						if (boidTarget.BiggestLife.Radius < mBoidI.Radius) {
+							boidTarget.BiggestLife = mBoidI;
 						}
 					}
 					if (mBoidI.BiggestLife == null) {
-						mBoidI.BiggestLife = mBoidTarget;
+						mBoidI.BiggestLife = boidTarget;
 					} else {
-						if (mBoidI.BiggestLife.Radius < mBoidTarget.Radius) {
-							mBoidI.BiggestLife = mBoidTarget;
+						if (mBoidI.BiggestLife.Radius < boidTarget.Radius) {
+							mBoidI.BiggestLife = boidTarget;
 						}
 					}
 					//* モデリングリソースの IO から登録されたもの以外の実体は Modeling 以外の生き物と Command による定義は異なるが、同じリソースに基づく以上は同じ捉え方をするはず
-					if (mBoidTarget.boolLife) {
+					if (boidTarget.boolLife) {
 						float egyAvoidance = 0;
 						//* 対象が生き物のとき
-						if ((mBoidI.lifPrms.egyFoodChain & mBoidTarget.lifPrms.egyEatChain) != 0) {
+						if ((mBoidI.lifPrms.egyFoodChain & boidTarget.lifPrms.egyEatChain) != 0) {
 							//* 最も近にいる敵を更新
 							if (sngDistance < mDesEnemy) {
 								mDesEnemy = sngDistance;
-								mBoidI.lifEnemy.SetID(mBoidTarget);
+								mBoidI.lifEnemy.SetID(boidTarget);
 							}
 							//* この Life の前や脇を通らせないように領域を通告
-							mBoidI.SendEnemy(mBoidTarget);
+							mBoidI.SendEnemy(boidTarget);
 							//* 攻撃や逃亡の向きを算出するための処理・カウント
 							mBoidI.intEnemyCount++;
-							mBoidI.vecEnemySum = mBoidI.vecEnemySum + mBoidTarget.plaPosition;
-						} else if (mBoidI.FlockID == mBoidTarget.FlockID) {
+							mBoidI.vecEnemySum = mBoidI.vecEnemySum + boidTarget.plaPosition;
+						} else if (mBoidI.FlockID == boidTarget.FlockID) {
 							//* 最も近にいる同属を更新
 							if (sngDistance < mDesRelative) {
 								mDesRelative = sngDistance;
-								mBoidI.lifRelative.SetID(mBoidTarget);
+								mBoidI.lifRelative.SetID(boidTarget);
 							}
 							//* この Life の前や脇を通らせないように領域を通告
-							mBoidI.SendRelative(mBoidTarget);
+							mBoidI.SendRelative(boidTarget);
 						} else {
 							//* 最も近にいる友種を更新
 							if (sngDistance < mDesFriend) {
 								mDesFriend = sngDistance;
-								mBoidI.lifFriend.SetID(mBoidTarget);
+								mBoidI.lifFriend.SetID(boidTarget);
 							}
 							//* この Life の前や脇を通らせないように領域を通告
-							mBoidI.SendFriend(mBoidTarget);
+							mBoidI.SendFriend(boidTarget);
 						}
 						//* 餌の探索は敵から逃げてるときでも行う
-						if ((mBoidI.lifPrms.egyEatChain & mBoidTarget.lifPrms.egyFoodChain) != 0) {
+						if ((mBoidI.lifPrms.egyEatChain & boidTarget.lifPrms.egyFoodChain) != 0) {
 							//* 最も近にいる餌を更新
 							if (sngDistance < mDesPrey) {
 								mDesPrey = sngDistance;
-								mBoidI.lifTarget.SetID(mBoidTarget);
+								mBoidI.lifTarget.SetID(boidTarget);
 							}
 							//* 餌に接近できるように通知
-							mBoidI.SendTarget(mBoidTarget);
+							mBoidI.SendTarget(boidTarget);
 
 							//* ターゲットを追いかけるときの逃走度を上達する計算
-							egyAvoidance = (float)mcChaseAdjust;
+							egyAvoidance = mcChaseAdjust;
 							//* 逃亡値の行列反映（重心から自分を引いて補正ベクトルの計算前の処理）
-							mBoidTarget.intEnemyCount++;
-							mBoidTarget.vecEnemySum = mBoidTarget.vecEnemySum + mBoidI.plaPosition;
-						} else if ((mBoidI.FlockID == mBoidTarget.FlockID) && (!mBoidTarget.StopOk)) {
-							float len;
+							boidTarget.intEnemyCount++;
+							boidTarget.vecEnemySum = boidTarget.vecEnemySum + mBoidI.plaPosition;
+						} else if ((mBoidI.FlockID == boidTarget.FlockID) && (!boidTarget.StopOk)) {
+							float cosView;
 							if (mBoidI.egyViewTheta == -1) {
-								len = 1;
+								cosView = 1;
 							} else {
-								len = Vector3.Dot(mBoidI.Forward,norDirection);
+								cosView = Vector3.Dot(mBoidI.Forward,norDirection);
 							}
 							//* 視界角の計算や視界の距離（長さ）の影響が分かりにくいため、視界内にいるかどうかは内積を使ってシンプルに判定
-							if (len > mBoidI.egyViewTheta) {
+							if (cosView > mBoidI.egyViewTheta) {
 								//* 向心性（味方が視界に入ったら重心方向へ翔ぶ）
-								mBoidI.vecCohesion.Add(mBoidTarget.plaPosition);
+								mBoidI.vecCohesion.Add(boidTarget.plaPosition);
 								//* 方向一致性（視界内の仲間が行ってる方向に向きを合わせる…草原などで目立つのを防ぐ）
-								mBoidI.vecAlign = mBoidI.vecAlign + mBoidTarget.Speed;
+								mBoidI.vecAlign = mBoidI.vecAlign + boidTarget.Speed;
 								//* すれ違う判定カウント（空間が十分あるのに進行方向が逸れてしまったのを防ぐ）
 								mBoidCount++;
 							}
 						}
 						//* 餌探索中に遭遇して、餌の位置はホントは判明していないが、知っているとしてその位置に向かっていく処理は空振りしやすいので敵対関係になる相手は障害物として認識しない
-						if (!(mBoidTarget.IsTargetFood(mBoidI)) && (!mBoidI.IsTargetFood(mBoidTarget))) {
+						if (!(boidTarget.IsTargetFood(mBoidI)) && (!mBoidI.IsTargetFood(boidTarget))) {
 							//* 0.2f は Avoidance のデフォルト値
 							float egy;
-							if ((mBoidI.lifPrms.egyEatChain & mBoidTarget.lifPrms.egyFoodChain) == 0) {
+							if ((mBoidI.lifPrms.egyEatChain & boidTarget.lifPrms.egyFoodChain) == 0) {
 								//* 自分を囲む球の半径より近くに障害物がある場合は位置を正方向に戻す（ベクトルは逆に方位変更させる）力をのみ作用させる
-								if (mSensorDist > (mBoidI.Radius + mBoidTarget.Radius)) {
+								if (mSensorDist > (mBoidI.Radius + boidTarget.Radius)) {
 									egy = mSensorDist - sngDistance;
 								} else {
-									egy = mBoidI.Radius + mBoidTarget.Radius - sngDistance;
+									egy = mBoidI.Radius + boidTarget.Radius - sngDistance;
 								}
 								if (egy > 0) {
 									//* 強度は障害物との距離に反比例したもの（反比例の強弱は悩ましいところだが…）
 									mBoidI.vecSeparate.Add( Vector3.Scale(norDirection,-egy) );
 								}
 								//* 追跡のときは避けるベクトルの作用のバランスを適当にずらしてやるんよ
-								egyAvoidance = mBoidTarget.egyAvoidance;
+								egyAvoidance = boidTarget.egyAvoidance;
 							}
 							//* 障害物との距離が感知距離に等しいか小さい場合は障害物回避する（こんどは位置を負方向（逆方向）に再設定してやんの）
-							egy =(mBoidI.Radius + mBoidTarget.Radius) - sngDistance;
+							egy =(mBoidI.Radius + boidTarget.Radius) - sngDistance;
 							if (egy > 0) {
 								//* 強度は障害物との距離に反比例したもの（反比例の強弱は悩ましいところだが…）
 								egy = egy * mBoidI.egyAvoidance * egyAvoidance;
@@ -399,24 +399,23 @@ namespace Planet.ALife
 						bool boolOverlap = false;
 						//* エサがあれば判定、なければニアミスじゃなくて、まさに衝突状態のとき接近させないようにぶつかる
 						int diaID = -1;
-						if (mBoidTarget.lifPrms.LifeKind == clsALife.Kind.Lady) {
-							boolOverlap = ((clsLady)mBoidTarget).GetDiameter(mBoidI,ref vecAvoid);
-							for (int idx = 0;idx < mBoidTarget.PartsCount;idx++) {
-								if (((clsLady)mBoidTarget).Nectar(idx).Index < 0) continue;
-								if ((mBoidI.lifPrms.egyEatChain & ((clsLady)mBoidTarget).Nectar(idx).FoodChain) != 0) {
-									Vector3 vctLen = Vector3.Subtract(mBoidI.Center,((clsLady)mBoidTarget).Nectar(idx).Position);
+						if (boidTarget.lifPrms.LifeKind == clsALife.Kind.Lady) {
+							boolOverlap = ((clsLady)boidTarget).GetDiameter(mBoidI,ref vecAvoid);
+							for (int idx = 0;idx < boidTarget.PartsCount;idx++) {
+								if (((clsLady)boidTarget).Nectar(idx).Index < 0) continue;
+								if ((mBoidI.lifPrms.egyEatChain & ((clsLady)boidTarget).Nectar(idx).FoodChain) != 0) {
+									Vector3 vctLen = Vector3.Subtract(mBoidI.Center,((clsLady)boidTarget).Nectar(idx).Position);
 									float len = vctLen.LengthSq();
 									if (len < mDesFood) {
 										mDesFood = len;
 										diaID = idx;
-										mBoidI.lifFood.SetID(mBoidTarget,idx);
+										mBoidI.lifFood.SetID(boidTarget,idx);
 									}
 								}
 							}
 						}
 						if (!boolOverlap) {
-							float newRaius = mBoidI.Radius + mBoidTarget.Radius;
-							float egy = newRaius - sngDistance;
+							float egy = mBoidI.Radius + boidTarget.Radius - sngDistance;
 							if (egy > 0) {
 								boolOverlap = true;
 								vecAvoid = Vector3.Scale(norDirection,-egy);
@@ -424,31 +423,31 @@ namespace Planet.ALife
 						}
 						if (diaID != -1) {
 							boolOverlap = false;
-							mBoidI.SendFood(mBoidTarget,diaID);
-						} else if ((mBoidI.lifPrms.egyEatChain & mBoidTarget.lifPrms.egyFoodChain) != 0) {
+							mBoidI.SendFood(boidTarget,diaID);
+						} else if ((mBoidI.lifPrms.egyEatChain & boidTarget.lifPrms.egyFoodChain) != 0) {
 							boolOverlap = false;
 							//* 最も近くにある一塊の食べ物を登録
 							if (sngDistance * sngDistance < mDesFood) {
 								mDesFood = sngDistance * sngDistance;
-								mBoidI.lifFood.SetID(mBoidTarget);
+								mBoidI.lifFood.SetID(boidTarget);
 							}
 							//* 遠くからでも餌部分に接近できるパラメータを伝える
-							mBoidI.SendFood(mBoidTarget,-1);
+							mBoidI.SendFood(boidTarget,-1);
 						}
 						//* 餌を探索中で餌の場所が分かっていない状態ではたまたまその個体と同じ餌を狙ってることに気が付く前に衝突したとき避けるのは違和感がある
-						if (!mBoidI.IsTargetFood(mBoidTarget)) {
+						if (!mBoidI.IsTargetFood(boidTarget)) {
 							//* 重なっているときは相手の回避度、そうでなければ既定値で回避ベクトルをスケーリング
 							if (boolOverlap) {
-								vecAvoid = Vector3.Scale(vecAvoid,mBoidI.egyAvoidance * mBoidTarget.egyAvoidance);
+								vecAvoid = Vector3.Scale(vecAvoid,mBoidI.egyAvoidance * boidTarget.egyAvoidance);
 							} else {
 								vecAvoid = Vector3.Scale(vecAvoid,mBoidI.egyAvoidance * 0.2f);
 							}
 							//* ベクトルの正方向・逆方向への変更
 							mBoidI.vecAvoid.Add(vecAvoid);
-							mBoidTarget.vecAvoid.Add(-vecAvoid);
+							boidTarget.vecAvoid.Add(-vecAvoid);
 						}
 					}	// end if (MBoidTarget.boolLife) else (context is object);
-				}	// end if ((mBoidTarget.boolLife || mBoidTarget.boolObstacle) && (!mBoidI.Equals(mBoidTarget)))
+				}	// end if ((boidTarget.boolLife || boidTarget.boolObstacle) && (!mBoidI.Equals(boidTarget)))
 			} else if (Pack is ladyGraphicsPanel.clsPositionEx) {
 				ladyGraphicsPanel.clsPositionEx pos = (ladyGraphicsPanel.clsPositionEx)Pack;
 				//* パックがネクタリウムを持った Life の場合
@@ -471,8 +470,8 @@ namespace Planet.ALife
 		//* 指定個体のコレクション
 		public void AddLifeCallback(SpherePack Pack,Vector3 vctDirection,float sngDistance) {
 			if (Pack is clsLife) {
-				clsLife mBoidTarget = (clsLife)Pack;
-				if ((mBoidTarget.Radius > (mBoidI.Radius / 3f)) && (mBoidTarget.Radius < (mBoidI.Radius * 3f))) {
+				clsLife boidTarget = (clsLife)Pack;
+				if ((boidTarget.Radius > (mBoidI.Radius / 3f)) && (boidTarget.Radius < (mBoidI.Radius * 3f))) {
 					mBoidCount++;
 				}
 			}
@@ -481,9 +480,9 @@ namespace Planet.ALife
 		//* 指定個体のコレクション
 		public void RemoveLifeCallback(SpherePack Pack,Vector3 vctDirection,float sngDistance) {
 			if (Pack is clsLife) {
-				clsLife mBoidTarget = (clsLife)Pack;
-				if (mBoidTarget.lifPrms.ID == mModelID) {
-					mBoidI = mBoidTarget;
+				clsLife boidTarget = (clsLife)Pack;
+				if (boidTarget.lifPrms.ID == mModelID) {
+					mBoidI = boidTarget;
 				}
 			}
 		}// end public void RemoveLifeCallback(clsLife checkLife,Vector3 vctDirection,float sngDistance)
@@ -491,12 +490,12 @@ namespace Planet.ALife
 		//* 押し合いへし合いの生き物たちの乱雑さを調べる
 		public void CollisionCallback(SpherePack Pack,Vector3 vctDirection,float sngDistance) {
 			if (Pack is clsLife) {
-				clsLife mBoidTarget = (clsLife)Pack;
+				clsLife boidTarget = (clsLife)Pack;
 				if (sngDistance == 0) {
-					vctDirection = mBoidTarget.Center - mvctCenter;
+					vctDirection = boidTarget.Center - mvctCenter;
 					sngDistance = vctDirection.Length();
 				}
-				float egy = msngRadius + mBoidTarget.Radius - sngDistance;
+				float egy = msngRadius + boidTarget.Radius - sngDistance;
 				if (egy > 0) {
 					mvctCollision.Add( Vector3.Scale(Vector3.Normalize(vctDirection),egy) );
 				}

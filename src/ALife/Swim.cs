@@ -683,7 +683,7 @@ namespace Planet.ALife
             //視線追従して行列計算
             TopBottomCalc(new Vector3(FrameShift.X - 0.5f, FrameShift.Y, FrameShift.Z));
 
-            Vector3 tmpP = plaPosition;
+            Vector3 vecPastPosition = plaPosition;
 
             if (mDestKind == DKind.Port)
             {
@@ -698,7 +698,7 @@ namespace Planet.ALife
             FrameCalc();
 
             //気管球を更新
-            AdjustSphereLevel(tmpP);
+            AdjustSphereLevel(vecPastPosition);
 
             //１フレーム前の行列の逆行列準備 (2.0.601)
             WayMatrixInv = Matrix.Invert(WayMatrix);
@@ -971,14 +971,14 @@ namespace Planet.ALife
             //曲げ行列
 
             Matrix mtxBone;           //魚体行列
-            Vector3[] mtxBonePos = new Vector3[State.BoneSwim + 2];
+            Vector3[] vecBonePos = new Vector3[State.BoneSwim + 2];
             Vector3 s0v = new Vector3(-x, 0, 0);
             Vector3 bonePos;
             for (i = 0; i <= State.BoneSwim; i++)
             {
                 mtxBone = Matrix.RotationYawPitchRoll(s[i], 0, t[i]);
 
-                bonePos = mtxBonePos[i] - Vector3.TransformCoordinate(new Vector3(0.5f - x * i, 0, 0), mtxBone);
+                bonePos = vecBonePos[i] - Vector3.TransformCoordinate(new Vector3(0.5f - x * i, 0, 0), mtxBone);
                 //体骨行列
                 SwimMatrix[i] = Matrix.Multiply(mtxBone, Matrix.Translation(bonePos));
 
@@ -994,7 +994,7 @@ namespace Planet.ALife
                     }
                 }
 
-                mtxBonePos[i + 1] = mtxBonePos[i] + Vector3.TransformCoordinate(s0v, mtxBone);
+                vecBonePos[i + 1] = vecBonePos[i] + Vector3.TransformCoordinate(s0v, mtxBone);
             }
 
             //口と目を決める   生物行列でずらすのはあとで
@@ -1007,7 +1007,7 @@ namespace Planet.ALife
 
             if (q == (State.BoneSwim + 1)) q -= 1;
             d2 = d1 - q;
-            vctMouth = Vector3.Lerp(mtxBonePos[q], mtxBonePos[q + 1], d2);
+            vctMouth = Vector3.Lerp(vecBonePos[q], vecBonePos[q + 1], d2);
             vctMouth = new Vector3(-vctMouth.X, (-ActionQue.MouthPosition().Y) - vctMouth.Y, (-ActionQue.MouthPosition().Z) - vctMouth.Z);
 
 
@@ -1027,7 +1027,7 @@ namespace Planet.ALife
 
             //魚体が水平ポスチャで横に泳ぐときは振幅はうまいやり方ある
             int k;
-            float q, m;
+            float sngPitchFinSave, sngPitchSwimSave;
             float SwimPitch = State.PitchSwim;   //計算用の周期
             float FinPitch = State.PitchFin;
 
@@ -1036,22 +1036,22 @@ namespace Planet.ALife
             {
                 if (FinPitch < SwimPitch)
                 {
-                    CycleSwim = (float)(-StepTime + SwimPitch * 0.5f);
+                    CycleSwim = (-StepTime + SwimPitch * 0.5f);
                     k = System.Convert.ToInt32(SwimPitch / FinPitch);
                     FinPitch = SwimPitch / k;
-                    CycleFin = (float)(-StepTime + FinPitch * 0.5f);
+                    CycleFin = (-StepTime + FinPitch * 0.5f);
                 }
                 else
                 {
-                    CycleFin = (float)(-StepTime + FinPitch * 0.5f);
+                    CycleFin = (-StepTime + FinPitch * 0.5f);
                     k = System.Convert.ToInt32(FinPitch / SwimPitch);
                     SwimPitch = FinPitch / k;
-                    CycleSwim = (float)(-StepTime + SwimPitch * 0.5f);
+                    CycleSwim = (-StepTime + SwimPitch * 0.5f);
                 }
             }
             else
             {
-                CycleSwim = (float)(-StepTime + SwimPitch * 0.5f); //中央から初めて
+                CycleSwim = (-StepTime + SwimPitch * 0.5f); //中央から初めて
             }
 
             //曲げ
@@ -1066,7 +1066,7 @@ namespace Planet.ALife
             v0 = Vector3.Scale(new Vector3(ActionQue.MouthPosition().X, 0, 0), mFullLength);
             v1 = Vector3.Scale(new Vector3(-ActionQue.MouthPosition().X, 0, 0), mFullLength);
 
-            Offset = conActionLanding / CommonState.TurnH[5] * mFullLength * 0.45f;
+            Offset = conActionLanding / CommonState.TurnH[(int)Ecosphere.UnderWater] * mFullLength * 0.45f;
 
             float ang;
             float TurnS1, TurnS2;
@@ -1136,7 +1136,7 @@ namespace Planet.ALife
             {
                 if (StepTime < 3.5f)
                 {
-                    TurnS1 = (float)0.0f;
+                    TurnS1 = 0.0f;
                     TurnS2 = 1 * (StepTime - 3) / 0.5f;
                 }
                 else
@@ -1202,16 +1202,16 @@ namespace Planet.ALife
 
 
             //計算用の周期に一時的に差し替える
-            m = State.PitchSwim;
+            sngPitchSwimSave = State.PitchSwim;
             State.PitchSwim = SwimPitch;
 
-            q = State.PitchFin;
+            sngPitchFinSave = State.PitchFin;
             State.PitchFin = FinPitch;
             Animation(0);
 
             //もどす
-            State.PitchSwim = m;
-            State.PitchFin = q;
+            State.PitchSwim = sngPitchSwimSave;
+            State.PitchFin = sngPitchFinSave;
         }
 
 
@@ -1248,7 +1248,7 @@ namespace Planet.ALife
             float pos = 0.0f;
 
             x = 1.0f / (State.BoneSwim + 1);
-            s = Pow * CommonState.TurnH[5] * 5;
+            s = Pow * CommonState.TurnH[(int)Ecosphere.UnderWater] * 5;
 
             for (int i = 0; i <= State.BoneSwim; i++)
             {
@@ -1285,7 +1285,7 @@ namespace Planet.ALife
 
             //魚体が水平ポスチャで横に泳ぐときは振幅はうまいやり方ある
             int k;
-            float q, m;
+            float q, sngPitchSwimSave;
             float SwimPitch = State.PitchSwim;   //計算用の周期
             float FinPitch = State.PitchFin;
 
@@ -1294,22 +1294,22 @@ namespace Planet.ALife
             {
                 if (FinPitch < SwimPitch)
                 {
-                    CycleSwim = (float)(-StepTime + SwimPitch * 0.5f);
+                    CycleSwim = (-StepTime + SwimPitch * 0.5f);
                     k = System.Convert.ToInt32(SwimPitch / FinPitch);
                     FinPitch = SwimPitch / k;
-                    CycleFin = (float)(-StepTime + FinPitch * 0.5f);
+                    CycleFin = (-StepTime + FinPitch * 0.5f);
                 }
                 else
                 {
-                    CycleFin = (float)(-StepTime + FinPitch * 0.5f);
+                    CycleFin = (-StepTime + FinPitch * 0.5f);
                     k = System.Convert.ToInt32(FinPitch / SwimPitch);
                     SwimPitch = FinPitch / k;
-                    CycleSwim = (float)(-StepTime + SwimPitch * 0.5f);
+                    CycleSwim = (-StepTime + SwimPitch * 0.5f);
                 }
             }
             else
             {
-                CycleSwim = (float)(-StepTime + SwimPitch * 0.5f);         //中央から初めて
+                CycleSwim = (-StepTime + SwimPitch * 0.5f);         //中央から初めて
             }
 
             //曲げ
@@ -1463,7 +1463,7 @@ namespace Planet.ALife
 
 
             //計算用の周期に一時的に差し替える
-            m = State.PitchSwim;
+            sngPitchSwimSave = State.PitchSwim;
             State.PitchSwim = SwimPitch;
 
             q = State.PitchFin;
@@ -1471,40 +1471,40 @@ namespace Planet.ALife
             Animation(0);
 
             //もどす
-            State.PitchSwim = m;
+            State.PitchSwim = sngPitchSwimSave;
             State.PitchFin = q;
         }
 
         //２次元モードアニメーション     nod39CAL踏襲　
         internal override void Animation2D(float StepTime, string AnimKind)
         {
-            float TimeO;
+            float anmTime;
 
             switch (AnimKind)
             {
                 case "Turnaround":
                     //反転 ムービー用反転
                     StepTime = StepTime * 4.0f;
-                    TimeO = StepTime % 1.0f;
+                    anmTime = StepTime % 1.0f;
 
-                    Cycle2D(StepTime, TimeO, true);
+                    Cycle2D(StepTime, anmTime, true);
 
                     break;
                 case "Left": //左に泳ぐ
-                    TimeO = StepTime % 1.0f;
-                    Cycle2D(StepTime, TimeO, true);
+                    anmTime = StepTime % 1.0f;
+                    Cycle2D(StepTime, anmTime, true);
 
                     break;
                 case "Right": //右に泳ぐ
                     StepTime = StepTime + 2.0f;
-                    TimeO = StepTime % 1.0f;
-                    Cycle2D(StepTime, TimeO, true);
+                    anmTime = StepTime % 1.0f;
+                    Cycle2D(StepTime, anmTime, true);
 
                     break;
                 case "OpenMouthed": //口開けアニメーション
                     StepTime = StepTime + 2.0f;
-                    TimeO = 0.5f;
-                    Cycle2D(StepTime, TimeO, true);
+                    anmTime = 0.5f;
+                    Cycle2D(StepTime, anmTime, true);
                     break;
                 case "TurnRightStop":
                     StepTime *= 2.0f;

@@ -68,9 +68,9 @@ namespace Planet.ALife
         internal void RemoveLife(Vector3 plaPoition)
         {
             // 最も近い命を見つける
-            clsLife letAdd = Flock.RemoveSearch(plaPoition, mCore.OneUnit * 0.5f, Model(mCore.ModelIndex).ID);
+            clsLife letRemove = Flock.RemoveSearch(plaPoition, mCore.OneUnit * 0.5f, Model(mCore.ModelIndex).ID);
             // 抽象レイヤーからも削除
-            if (letAdd != null) Model(mCore.ModelIndex).DeleteLife(letAdd, -1);
+            if (letRemove != null) Model(mCore.ModelIndex).DeleteLife(letRemove, -1);
         }
 
         /// <summary>DLLバージョン情報</summary>
@@ -370,8 +370,7 @@ namespace Planet.ALife
                 {
                     throw;
                 }
-                lifPrimitives letThis = mcolModel.Values[i];
-                letThis.EggFileOpen(r);
+                mcolModel.Values[i].EggFileOpen(r);
             }
             mModelIDCount = r.ReadInt32();
         }
@@ -448,8 +447,7 @@ namespace Planet.ALife
                 // 再利用登録
                 ModelReNew(ModelIndex);
             }
-            bool chkTemp = Model(ModelIndex).LifeStreamOpen(fs);
-            return chkTemp;
+            return Model(ModelIndex).LifeStreamOpen(fs);
         }
 
         /// <summary>ライフファイルを開く</summary>
@@ -594,8 +592,8 @@ namespace Planet.ALife
         public void Render()
         {
             // 全モデル、全パーツ再計算
-            mEcolayerCt[0] = 1;                             //比較用数値カウント初期化
-            Model(0).EcolayerCt[0] = 1;                     //比較用数値カウント初期化
+            mEcolayerCt[(int)Ecolayer.Space] = 1;                             //比較用数値カウント初期化
+            Model(0).EcolayerCt[(int)Ecolayer.Space] = 1;                     //比較用数値カウント初期化
             Model(0).Life(0).Visible = true;                //カメラ視野可視化
             Model(0).Life(0).Ecolayer = Ecolayer.Space;     //宇宙生層にする
             Model(0).AnimationChildren(Model(0).Life(0));   //子孫情報対応付け
@@ -632,7 +630,7 @@ namespace Planet.ALife
             }
             //全モデル処理
             int k;
-            float s;
+            float sngDistance;
             int b;
             foreach (lifPrimitives va in mcolModel.Values) {
                 mcolModel.IndexOfKey(va.ID);                        //モデル番号取得
@@ -642,7 +640,7 @@ namespace Planet.ALife
                 foreach (clsLife pLife in va.colLife.Values) {  //命処理
                     if (pLife.Visible) {                                  //カメラ視野里なら
                         //LODレベル決定および透明なものをZソートする
-                        s = EyeLenSetLOD(pLife, pLife.Radius);                  //LODレベル決定
+                        sngDistance = EyeLenSetLOD(pLife, pLife.Radius);                  //LODレベル決定
                         va.AnimationChildren(pLife);                           //子孫情報対応付け
                         mCore.EcolayerSet(pLife);
                         va.EcolayerCt[(int)pLife.Ecolayer]++;                                //同レイヤー数カウント
@@ -650,15 +648,15 @@ namespace Planet.ALife
                             //Zソート表示配列に格納
                             switch (pLife.Ecolayer) {
                                 case Ecolayer.Space:
-                                    ZSortSpace[ZSortSpaceNum] = new SortModelLife(pLife, s);           //距離計算
+                                    ZSortSpace[ZSortSpaceNum] = new SortModelLife(pLife, sngDistance);           //距離計算
                                     ZSortSpaceNum++;
                                     break;
                                 case Ecolayer.Air:
-                                    ZSortAir[ZSortAirNum] = new SortModelLife(pLife, s);            //距離計算
+                                    ZSortAir[ZSortAirNum] = new SortModelLife(pLife, sngDistance);            //距離計算
                                     ZSortAirNum++;
                                     break;
                                 case Ecolayer.UnderWater:
-                                    ZSortUnderWater[ZSortUnderWaterNum] = new SortModelLife(pLife, s);  //距離計算
+                                    ZSortUnderWater[ZSortUnderWaterNum] = new SortModelLife(pLife, sngDistance);  //距離計算
                                     ZSortUnderWaterNum++;
                                     break;
                             }
@@ -701,8 +699,7 @@ namespace Planet.ALife
 
                             foreach (clsLife pLife in pALife.colLife.Values) {      //生命処理
                                 if (pLife.Visible && (pLife.Ecolayer == Where)) {        //描画すなら
-                                    Matrix matTemp = Matrix.Multiply(pLife.DestFrame, mCore.Clip.WorldMatrix);
-                                    mCore.ALifeShader.SetWorld(matTemp);
+                                    mCore.ALifeShader.SetWorld(Matrix.Multiply(pLife.DestFrame, mCore.Clip.WorldMatrix));
                                     System.Drawing.Color color = System.Drawing.Color.White;
                                     System.Drawing.Color color2 = D3D.ColorOperator.Scale(color, 0.3f);
                                     mCore.ALifeShader.SetMaterialAmbient(D3D.ColorValue.FromColor(color2));
@@ -786,14 +783,14 @@ namespace Planet.ALife
 
             // Zソート配列の方向を決定する
             int numCount = 0;
-            SortModelLife[] sql = new SortModelLife[0];
+            SortModelLife[] aryZSort = new SortModelLife[0];
             switch (Where) {
                 case Ecolayer.Space:
                     numCount = ZSortSpaceNum;
                     if (numCount != 0)
                     {
                         Array.Sort(ZSortSpace, 0, ZSortSpaceNum);         //半透明をZソートする
-                        sql = ZSortSpace;
+                        aryZSort = ZSortSpace;
                     }
                     break;
                 case Ecolayer.Air:
@@ -801,7 +798,7 @@ namespace Planet.ALife
                     if (numCount != 0)
                     {
                         Array.Sort(ZSortAir, 0, ZSortAirNum);                 //半透明をZソートする
-                        sql = ZSortAir;
+                        aryZSort = ZSortAir;
                     }
                     break;
                 case Ecolayer.UnderWater:
@@ -809,7 +806,7 @@ namespace Planet.ALife
                     if (numCount != 0)
                     {
                         Array.Sort(ZSortUnderWater, 0, ZSortUnderWaterNum);   //半透明をZソートする
-                        sql = ZSortUnderWater;
+                        aryZSort = ZSortUnderWater;
                     }
                     break;
             }
@@ -821,19 +818,19 @@ namespace Planet.ALife
                 mCore.ALifeShader.SetWaterColor(Core.WaterColor);
                 //Zソートで前後する
                 for (int intP = numCount - 1; intP >= 0; intP += -1) {
-                    clsLife pLife = sql[intP].Life;         //ライフ
-                    lifPrimitives letLife = pLife.lifPrms;  //モデル
+                    clsLife pLife = aryZSort[intP].Life;         //ライフ
+                    lifPrimitives letModel = pLife.lifPrms;  //モデル
                     //同モデルなら行列スキップ
-                    if (!letLife.Equals(letCmp)) {
-                        letCmp = letLife;
+                    if (!letModel.Equals(letCmp)) {
+                        letCmp = letModel;
                         //描画モデルシェーダー設定
-                        switch (letLife.LifeKind) {
+                        switch (letModel.LifeKind) {
                             case Kind.Simple:
                             case Kind.Insect:
                                 mCore.ALifeShader.SetTechnique(ALifeEffect.Technique.Blend);
                                 break;
                             case Kind.Swim:
-                                if (letLife.SwimState.FinSwim)
+                                if (letModel.SwimState.FinSwim)
                                 {
                                     if (mCore.WPFDx.Enabled && !mCore.WPFDx.FogEnable) {
                                         mCore.ALifeShader.SetTechnique(ALifeEffect.Technique.SwimBlend4WPF);
@@ -851,40 +848,40 @@ namespace Planet.ALife
                                         mCore.ALifeShader.SetTechnique(ALifeEffect.Technique.SwimBlend2);
                                     }
                                 }
-                                mCore.ALifeShader.Effect.SetValue(mCore.ALifeShader.FlutXR, letLife.SwimState.FlutXR);
-                                mCore.ALifeShader.Effect.SetValue(mCore.ALifeShader.FlutXP, letLife.SwimState.FlutXP);
-                                mCore.ALifeShader.Effect.SetValue(mCore.ALifeShader.FlutXN, letLife.SwimState.FlutXN);
-                                mCore.ALifeShader.Effect.SetValue(mCore.ALifeShader.FlutYR, letLife.SwimState.FlutYR);
-                                mCore.ALifeShader.Effect.SetValue(mCore.ALifeShader.FlutYP, letLife.SwimState.FlutYP);
-                                mCore.ALifeShader.Effect.SetValue(mCore.ALifeShader.FlutYN, letLife.SwimState.FlutYN);
+                                mCore.ALifeShader.Effect.SetValue(mCore.ALifeShader.FlutXR, letModel.SwimState.FlutXR);
+                                mCore.ALifeShader.Effect.SetValue(mCore.ALifeShader.FlutXP, letModel.SwimState.FlutXP);
+                                mCore.ALifeShader.Effect.SetValue(mCore.ALifeShader.FlutXN, letModel.SwimState.FlutXN);
+                                mCore.ALifeShader.Effect.SetValue(mCore.ALifeShader.FlutYR, letModel.SwimState.FlutYR);
+                                mCore.ALifeShader.Effect.SetValue(mCore.ALifeShader.FlutYP, letModel.SwimState.FlutYP);
+                                mCore.ALifeShader.Effect.SetValue(mCore.ALifeShader.FlutYN, letModel.SwimState.FlutYN);
                                 break;
                         }
                     }
-                    switch (letLife.LifeKind) {
+                    switch (letModel.LifeKind) {
                         case Kind.Simple:
                         case Kind.Insect:
                             if (pLife.Ecolayer != Where) continue;
                             else {
-                                mCore.ALifeShader.World = letLife.LocalFrame(pLife, mCore.Clip.WorldMatrix);
-                                letLife.DrawSorted(pLife, mCore.Clip.Direction, letLife.LocalFrame(pLife, mCore.Clip.WorldMatrix));
+                                mCore.ALifeShader.World = letModel.LocalFrame(pLife, mCore.Clip.WorldMatrix);
+                                letModel.DrawSorted(pLife, mCore.Clip.Direction, letModel.LocalFrame(pLife, mCore.Clip.WorldMatrix));
                             }
                             break;
                         case Kind.Swim:
                             if (pLife.Ecolayer != Where) continue;
                             else {
                                 clsSwim letFin;
-                            	if (letLife.boolClone)
+                            	if (letModel.boolClone)
                             	{
-                                    letFin = letLife.LifeSwim(0);
+                                    letFin = letModel.LifeSwim(0);
                             	}
                             	else
                             	{
                                     letFin = (clsSwim)pLife;
                             	}
-                                Matrix matWorld = letLife.LocalFrame((clsSwim)pLife, mCore.Clip.WorldMatrix);
+                                Matrix matWorld = letModel.LocalFrame((clsSwim)pLife, mCore.Clip.WorldMatrix);
                                 mCore.ALifeShader.SetWorldMatrixArray(letFin.SwimMatrix, matWorld);
                                 mCore.ALifeShader.Effect.SetValue(mCore.ALifeShader.FlutP, letFin.CycleFlut);
-                                letLife.DrawSorted(pLife, mCore.Clip.Direction, matWorld);
+                                letModel.DrawSorted(pLife, mCore.Clip.Direction, matWorld);
                             }
                             break;
                         case Kind.Lady:
@@ -917,26 +914,26 @@ namespace Planet.ALife
 
         public D3D.ColorValue PlaceDiffuse(Ecolayer Where, clsPosition Pos)
         {
-            D3D.ColorValue DepiceColor;     // 深度着色
+            D3D.ColorValue DiffuseColor;     // 深度着色
             float ReflectanceRatio = Vector3.Dot(Pos.PlaceUp, mCore.ALifeShader.vctLightDirection);
             if (ReflectanceRatio < 0.0f) {
                 ReflectanceRatio = (ReflectanceRatio + 0.2f) * 5.0f;
                 //シェーダーで視野外を非表示にするため、モデルの向き情報に合わせて光線強度を変化させます
                 if (ReflectanceRatio > 0.05f) {
-                    DepiceColor = D3D.ColorOperator.Scale(mCore.ALifeShader.colLightDiffuse, ReflectanceRatio);
+                    DiffuseColor = D3D.ColorOperator.Scale(mCore.ALifeShader.colLightDiffuse, ReflectanceRatio);
                 }
                 else {
-                    DepiceColor = D3D.ColorOperator.Scale(mCore.ALifeShader.colLightDiffuse, 0.05f);
+                    DiffuseColor = D3D.ColorOperator.Scale(mCore.ALifeShader.colLightDiffuse, 0.05f);
                 }
             }
             else {
-                DepiceColor = mCore.ALifeShader.colLightDiffuse;
+                DiffuseColor = mCore.ALifeShader.colLightDiffuse;
             }
 
             //深度着色
-            DepiceColor = mCore.DepthLose(DepiceColor, Pos.WaterHeight - Pos.mapPosition.Z);
+            DiffuseColor = mCore.DepthLose(DiffuseColor, Pos.WaterHeight - Pos.mapPosition.Z);
 
-            mCore.ALifeShader.Effect.SetValue(mCore.ALifeShader.LightDiffuse, DepiceColor);
+            mCore.ALifeShader.Effect.SetValue(mCore.ALifeShader.LightDiffuse, DiffuseColor);
 
             //網状のレイ状態
             if (Pos.LandToWater > 0.5f || mCore.NettedRayPow == 0.0f)
@@ -945,7 +942,7 @@ namespace Planet.ALife
             }
             else
             {
-                mCore.ALifeShader.SetNettedRayPow(mCore.NettedRayPow * DepiceColor.Red * (0.5f - Pos.LandToWater) * 2.0f);
+                mCore.ALifeShader.SetNettedRayPow(mCore.NettedRayPow * DiffuseColor.Red * (0.5f - Pos.LandToWater) * 2.0f);
                 if (Pos is clsLady)
                 {
                     mCore.ALifeShader.Effect.SetValue(mCore.ALifeShader.NettedRayScale, 0.02f * Pos.FullLength / mCore.WaveTextureScale);
@@ -959,7 +956,7 @@ namespace Planet.ALife
                     mCore.ALifeShader.Effect.SetValue(mCore.ALifeShader.NettedRayScale, 0.02f * Pos.FullLength / mCore.WaveTextureScale);
                 }
             }
-            return DepiceColor;
+            return DiffuseColor;
         }
 
         /// <summary>命のLOD値を決定する</summary>

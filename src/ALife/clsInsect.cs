@@ -221,7 +221,7 @@ namespace Planet.ALife
 
                                     if (Accelerator < -0.5f)
                                         Accelerator = -0.5f;
-                                    Accelerator = Accelerator * AccelBase * (float)(1 - ResistDown * StepTime);
+                                    Accelerator = Accelerator * AccelBase * (1 - ResistDown * StepTime);
 
                                     AdjustAngleRuning();
 
@@ -441,7 +441,7 @@ namespace Planet.ALife
                                         PostureQuatUpdate(Lib.ParallelQuaternion(PostureVectorY, Vector3.Lerp(mDestDir, PostureVectorY, Control.Length / (AccelBase * conActionLanding))), StepTime);
                                     }
                                     else
-                                        PostureQuatUpdate(QuatIdentity(PostureMatrix, 1 - (float)CommonState.TurnV[1]), StepTime);
+                                        PostureQuatUpdate(QuatIdentity(PostureMatrix, 1 - CommonState.TurnV[(int)Ecosphere.Sky]), StepTime);
                                 }
                                 else
                                 {
@@ -486,7 +486,7 @@ namespace Planet.ALife
                                 StopFrictionMove(CommonState.Physical.StopFriction, CommonState.Physical.Friction);
                                 Force.Y += mJumpSpeed;
                                 Speed = Speed + Vector3.Scale(WayVectorY, mJumpSpeed) + Vector3.TransformNormal(Force, PosMatrix);
-                                AccelAngle.Y = Control.AngleH * (float)CommonState.TurnH[(int)mEcosphereStay] * conSkyTurn * conStopTurn;
+                                AccelAngle.Y = Control.AngleH * CommonState.TurnH[(int)mEcosphereStay] * conSkyTurn * conStopTurn;
                                 Accelerator = lifPrms.CruiseTri[SpeedGear + 1, mFlockModeReq] * AccelBase;
                                 DoPrepar = PreparKind.None;
                             }
@@ -549,7 +549,7 @@ namespace Planet.ALife
             }
             FrameShift = CenterShiftVibration(StepTime);
             TopBottomCalc(FrameShift);
-            Microsoft.DirectX.Vector3 PastLen = plaPosition;
+            Microsoft.DirectX.Vector3 vecPastPosition = plaPosition;
             if (mDestKind == DKind.Port)
                 SendMessage(mCore.PositionPort(this, CommonState.Physical));
             else
@@ -567,7 +567,7 @@ namespace Planet.ALife
                 }
             }
             FrameCalc();
-            AdjustSphereLevel(PastLen);
+            AdjustSphereLevel(vecPastPosition);
 
             WayMatrixInv = Matrix.Invert(WayMatrix);
 
@@ -784,9 +784,7 @@ namespace Planet.ALife
             #region 量産複製
             public InsectState Copy()
             {
-                InsectState newMe;
-                newMe = (InsectState)this.Clone();
-                return newMe;
+                return (InsectState)this.Clone();
             }
             public object Clone()
             {

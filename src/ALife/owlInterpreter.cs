@@ -522,7 +522,7 @@ namespace Planet.ALife
 		{
 			Dkind k;
 			Vector3 v;
-			float f, w, x;
+			float f, fltLimit, fltStep;
 			int intBody, intEnd, n;
 			owlSub s;
 			string str;
@@ -543,15 +543,15 @@ namespace Planet.ALife
 					n = mCode.ReadByte();
 					f = popSingle(subNow);
 					Check(owlCmd.FORR_CHECK);
-					w = popSingle(subNow);
-					x = popSingle(subNow);
+					fltLimit = popSingle(subNow);
+					fltStep = popSingle(subNow);
 					intBody = Block(out intEnd);
 					while (mBrain.Exception == 0)
 					{
 						s.setValue(mBrain, n, ref f);
-						if (x >= 0 ? f > w : f < w) break;
+						if (fltStep >= 0 ? f > fltLimit : f < fltLimit) break;
 						if (!Body(subNow, intBody)) break;
-						f += x;
+						f += fltStep;
 					}
 					Pc = intEnd;
 					break;
@@ -1319,28 +1319,28 @@ namespace Planet.ALife
 		}
 
 		/// <summary>生物IDの無くなった部分を -1 にする</summary>
-		public static Vector3 LifeValueCheck(clsALife cLife, Vector3 Value)
+		public static Vector3 LifeValueCheck(clsALife ALife, Vector3 Value)
 		{
 			int intModel = (int)Value.X, intLife = (int)Value.Y, intParts = (int)Value.Z;
-			cLife.CheckLifeID(ref intModel, ref intLife, ref intParts);
+			ALife.CheckLifeID(ref intModel, ref intLife, ref intParts);
 			return new Vector3(intModel, intLife, intParts);
 		}
 
 		/// <summary>生物のドット指定読み出し（owlSub.setLife の逆）</summary>
-		public static void GetLifeDot(brainData Brain, clsALife cLife, owlLifeDot intSq, ref Vector3 Value, ref Dkind datKind)
+		public static void GetLifeDot(brainData Brain, clsALife ALife, owlLifeDot dot, ref Vector3 Value, ref Dkind datKind)
 		{
 			Vector3 v = Value;
 			datKind = Dkind.Life;
-			if (((int)intSq & 0x3f) != 0)
+			if (((int)dot & 0x3f) != 0)
 			{
-				clsLife Life = Value.X == -1.0f ? null : cLife.GetLife((int)Value.X, (int)Value.Y);
+				clsLife Life = Value.X == -1.0f ? null : ALife.GetLife((int)Value.X, (int)Value.Y);
 				if (Life == null)
 				{
 					Brain.Exception = 7;
 					return;
 				}
 				datKind = Dkind.Vector3;
-				switch ((owlLifeDot)((int)intSq & 0x3f))
+				switch ((owlLifeDot)((int)dot & 0x3f))
 				{
 					case owlLifeDot.ARG: v = Life.Arg; break;
 					case owlLifeDot.Length: v = Sc(Life.FullLength); datKind = Dkind.Sngle; break;
@@ -1401,7 +1401,7 @@ namespace Planet.ALife
 				}
 			}
 			// 成分指定はスカラー
-			switch ((owlLifeDot)((int)intSq & 0xc0))
+			switch ((owlLifeDot)((int)dot & 0xc0))
 			{
 				case owlLifeDot.DotX: Value = Sc(v.X); datKind = Dkind.Sngle; break;
 				case owlLifeDot.DotY: Value = Sc(v.Y); datKind = Dkind.Sngle; break;

@@ -127,13 +127,13 @@ namespace ALife
 		/// </summary>
 		/// <param name="Brain"></param>
 		/// <param name="intVar"></param>
-		/// <param name="intSq"></param>
+		/// <param name="dot"></param>
 		/// <param name="Value"></param>
-		public void setVector(owlInterpreter.brainData Brain,int intVar,owlLifeDot intSq,Vector3 Value)
+		public void setVector(owlInterpreter.brainData Brain,int intVar,owlLifeDot dot,Vector3 Value)
 		{
 			intVar += StackBase;
 
-			switch(intSq)
+			switch(dot)
 			{
 				case owlLifeDot.XYZ:
 					((owlSub.VectorValue)Brain.Stack[intVar]).Value = Value;
@@ -157,10 +157,10 @@ namespace ALife
 		/// <summary>
 		/// Lifeをもらう
 		/// </summary>
-		/// <param name="cLife"></param>
+		/// <param name="ALife"></param>
 		/// <param name="ID"></param>
 		/// <returns></returns>
-		private clsLife getLifeID(clsALife cLife, Vector3 ID)
+		private clsLife getLifeID(clsALife ALife, Vector3 ID)
 		{
 			if(ID.X == -1.0f)
 			{
@@ -168,7 +168,7 @@ namespace ALife
 			}
 			else
 			{
-				return cLife.GetLife(Convert.ToInt32(ID.X),Convert.ToInt32(ID.Y));
+				return ALife.GetLife(Convert.ToInt32(ID.X),Convert.ToInt32(ID.Y));
 			}
 		}
 
@@ -177,9 +177,9 @@ namespace ALife
 		/// </summary>
 		/// <param name="Brain"></param>
 		/// <param name="intVar"></param>
-		/// <param name="intSq"></param>
+		/// <param name="dot"></param>
 		/// <param name="Value"></param>
-		public void setLife(BinaryReader Program,clsALife cLife,owlInterpreter.brainData Brain,int intVar,owlLifeDot intSq,Vector3 Value)
+		public void setLife(BinaryReader Program,clsALife ALife,owlInterpreter.brainData Brain,int intVar,owlLifeDot dot,Vector3 Value)
 		{
 			clsLife Life;
 			Vector3 vctWork1,vctWork2;
@@ -190,7 +190,7 @@ namespace ALife
 			clsMap.cellData celWork;
 			int intPartsID;
 
-			switch(intSq)
+			switch(dot)
 			{
 				case owlLifeDot.DotX:
 					((owlSub.LifeValue)Brain.Stack[intVar + StackBase]).Value.X = Value.X;
@@ -206,17 +206,17 @@ namespace ALife
 					break;
 				default:
 					vctWork2 = ((owlSub.LifeValue)Brain.Stack[intVar + StackBase]).Value;
-					Life = getLifeID(cLife,vctWork2);
+					Life = getLifeID(ALife,vctWork2);
 					if(Life == null)
 					{
 						Brain.Exception = 7;
 						return;
 					}
 
-					dtModeSecond = (owlLifeDot)(intSq & owlLifeDot.DotZ);
-					intSq = (owlLifeDot)(intSq & (owlLifeDot)0x3f);
+					dtModeSecond = dot & owlLifeDot.DotZ;
+					dot = dot & (owlLifeDot)0x3f;
 
-					switch(intSq)
+					switch(dot)
 					{
 						case owlLifeDot.ARG:
 							switch(dtModeSecond)
@@ -339,7 +339,7 @@ namespace ALife
 							break;
 						case owlLifeDot.DestinationKind:
 							datLifeKind = (clsLife.DKind)Value.X;
-							if((0 <= (int)datLifeKind)&&((int)datLifeKind <= 6))
+							if((0 <= (int)datLifeKind)&&((int)datLifeKind <= (int)clsLife.DKind.Port))
 							{
 								Life.DestinationKind = (clsLife.DKind)Value.X;
 							}
@@ -369,7 +369,7 @@ namespace ALife
 							{
 								case owlLifeDot.DotX:
 									ecoWork = (Ecosphere)Value.X;
-									if((0 < (int)ecoWork)&&((int)ecoWork < 8))
+									if(((int)Ecosphere.None < (int)ecoWork)&&((int)ecoWork < (int)Ecosphere.Test))
 									{
 										Life.SetEcosphereWhere(ecoWork);
 									}
@@ -381,7 +381,7 @@ namespace ALife
 									break;
 								case owlLifeDot.DotY:
 									ecoWork = (Ecosphere)Value.X;
-									if((0 < (int)ecoWork)&&((int)ecoWork < 8))
+									if(((int)Ecosphere.None < (int)ecoWork)&&((int)ecoWork < (int)Ecosphere.Test))
 									{
 										Life.SetEcosphereGoing(ecoWork);
 									}
@@ -592,15 +592,15 @@ namespace ALife
 							switch(dtModeSecond)
 							{
 								case owlLifeDot.DotX:
-									cLife.Core.boolEditGroudRemake = true;
+									ALife.Core.boolEditGroudRemake = true;
 									Life.Cell.GroundHeight += Value.X - Life.GroundHeight;
 									break;
 								case owlLifeDot.DotY:
-									cLife.Core.boolEditWaterRemake = true;
+									ALife.Core.boolEditWaterRemake = true;
 									Life.Cell.WaterVolume += Value.X - Life.WaterHeight;
 									break;
 								case owlLifeDot.DotZ:
-									cLife.Core.boolEditGroudRemake = true;
+									ALife.Core.boolEditGroudRemake = true;
 									Life.Cell.Dig = Value.X;
 									break;
 							}
@@ -609,7 +609,7 @@ namespace ALife
 							switch(dtModeSecond)
 							{
 								case owlLifeDot.DotX:
-									cLife.Core.boolEditGroudRemake = true;
+									ALife.Core.boolEditGroudRemake = true;
 									Life.Cell.Rock = Value.X;
 									break;
 								case owlLifeDot.DotY:
@@ -620,7 +620,7 @@ namespace ALife
 							}
 							break;
 						case owlLifeDot.SurfaceColor:
-							cLife.Core.boolEditGroudRemake = true;
+							ALife.Core.boolEditGroudRemake = true;
 							celWork = Life.Cell;
 							if(Value.X < 0.0f)Value.X = 0.0f;
 							if(Value.X > 1.0f)Value.X = 1.0f;
@@ -643,7 +643,7 @@ namespace ALife
 							}
 							break;
 						case owlLifeDot.StoneColor:
-							cLife.Core.boolEditGroudRemake = true;
+							ALife.Core.boolEditGroudRemake = true;
 							celWork = Life.Cell;
 							if(Value.X < 0.0f)Value.X = 0.0f;
 							if(Value.X > 1.0f)Value.X = 1.0f;
@@ -664,7 +664,7 @@ namespace ALife
 							}
 							break;
 						case owlLifeDot.Stuff:
-							cLife.Core.boolEditGroudRemake = true;
+							ALife.Core.boolEditGroudRemake = true;
 							celWork = Life.Cell;
 							switch(dtModeSecond)
 							{
@@ -684,7 +684,7 @@ namespace ALife
 							celWork.vecStuff.Normalize();
 							break;
 						case owlLifeDot.Topping:
-							cLife.Core.boolEditGroudRemake = true;
+							ALife.Core.boolEditGroudRemake = true;
 							celWork = Life.Cell;
 							if(Value.X < 0.0f)Value.X = 0.0f;
 							if(Value.X > 1.0f)Value.X = 1.0f;
@@ -774,13 +774,13 @@ namespace ALife
 		}
 		#endregion
 		#region getVector
-		public void getVector(owlInterpreter.brainData Brain,int intVar,owlLifeDot intSq,out Vector3 Value,out owlInterpreter.Dkind datKind)
+		public void getVector(owlInterpreter.brainData Brain,int intVar,owlLifeDot dot,out Vector3 Value,out owlInterpreter.Dkind datKind)
 		{
 			float fltWork = 0.0f;
 
 			intVar += StackBase;
 
-			switch(intSq)
+			switch(dot)
 			{
 				case owlLifeDot.DotX:
 					fltWork = ((owlSub.VectorValue)Brain.Stack[intVar]).Value.X;
@@ -838,21 +838,21 @@ namespace ALife
 		/// <summary>
 		/// 生物情報取得
 		/// </summary>
-		/// <param name="cLife"></param>
+		/// <param name="ALife"></param>
 		/// <param name="Brain"></param>
 		/// <param name="intVar"></param>
-		/// <param name="intSq"></param>
+		/// <param name="dot"></param>
 		/// <param name="Value"></param>
 		/// <param name="datKind"></param>
-		public void getLife(clsALife cLife,owlInterpreter.brainData Brain,int intVar,owlLifeDot intSq,out Vector3 Value,out owlInterpreter.Dkind datKind)
+		public void getLife(clsALife ALife,owlInterpreter.brainData Brain,int intVar,owlLifeDot dot,out Vector3 Value,out owlInterpreter.Dkind datKind)
 		{
 			intVar += StackBase;
 
-			Value = owlInterpreter.LifeValueCheck(cLife,((owlSub.LifeValue)Brain.Stack[intVar]).Value);
+			Value = owlInterpreter.LifeValueCheck(ALife,((owlSub.LifeValue)Brain.Stack[intVar]).Value);
 			((owlSub.LifeValue)Brain.Stack[intVar]).Value = Value;
 
 			datKind = owlInterpreter.Dkind.Sngle;
-			owlInterpreter.GetLifeDot(Brain,cLife,intSq,ref Value,ref datKind);
+			owlInterpreter.GetLifeDot(Brain,ALife,dot,ref Value,ref datKind);
 		}
 		#endregion
 		#region getFunction
@@ -1159,7 +1159,7 @@ namespace ALife
 					case owlCmd.VAR_INT_INIT:
 						subParams[k] = new owlSub.IntValue();
 						ParamsInit[k - ParamsCt] = true;
-						((owlSub.IntValue)subParams[k]).Value = (int)fr.ReadInt32();
+						((owlSub.IntValue)subParams[k]).Value = fr.ReadInt32();
 						break;
 					case owlCmd.VAR_INT:
 						subParams[k] = new owlSub.IntValue();
@@ -1221,9 +1221,9 @@ namespace ALife
 					case owlCmd.VAR_LIFE_INIT:
 						subParams[k] = new owlSub.LifeValue();
 						ParamsInit[k - ParamsCt] = true;
-						((owlSub.LifeValue)subParams[k]).Value.X = (int)fr.ReadInt32();
-						((owlSub.LifeValue)subParams[k]).Value.Y = (int)fr.ReadInt32();
-						((owlSub.LifeValue)subParams[k]).Value.Z = (int)fr.ReadInt32();
+						((owlSub.LifeValue)subParams[k]).Value.X = fr.ReadInt32();
+						((owlSub.LifeValue)subParams[k]).Value.Y = fr.ReadInt32();
+						((owlSub.LifeValue)subParams[k]).Value.Z = fr.ReadInt32();
 						break;
 					case owlCmd.VAR_LIFE:
 						subParams[k] = new owlSub.LifeValue();
