@@ -173,11 +173,11 @@ namespace Planet
 			mTileSortNum = SortNum;
 			//
 			Vector3 Z = new Vector3(0.0f, 0.0f, 1.0f);//軸ベクトル
-			Vector3 Eye = Vector3.Cross(Z, mCore.LightDir[0]);//法線外積
-			float EyeAngle = (float)Math.Acos(Vector3.Dot(Z, mCore.LightDir[0]));//回転量
+			Vector3 SunAxis = Vector3.Cross(Z, mCore.LightDir[0]);//法線外積
+			float SunAngle = (float)Math.Acos(Vector3.Dot(Z, mCore.LightDir[0]));//回転量
 			float SunFar = mCore.BackPlane / SkyEffect.conSunZ * 0.99f;
 			mSunMatrix = Matrix.Scaling(SunFar * mCore.SunSize, SunFar * mCore.SunSize, SunFar)
-				*Matrix.RotationAxis(Eye, EyeAngle)
+				*Matrix.RotationAxis(SunAxis, SunAngle)
 				*Matrix.Translation(mCore.CameraEye);
 		}
 		//タイルのフレーム計算
@@ -185,8 +185,8 @@ namespace Planet
 		{
 			Matrix World;
 			float Size;
-			int TileSize = mSkyTile.Length / 2;
-			int Index, IndexBuffer, cntTile;
+			int TilePerFace = mSkyTile.Length / 2;
+			int Index, TileNo, cntTile;
 			bool way = (IcosaIndex % 2) == 0;
 			Vector3 vec0, vec1, vec2;
 			if (mCore.boolSphere)
@@ -202,14 +202,14 @@ namespace Planet
 					* mCore.Map[IcosaIndex / 2].mtxTile(way)
 					* Matrix.Translation(mCore.loopData[ShiftNo].ShiftLatitude);
 			}
-			Matrix World2 = World * mCore.Clip.ViewMatrix;
-			for (cntTile = 0; cntTile < TileSize; cntTile++)
+			Matrix WorldView = World * mCore.Clip.ViewMatrix;
+			for (cntTile = 0; cntTile < TilePerFace; cntTile++)
 			{
-				Index = IcosaIndex * TileSize + cntTile;
-				IndexBuffer = (IcosaIndex % 2) * TileSize + cntTile;
+				Index = IcosaIndex * TilePerFace + cntTile;
+				TileNo = (IcosaIndex % 2) * TilePerFace + cntTile;
 				//タイルのクリッピング
-				Vector3 tmpVect = Vector3.TransformCoordinate(mSkyTile[IndexBuffer].Center, World2);
-				bool TileVisible = mCore.Clip.SphereVisibleView(tmpVect, mSkyTile[IndexBuffer].Radius * Size);
+				Vector3 tmpVect = Vector3.TransformCoordinate(mSkyTile[TileNo].Center, WorldView);
+				bool TileVisible = mCore.Clip.SphereVisibleView(tmpVect, mSkyTile[TileNo].Radius * Size);
 				if (TileVisible)
 				{
 					//スカイ・ソート
@@ -220,9 +220,9 @@ namespace Planet
 					mTileSort[SortNum].CenterZ = tmpVect.LengthSq();
 					mTileSort[SortNum].World = World;
 					//隠面消去
-					vec0 = Vector3.TransformNormal(mSkyTile[IndexBuffer].VFrame[0], World2);
-					vec1 = Vector3.TransformNormal(mSkyTile[IndexBuffer].VFrame[1], World2);
-					vec2 = Vector3.TransformNormal(mSkyTile[IndexBuffer].VFrame[2], World2);
+					vec0 = Vector3.TransformNormal(mSkyTile[TileNo].VFrame[0], WorldView);
+					vec1 = Vector3.TransformNormal(mSkyTile[TileNo].VFrame[1], WorldView);
+					vec2 = Vector3.TransformNormal(mSkyTile[TileNo].VFrame[2], WorldView);
 					if (vec0.Z < vec1.Z)
 					{
 						if (vec2.Z < vec0.Z) mTileSort[SortNum].IBufferNo = 2;
@@ -265,9 +265,8 @@ namespace Planet
 				if (mCore.WPFDx.boolExMode)
 				{
 					if (md3dTexSky[0] != null) md3dTexSky[0].Dispose();
-					md3dTexSky[0] = new Texture(mCore.SkyShader.Device, mCore.SkyTextureSize, mCore.SkyTextureSize, 1, 0, Format.A8, mCore.PoolMode);
-					SurfaceDescription desc = md3dTexSky[0].GetLevelDescription(0);
-					mCore.SkyTextureSize = desc.Width;
+					md3dTexSky[0] = new Texture(mCore.SkyShader.Device, mCore.SkyTextureSize, mCore.SkyTextureSize, 1, Usage.None, Format.A8, mCore.PoolMode);
+					mCore.SkyTextureSize = md3dTexSky[0].GetLevelDescription(0).Width;
 				}
 				else
 				{
@@ -276,11 +275,10 @@ namespace Planet
 					for (cnt = 0; cnt < mDiaTileCount; cnt++)
 					{
 						if (md3dTexSky[cnt] != null) md3dTexSky[cnt].Dispose();
-						md3dTexSky[cnt] = new Texture(mCore.SkyShader.Device, mCore.SkyTextureSize, mCore.SkyTextureSize, 1, 0, Format.A8, mCore.PoolMode);
+						md3dTexSky[cnt] = new Texture(mCore.SkyShader.Device, mCore.SkyTextureSize, mCore.SkyTextureSize, 1, Usage.None, Format.A8, mCore.PoolMode);
 						if (cnt == 0)
 						{
-							SurfaceDescription desc = md3dTexSky[cnt].GetLevelDescription(0);
-							mCore.SkyTextureSize = desc.Width;
+							mCore.SkyTextureSize = md3dTexSky[cnt].GetLevelDescription(0).Width;
 							Surface surface = md3dTexSky[cnt].GetSurfaceLevel(0);
 							GraphicsStream Buffer = surface.LockRectangle(LockFlags.None, out SkyTexturePitch);
 							surface.UnlockRectangle();
@@ -288,28 +286,28 @@ namespace Planet
 					}
 				}
 			}
-			int Aspect, FaceWidth;
+			int TilePerFace, FaceWidth;
 			int cntFace, i, j;
 			if (mCore.FaceWidth / 2 >= 24)
 			{
-				Aspect = 9;
+				TilePerFace = 9;
 				FaceWidth = 24;
 			}
 			else if (mCore.FaceWidth / 2 >= 16)
 			{
-				Aspect = 4;
+				TilePerFace = 4;
 				FaceWidth = 16;
 			}
 			else
 			{
-				Aspect = 1;
+				TilePerFace = 1;
 				FaceWidth = 8;
 			}
 			int Way;
 			int w, h;
-			SkyEffect.TRIGANGLE_FORMAT[] tmpList = new SkyEffect.TRIGANGLE_FORMAT[conVertexCnt * Aspect];
-			mSkyTile = new TILE[Aspect * 2];
-			mTileSort = new TILE_SORT[mDiaTileCount * 2 * Aspect * mCore.loopNum];
+			SkyEffect.TRIGANGLE_FORMAT[] tmpList = new SkyEffect.TRIGANGLE_FORMAT[conVertexCnt * TilePerFace];
+			mSkyTile = new TILE[TilePerFace * 2];
+			mTileSort = new TILE_SORT[mDiaTileCount * 2 * TilePerFace * mCore.loopNum];
 			for (Way = 0; Way < 2; Way++)
 			{
 				bool Way2 = (Way % 2) == 1;
@@ -353,12 +351,12 @@ namespace Planet
 						}
 					}
 				}
-				for (cntFace = 0; cntFace < Aspect; cntFace++)
+				for (cntFace = 0; cntFace < TilePerFace; cntFace++)
 				{
 					//バッファーを作成する
-					int cntTile = Way * Aspect + cntFace;
+					int cntTile = Way * TilePerFace + cntFace;
 					if (mSkyTile[cntTile].VBuffer != null) mSkyTile[cntTile].VBuffer.Dispose();
-					mSkyTile[cntTile].VBuffer = new VertexBuffer(typeof(SkyEffect.TRIGANGLE_FORMAT), conVertexCnt, mCore.SkyShader.Device, 0, 0, mCore.PoolMode);
+					mSkyTile[cntTile].VBuffer = new VertexBuffer(typeof(SkyEffect.TRIGANGLE_FORMAT), conVertexCnt, mCore.SkyShader.Device, Usage.None, VertexFormats.None, mCore.PoolMode);
 					GraphicsStream Buffer = mSkyTile[cntTile].VBuffer.Lock(0, 0, LockFlags.Discard);
 					i = cntFace * conVertexCnt;
 					mSkyTile[cntTile].VFrame = new Vector3[3];
@@ -451,7 +449,7 @@ namespace Planet
 			else
 			{
 				byte[] List = new byte[SkyTexturePitch * mCore.SkyTextureSize];
-				int cntTIle, cntVertex;
+				int cntTIle, cntByte;
 				int Pitch;
 				for (cntTIle = 0; cntTIle < mDiaTileCount; cntTIle++)
 				{
@@ -461,9 +459,9 @@ namespace Planet
 					{
 						Surface surface = md3dTexSky[cntTIle].GetSurfaceLevel(0);
 						GraphicsStream Buffer = surface.LockRectangle(LockFlags.None, out Pitch);
-						for (cntVertex = 0; cntVertex < List.Length; cntVertex++)
+						for (cntByte = 0; cntByte < List.Length; cntByte++)
 						{
-							Buffer.Write(List[cntVertex]);
+							Buffer.Write(List[cntByte]);
 						}
 						surface.UnlockRectangle();
 					}
@@ -557,9 +555,8 @@ namespace Planet
 				if (WPFDx.boolExMode) mPoolMode = Pool.Default;
 				else mPoolMode = Pool.Managed;
 				//シェーダーを読み込む
-				System.Reflection.Assembly MyInfo = System.Reflection.Assembly.GetExecutingAssembly();
-				System.IO.Stream CurrentStream = MyInfo.GetManifestResourceStream("Planet.Universe.Sky.fx");
-				Effect = Microsoft.DirectX.Direct3D.Effect.FromStream(Device, CurrentStream, null, null, ShaderFlags.None, null);
+				System.Reflection.Assembly OwnAssembly = System.Reflection.Assembly.GetExecutingAssembly();
+				Effect = Microsoft.DirectX.Direct3D.Effect.FromStream(Device, OwnAssembly.GetManifestResourceStream("Planet.Universe.Sky.fx"), null, null, ShaderFlags.None, null);
 				//共通のシェーダー・ハンドル
 				Fogend = Effect.GetParameter(null, "Fogend");
 				Fogrange = Effect.GetParameter(null, "Fogrange");
@@ -614,7 +611,7 @@ namespace Planet
 				SunMesh[2].V = 0;
 				SunMesh[3].U = 0;
 				SunMesh[3].V = 1;
-				mSunMesh = new VertexBuffer(typeof(SkyEffect.TRIGANGLE_FORMAT), 4, Device, 0, 0, mPoolMode);
+				mSunMesh = new VertexBuffer(typeof(SkyEffect.TRIGANGLE_FORMAT), 4, Device, Usage.None, VertexFormats.None, mPoolMode);
 				GraphicsStream Buffer;
 				Buffer = mSunMesh.Lock(0, 0, LockFlags.Discard);
 				SunMesh[0].Position = new Microsoft.DirectX.Vector3(10, 10, conSunZ);
@@ -624,11 +621,11 @@ namespace Planet
 				Buffer.Write(SunMesh);
 				mSunMesh.Unlock();
 				//太陽テクスチャーの作成
-				System.IO.Stream CurrentStream2;
-				if (WPFDx.boolExMode) CurrentStream2 = MyInfo.GetManifestResourceStream("Planet.Texture.Sky.Sun.png");
-				else CurrentStream2 = MyInfo.GetManifestResourceStream("Planet.Texture.Sky.Sun.dds");
-				if (WPFDx.boolExMode) mSunTexture = WPFDx.TextureCreateEx(CurrentStream2);
-				else mSunTexture = TextureLoader.FromStream(Device, CurrentStream2);
+				System.IO.Stream SunStream;
+				if (WPFDx.boolExMode) SunStream = OwnAssembly.GetManifestResourceStream("Planet.Texture.Sky.Sun.png");
+				else SunStream = OwnAssembly.GetManifestResourceStream("Planet.Texture.Sky.Sun.dds");
+				if (WPFDx.boolExMode) mSunTexture = WPFDx.TextureCreateEx(SunStream);
+				else mSunTexture = TextureLoader.FromStream(Device, SunStream);
 				//テクスチャーの三角
 				int tmpIndex = 0;
 				int cntw, cnth;
@@ -714,12 +711,12 @@ namespace Planet
 			//スカイシェーダー用パラメータ
 			private unsafe void LightUpdate(clsCore mCore)
 			{
-				fixed (Vector3* pValue = mCore.LightDir)
+				fixed (Vector3* pLightDir = mCore.LightDir)
 				{
-					fixed (ColorValue* pValue2 = mCore.LightDiffuse)
+					fixed (ColorValue* pLightDiffuse = mCore.LightDiffuse)
 					{
-						Effect.SetValue(LightDirection, (void*)pValue, sizeof(Vector3) * 3);
-						Effect.SetValue(LightDiffuse, (void*)pValue2, sizeof(ColorValue) * 3);
+						Effect.SetValue(LightDirection, (void*)pLightDir, sizeof(Vector3) * 3);
+						Effect.SetValue(LightDiffuse, (void*)pLightDiffuse, sizeof(ColorValue) * 3);
 					}
 				}
 				Effect.SetValue(Fogend, mCore.FogendSky);
@@ -795,7 +792,7 @@ namespace Planet
 					}
 					Device.RenderState.AlphaBlendEnable = false;
 				}
-				Device.RenderState.CullMode = Cull.Counterclockwise;
+				Device.RenderState.CullMode = Cull.CounterClockwise;
 				Device.RenderState.ZBufferWriteEnable = true;
 				if (mCore.boolWireframe) Device.RenderState.FillMode = FillMode.Solid;
 			}
@@ -803,7 +800,7 @@ namespace Planet
 			private void WireRender(clsCore mCore, TILE_SORT[] TileSort, int TileSortNum, Texture[] d3dTexSky, TILE[] SkyTile)
 			{
 				Effect.Technique = RenderWire;
-				int Count = Effect.Begin(0);
+				int Count = Effect.Begin(FX.None);
 				int cnt;
 				for (cnt = 0; cnt < Count; cnt++)
 				{
@@ -838,8 +835,8 @@ namespace Planet
 				else
 				{
 					//表面
-					Vector3 vector1 = Vector3.TransformNormal(new Vector3(0, 1, 0), TileSort[0].World);
-					Effect.SetValue(NormalWorldSpace, new Vector4(vector1.X, vector1.Y, vector1.Z, 1));
+					Vector3 vecNormal = Vector3.TransformNormal(new Vector3(0, 1, 0), TileSort[0].World);
+					Effect.SetValue(NormalWorldSpace, new Vector4(vecNormal.X, vecNormal.Y, vecNormal.Z, 1));
 					//膨らみの表現
 					Location tmpLocation = mCore.CameraMapPosition;
 					tmpLocation.Z = mCore.SkyHeight;
@@ -862,7 +859,7 @@ namespace Planet
 							break;
 					}
 				}
-				int Count = Effect.Begin(0);
+				int Count = Effect.Begin(FX.None);
 				int cnt;
 				for (cnt = 0; cnt < Count; cnt++)
 				{
@@ -888,9 +885,9 @@ namespace Planet
 				Effect.Technique = RenderSun;
 				Effect.SetValue(worldViewProjection, SunMatrix * mCore.Clip.ViewMatrix * mCore.Clip.ProjMatrix);
 				Effect.SetValue(SunSurface, mSunTexture);
-				int Width = Effect.Begin(0);
+				int Passes = Effect.Begin(FX.None);
 				int cnt;
-				for (cnt = 0; cnt < Width; cnt++)
+				for (cnt = 0; cnt < Passes; cnt++)
 				{
 					Effect.BeginPass(cnt);
 					//太陽の描画
@@ -939,9 +936,9 @@ namespace Planet
 							break;
 					}
 				}
-				int Width = Effect.Begin(0);
+				int Passes = Effect.Begin(FX.None);
 				int cnt;
-				for (cnt = 0; cnt < Width; cnt++)
+				for (cnt = 0; cnt < Passes; cnt++)
 				{
 					Effect.BeginPass(cnt);
 					//スカイ地図の描画（後ろの物から表示していく）
@@ -956,15 +953,15 @@ namespace Planet
 			//１枚のタイルを表示する
 			private void DrawSky(clsCore mCore, TILE_SORT Tile, Texture[] d3dTexSky, TILE[] SkyTile)
 			{
-				int IndexBuffer = Tile.Index % SkyTile.Length;
+				int TileNo = Tile.Index % SkyTile.Length;
 				int IndexSurface = Tile.Index / SkyTile.Length;
 				Effect.SetValue(worldMatrix, Tile.World);
 				Effect.SetValue(worldViewProjection, Tile.World * mCore.Clip.ViewMatrix * mCore.Clip.ProjMatrix);
 				Effect.SetValue(CloudSurface, d3dTexSky[IndexSurface]);
 				Effect.CommitChanges();
-				Device.SetStreamSource(0, SkyTile[IndexBuffer].VBuffer, 0);
+				Device.SetStreamSource(0, SkyTile[TileNo].VBuffer, 0);
 				Device.Indices = mSkyIBuffer[Tile.IBufferNo];
-				Device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, conVertexCnt, 0, 192 / 3);
+				Device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, conVertexCnt, 0, conFaceCnt / 3);
 			}
 			//スカイの 頂点フォーマット構造体
 			public struct TRIGANGLE_FORMAT

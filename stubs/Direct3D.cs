@@ -12,7 +12,7 @@ namespace Microsoft.DirectX.Direct3D
     public enum Blend { One = 2, SourceColor = 3, SourceAlpha = 5, InvSourceAlpha = 6 }
     [Flags] public enum ClearFlags { Target = 0x1, ZBuffer = 0x2 }
     [Flags] public enum CreateFlags { HardwareVertexProcessing = 0x40 }
-    public enum Cull { None = 1, Clockwise = 2, CounterClockwise = 3, Counterclockwise = 3 } // second spelling: clsSky.cs
+    public enum Cull { None = 1, Clockwise = 2, CounterClockwise = 3 }
     public enum DeclarationMethod { Default = 0 }
     public enum DeclarationType { Float1 = 0, Float2 = 1, Float3 = 2, Float4 = 3, Ubyte4 = 5, Unused = 17 }
     public enum DeclarationUsage { Position = 0, BlendWeight = 1, BlendIndices = 2, Normal = 3, TextureCoordinate = 5, Tangent = 6, BiNormal = 7, Color = 10 }
