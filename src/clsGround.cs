@@ -535,7 +535,7 @@ namespace Planet
 
 			//編集表示VBuffer
 			mEditBuffer = new Microsoft.DirectX.Direct3D.VertexBuffer(typeof(clsPlanet.EditEffect.POINT_FORMAT), mconEditPointMax,
-						mCore.GroundShader.Device, 0, 0, mCore.PoolMode);
+						mCore.GroundShader.Device, Usage.None, VertexFormats.None, mCore.PoolMode);
 
 			//再生成適用処理
 			GenerateTiles();
@@ -568,14 +568,14 @@ namespace Planet
 						for(int w=0;w<mCore.TileCount;w++){
 							//通常タイル
 							mDiaTile[i].TerrainTile[w, h].VBuffer = new Microsoft.DirectX.Direct3D.VertexBuffer(typeof(GroundEffect.TRIANGLE_TOPPING_FORMAT),
-							faceVtxNum, mCore.GroundShader.Device, 0, 0, mCore.PoolMode);
+							faceVtxNum, mCore.GroundShader.Device, Usage.None, VertexFormats.None, mCore.PoolMode);
 						}
 						//斜め方向のタイル
 						mDiaTile[i].TerrainTileMid[h].VBuffer = new Microsoft.DirectX.Direct3D.VertexBuffer(typeof(GroundEffect.TRIANGLE_TOPPING_FORMAT),
-						faceVtxNum, mCore.GroundShader.Device, 0, 0, mCore.PoolMode);
+						faceVtxNum, mCore.GroundShader.Device, Usage.None, VertexFormats.None, mCore.PoolMode);
 					}
 					mDiaTile[i].L0Buffer = new Microsoft.DirectX.Direct3D.VertexBuffer(typeof(GroundEffect.TRIANGLE_TOPPING_FORMAT),
-							mCore.TileCount * mCore.TileCount * 3, mCore.GroundShader.Device, 0, 0, mCore.PoolMode);
+							mCore.TileCount * mCore.TileCount * 3, mCore.GroundShader.Device, Usage.None, VertexFormats.None, mCore.PoolMode);
 				}
 			}else{
 				for(int i=0; i<mDiaTile.Length; i++){
@@ -583,14 +583,14 @@ namespace Planet
 						for(int w=0;w<mCore.TileCount;w++){
 							//通常タイル
 							mDiaTile[i].TerrainTile[w, h].VBuffer = new Microsoft.DirectX.Direct3D.VertexBuffer(typeof(GroundEffect.TRIANGLE_FORMAT),
-							faceVtxNum, mCore.GroundShader.Device, 0, 0, mCore.PoolMode);
+							faceVtxNum, mCore.GroundShader.Device, Usage.None, VertexFormats.None, mCore.PoolMode);
 						}
 						//斜め方向のタイル
 						mDiaTile[i].TerrainTileMid[h].VBuffer = new Microsoft.DirectX.Direct3D.VertexBuffer(typeof(GroundEffect.TRIANGLE_FORMAT),
-						faceVtxNum, mCore.GroundShader.Device, 0, 0, mCore.PoolMode);
+						faceVtxNum, mCore.GroundShader.Device, Usage.None, VertexFormats.None, mCore.PoolMode);
 					}
 					mDiaTile[i].L0Buffer = new Microsoft.DirectX.Direct3D.VertexBuffer(typeof(GroundEffect.TRIANGLE_FORMAT),
-							mCore.TileCount * mCore.TileCount * 3, mCore.GroundShader.Device, 0, 0, mCore.PoolMode);
+							mCore.TileCount * mCore.TileCount * 3, mCore.GroundShader.Device, Usage.None, VertexFormats.None, mCore.PoolMode);
 				}
 			}
 
@@ -714,9 +714,9 @@ namespace Planet
 							int k = 0;
 							for(int h=0; h<=8; h++){
 								for(int w=0; w<=8; w++){
-									vecAreaTopping[mCore.GroundShader.indexTable[k]] = vecFaceTopping[j*8 + w, i*8 + h];
+									vecAreaTopping[mCore.GroundShader.indexTable[k]] = vecFaceTopping[j*clsCore.conTileVerts + w, i*clsCore.conTileVerts + h];
 									k++;
-									clsMap.cellData Cell = mCore.Map[no].ConnectCell(j*8 + w, i*8 + h);
+									clsMap.cellData Cell = mCore.Map[no].ConnectCell(j*clsCore.conTileVerts + w, i*clsCore.conTileVerts + h);
 									//岩高さの最大最小
 									if(w >= h){//LEFT
 										if(mCore.Map[no].GTile[j, i].MaxLD < Cell.grdRockHeight) mCore.Map[no].GTile[j, i].MaxLD = Cell.grdRockHeight;
@@ -728,10 +728,9 @@ namespace Planet
 									}
 								}
 							}
-							mCore.Map[no].GTile[j, i].Center = vecFaceTopping[j*8 + vecNo, i*8 + vecNo].Position;
+							mCore.Map[no].GTile[j, i].Center = vecFaceTopping[j*clsCore.conTileVerts + vecNo, i*clsCore.conTileVerts + vecNo].Position;
 							if(i + 1 == j){
-								int renum = mCore.GroundShader.indexTable[72];
-								vecAreaTopping[renum] = vecMidTopping[i * 8 + 8];
+								vecAreaTopping[mCore.GroundShader.indexTable[72]] = vecMidTopping[i * clsCore.conTileVerts + clsCore.conTileVerts];
 							}
 							lock(LockObject){
 								GraphicsStream gs = mDiaTile[no].TerrainTile[j, i].VBuffer.Lock(0, 0, Microsoft.DirectX.Direct3D.LockFlags.NoSystemLock);
@@ -750,11 +749,11 @@ namespace Planet
 							//TileのMid配列作成
 							if(i == j){
 								for(int w=0; w<=8; w++){
-									vecAreaTopping[mCore.GroundShader.indexTable[w+w*9]] = vecMidTopping[i*8 + w];
+									vecAreaTopping[mCore.GroundShader.indexTable[w+w*9]] = vecMidTopping[i*clsCore.conTileVerts + w];
 								}
 								lock(LockObject){
-									GraphicsStream gmil = mDiaTile[no].TerrainTileMid[i].VBuffer.Lock(0, 0, Microsoft.DirectX.Direct3D.LockFlags.NoSystemLock);
-									gmil.Write(vecAreaTopping);
+									GraphicsStream gsMid = mDiaTile[no].TerrainTileMid[i].VBuffer.Lock(0, 0, Microsoft.DirectX.Direct3D.LockFlags.NoSystemLock);
+									gsMid.Write(vecAreaTopping);
 									mDiaTile[no].TerrainTileMid[i].VBuffer.Unlock();
 								}
 								mDiaTile[no].TerrainTileMid[i].VFrameTopping[0] = vecAreaTopping[mCore.GroundShader.indexTable[0]];
@@ -781,9 +780,9 @@ namespace Planet
 							int k = 0;
 							for(int h=0; h<=8; h++){
 								for(int w=0; w<=8; w++){
-									vecArea[mCore.GroundShader.indexTable[k]] = vecFace[j*8 + w, i*8 + h];
+									vecArea[mCore.GroundShader.indexTable[k]] = vecFace[j*clsCore.conTileVerts + w, i*clsCore.conTileVerts + h];
 									k++;
-									clsMap.cellData Cell = mCore.Map[no].ConnectCell(j*8 + w, i*8 + h);
+									clsMap.cellData Cell = mCore.Map[no].ConnectCell(j*clsCore.conTileVerts + w, i*clsCore.conTileVerts + h);
 									//岩高さの最大最小
 									if(w >= h){//LEFT
 										if(mCore.Map[no].GTile[j, i].MaxLD < Cell.grdRockHeight) mCore.Map[no].GTile[j, i].MaxLD = Cell.grdRockHeight;
@@ -795,10 +794,9 @@ namespace Planet
 									}
 								}
 							}
-							mCore.Map[no].GTile[j, i].Center = vecFace[j*8 + vecNo, i*8 + vecNo].Position;
+							mCore.Map[no].GTile[j, i].Center = vecFace[j*clsCore.conTileVerts + vecNo, i*clsCore.conTileVerts + vecNo].Position;
 							if(i + 1 == j){
-								int renum = mCore.GroundShader.indexTable[72];
-								vecArea[renum] = vecMid[i * 8 + 8];
+								vecArea[mCore.GroundShader.indexTable[72]] = vecMid[i * clsCore.conTileVerts + clsCore.conTileVerts];
 							}
 							lock(LockObject){
 								GraphicsStream gs = mDiaTile[no].TerrainTile[j, i].VBuffer.Lock(0, 0, Microsoft.DirectX.Direct3D.LockFlags.NoSystemLock);
@@ -817,11 +815,11 @@ namespace Planet
 							//TileのMid配列作成
 							if(i == j){
 								for(int w=0; w<=8; w++){
-									vecArea[mCore.GroundShader.indexTable[w+w*9]] = vecMid[i*8 + w];
+									vecArea[mCore.GroundShader.indexTable[w+w*9]] = vecMid[i*clsCore.conTileVerts + w];
 								}
 								lock(LockObject){
-									GraphicsStream gmil = mDiaTile[no].TerrainTileMid[i].VBuffer.Lock(0, 0, Microsoft.DirectX.Direct3D.LockFlags.NoSystemLock);
-									gmil.Write(vecArea);
+									GraphicsStream gsMid = mDiaTile[no].TerrainTileMid[i].VBuffer.Lock(0, 0, Microsoft.DirectX.Direct3D.LockFlags.NoSystemLock);
+									gsMid.Write(vecArea);
 									mDiaTile[no].TerrainTileMid[i].VBuffer.Unlock();
 								}
 								mDiaTile[no].TerrainTileMid[i].VFrame[0] = vecArea[mCore.GroundShader.indexTable[0]];
@@ -908,7 +906,7 @@ namespace Planet
 			Vector3[] vecFrame = new Vector3[6];
 
 			//手前に位置する点を回収
-			float imin = 1000000;
+			float minDist = 1000000;
 
 			//鉛直方向判定
 			for(int No = 0; No<mDiaTile.Length; No++){
@@ -978,8 +976,8 @@ namespace Planet
 						//レイピック
 						bool IntersectOK;
 						IntersectOK = Geometry.IntersectTri(vecFrame[0], vecFrame[1], vecFrame[2], rayPosition, rayDirection, out result);
-						if(IntersectOK == true && imin > result.Dist){
-							imin = result.Dist;
+						if(IntersectOK == true && minDist > result.Dist){
+							minDist = result.Dist;
 							EditLocation.No = No;
 							EditLocation.X = (j + result.V) / mCore.TileCount;
 							EditLocation.Y = (i + (result.U + result.V)) / mCore.TileCount;
@@ -988,8 +986,8 @@ namespace Planet
 
 						//右上
 						IntersectOK = Geometry.IntersectTri(vecFrame[3], vecFrame[4], vecFrame[5], rayPosition, rayDirection, out result);
-						if(IntersectOK == true && imin > result.Dist){
-							imin = result.Dist;
+						if(IntersectOK == true && minDist > result.Dist){
+							minDist = result.Dist;
 							//1 - ( V + U )を計算してテクスチャ座標の中央からの距離
 							float CenterUV = 1 - (result.U + result.V);
 							EditLocation.No = No;
@@ -1248,10 +1246,10 @@ namespace Planet
 								for(int i=0; i<mEditSelect.Count; i++) TargetVec[i] = VectorLerp(TargetVec[i], Vector2.Scale(ScaleVector, EditDepth * Scale), Fade[mEditSelect[i].editPow]);
 								break;
 							case clsCore.EDIT_PAINT.Average:
-								Vector2 TempNormal = new Vector2(0, 0);
-								for(int i=0; i<mEditSelect.Count; i++) TempNormal = Vector2.Add(TempNormal, TargetVec[i]);
-								TempNormal = Vector2.Scale(TempNormal, 1.0f / mEditSelect.Count);
-								for(int i=0; i<mEditSelect.Count; i++) TargetVec[i] = VectorLerp(TargetVec[i], TempNormal, Fade[mEditSelect[i].editPow] * EditDepth);
+								Vector2 AverageVec = new Vector2(0, 0);
+								for(int i=0; i<mEditSelect.Count; i++) AverageVec = Vector2.Add(AverageVec, TargetVec[i]);
+								AverageVec = Vector2.Scale(AverageVec, 1.0f / mEditSelect.Count);
+								for(int i=0; i<mEditSelect.Count; i++) TargetVec[i] = VectorLerp(TargetVec[i], AverageVec, Fade[mEditSelect[i].editPow] * EditDepth);
 								break;
 						}
 						break;
@@ -1324,8 +1322,7 @@ namespace Planet
 						break;
 					case clsCore.EDIT_KIND.SetRock:
 						for(int i=0; i<mEditSelect.Count; i++){
-							clsMap.CELLFLAG flag = mEditSelect[i].Cell.cellFlag;
-							if(flag == clsMap.CELLFLAG.DIG && CellTarget[i] > Scale) CellTarget[i] = Scale;
+							if(mEditSelect[i].Cell.cellFlag == clsMap.CELLFLAG.DIG && CellTarget[i] > Scale) CellTarget[i] = Scale;
 							if(CellTarget[i] < 0) CellTarget[i] = 0;
 							mEditSelect[i].Cell.grdRock = CellTarget[i];
 						}
@@ -1401,8 +1398,7 @@ namespace Planet
 		}
 
 		Vector2 VectorLerp(Vector2 A, Vector2 B, float S){
-			Vector2 Result = new Vector2(A.X * (1 - S) + B.X * S, A.Y * (1 - S) + B.Y * S);
-			return Result;
+			return new Vector2(A.X * (1 - S) + B.X * S, A.Y * (1 - S) + B.Y * S);
 		}
 
 		//オーバーフロー削除
@@ -1467,14 +1463,14 @@ namespace Planet
 
 		//オーバーフロー＆ドレインライン作製
 		private void GenerateFlow(){
-			clsPlanet.EditEffect.POINT_FORMAT CountBuffer = new clsPlanet.EditEffect.POINT_FORMAT();
+			clsPlanet.EditEffect.POINT_FORMAT FlowPoint = new clsPlanet.EditEffect.POINT_FORMAT();
 			Location Location = new Location();
 
 			//オーバーフロー
 			if(mOverflowBuffer != null) mOverflowBuffer.Dispose();
 			if(mCore.CellOverflow.Count != 0){
 				mOverflowBuffer = new Microsoft.DirectX.Direct3D.VertexBuffer(typeof(clsPlanet.EditEffect.POINT_FORMAT),
-							mCore.CellOverflow.Count, mCore.GroundShader.Device, 0, 0, mCore.PoolMode);
+							mCore.CellOverflow.Count, mCore.GroundShader.Device, Usage.None, VertexFormats.None, mCore.PoolMode);
 				clsPlanet.EditEffect.POINT_FORMAT[] formatOverflow = (clsPlanet.EditEffect.POINT_FORMAT[])mOverflowBuffer.Lock(0, Microsoft.DirectX.Direct3D.LockFlags.NoSystemLock);
 				int i = 0;
 				foreach(clsCore.CELL_POINT item in mCore.CellOverflow){
@@ -1482,8 +1478,8 @@ namespace Planet
 					Location.X = (float)item.X / (float)mCore.FaceWidth;
 					Location.Y = (float)item.Y / (float)mCore.FaceWidth;
 					Location.Z = item.Cell.GroundHeight;
-					CountBuffer.Position = mCore.mapLocationToPlanet(Location);
-					formatOverflow[i++] = CountBuffer;
+					FlowPoint.Position = mCore.mapLocationToPlanet(Location);
+					formatOverflow[i++] = FlowPoint;
 				}
 				mOverflowBuffer.Unlock();
 			}
@@ -1492,7 +1488,7 @@ namespace Planet
 			if(mDrainBuffer != null) mDrainBuffer.Dispose();
 			if(mCore.CellDrain.Count != 0){
 				mDrainBuffer = new Microsoft.DirectX.Direct3D.VertexBuffer(typeof(clsPlanet.EditEffect.POINT_FORMAT),
-							mCore.CellDrain.Count, mCore.GroundShader.Device, 0, 0, mCore.PoolMode);
+							mCore.CellDrain.Count, mCore.GroundShader.Device, Usage.None, VertexFormats.None, mCore.PoolMode);
 				clsPlanet.EditEffect.POINT_FORMAT[] formatDrain = (clsPlanet.EditEffect.POINT_FORMAT[])mDrainBuffer.Lock(0, Microsoft.DirectX.Direct3D.LockFlags.NoSystemLock);
 				int i = 0;
 				foreach(clsCore.CELL_POINT item in mCore.CellDrain){
@@ -1500,8 +1496,8 @@ namespace Planet
 					Location.X = (float)item.X / (float)mCore.FaceWidth;
 					Location.Y = (float)item.Y / (float)mCore.FaceWidth;
 					Location.Z = item.Cell.GroundHeight;
-					CountBuffer.Position = mCore.mapLocationToPlanet(Location);
-					formatDrain[i++] = CountBuffer;
+					FlowPoint.Position = mCore.mapLocationToPlanet(Location);
+					formatDrain[i++] = FlowPoint;
 				}
 				mDrainBuffer.Unlock();
 			}
@@ -1694,8 +1690,8 @@ namespace Planet
 
 		//流れ描画ベクトル
 		static Vector2[] StreamWay = new Vector2[]{
-							new Vector2(0, -1), new Vector2(-1, -1) * 0.7071068f, new Vector2(-1, 0), new Vector2(-1, 1) * 0.7071068f,
-							new Vector2(0, 1), new Vector2(1, 1) * 0.7071068f,  new Vector2(1, 0), new Vector2(1, -1) * 0.7071068f};
+							new Vector2(0, -1), new Vector2(-1, -1) * clsCore.conSin45, new Vector2(-1, 0), new Vector2(-1, 1) * clsCore.conSin45,
+							new Vector2(0, 1), new Vector2(1, 1) * clsCore.conSin45,  new Vector2(1, 0), new Vector2(1, -1) * clsCore.conSin45};
 
 		//選択セル
 		private List<SELECT_CELL> mEditSelect = new List<SELECT_CELL>();

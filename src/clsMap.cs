@@ -183,8 +183,8 @@ namespace Planet
         // 隣接６方向(左,左上,上,右,右下,下)と面座標での向き
         private static readonly int[] NX = { -1, -1, 0, 1, 1, 0 };
         private static readonly int[] NY = { 0, -1, -1, 0, 1, 1 };
-        private static readonly Vector2[] NDir = { new Vector2(-1, 0), new Vector2(-0.5f, -0.8660254f), new Vector2(0.5f, -0.8660254f),
-                                                   new Vector2(1, 0), new Vector2(0.5f, 0.8660254f), new Vector2(-0.5f, 0.8660254f) };
+        private static readonly Vector2[] NDir = { new Vector2(-1, 0), new Vector2(-0.5f, -clsCore.conSin60), new Vector2(0.5f, -clsCore.conSin60),
+                                                   new Vector2(1, 0), new Vector2(0.5f, clsCore.conSin60), new Vector2(-0.5f, clsCore.conSin60) };
 
         public clsMap(clsCore core, int no, Matrix mtxLeftDown, Matrix mtxRightUp)
         {
@@ -331,8 +331,8 @@ namespace Planet
         private LEVEL TileLevel(bool water, int w, int h, int shiftNo)
         {
             int F = mCore.FaceWidth;
-            int x = w * 8 + 4;
-            int y = h * 8 + 4;
+            int x = w * clsCore.conTileVerts + 4;
+            int y = h * clsCore.conTileVerts + 4;
             clsMap map = this;
             while (x < 0 || y < 0 || x >= F || y >= F)
             {
@@ -340,7 +340,7 @@ namespace Planet
                 map = map.Step(ref x, ref y, ref shiftNo, out pole);
                 if (map == null) return LEVEL.LEVEL_3;
             }
-            return (water ? map.WTile : map.GTile)[x / 8, y / 8].DetailLevel[shiftNo];
+            return (water ? map.WTile : map.GTile)[x / clsCore.conTileVerts, y / clsCore.conTileVerts].DetailLevel[shiftNo];
         }
 
         /// <summary>タイル半分の中心・内向き法線・半径</summary>

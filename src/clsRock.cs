@@ -194,55 +194,55 @@ namespace Planet
 				VBuffer = new Direct3D.VertexBuffer[totalSize, totalVariety];
 				for (int i = 0; i < totalSize; i++)
 					for (int j = 0; j < totalVariety; j++)
-						VBuffer[i, j] = new Direct3D.VertexBuffer(typeof(ROCK_FORMAT), 42, Device,Direct3D.Usage.None, 0, mPoolMode);
+						VBuffer[i, j] = new Direct3D.VertexBuffer(typeof(ROCK_FORMAT), 42, Device,Direct3D.Usage.None, Direct3D.VertexFormats.None, mPoolMode);
 
 				ROCK_FORMAT[] sv = new ROCK_FORMAT[42];
 				ROCK_FORMAT[] sv1 = new ROCK_FORMAT[42];
 				ROCK_FORMAT[] tsv = new ROCK_FORMAT[42];
 
-				DXGeneric.Matrix[] mtxSun = new DXGeneric.Matrix[20];
+				DXGeneric.Matrix[] mtxFace = new DXGeneric.Matrix[20];
 				DXGeneric.Vector3 v1 = new DXGeneric.Vector3((float)(5), (float)(7.5576132535579284990299983517616), (float)(2.886751345948129));
 				DXGeneric.Vector3 v2 = new DXGeneric.Vector3((float)(0), (float)(7.5576132535579284990299983517616), (float)(-5.7735026918962584));
 				DXGeneric.Vector3 v3 = new DXGeneric.Vector3((float)(-5), (float)(7.5576132535579284990299983517616), (float)(2.886751345948129));
 				double be = 2 / (Math.Sqrt(3) + Math.Sqrt(15));
 				float alp = (float)(Math.Atan(be / Math.Sqrt(-be * be + 1)) * 2);
-				mtxSun[5] = DXGeneric.Matrix.Identity;
+				mtxFace[5] = DXGeneric.Matrix.Identity;
 				DXGeneric.Matrix m1 = DXGeneric.Matrix.RotationAxis(v1 - v2, -alp);
 				DXGeneric.Matrix m2 = DXGeneric.Matrix.RotationY((float)Math.PI);
-				mtxSun[2] = m2 * m1;
+				mtxFace[2] = m2 * m1;
 				m1 = DXGeneric.Matrix.RotationAxis(v2 - v3, -alp);
 				m2 = DXGeneric.Matrix.RotationY((float)Math.PI);
-				mtxSun[6] = m2 * m1;
+				mtxFace[6] = m2 * m1;
 				m1 = DXGeneric.Matrix.RotationAxis(v3 - v1, -alp);
 				m2 = DXGeneric.Matrix.RotationY((float)Math.PI);
-				mtxSun[4] = m2 * m1;
-				mtxSun[1] = mtxSun[6] * mtxSun[2];
-				mtxSun[3] = mtxSun[4] * mtxSun[2];
-				mtxSun[9] = mtxSun[2] * mtxSun[6];
-				mtxSun[7] = mtxSun[4] * mtxSun[6];
-				mtxSun[0] = mtxSun[4] * mtxSun[1];
-				mtxSun[8] = mtxSun[4] * mtxSun[9];
+				mtxFace[4] = m2 * m1;
+				mtxFace[1] = mtxFace[6] * mtxFace[2];
+				mtxFace[3] = mtxFace[4] * mtxFace[2];
+				mtxFace[9] = mtxFace[2] * mtxFace[6];
+				mtxFace[7] = mtxFace[4] * mtxFace[6];
+				mtxFace[0] = mtxFace[4] * mtxFace[1];
+				mtxFace[8] = mtxFace[4] * mtxFace[9];
 				m2 = DXGeneric.Matrix.RotationX((float)Math.PI);
-				mtxSun[14] = mtxSun[5] * m2;
-				mtxSun[17] = mtxSun[2] * m2;
-				mtxSun[13] = mtxSun[6] * m2;
-				mtxSun[15] = mtxSun[4] * m2;
-				mtxSun[18] = mtxSun[1] * m2;
-				mtxSun[16] = mtxSun[3] * m2;
-				mtxSun[10] = mtxSun[9] * m2;
-				mtxSun[12] = mtxSun[7] * m2;
-				mtxSun[19] = mtxSun[0] * m2;
-				mtxSun[11] = mtxSun[8] * m2;
+				mtxFace[14] = mtxFace[5] * m2;
+				mtxFace[17] = mtxFace[2] * m2;
+				mtxFace[13] = mtxFace[6] * m2;
+				mtxFace[15] = mtxFace[4] * m2;
+				mtxFace[18] = mtxFace[1] * m2;
+				mtxFace[16] = mtxFace[3] * m2;
+				mtxFace[10] = mtxFace[9] * m2;
+				mtxFace[12] = mtxFace[7] * m2;
+				mtxFace[19] = mtxFace[0] * m2;
+				mtxFace[11] = mtxFace[8] * m2;
 				int cou = 0;
 				for (int i = 0; i < 20; i += 2)
 				{
-					sv[indexTable[cou++]].Position = DXGeneric.Vector3.TransformCoordinate(Lib.sphereMath.Swelling(0, 0), mtxSun[i]);
-					sv[indexTable[cou++]].Position = DXGeneric.Vector3.TransformCoordinate(Lib.sphereMath.Swelling(0.5f, 1), mtxSun[i + 1]);
-					sv[indexTable[cou++]].Position = DXGeneric.Vector3.TransformCoordinate(Lib.sphereMath.Swelling(0, 0.5f), mtxSun[i]);
-					sv[indexTable[cou++]].Position = DXGeneric.Vector3.TransformCoordinate(Lib.sphereMath.Swelling(0.5f, 0.5f), mtxSun[i]);
+					sv[indexTable[cou++]].Position = DXGeneric.Vector3.TransformCoordinate(Lib.sphereMath.Swelling(0, 0), mtxFace[i]);
+					sv[indexTable[cou++]].Position = DXGeneric.Vector3.TransformCoordinate(Lib.sphereMath.Swelling(0.5f, 1), mtxFace[i + 1]);
+					sv[indexTable[cou++]].Position = DXGeneric.Vector3.TransformCoordinate(Lib.sphereMath.Swelling(0, 0.5f), mtxFace[i]);
+					sv[indexTable[cou++]].Position = DXGeneric.Vector3.TransformCoordinate(Lib.sphereMath.Swelling(0.5f, 0.5f), mtxFace[i]);
 				}
-				sv[indexTable[cou++]].Position = DXGeneric.Vector3.TransformCoordinate(Lib.sphereMath.Swelling(0, 1), mtxSun[0]);
-				sv[indexTable[cou++]].Position = DXGeneric.Vector3.TransformCoordinate(Lib.sphereMath.Swelling(0, 1), mtxSun[3]);
+				sv[indexTable[cou++]].Position = DXGeneric.Vector3.TransformCoordinate(Lib.sphereMath.Swelling(0, 1), mtxFace[0]);
+				sv[indexTable[cou++]].Position = DXGeneric.Vector3.TransformCoordinate(Lib.sphereMath.Swelling(0, 1), mtxFace[3]);
 				for (int i = 0; i < 42; i++)
 				{
 					float u1 = (float)Math.Acos(sv[i].Position.Y);
@@ -328,11 +328,11 @@ namespace Planet
 						for (int i = 0; i < 42; i++)
 						{
 							DXGeneric.Vector3 Vect = sv[i].Position;
-							float lat = (float)Math.Atan2(Vect.Z, Vect.X);
-							float lng = (float)(Math.Asin(Vect.Y) * 2 / Math.PI);
+							float longitude = (float)Math.Atan2(Vect.Z, Vect.X);
+							float latitude = (float)(Math.Asin(Vect.Y) * 2 / Math.PI);
 
 							float f = 1 - Vect.Y * Vect.Y;
-							float h = noise.noise2(lat * ampst, lng * ampst) * f;
+							float h = noise.noise2(longitude * ampst, latitude * ampst) * f;
 							tsv[i] = sv1[i];
 							tsv[i].Position = DXGeneric.Vector3.Scale(tsv[i].Position, (1 + h * 0.5f) * totalAran);
 
@@ -395,8 +395,8 @@ namespace Planet
 				Device.VertexDeclaration = RockDeclaration;
 				Effect.SetValue(worldViewProjection, mCore.Clip.ViewMatrix * mCore.Clip.ProjMatrix);
 				mtxScale = DXGeneric.Matrix.Scaling(mCore.OneUnit, mCore.OneUnit, mCore.OneUnit);
-				int EffectBegin = Effect.Begin(0);
-				for (int j = 0; j < EffectBegin; j++)
+				int passes = Effect.Begin(Direct3D.FX.None);
+				for (int j = 0; j < passes; j++)
 				{
 					Effect.BeginPass(j);
 
@@ -456,12 +456,12 @@ namespace Planet
 				else
 				{
 					float pow = Core.NettedRayPow * RayLose;
-					float mnw = 1 - 1 / Core.WaterDepthLose;
-					if (mnw < 0.01) mnw = 0.01F;
-					RayLose -= mnw;
+					float rayTop = 1 - 1 / Core.WaterDepthLose;
+					if (rayTop < 0.01) rayTop = 0.01F;
+					RayLose -= rayTop;
 					if (RayLose > 0)
 					{
-						RayLose /= 1 - mnw;
+						RayLose /= 1 - rayTop;
 						pow *= 1 - RayLose;
 					}
 					Effect.SetValue(NettedRayPow, pow);
@@ -540,15 +540,15 @@ namespace Planet
 		}
 
 		#region 岩石発生器
-		public void GenerateRock(int k, DXGeneric.Vector3[,] Position, DXGeneric.Vector3[,] Normal)
+		public void GenerateRock(int no, DXGeneric.Vector3[,] Position, DXGeneric.Vector3[,] Normal)
 		{
 			clsMap.cellData mcell;
 			int[,] RockKind = new int[mCore.FaceWidth, mCore.FaceWidth];
 			float[,] GroundRock = new float[mCore.FaceWidth, mCore.FaceWidth];
 			float[,] AngleA = new float[mCore.FaceWidth, mCore.FaceWidth];
 			float[,] AngleB = new float[mCore.FaceWidth, mCore.FaceWidth];
-			int[,] Count1 = new int[mCore.TileCount, mCore.TileCount];
-			int[,] Count2 = new int[mCore.TileCount, mCore.TileCount];
+			int[,] CountLD = new int[mCore.TileCount, mCore.TileCount];
+			int[,] CountRU = new int[mCore.TileCount, mCore.TileCount];
 
 			float S0 = 0;
 			float G1 = 0;
@@ -558,15 +558,15 @@ namespace Planet
 			//大きい岩石の元を選択
 			for (int ti = 0; ti < mCore.TileCount; ti++)
 			{
-				int dy = ti * 8;
+				int dy = ti * clsCore.conTileVerts;
 				for (int tj = 0; tj < mCore.TileCount; tj++)
 				{
-					int dx = tj * 8;
-					for (int i = 0; i < 8; i++)
+					int dx = tj * clsCore.conTileVerts;
+					for (int i = 0; i < clsCore.conTileVerts; i++)
 					{
-						for (int j = 0; j < 8; j++)
+						for (int j = 0; j < clsCore.conTileVerts; j++)
 						{
-							mcell = mCore.Map[k].ConnectCell(j + dx, i + dy);
+							mcell = mCore.Map[no].ConnectCell(j + dx, i + dy);
 							if (mcell.grdRock > 0)
 							{
 								GroundRock[j + dx, i + dy] = mcell.grdRock * mCore.GroundHeight - mCore.OneUnit * 0.5F;
@@ -580,19 +580,19 @@ namespace Planet
 			grdRockH1 = mCore.OneUnit * 3 / 2 / mCore.GroundHeight;
 			for (int ti = 0; ti < mCore.TileCount; ti++)
 			{
-				int dy = ti * 8;
+				int dy = ti * clsCore.conTileVerts;
 				for (int tj = 0; tj < mCore.TileCount; tj++)
 				{
-					int dx = tj * 8;
-					for (int i = 0; i < 8; i++)
+					int dx = tj * clsCore.conTileVerts;
+					for (int i = 0; i < clsCore.conTileVerts; i++)
 					{
-						for (int j = 0; j < 8; j++)
+						for (int j = 0; j < clsCore.conTileVerts; j++)
 						{
 							if (RockKind[j + dx, i + dy] == 1 && GroundRock[j + dx, i + dy] > mCore.OneUnit * 0.5F)
 							{
-								int TruthValue = mCore.rnd256(i * 8 + j) % 6;
+								int Direction = mCore.rnd256(i * 8 + j) % 6;
 								bool RockRouteCheck = false;
-								switch (TruthValue)
+								switch (Direction)
 								{
 									case 0://上２マス
 										if (checkRockKind(j + dx, i + dy - 1, RockKind) == 1 && checkRockKind(j + dx - 1, i + dy - 1, RockKind) == 1)
@@ -600,8 +600,8 @@ namespace Planet
 											RockKind[j + dx, i + dy - 1] = 0;
 											RockKind[j + dx - 1, i + dy - 1] = 0;
 
-											G1 = mCore.Map[k].ConnectCell(j + dx, i + dy - 1).GroundRockSet(grdRockH1);
-											G2 = mCore.Map[k].ConnectCell(j + dx - 1, i + dy - 1).GroundRockSet(grdRockH1);
+											G1 = mCore.Map[no].ConnectCell(j + dx, i + dy - 1).GroundRockSet(grdRockH1);
+											G2 = mCore.Map[no].ConnectCell(j + dx - 1, i + dy - 1).GroundRockSet(grdRockH1);
 											RockRouteCheck = true;
 										}
 										break;
@@ -611,8 +611,8 @@ namespace Planet
 											RockKind[j + dx + 1, i + dy] = 0;
 											RockKind[j + dx, i + dy - 1] = 0;
 
-											G1 = mCore.Map[k].ConnectCell(j + dx + 1, i + dy).GroundRockSet(grdRockH1);
-											G2 = mCore.Map[k].ConnectCell(j + dx, i + dy - 1).GroundRockSet(grdRockH1);
+											G1 = mCore.Map[no].ConnectCell(j + dx + 1, i + dy).GroundRockSet(grdRockH1);
+											G2 = mCore.Map[no].ConnectCell(j + dx, i + dy - 1).GroundRockSet(grdRockH1);
 											RockRouteCheck = true;
 										}
 										break;
@@ -622,8 +622,8 @@ namespace Planet
 											RockKind[j + dx + 1, i + dy + 1] = 0;
 											RockKind[j + dx + 1, i + dy] = 0;
 
-											G1 = mCore.Map[k].ConnectCell(j + dx + 1, i + dy + 1).GroundRockSet(grdRockH1);
-											G2 = mCore.Map[k].ConnectCell(j + dx + 1, i + dy).GroundRockSet(grdRockH1);
+											G1 = mCore.Map[no].ConnectCell(j + dx + 1, i + dy + 1).GroundRockSet(grdRockH1);
+											G2 = mCore.Map[no].ConnectCell(j + dx + 1, i + dy).GroundRockSet(grdRockH1);
 											RockRouteCheck = true;
 										}
 										break;
@@ -633,8 +633,8 @@ namespace Planet
 											RockKind[j + dx, i + dy + 1] = 0;
 											RockKind[j + dx + 1, i + dy + 1] = 0;
 
-											G1 = mCore.Map[k].ConnectCell(j + dx, i + dy + 1).GroundRockSet(grdRockH1);
-											G2 = mCore.Map[k].ConnectCell(j + dx + 1, i + dy + 1).GroundRockSet(grdRockH1);
+											G1 = mCore.Map[no].ConnectCell(j + dx, i + dy + 1).GroundRockSet(grdRockH1);
+											G2 = mCore.Map[no].ConnectCell(j + dx + 1, i + dy + 1).GroundRockSet(grdRockH1);
 											RockRouteCheck = true;
 										}
 										break;
@@ -644,8 +644,8 @@ namespace Planet
 											RockKind[j + dx - 1, i + dy] = 0;
 											RockKind[j + dx, i + dy + 1] = 0;
 
-											G1 = mCore.Map[k].ConnectCell(j + dx - 1, i + dy).GroundRockSet(grdRockH1);
-											G2 = mCore.Map[k].ConnectCell(j + dx, i + dy + 1).GroundRockSet(grdRockH1);
+											G1 = mCore.Map[no].ConnectCell(j + dx - 1, i + dy).GroundRockSet(grdRockH1);
+											G2 = mCore.Map[no].ConnectCell(j + dx, i + dy + 1).GroundRockSet(grdRockH1);
 											RockRouteCheck = true;
 										}
 										break;
@@ -655,27 +655,27 @@ namespace Planet
 											RockKind[j + dx - 1, i + dy - 1] = 0;
 											RockKind[j + dx - 1, i + dy] = 0;
 
-											G1 = mCore.Map[k].ConnectCell(j + dx - 1, i + dy - 1).GroundRockSet(grdRockH1);
-											G2 = mCore.Map[k].ConnectCell(j + dx - 1, i + dy).GroundRockSet(grdRockH1);
+											G1 = mCore.Map[no].ConnectCell(j + dx - 1, i + dy - 1).GroundRockSet(grdRockH1);
+											G2 = mCore.Map[no].ConnectCell(j + dx - 1, i + dy).GroundRockSet(grdRockH1);
 											RockRouteCheck = true;
 										}
 										break;
 								}
 								if (RockRouteCheck == true)
 								{
-									S0 = mCore.Map[k].ConnectCell(j + dx, i + dy).GroundRockSet(grdRockH1);
+									S0 = mCore.Map[no].ConnectCell(j + dx, i + dy).GroundRockSet(grdRockH1);
 									AngleA[j + dx, i + dy] = (float)Math.Atan((G1 - S0) / mCore.OneUnit);
 									AngleB[j + dx, i + dy] = (float)Math.Atan((G2 - S0) / mCore.OneUnit);
-									if (j + dx > i + dy) TruthValue = (TruthValue + 3) % 6;
+									if (j + dx > i + dy) Direction = (Direction + 3) % 6;
 									if (i >= j)
 									{
-										RockKind[j + dx, i + dy] = TruthValue + 8;
-										Count1[tj, ti]++;
+										RockKind[j + dx, i + dy] = Direction + 8;
+										CountLD[tj, ti]++;
 									}
 									else
 									{
-										RockKind[j + dx, i + dy] = TruthValue + 8;
-										Count2[tj, ti]++;
+										RockKind[j + dx, i + dy] = Direction + 8;
+										CountRU[tj, ti]++;
 									}
 								}
 							}
@@ -687,25 +687,25 @@ namespace Planet
 			grdRockH1 = mCore.OneUnit / mCore.GroundHeight;
 			for (int ti = 0; ti < mCore.TileCount; ti++)
 			{
-				int dy = ti * 8;
+				int dy = ti * clsCore.conTileVerts;
 				for (int tj = 0; tj < mCore.TileCount; tj++)
 				{
-					int dx = tj * 8;
-					for (int i = 0; i < 8; i++)
+					int dx = tj * clsCore.conTileVerts;
+					for (int i = 0; i < clsCore.conTileVerts; i++)
 					{
-						for (int j = 0; j < 8; j++)
+						for (int j = 0; j < clsCore.conTileVerts; j++)
 						{
 							if (RockKind[j + dx, i + dy] == 1 && GroundRock[j + dx, i + dy] > 0)
 							{
-								int TruthValue = mCore.rnd256(i * 8 + j) % 6;
+								int Direction = mCore.rnd256(i * 8 + j) % 6;
 								bool RockRouteCheck = false;
-								switch (TruthValue)
+								switch (Direction)
 								{
 									case 0://上
 										if (checkRockKind(j + dx + 1, i + dy, RockKind) == 1)
 										{
 											RockKind[j + dx + 1, i + dy] = 0;
-											G1 = mCore.Map[k].ConnectCell(j + dx + 1, i + dy).GroundRockSet(grdRockH1);
+											G1 = mCore.Map[no].ConnectCell(j + dx + 1, i + dy).GroundRockSet(grdRockH1);
 											RockRouteCheck = true;
 										}
 										break;
@@ -713,7 +713,7 @@ namespace Planet
 										if (checkRockKind(j + dx + 1, i + dy + 1, RockKind) == 1)
 										{
 											RockKind[j + dx + 1, i + dy + 1] = 0;
-											G1 = mCore.Map[k].ConnectCell(j + dx + 1, i + dy + 1).GroundRockSet(grdRockH1);
+											G1 = mCore.Map[no].ConnectCell(j + dx + 1, i + dy + 1).GroundRockSet(grdRockH1);
 											RockRouteCheck = true;
 										}
 										break;
@@ -721,7 +721,7 @@ namespace Planet
 										if (checkRockKind(j + dx, i + dy + 1, RockKind) == 1)
 										{
 											RockKind[j + dx, i + dy + 1] = 0;
-											G1 = mCore.Map[k].ConnectCell(j + dx, i + dy + 1).GroundRockSet(grdRockH1);
+											G1 = mCore.Map[no].ConnectCell(j + dx, i + dy + 1).GroundRockSet(grdRockH1);
 											RockRouteCheck = true;
 										}
 										break;
@@ -729,7 +729,7 @@ namespace Planet
 										if (checkRockKind(j + dx - 1, i + dy, RockKind) == 1)
 										{
 											RockKind[j + dx - 1, i + dy] = 0;
-											G1 = mCore.Map[k].ConnectCell(j + dx - 1, i + dy).GroundRockSet(grdRockH1);
+											G1 = mCore.Map[no].ConnectCell(j + dx - 1, i + dy).GroundRockSet(grdRockH1);
 											RockRouteCheck = true;
 										}
 										break;
@@ -737,7 +737,7 @@ namespace Planet
 										if (checkRockKind(j + dx - 1, i + dy - 1, RockKind) == 1)
 										{
 											RockKind[j + dx - 1, i + dy - 1] = 0;
-											G1 = mCore.Map[k].ConnectCell(j + dx - 1, i + dy - 1).GroundRockSet(grdRockH1);
+											G1 = mCore.Map[no].ConnectCell(j + dx - 1, i + dy - 1).GroundRockSet(grdRockH1);
 											RockRouteCheck = true;
 										}
 										break;
@@ -745,25 +745,25 @@ namespace Planet
 										if (checkRockKind(j + dx, i + dy - 1, RockKind) == 1)
 										{
 											RockKind[j + dx, i + dy - 1] = 0;
-											G1 = mCore.Map[k].ConnectCell(j + dx, i + dy - 1).GroundRockSet(grdRockH1);
+											G1 = mCore.Map[no].ConnectCell(j + dx, i + dy - 1).GroundRockSet(grdRockH1);
 											RockRouteCheck = true;
 										}
 										break;
 								}
 								if (RockRouteCheck == true)
 								{
-									S0 = mCore.Map[k].ConnectCell(j + dx, i + dy).GroundRockSet(grdRockH1);
+									S0 = mCore.Map[no].ConnectCell(j + dx, i + dy).GroundRockSet(grdRockH1);
 									AngleA[j + dx, i + dy] = (float)Math.Atan((G1 - S0) / mCore.OneUnit);
-									if (j + dx > i + dy) TruthValue = (TruthValue + 3) % 6;
+									if (j + dx > i + dy) Direction = (Direction + 3) % 6;
 									if (i >= j)
 									{
-										RockKind[j + dx, i + dy] = TruthValue + 2;
-										Count1[tj, ti]++;
+										RockKind[j + dx, i + dy] = Direction + 2;
+										CountLD[tj, ti]++;
 									}
 									else
 									{
-										RockKind[j + dx, i + dy] = TruthValue + 2;
-										Count2[tj, ti]++;
+										RockKind[j + dx, i + dy] = Direction + 2;
+										CountRU[tj, ti]++;
 									}
 								}
 							}
@@ -774,19 +774,19 @@ namespace Planet
 			//極小菱形体擬　―　たまに大きな細岩石を作る
 			for (int ti = 0; ti < mCore.TileCount; ti++)
 			{
-				int dy = ti * 8;
+				int dy = ti * clsCore.conTileVerts;
 				for (int tj = 0; tj < mCore.TileCount; tj++)
 				{
-					int dx = tj * 8;
-					for (int i = 0; i < 8; i++)
+					int dx = tj * clsCore.conTileVerts;
+					for (int i = 0; i < clsCore.conTileVerts; i++)
 					{
-						for (int j = 0; j < 8; j++)
+						for (int j = 0; j < clsCore.conTileVerts; j++)
 						{
 							if (RockKind[j + dx, i + dy] == 1)
 							{
-								mCore.Map[k].ConnectCell(j + dx, i + dy).GroundRockSet(grdRockH1);
-								if (i >= j) Count1[tj, ti]++;
-								else Count2[tj, ti]++;
+								mCore.Map[no].ConnectCell(j + dx, i + dy).GroundRockSet(grdRockH1);
+								if (i >= j) CountLD[tj, ti]++;
+								else CountRU[tj, ti]++;
 							}
 						}
 					}
@@ -797,26 +797,26 @@ namespace Planet
 
 			for (int ti = 0; ti < mCore.TileCount; ti++)
 			{
-				int dy = ti * 8;
+				int dy = ti * clsCore.conTileVerts;
 				for (int tj = 0; tj < mCore.TileCount; tj++)
 				{
-					mDiaTile[k].RockTile[tj, ti].RockLD = new ROCK_BUFFER[Count1[tj, ti]];
-					mDiaTile[k].RockTile[tj, ti].RockRU = new ROCK_BUFFER[Count2[tj, ti]];
-					if (Count1[tj, ti] != 0 || Count2[tj, ti] != 0)
+					mDiaTile[no].RockTile[tj, ti].RockLD = new ROCK_BUFFER[CountLD[tj, ti]];
+					mDiaTile[no].RockTile[tj, ti].RockRU = new ROCK_BUFFER[CountRU[tj, ti]];
+					if (CountLD[tj, ti] != 0 || CountRU[tj, ti] != 0)
 					{
-						int dx = tj * 8;
-						int cou1 = 0;
-						int cou2 = 0;
-						for (int i = 0; i < 8; i++)
+						int dx = tj * clsCore.conTileVerts;
+						int couLD = 0;
+						int couRU = 0;
+						for (int i = 0; i < clsCore.conTileVerts; i++)
 						{
-							for (int j = 0; j < 8; j++)
+							for (int j = 0; j < clsCore.conTileVerts; j++)
 							{
-								mcell = mCore.Map[k].ConnectCell(j + dx, i + dy);
+								mcell = mCore.Map[no].ConnectCell(j + dx, i + dy);
 								if (RockKind[j + dx, i + dy] != 0)
 								{
-									DXGeneric.Matrix RockMatrix1 = DXGeneric.Matrix.Identity;
-									DXGeneric.Matrix RockMatrix2 = DXGeneric.Matrix.Identity;
-									DXGeneric.Vector3 vv = new DXGeneric.Vector3(0, 0, 0);
+									DXGeneric.Matrix mtxTile = DXGeneric.Matrix.Identity;
+									DXGeneric.Matrix mtxSwelling = DXGeneric.Matrix.Identity;
+									DXGeneric.Vector3 RockPosition = new DXGeneric.Vector3(0, 0, 0);
 									float ScaleRock;
 									if (RockKind[j + dx, i + dy] == 1)
 									{
@@ -830,33 +830,33 @@ namespace Planet
 									{
 										if (j + dx > i + dy)
 										{
-											RockMatrix1 = mCore.Map[k].mtxTile(false);
-											RockMatrix2 = mCore.matSwelling[mCore.FaceWidth - (j + dx), mCore.FaceWidth - (i + dy)];
-											vv = (Position[j + dx, i + dy] + mCore.getSwelling(mCore.FaceWidth - (j + dx), mCore.FaceWidth - (i + dy)) * grdRockH1);
+											mtxTile = mCore.Map[no].mtxTile(false);
+											mtxSwelling = mCore.matSwelling[mCore.FaceWidth - (j + dx), mCore.FaceWidth - (i + dy)];
+											RockPosition = (Position[j + dx, i + dy] + mCore.getSwelling(mCore.FaceWidth - (j + dx), mCore.FaceWidth - (i + dy)) * grdRockH1);
 										}
 										else
 										{
-											RockMatrix1 = mCore.Map[k].mtxTile(true);
-											RockMatrix2 = mCore.matSwelling[j + dx, i + dy];
-											vv = (Position[j + dx, i + dy] + mCore.getSwelling(j + dx, i + dy) * grdRockH1);
+											mtxTile = mCore.Map[no].mtxTile(true);
+											mtxSwelling = mCore.matSwelling[j + dx, i + dy];
+											RockPosition = (Position[j + dx, i + dy] + mCore.getSwelling(j + dx, i + dy) * grdRockH1);
 										}
 									}
 									else//平面体
 									{
-										if (j + dx > i + dy) RockMatrix1 = mCore.Map[k].mtxTile(false);
-										else RockMatrix1 = mCore.Map[k].mtxTile(true);
-										vv = Position[j + dx, i + dy];
-										vv.Y += grdRockH1;
+										if (j + dx > i + dy) mtxTile = mCore.Map[no].mtxTile(false);
+										else mtxTile = mCore.Map[no].mtxTile(true);
+										RockPosition = Position[j + dx, i + dy];
+										RockPosition.Y += grdRockH1;
 									}
 									switch (RockKind[j + dx, i + dy])
 									{
 										case 1:
 											{
-												float TruthValue = mcell.GroundNormal.Y * ScaleRock;
-												mw = DXGeneric.Matrix.RotationYawPitchRoll(mCore.rnd256(i * 8 + j) / 40F, mCore.rnd256(i + j * 8) / 40F, 0) * DXGeneric.Matrix.Scaling(ScaleRock, ScaleRock, ScaleRock) * DXGeneric.Matrix.Translation((mCore.rnd256(i * 8 + j) / 128F - 1) * mCore.OneUnit * TruthValue,0, (mCore.rnd256(i + j * 8) / 128F - 1) * mCore.OneUnit * TruthValue);
+												float OffsetScale = mcell.GroundNormal.Y * ScaleRock;
+												mw = DXGeneric.Matrix.RotationYawPitchRoll(mCore.rnd256(i * 8 + j) / 40F, mCore.rnd256(i + j * 8) / 40F, 0) * DXGeneric.Matrix.Scaling(ScaleRock, ScaleRock, ScaleRock) * DXGeneric.Matrix.Translation((mCore.rnd256(i * 8 + j) / 128F - 1) * mCore.OneUnit * OffsetScale,0, (mCore.rnd256(i + j * 8) / 128F - 1) * mCore.OneUnit * OffsetScale);
 
-												if (i >= j) mDiaTile[k].RockTile[tj, ti].RockLD[cou1].Size = 0;
-												else mDiaTile[k].RockTile[tj, ti].RockRU[cou2].Size = 0;
+												if (i >= j) mDiaTile[no].RockTile[tj, ti].RockLD[couLD].Size = 0;
+												else mDiaTile[no].RockTile[tj, ti].RockRU[couRU].Size = 0;
 											}
 											break;
 										case 2:
@@ -866,8 +866,8 @@ namespace Planet
 										case 6:
 										case 7:
 											mw = DXGeneric.Matrix.RotationX(mCore.rnd256(i * 8 + j) / 40F) * DXGeneric.Matrix.RotationZ(AngleA[j + dx, i + dy]) * DXGeneric.Matrix.RotationY((RockKind[j + dx, i + dy] - 2) * (float)Math.PI / 3);
-											if (i >= j) mDiaTile[k].RockTile[tj, ti].RockLD[cou1].Size = 1;
-											else mDiaTile[k].RockTile[tj, ti].RockRU[cou2].Size = 1;
+											if (i >= j) mDiaTile[no].RockTile[tj, ti].RockLD[couLD].Size = 1;
+											else mDiaTile[no].RockTile[tj, ti].RockRU[couRU].Size = 1;
 											break;
 										case 8:
 										case 9:
@@ -876,27 +876,27 @@ namespace Planet
 										case 12:
 										case 13:
 											mw = DXGeneric.Matrix.RotationAxis(new DXGeneric.Vector3(-0.5F, 0, (float)Math.Sqrt(3) / 2), AngleA[j + dx, i + dy]) * DXGeneric.Matrix.RotationAxis(new DXGeneric.Vector3(0.5F, 0, (float)Math.Sqrt(3) / 2), -AngleB[j + dx, i + dy]) * DXGeneric.Matrix.RotationY((RockKind[j + dx, i + dy] - 8) * (float)Math.PI / 3);
-											if (i >= j) mDiaTile[k].RockTile[tj, ti].RockLD[cou1].Size = 2;
-											else mDiaTile[k].RockTile[tj, ti].RockRU[cou2].Size = 2;
+											if (i >= j) mDiaTile[no].RockTile[tj, ti].RockLD[couLD].Size = 2;
+											else mDiaTile[no].RockTile[tj, ti].RockRU[couRU].Size = 2;
 											break;
 									}
 									if (i >= j)
 									{
-										mDiaTile[k].RockTile[tj, ti].RockLD[cou1].World = mw * (RockMatrix2) * DXGeneric.Matrix.Translation(vv) * (RockMatrix1);
-										mDiaTile[k].RockTile[tj, ti].RockLD[cou1].Color = mcell.StoneColor;
-										mDiaTile[k].RockTile[tj, ti].RockLD[cou1].DepthLose = mCore.DepthLoseColor(mcell.WaterHeight - mcell.GroundRockHeight);
-										mDiaTile[k].RockTile[tj, ti].RockLD[cou1].Normal = DXGeneric.Vector3.TransformNormal(Normal[j + dx, i + dy], RockMatrix1);
-										mDiaTile[k].RockTile[tj, ti].RockLD[cou1].Variety = mCore.rnd256(i * 8 + j) % RockEffect.totalVariety;
-										cou1++;
+										mDiaTile[no].RockTile[tj, ti].RockLD[couLD].World = mw * (mtxSwelling) * DXGeneric.Matrix.Translation(RockPosition) * (mtxTile);
+										mDiaTile[no].RockTile[tj, ti].RockLD[couLD].Color = mcell.StoneColor;
+										mDiaTile[no].RockTile[tj, ti].RockLD[couLD].DepthLose = mCore.DepthLoseColor(mcell.WaterHeight - mcell.GroundRockHeight);
+										mDiaTile[no].RockTile[tj, ti].RockLD[couLD].Normal = DXGeneric.Vector3.TransformNormal(Normal[j + dx, i + dy], mtxTile);
+										mDiaTile[no].RockTile[tj, ti].RockLD[couLD].Variety = mCore.rnd256(i * 8 + j) % RockEffect.totalVariety;
+										couLD++;
 									}
 									else
 									{
-										mDiaTile[k].RockTile[tj, ti].RockRU[cou2].World = mw * (RockMatrix2) * DXGeneric.Matrix.Translation(vv) * (RockMatrix1);
-										mDiaTile[k].RockTile[tj, ti].RockRU[cou2].Color = mcell.StoneColor;
-										mDiaTile[k].RockTile[tj, ti].RockRU[cou2].DepthLose = mCore.DepthLoseColor(mcell.WaterHeight - mcell.GroundRockHeight);
-										mDiaTile[k].RockTile[tj, ti].RockRU[cou2].Normal = DXGeneric.Vector3.TransformNormal(Normal[j + dx, i + dy], RockMatrix1);
-										mDiaTile[k].RockTile[tj, ti].RockRU[cou2].Variety = mCore.rnd256(i * 8 + j) % RockEffect.totalVariety;
-										cou2++;
+										mDiaTile[no].RockTile[tj, ti].RockRU[couRU].World = mw * (mtxSwelling) * DXGeneric.Matrix.Translation(RockPosition) * (mtxTile);
+										mDiaTile[no].RockTile[tj, ti].RockRU[couRU].Color = mcell.StoneColor;
+										mDiaTile[no].RockTile[tj, ti].RockRU[couRU].DepthLose = mCore.DepthLoseColor(mcell.WaterHeight - mcell.GroundRockHeight);
+										mDiaTile[no].RockTile[tj, ti].RockRU[couRU].Normal = DXGeneric.Vector3.TransformNormal(Normal[j + dx, i + dy], mtxTile);
+										mDiaTile[no].RockTile[tj, ti].RockRU[couRU].Variety = mCore.rnd256(i * 8 + j) % RockEffect.totalVariety;
+										couRU++;
 									}
 								}
 							}

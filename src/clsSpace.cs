@@ -139,7 +139,7 @@ namespace Planet
             private VertexBuffer[] mSpaceMesh = new VertexBuffer[6];
             private Texture[] mSpaceTexture = new Texture[6];
             private VertexBuffer MoonMesh;
-            private Texture[] mMoonTexture = new Texture[49];
+            private Texture[] mMoonTexture = new Texture[mconMoonNum];
             private int mnumConstellation;
             private VertexBuffer mConstellationBuffer;
             private int mnumStar;
@@ -187,7 +187,7 @@ namespace Planet
                 Space[2].V = 0.0F;
                 Space[3].U = 0.0F;
                 Space[3].V = 1.0F;
-                this.mSpaceMesh[0] = new VertexBuffer(typeof(CUSTOM_SPACE), 4, this.Device, Usage.None, ((VertexFormats)0), this.mPoolMode);
+                this.mSpaceMesh[0] = new VertexBuffer(typeof(CUSTOM_SPACE), 4, this.Device, Usage.None, VertexFormats.None, this.mPoolMode);
                 GraphicsStream GraphicsStream = this.mSpaceMesh[0].Lock(0, 0, LockFlags.NoSystemLock);
                 Space[0].Position = new Vector3(10.0F, 10.0F, 10.0F);
                 Space[1].Position = new Vector3(10.0F, -10.0F, 10.0F);
@@ -195,7 +195,7 @@ namespace Planet
                 Space[3].Position = new Vector3(10.0F, -10.0F, -10.0F);
                 GraphicsStream.Write(Space);
                 this.mSpaceMesh[0].Unlock();
-                this.mSpaceMesh[1] = new VertexBuffer(typeof(CUSTOM_SPACE), 4, this.Device, Usage.None, ((VertexFormats)0), this.mPoolMode);
+                this.mSpaceMesh[1] = new VertexBuffer(typeof(CUSTOM_SPACE), 4, this.Device, Usage.None, VertexFormats.None, this.mPoolMode);
                 GraphicsStream = this.mSpaceMesh[1].Lock(0, 0, LockFlags.NoSystemLock);
                 Space[0].Position = new Vector3(10.0F, 10.0F, -10.0F);
                 Space[1].Position = new Vector3(10.0F, -10.0F, -10.0F);
@@ -203,7 +203,7 @@ namespace Planet
                 Space[3].Position = new Vector3(-10.0F, -10.0F, -10.0F);
                 GraphicsStream.Write(Space);
                 this.mSpaceMesh[1].Unlock();
-                this.mSpaceMesh[2] = new VertexBuffer(typeof(CUSTOM_SPACE), 4, this.Device, Usage.None, ((VertexFormats)0), this.mPoolMode);
+                this.mSpaceMesh[2] = new VertexBuffer(typeof(CUSTOM_SPACE), 4, this.Device, Usage.None, VertexFormats.None, this.mPoolMode);
                 GraphicsStream = this.mSpaceMesh[2].Lock(0, 0, LockFlags.NoSystemLock);
                 Space[0].Position = new Vector3(-10.0F, 10.0F, -10.0F);
                 Space[1].Position = new Vector3(-10.0F, -10.0F, -10.0F);
@@ -211,7 +211,7 @@ namespace Planet
                 Space[3].Position = new Vector3(-10.0F, -10.0F, 10.0F);
                 GraphicsStream.Write(Space);
                 this.mSpaceMesh[2].Unlock();
-                this.mSpaceMesh[3] = new VertexBuffer(typeof(CUSTOM_SPACE), 4, this.Device, Usage.None, ((VertexFormats)0), this.mPoolMode);
+                this.mSpaceMesh[3] = new VertexBuffer(typeof(CUSTOM_SPACE), 4, this.Device, Usage.None, VertexFormats.None, this.mPoolMode);
                 GraphicsStream = this.mSpaceMesh[3].Lock(0, 0, LockFlags.NoSystemLock);
                 Space[0].Position = new Vector3(-10.0F, 10.0F, 10.0F);
                 Space[1].Position = new Vector3(-10.0F, -10.0F, 10.0F);
@@ -219,7 +219,7 @@ namespace Planet
                 Space[3].Position = new Vector3(10.0F, -10.0F, 10.0F);
                 GraphicsStream.Write(Space);
                 this.mSpaceMesh[3].Unlock();
-                this.mSpaceMesh[4] = new VertexBuffer(typeof(CUSTOM_SPACE), 4, this.Device, Usage.None, ((VertexFormats)0), this.mPoolMode);
+                this.mSpaceMesh[4] = new VertexBuffer(typeof(CUSTOM_SPACE), 4, this.Device, Usage.None, VertexFormats.None, this.mPoolMode);
                 GraphicsStream = this.mSpaceMesh[4].Lock(0, 0, LockFlags.NoSystemLock);
                 Space[0].Position = new Vector3(10.0F, 10.0F, 10.0F);
                 Space[1].Position = new Vector3(10.0F, 10.0F, -10.0F);
@@ -227,7 +227,7 @@ namespace Planet
                 Space[3].Position = new Vector3(-10.0F, 10.0F, -10.0F);
                 GraphicsStream.Write(Space);
                 this.mSpaceMesh[4].Unlock();
-                this.mSpaceMesh[5] = new VertexBuffer(typeof(CUSTOM_SPACE), 4, this.Device, Usage.None, ((VertexFormats)0), this.mPoolMode);
+                this.mSpaceMesh[5] = new VertexBuffer(typeof(CUSTOM_SPACE), 4, this.Device, Usage.None, VertexFormats.None, this.mPoolMode);
                 GraphicsStream = this.mSpaceMesh[5].Lock(0, 0, LockFlags.NoSystemLock);
                 Space[0].Position = new Vector3(10.0F, -10.0F, -10.0F);
                 Space[1].Position = new Vector3(10.0F, -10.0F, 10.0F);
@@ -235,7 +235,7 @@ namespace Planet
                 Space[3].Position = new Vector3(-10.0F, -10.0F, 10.0F);
                 GraphicsStream.Write(Space);
                 this.mSpaceMesh[5].Unlock();
-                this.MoonMesh = new VertexBuffer(typeof(CUSTOM_SPACE), 4, this.Device, Usage.None, ((VertexFormats)0), this.mPoolMode);
+                this.MoonMesh = new VertexBuffer(typeof(CUSTOM_SPACE), 4, this.Device, Usage.None, VertexFormats.None, this.mPoolMode);
                 GraphicsStream = this.MoonMesh.Lock(0, 0, LockFlags.NoSystemLock);
                 Space[0].Position = new Vector3(-0.5F, 0.5F, 10f);
                 Space[1].Position = new Vector3(-0.5F, -0.5F, 10f);
@@ -309,19 +309,19 @@ namespace Planet
             {
                 this.Device.RenderState.AlphaBlendEnable = true;
                 this.Effect.SetValue(this.WorldViewProjection, Projection);
-                int i = (int)((1.0D - MoonWax / (Math.PI * 2)) * mconMoonNum);
-                if (i == mconMoonNum)
+                int phase = (int)((1.0D - MoonWax / (Math.PI * 2)) * mconMoonNum);
+                if (phase == mconMoonNum)
                 {
-                    i = mconMoonNum - 1;
+                    phase = mconMoonNum - 1;
                 }
-                this.Effect.SetValue(this.MoonSurface, this.mMoonTexture[i]);
+                this.Effect.SetValue(this.MoonSurface, this.mMoonTexture[phase]);
                 this.Effect.SetValue(this.MoonDiffuse, MoonColor);
                 this.Effect.Technique = this.RenderMoon;
                 this.Device.VertexDeclaration = this.SpaceDeclaration;
                 int passes = this.Effect.Begin(FX.None);
-                for (int i2 = 0; i2 < passes; i2++)
+                for (int i = 0; i < passes; i++)
                 {
-                    this.Effect.BeginPass(i2);
+                    this.Effect.BeginPass(i);
                     this.Device.SetStreamSource(0, this.MoonMesh, 0);
                     this.Device.DrawPrimitives(PrimitiveType.TriangleStrip, 0, 2);
                     this.Effect.EndPass();
@@ -403,11 +403,11 @@ namespace Planet
 
                     this.mnumConstellation = br.ReadInt32();
                     this.mConstellationBuffer = new VertexBuffer(typeof(PointVertex), this.mnumConstellation, this.Device, Usage.None, PointVertex.Format, this.mPoolMode);
-                    PointVertex[] pSort = (PointVertex[])this.mConstellationBuffer.Lock(0, LockFlags.None);
+                    PointVertex[] pConstellation = (PointVertex[])this.mConstellationBuffer.Lock(0, LockFlags.None);
                     for (cnt = 0; cnt < this.mnumConstellation; cnt++)
                     {
                         i = br.ReadInt32();
-                        pSort[cnt].v = pColor[i].v;
+                        pConstellation[cnt].v = pColor[i].v;
                     }
                     this.mConstellationBuffer.Unlock();
 

@@ -64,7 +64,7 @@ namespace Planet
 				Assembly assemb = System.Reflection.Assembly.GetExecutingAssembly();
 
 				//Effectオブジェクト作成
-				this.Effect = Effect.FromStream(Device, assemb.GetManifestResourceStream("Planet.Universe.Water.fx"), null, null, 0, null);
+				this.Effect = Effect.FromStream(Device, assemb.GetManifestResourceStream("Planet.Universe.Water.fx"), null, null, ShaderFlags.None, null);
 
 				//各種ハンドル取得
 				this.Fogend = this.Effect.GetParameter(null, "Fogend");
@@ -173,10 +173,10 @@ namespace Planet
 			//地表を描く
 			public void Render(clsCore mCore, DIAMOND_TILE[] mDiaTile)
 			{
-				int chkNum = mCore.TileCount * mCore.TileCount * 3 * 2 / 2;
-				if (mL0Frame.Length < chkNum)
+				int L0Max = mCore.TileCount * mCore.TileCount * 3 * 2 / 2;
+				if (mL0Frame.Length < L0Max)
 				{
-					mL0Frame = new TRIANGLE_FORMAT[chkNum];
+					mL0Frame = new TRIANGLE_FORMAT[L0Max];
 				}
 
 				//レンダーステートの設定
@@ -249,9 +249,9 @@ namespace Planet
 				Device.VertexDeclaration = WaterDeclaration;
 
 				//指定値でレンダリング開始
-				int num = Effect.Begin(FX.None);
+				int passes = Effect.Begin(FX.None);
 
-				for (int i = 0; i < num; i++)
+				for (int i = 0; i < passes; i++)
 				{
 					//指定番号のパスを開始
 					Effect.BeginPass(i);
@@ -309,10 +309,10 @@ namespace Planet
 							int indexLD = 0;
 							int indexRU = 0;
 
-							int tstLvl = (int)Map.WTile[i, j].DetailLevel[ShiftNo];
+							int tileLevel = (int)Map.WTile[i, j].DetailLevel[ShiftNo];
 
 							//低解像度
-							if (tstLvl == 0)
+							if (tileLevel == 0)
 							{
 								//左下タイル
 								if (Map.WTile[i, j].VisibleLD[ShiftNo] == true)
@@ -363,19 +363,19 @@ namespace Planet
 									//左下タイルが見えるなら
 									if (Map.WTile[i, j].VisibleLD[ShiftNo] == true)
 									{
-										if ((int)Map.WaterTileLevel(i - 1, j, ShiftNo) < (int)tstLvl)
+										if ((int)Map.WaterTileLevel(i - 1, j, ShiftNo) < tileLevel)
 										{
-											if ((int)Map.WaterTileLevel(i, j + 1, ShiftNo) < (int)tstLvl)
+											if ((int)Map.WaterTileLevel(i, j + 1, ShiftNo) < tileLevel)
 												indexLD = 0;
 											else indexLD = 1;
 										}
-										else if ((int)Map.WaterTileLevel(i, j + 1, ShiftNo) < (int)tstLvl)
+										else if ((int)Map.WaterTileLevel(i, j + 1, ShiftNo) < tileLevel)
 											indexLD = 2;
 										else indexLD = 3;
 
 										//タイル番号でレンダリング
-										Device.Indices = mCore.GroundShader.DetailLevel[tstLvl].Tile[indexLD].IBuffer;
-										Device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, mCore.GroundShader.DetailLevel[tstLvl].Tile[indexLD].numVertices, 0, mCore.GroundShader.DetailLevel[tstLvl].Tile[indexLD].TriangleCount);
+										Device.Indices = mCore.GroundShader.DetailLevel[tileLevel].Tile[indexLD].IBuffer;
+										Device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, mCore.GroundShader.DetailLevel[tileLevel].Tile[indexLD].numVertices, 0, mCore.GroundShader.DetailLevel[tileLevel].Tile[indexLD].TriangleCount);
 
 									}
 								}
@@ -386,18 +386,18 @@ namespace Planet
 									//右上タイルが見えるなら
 									if (Map.WTile[i, j].VisibleRU[ShiftNo] == true)
 									{
-										if ((int)Map.WaterTileLevel(i + 1, j, ShiftNo) < (int)tstLvl)
+										if ((int)Map.WaterTileLevel(i + 1, j, ShiftNo) < tileLevel)
 										{
-											if ((int)Map.WaterTileLevel(i, j - 1, ShiftNo) < (int)tstLvl)
+											if ((int)Map.WaterTileLevel(i, j - 1, ShiftNo) < tileLevel)
 												indexRU = 4;
 											else indexRU = 5;
 										}
-										else if ((int)Map.WaterTileLevel(i, j - 1, ShiftNo) < (int)tstLvl)
+										else if ((int)Map.WaterTileLevel(i, j - 1, ShiftNo) < tileLevel)
 											indexRU = 6;
 										else indexRU = 7;
 										//タイル番号でレンダリング
-										Device.Indices = mCore.GroundShader.DetailLevel[tstLvl].Tile[indexRU].IBuffer;
-										Device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, mCore.GroundShader.DetailLevel[tstLvl].Tile[indexRU].numVertices, 0, mCore.GroundShader.DetailLevel[tstLvl].Tile[indexRU].TriangleCount);
+										Device.Indices = mCore.GroundShader.DetailLevel[tileLevel].Tile[indexRU].IBuffer;
+										Device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, mCore.GroundShader.DetailLevel[tileLevel].Tile[indexRU].numVertices, 0, mCore.GroundShader.DetailLevel[tileLevel].Tile[indexRU].TriangleCount);
 									}
 								}
 							}
@@ -576,8 +576,8 @@ namespace Planet
 							Map.WTile[i, j].VisibleLD[ShiftNo] = false;
 						}
 						else{
-							Vector3 tstVec = Vector3.TransformCoordinate(Map.WTile[i, j].CenterLD, mtxTile);
-							Map.WTile[i, j].VisibleLD[ShiftNo] = mCore.Clip.SphereVisibleView(tstVec, Map.WTile[i, j].RadiusLD);
+							Vector3 vecCenter = Vector3.TransformCoordinate(Map.WTile[i, j].CenterLD, mtxTile);
+							Map.WTile[i, j].VisibleLD[ShiftNo] = mCore.Clip.SphereVisibleView(vecCenter, Map.WTile[i, j].RadiusLD);
 						}
 					}
 					if ((j > i && boolLeftDown == true) || (j <= i && boolLeftDown == false))
@@ -589,28 +589,28 @@ namespace Planet
 						}
 						else
 						{
-							Vector3 tstVec = Vector3.TransformCoordinate(Map.WTile[i, j].CenterRU, mtxTile);
-							Map.WTile[i, j].VisibleRU[ShiftNo] = mCore.Clip.SphereVisibleView(tstVec, Map.WTile[i, j].RadiusRU);
+							Vector3 vecCenter = Vector3.TransformCoordinate(Map.WTile[i, j].CenterRU, mtxTile);
+							Map.WTile[i, j].VisibleRU[ShiftNo] = mCore.Clip.SphereVisibleView(vecCenter, Map.WTile[i, j].RadiusRU);
 						}
 					}
 					//LDかRUなら divisionLevelを算出
 					if ((j >= i && boolLeftDown == true) || (j < i && boolLeftDown == false))
 					{
 						//タイルの視点距離を算出
-						Vector3 tstVec = Vector3.TransformCoordinate(Map.WTile[i, j].Center, mtxTile);
+						Vector3 vecCenter = Vector3.TransformCoordinate(Map.WTile[i, j].Center, mtxTile);
 						if (mCore.boolAllLevel == true)
 						{
 							Map.WTile[i, j].DetailLevel[ShiftNo] = clsMap.LEVEL.LEVEL_3;
 						}
-						else if (tstVec.Z > LevelArea1)
+						else if (vecCenter.Z > LevelArea1)
 						{
 							Map.WTile[i, j].DetailLevel[ShiftNo] = clsMap.LEVEL.LEVEL_3;
 						}
-						else if (tstVec.Z > LevelArea2)
+						else if (vecCenter.Z > LevelArea2)
 						{
 							Map.WTile[i, j].DetailLevel[ShiftNo] = clsMap.LEVEL.LEVEL_2;
 						}
-						else if (tstVec.Z > LevelArea3)
+						else if (vecCenter.Z > LevelArea3)
 						{
 							Map.WTile[i, j].DetailLevel[ShiftNo] = clsMap.LEVEL.LEVEL_1;
 						}
@@ -686,7 +686,7 @@ namespace Planet
 			Vector3[] vbNormal = new Vector3[mCore.FaceWidth + 1];
 			Vector3[] vNormal = new Vector3[mCore.FaceWidth + 1];
 			Vector3[] vTangent = new Vector3[mCore.FaceWidth + 1];
-			Vector3[] PoleVecBH = new Vector3[10];
+			Vector3[] PoleVecB = new Vector3[10];
 			Vector3[] PoleVecN = new Vector3[10];
 			Vector3[] PoleVecT = new Vector3[10];
 			Vector3[] vbNormalW = new Vector3[mCore.FaceWidth + 1];
@@ -694,7 +694,7 @@ namespace Planet
 			Vector3[] vTangentW = new Vector3[mCore.FaceWidth + 1];
 
 			//水エッジを描ける
-			for (int i = 0; i < (int)mCore.Map.Length; i++)
+			for (int i = 0; i < mCore.Map.Length; i++)
 			{
 				mCore.Map[i].WaterEdge();
 			}
@@ -859,7 +859,7 @@ namespace Planet
 							vNormal[mCore.FaceWidth - j] = TerrainVerts[j, iy].TBNNormal;
 							vTangent[mCore.FaceWidth - j] = TerrainVerts[j, iy].TBNTangent;
 						}
-						PoleVecBH[i] = TerrainVerts[0, mCore.FaceWidth].TBNBiNormal;
+						PoleVecB[i] = TerrainVerts[0, mCore.FaceWidth].TBNBiNormal;
 						PoleVecN[i] = TerrainVerts[0, mCore.FaceWidth].TBNNormal;
 						PoleVecT[i] = TerrainVerts[0, mCore.FaceWidth].TBNTangent;
 					}
@@ -893,18 +893,18 @@ namespace Planet
 							vNormalW[mCore.FaceWidth - j] = TerrainVerts[iy, j].TBNNormal;
 							vTangentW[mCore.FaceWidth - j] = TerrainVerts[iy, j].TBNTangent;
 						}
-						TerrainVerts[mCore.FaceWidth, mCore.FaceWidth].TBNBiNormal = PoleVecBH[i + 1];
+						TerrainVerts[mCore.FaceWidth, mCore.FaceWidth].TBNBiNormal = PoleVecB[i + 1];
 						TerrainVerts[mCore.FaceWidth, mCore.FaceWidth].TBNNormal = PoleVecN[i + 1];
 						TerrainVerts[mCore.FaceWidth, mCore.FaceWidth].TBNTangent = PoleVecT[i + 1];
 						if (i == 0)
 						{
-							TerrainVerts[0, 0].TBNBiNormal = PoleVecBH[9];
+							TerrainVerts[0, 0].TBNBiNormal = PoleVecB[9];
 							TerrainVerts[0, 0].TBNNormal = PoleVecN[9];
 							TerrainVerts[0, 0].TBNTangent = PoleVecT[9];
 						}
 						else
 						{
-							TerrainVerts[0, 0].TBNBiNormal = PoleVecBH[i - 1];
+							TerrainVerts[0, 0].TBNBiNormal = PoleVecB[i - 1];
 							TerrainVerts[0, 0].TBNNormal = PoleVecN[i - 1];
 							TerrainVerts[0, 0].TBNTangent = PoleVecT[i - 1];
 						}
@@ -927,10 +927,10 @@ namespace Planet
 
 				for (int j = 0; j < mCore.TileCount; j++)
 				{
-					int tPosZ = j * 8;
+					int tPosZ = j * clsCore.conTileVerts;
 					for (int k = 0; k < mCore.TileCount; k++)
 					{
-						int tPosX = k * 8;
+						int tPosX = k * clsCore.conTileVerts;
 						int idxIndex = 0;
 						int leftDown = 0;
 						int rightUp = 0;
@@ -1001,32 +1001,32 @@ namespace Planet
 			if (mCore.WPFDx.boolExMode == false)
 			{
 				//水流ラインバッファの生成
-				for (int z = 0; z < mDiaTile.Length; z++)
+				for (int no = 0; no < mDiaTile.Length; no++)
 				{
 					for (int bufZ = 0; bufZ < mCore.TileCount; bufZ++)
 					{
-						int tPosZ = bufZ * 8;
+						int tPosZ = bufZ * clsCore.conTileVerts;
 						for (int bufX = 0; bufX < mCore.TileCount; bufX++)
 						{
-							int tPosX = bufX * 8;
+							int tPosX = bufX * clsCore.conTileVerts;
 							lock (LockObject)
 							{
-								GraphicsStream pLine = mDiaTile[z].TerrainTile[bufX, bufZ].VBStream.Lock(0, 0, LockFlags.NoSystemLock);
-								for (int j = 0; j < 8; j++)
+								GraphicsStream pLine = mDiaTile[no].TerrainTile[bufX, bufZ].VBStream.Lock(0, 0, LockFlags.NoSystemLock);
+								for (int j = 0; j < clsCore.conTileVerts; j++)
 								{
 									for (int k = 0; k <= j; k++)
 									{
-										StreamLine(z, tPosX + k, tPosZ + j, pLine);
+										StreamLine(no, tPosX + k, tPosZ + j, pLine);
 									}
 								}
-								for (int j = 0; j < 8; j++)
+								for (int j = 0; j < clsCore.conTileVerts; j++)
 								{
-									for (int k = j + 1; k < 8; k++)
+									for (int k = j + 1; k < clsCore.conTileVerts; k++)
 									{
-										StreamLine(z, tPosX + k, tPosZ + j, pLine);
+										StreamLine(no, tPosX + k, tPosZ + j, pLine);
 									}
 								}
-								mDiaTile[z].TerrainTile[bufX, bufZ].VBStream.Unlock();
+								mDiaTile[no].TerrainTile[bufX, bufZ].VBStream.Unlock();
 							}
 
 						}
@@ -1035,11 +1035,11 @@ namespace Planet
 			}
 		}
 
-		private void StreamLine(int k, int j, int i, GraphicsStream pLine)
+		private void StreamLine(int no, int x, int y, GraphicsStream pLine)
 		{
-			clsPlanet.EditEffect.POINT_FORMAT s, ss;
+			clsPlanet.EditEffect.POINT_FORMAT lineStart, lineEnd;
 
-			clsMap.cellData Cell = mCore.Map[k].ConnectCell(j, i);
+			clsMap.cellData Cell = mCore.Map[no].ConnectCell(x, y);
 
 
 			float mlen = mCore.OneUnit * 50;
@@ -1048,35 +1048,35 @@ namespace Planet
 			if (mCore.boolSphere == true)
 			{
 				Stream = new Vector3(Cell.watStream.X, 0, -Cell.watStream.Y);
-				if (j > i)
+				if (x > y)
 				{
-					s.Position = mCore.getSwelling(mCore.FaceWidth - j, mCore.FaceWidth - i)  * (mCore.PlanetRadius + height);
-					ss.Position = s.Position + Vector3.TransformNormal(new Vector3(-Stream.X * mlen, 0, -Stream.Z * mlen), mCore.matSwelling[mCore.FaceWidth - j, mCore.FaceWidth - i]);
+					lineStart.Position = mCore.getSwelling(mCore.FaceWidth - x, mCore.FaceWidth - y)  * (mCore.PlanetRadius + height);
+					lineEnd.Position = lineStart.Position + Vector3.TransformNormal(new Vector3(-Stream.X * mlen, 0, -Stream.Z * mlen), mCore.matSwelling[mCore.FaceWidth - x, mCore.FaceWidth - y]);
 				}
 				else
 				{
-					s.Position = mCore.getSwelling(j, i) * (mCore.PlanetRadius + height);
-					ss.Position = s.Position + Vector3.TransformNormal(new Vector3(Stream.X * mlen, 0, Stream.Z * mlen), mCore.matSwelling[j, i]);
+					lineStart.Position = mCore.getSwelling(x, y) * (mCore.PlanetRadius + height);
+					lineEnd.Position = lineStart.Position + Vector3.TransformNormal(new Vector3(Stream.X * mlen, 0, Stream.Z * mlen), mCore.matSwelling[x, y]);
 				}
 			}
 			else
 			{
 				Stream = new Vector3(Cell.watStream.X, 0, -Cell.watStream.Y);
-				if (j > i)
+				if (x > y)
 				{
-					s.Position = mCore.getPlane(mCore.FaceWidth - j, mCore.FaceWidth - i);
-					s.Position.Y = height;
-					ss.Position = s.Position + new Vector3(-Stream.X * mlen, 0, -Stream.Z * mlen);
+					lineStart.Position = mCore.getPlane(mCore.FaceWidth - x, mCore.FaceWidth - y);
+					lineStart.Position.Y = height;
+					lineEnd.Position = lineStart.Position + new Vector3(-Stream.X * mlen, 0, -Stream.Z * mlen);
 				}
 				else
 				{
-					s.Position = mCore.getPlane(j, i);
-					s.Position.Y = height;
-					ss.Position = s.Position + new Vector3(Stream.X * mlen, 0, Stream.Z * mlen);
+					lineStart.Position = mCore.getPlane(x, y);
+					lineStart.Position.Y = height;
+					lineEnd.Position = lineStart.Position + new Vector3(Stream.X * mlen, 0, Stream.Z * mlen);
 				}
 			}
-			pLine.Write(s);
-			pLine.Write(ss);
+			pLine.Write(lineStart);
+			pLine.Write(lineEnd);
 		}
 
 
@@ -1309,7 +1309,7 @@ namespace Planet
 		private void SeaFlat()
 		{
 			mCore.TotalWater = 0.0f;
-			for (int i = 0; i < (int)mCore.Map.Length; i++)
+			for (int i = 0; i < mCore.Map.Length; i++)
 			{
 				mCore.Map[i].SeaFlat();
 			}

@@ -85,12 +85,10 @@ namespace Planet {
 		 
 		public DX9.Matrix MatrixWindDirection {
 			get {
-				DX9.Matrix ret;
-				ret = DX9.Matrix.Multiply(
+				return DX9.Matrix.Multiply(
 							DX9.Matrix.RotationZ(
 								(float)Math.Atan2(mDirection.Y, Math.Sqrt(Math.Pow(mDirection.X, 2) + Math.Pow(mDirection.Z, 2)))),
 							DX9.Matrix.RotationY(-(float)Math.Atan2(mDirection.Z, mDirection.X)));
-				return ret;
 			}
 		}
 		// ========================================
@@ -116,13 +114,11 @@ namespace Planet {
 
 		 
 		public DX9.Vector3 WindVector(DX9.Vector3 Point) {
-			DX9.Vector3 ret;
 			if (Enabled) {
 				return WindVectorCalc(Point);
 			}
 			else {
-				ret = new DX9.Vector3(0, 0, 0);
-				return ret;
+				return new DX9.Vector3(0, 0, 0);
 			}
 		}
 
@@ -131,12 +127,12 @@ namespace Planet {
 			DX9.Vector3 wind= new DX9.Vector3(0, 0, 0);
 			 
 			p = DX9.Vector3.TransformCoordinate(Point, mWindMatrixInv);
-			float z = (p.X - mSwingCycle - mWindPoint) / SwingWidth;
-			float y = p.Z / SwingWidth;
-			wind.X = mNoiseX.noise2(z, y) * 2;
-			z = (p.X - mSwingCycle) / SwingWidth;
-			wind.Y = mNoiseY.noise2(z, y) * 2;
-			wind.Z = mNoiseZ.noise2(z, y) * 2;
+			float along = (p.X - mSwingCycle - mWindPoint) / SwingWidth;
+			float across = p.Z / SwingWidth;
+			wind.X = mNoiseX.noise2(along, across) * 2;
+			along = (p.X - mSwingCycle) / SwingWidth;
+			wind.Y = mNoiseY.noise2(along, across) * 2;
+			wind.Z = mNoiseZ.noise2(along, across) * 2;
 			 
 			wind1 = DX9.Vector3.Scale(Direction, Speed);
 			wind = DX9.Vector3.Scale(wind, SwingSpeed);
