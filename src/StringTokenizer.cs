@@ -17,16 +17,16 @@ namespace Planet
                 int index = command.IndexOfAny(delim);
                 if (index == -1) { index = command.Length; }
 
-                string temp;
+                string token;
                 if (index == 0)
                 {
                     // is a delim
                     if (returnTokens)
                     {
-                        temp = Lib.Left(command, 1).Trim();
-                        if (temp != "")
+                        token = Lib.Left(command, 1).Trim();
+                        if (token != "")
                         {
-                            TokenList.Add(temp);
+                            TokenList.Add(token);
                         }
                     }
                     command = command.Substring(1);
@@ -34,10 +34,10 @@ namespace Planet
                 else
                 {
                     // not a delim
-                    temp = Lib.Left(command, index).Trim();
-                    if (temp != "")
+                    token = Lib.Left(command, index).Trim();
+                    if (token != "")
                     {
-                        TokenList.Add(temp);
+                        TokenList.Add(token);
                     }
                     command = command.Substring(index);
                 }

@@ -465,7 +465,7 @@ namespace Planet
         {
             if (boolSphere)
             {
-                OneSide = mPlanetRadius / (float)conRadA;
+                OneSide = mPlanetRadius / conRadA;
             }
             else
             {
@@ -512,16 +512,16 @@ namespace Planet
         internal string owlError {
             get
             {
-                Planet.ALife.clsLife objA = this.ALife.GetLifeIndex(this.ModelIndex, this.LifeIndex);
-                if (objA != null && objA.Brain != null) { return objA.Brain.Error; } else { return ""; }
+                Planet.ALife.clsLife Life = this.ALife.GetLifeIndex(this.ModelIndex, this.LifeIndex);
+                if (Life != null && Life.Brain != null) { return Life.Brain.Error; } else { return ""; }
             }
         }
         internal int owlErrorPosition
         {
             get
             {
-                Planet.ALife.clsLife objA = this.ALife.GetLifeIndex(this.ModelIndex, this.LifeIndex);
-                if (objA != null && objA.Brain != null) { return objA.Brain.Position; } else { return -1; }
+                Planet.ALife.clsLife Life = this.ALife.GetLifeIndex(this.ModelIndex, this.LifeIndex);
+                if (Life != null && Life.Brain != null) { return Life.Brain.Position; } else { return -1; }
             }
         }
 
@@ -1051,7 +1051,7 @@ namespace Planet
             }
             else if (inTileCount % 2 == 1)
             {
-                GroundTextureScale = (int)(inTileCount / 2) * 2 / (float)inTileCount;
+                GroundTextureScale = (inTileCount / 2) * 2 / (float)inTileCount;
             }
 
             PlanetRadius = inPlanetRadius;
@@ -1167,7 +1167,7 @@ namespace Planet
             }
             else if (inTileCount % 2 == 1)
             {
-                GroundTextureScale = (int)(inTileCount / 2) * 2 / (float)inTileCount;
+                GroundTextureScale = (inTileCount / 2) * 2 / (float)inTileCount;
             }
 
             PlanetRadius = inPlanetRadius;
@@ -1176,7 +1176,7 @@ namespace Planet
             mSeaLevel = inSeaLevel;
 
             //平面での地面を作成する時に関する処理
-            NoiseAspect = (float)PlaneSizeZ / (int)PlaneSizeX;
+            NoiseAspect = (float)PlaneSizeZ / PlaneSizeX;
 
 
             // 惑星本体軸設定
@@ -1258,14 +1258,14 @@ namespace Planet
                         fltX = -OneSide * (PlaneSizeX / 2f - PlaneSizeZ / 2f / 2)
                                 + (OneSide * x - OneSide * 0.5f * z);
 
-                        fltZ = OneSide * (PlaneSizeZ / 2f) - OneSide * 0.8660254f * z;
+                        fltZ = OneSide * (PlaneSizeZ / 2f) - OneSide * conSin60 * z;
 
                         mtxTile[No * 2] = Matrix.Translation(fltX, 0, fltZ) * mtxLatitude;
 
                         fltRightX = -OneSide * (PlaneSizeX / 2f - PlaneSizeZ / 2f / 2)
                                 + (OneSide * x - OneSide * 0.5f * z + OneSide * 0.5f);
 
-                        fltRightZ = OneSide * (PlaneSizeZ / 2f) - OneSide * 0.8660254f * (z + 1);
+                        fltRightZ = OneSide * (PlaneSizeZ / 2f) - OneSide * conSin60 * (z + 1);
 
                         mtxTile[No * 2 + 1] = Matrix.RotationY((float)Math.PI) * Matrix.Translation(fltRightX, 0, fltRightZ) * mtxLatitude;
 
@@ -1289,7 +1289,7 @@ namespace Planet
                         float x = (float)j / (float)FaceWidth;
                         float y = (float)i / (float)FaceWidth;
 
-                        mvecPlane[j + 1, i + 1] = Vector3.Scale(new Vector3(-0.5f * y + x, 0, 0.8660254f * -y), OneSide);
+                        mvecPlane[j + 1, i + 1] = Vector3.Scale(new Vector3(-0.5f * y + x, 0, conSin60 * -y), OneSide);
                     }
                 }
             }
@@ -2588,8 +2588,7 @@ namespace Planet
             {
                 // ローカル空間での法線
                 Location mapLoca = this.PlanetToMapPosition(plaPosition);
-                Matrix matPosMatrix = MapPositionMatrix(plaPosition);
-                Matrix matPosMatrixInv = Matrix.Invert(matPosMatrix);
+                Matrix matPosMatrixInv = Matrix.Invert(MapPositionMatrix(plaPosition));
 
                 return Map[mapLoca.No].GetNormal(mapLoca, matPosMatrixInv);
             }
@@ -2784,7 +2783,7 @@ namespace Planet
             {
                 retVector3.X = (-0.5f * mapLoca.Y + mapLoca.X) * OneSide;
                 retVector3.Y = mapLoca.Z;
-                retVector3.Z = 0.8660254f * -mapLoca.Y * OneSide;
+                retVector3.Z = conSin60 * -mapLoca.Y * OneSide;
                 retVector3 = Vector3.TransformCoordinate(retVector3, this.Map[mapLoca.No].mtxTile(true));
             }
             return retVector3;
@@ -2919,7 +2918,7 @@ namespace Planet
         {
             if (boolPlaneLoopZ || boolPlaneLoopX)
             {
-                float fltDepth = -PlaneSizeZ * 0.8660254f * OneSide;
+                float fltDepth = -PlaneSizeZ * conSin60 * OneSide;
                 float fltHorizontal = PlaneSizeX * OneSide;
 
                 float fltDirect = ((int)(PlaneSizeZ * 0.5f / PlaneSizeX)) * PlaneSizeX * OneSide;

@@ -1023,8 +1023,8 @@ namespace Planet
         /// </summary>
         public System.Drawing.Color GetFlowerColor(int index)
         {
-            Vector3 pos = Core.FlowerColor[index];
-            return System.Drawing.Color.FromArgb((int)(pos.X * 255.5f), (int)(pos.Y * 255.5f), (int)(pos.Z * 255.5f));
+            Vector3 vecColor = Core.FlowerColor[index];
+            return System.Drawing.Color.FromArgb((int)(vecColor.X * 255.5f), (int)(vecColor.Y * 255.5f), (int)(vecColor.Z * 255.5f));
         }
         public void SetFlowerColor(int index, System.Drawing.Color value)
         {
@@ -1387,8 +1387,7 @@ namespace Planet
         {
             get
             {
-                ColorValue Ambient = new ColorValue(Core.WaterDepthLoseRatio.X, Core.WaterDepthLoseRatio.Y, Core.WaterDepthLoseRatio.Z);
-                return System.Drawing.Color.FromArgb(Ambient.ToArgb());
+                return System.Drawing.Color.FromArgb(new ColorValue(Core.WaterDepthLoseRatio.X, Core.WaterDepthLoseRatio.Y, Core.WaterDepthLoseRatio.Z).ToArgb());
             }
             set
             {
@@ -2368,8 +2367,8 @@ namespace Planet
                 this.Effect.Technique = this.EditTechnique;
                 this.Device.VertexDeclaration = EditPointDeclaration;
 
-                int t1 = 32 + 4;
-                int t2 = 8 * 8 - t1;
+                int LineCountLD = 32 + 4;
+                int LineCountRU = 8 * 8 - LineCountLD;
                 int Pass = this.Effect.Begin(0);
                 for (int IndexP = 0; IndexP < Pass; IndexP++)
                 {
@@ -2389,15 +2388,15 @@ namespace Planet
                                         this.Effect.SetValue(worldViewProjection, mtxView * mCore.Clip.ViewMatrix * mCore.Clip.ProjMatrix);
                                         this.Effect.CommitChanges();
                                         Device.SetStreamSource(0, mDiaTile[i].TerrainTile[IndexA, IndexZ].VBStream, 0);
-                                        Device.DrawPrimitives(Microsoft.DirectX.Direct3D.PrimitiveType.LineList, 0, t1);
+                                        Device.DrawPrimitives(Microsoft.DirectX.Direct3D.PrimitiveType.LineList, 0, LineCountLD);
                                     }
                                     if (mCore.Map[i].WTile[IndexA, IndexZ].VisibleRU[0] == true)
                                     {
                                         Microsoft.DirectX.Matrix mtxView = mCore.Map[i].mtxTile(false);
                                         this.Effect.SetValue(worldViewProjection, mtxView * mCore.Clip.ViewMatrix * mCore.Clip.ProjMatrix);
                                         this.Effect.CommitChanges();
-                                        Device.SetStreamSource(0, mDiaTile[i].TerrainTile[IndexA, IndexZ].VBStream, t1 * 2 * 12);
-                                        Device.DrawPrimitives(Microsoft.DirectX.Direct3D.PrimitiveType.LineList, 0, t2);
+                                        Device.SetStreamSource(0, mDiaTile[i].TerrainTile[IndexA, IndexZ].VBStream, LineCountLD * 2 * POINT_FORMAT.StrideSize);
+                                        Device.DrawPrimitives(Microsoft.DirectX.Direct3D.PrimitiveType.LineList, 0, LineCountRU);
                                     }
                                 }
                                 else
@@ -2423,12 +2422,12 @@ namespace Planet
                                         if (mCore.Map[i].WTile[IndexA, IndexZ].VisibleLD[0] == true)
                                         {
                                             Device.SetStreamSource(0, mDiaTile[i].TerrainTile[IndexA, IndexZ].VBStream, 0);
-                                            Device.DrawPrimitives(Microsoft.DirectX.Direct3D.PrimitiveType.LineList, 0, t1);
+                                            Device.DrawPrimitives(Microsoft.DirectX.Direct3D.PrimitiveType.LineList, 0, LineCountLD);
                                         }
                                         if (mCore.Map[i].WTile[IndexA, IndexZ].VisibleRU[0] == true)
                                         {
-                                            Device.SetStreamSource(0, mDiaTile[i].TerrainTile[IndexA, IndexZ].VBStream, t1 * 2 * 12);
-                                            Device.DrawPrimitives(Microsoft.DirectX.Direct3D.PrimitiveType.LineList, 0, t2);
+                                            Device.SetStreamSource(0, mDiaTile[i].TerrainTile[IndexA, IndexZ].VBStream, LineCountLD * 2 * POINT_FORMAT.StrideSize);
+                                            Device.DrawPrimitives(Microsoft.DirectX.Direct3D.PrimitiveType.LineList, 0, LineCountRU);
                                         }
                                     }
                                 }
@@ -2872,8 +2871,7 @@ namespace Planet
                         }
                         else
                         {
-                            ColorValue c1 = ColorOperator.Lerp(new ColorValue(0.0f, 0.0f, 0.0f, 1.0f), (ColorValue)Core.ZenithColor, Core.ZenithColor.Alpha);
-                            ClearColor = System.Drawing.Color.FromArgb(c1.ToArgb());
+                            ClearColor = System.Drawing.Color.FromArgb(ColorOperator.Lerp(new ColorValue(0.0f, 0.0f, 0.0f, 1.0f), Core.ZenithColor, Core.ZenithColor.Alpha).ToArgb());
                         }
                     }
                 }
@@ -2885,7 +2883,7 @@ namespace Planet
                     }
                     else
                     {
-                        ClearColor = System.Drawing.Color.FromArgb(ColorOperator.Lerp(new ColorValue(0.0f, 0.0f, 0.0f, 1.0f), (ColorValue)Core.ZenithColor, Core.ZenithColor.Alpha).ToArgb());
+                        ClearColor = System.Drawing.Color.FromArgb(ColorOperator.Lerp(new ColorValue(0.0f, 0.0f, 0.0f, 1.0f), Core.ZenithColor, Core.ZenithColor.Alpha).ToArgb());
                     }
                 }
             }
@@ -2893,7 +2891,7 @@ namespace Planet
 
             if (WPFDx.Enabled && WPFDx.UseAlpha)
             {
-                //WDa対応デバイス
+                //WPF対応デバイス
                 if (boolUniverseUse == true)
                 {
                     //レンダーターゲットのアルファを指定する
@@ -3167,9 +3165,9 @@ namespace Planet
         {
             Core.ThreadJoin();
             FileStream fs = new FileStream(strFileName, FileMode.Create);
-            BinaryWriter br = new BinaryWriter(fs);
-            Core.FileSave(strFileName, br);
-            br.Close();
+            BinaryWriter bw = new BinaryWriter(fs);
+            Core.FileSave(strFileName, bw);
+            bw.Close();
             fs.Close();
         }
 
@@ -3200,24 +3198,24 @@ namespace Planet
             Core.SatelliteOffset = Core.OneUnit * 8 * 2.0f * 1.171875f / 40.0f;
             float MapmagnificationFactor = 512 / (Core.OneUnit * 8 * 2.0f);       //Render512を直方体として扱うための拡大係数
 
-            MapCenterMaxY = MapCenter(Core.PlaneSizeX - 1, (Core.TileCount - 1) * 8, 8, mtxTilt) * MapmagnificationFactor;
+            MapCenterMaxY = MapCenter(Core.PlaneSizeX - 1, (Core.TileCount - 1) * clsCore.conTileVerts, clsCore.conTileVerts, mtxTilt) * MapmagnificationFactor;
             for (int i = 0; i < Core.PlaneSizeX; i++)
             {
                 for (int j = 1; j < Core.TileCount; j += 2)
                 {
-                    v1 = MapCenter(i, j * 8, 8, mtxTilt) * MapmagnificationFactor;
+                    v1 = MapCenter(i, j * clsCore.conTileVerts, clsCore.conTileVerts, mtxTilt) * MapmagnificationFactor;
                     if (MapCenterMaxY.Z < v1.Z)
                     {
                         MapCenterMaxY.Z = v1.Z;         //Zがマップで北を設定するからマップ座標なら負の時に最大になる
                     }
                 }
             }
-            MapCenterZX = MapCenter((Core.PlaneSizeZ - 1) * Core.PlaneSizeX, 8, (Core.TileCount - 1) * 8, mtxTilt) * MapmagnificationFactor;
+            MapCenterZX = MapCenter((Core.PlaneSizeZ - 1) * Core.PlaneSizeX, clsCore.conTileVerts, (Core.TileCount - 1) * clsCore.conTileVerts, mtxTilt) * MapmagnificationFactor;
             for (int MapZX = (Core.PlaneSizeZ - 1) * Core.PlaneSizeX; MapZX < Core.PlaneSizeZ * Core.PlaneSizeX; MapZX++)
             {
                 for (int j = 1; j < Core.TileCount; j += 2)
                 {
-                    v1 = MapCenter(MapZX, j * 8, (Core.TileCount - 1) * 8, mtxTilt) * MapmagnificationFactor;
+                    v1 = MapCenter(MapZX, j * clsCore.conTileVerts, (Core.TileCount - 1) * clsCore.conTileVerts, mtxTilt) * MapmagnificationFactor;
                     if (MapCenterZX.Z > v1.Z)
                     {
                         MapCenterZX.Z = v1.Z;           //Zがマップで北を設定するからマップ座標なら正の時に最小になる
@@ -3226,8 +3224,8 @@ namespace Planet
             }
             Point MapSize = new Point((int)Math.Round(MapCenterMaxY.X - MapCenterZX.X + 800.0f), (int)Math.Round(MapCenterMaxY.Z - MapCenterZX.Z + 600.0f));
             Bitmap mapPicture = new Bitmap(MapSize.X, MapSize.Y, System.Drawing.Imaging.PixelFormat.Format24bppRgb);     //地味に容量を食うので必要な時だけ確保
-            Bitmap MaskPicture = new Bitmap(MapSize.X, MapSize.Y, System.Drawing.Imaging.PixelFormat.Format24bppRgb);     //水面だけの図柄
-            Bitmap omapPicture = new Bitmap(MapSize.X, MapSize.Y, System.Drawing.Imaging.PixelFormat.Format24bppRgb);     //マスクの図柄
+            Bitmap WaterPicture = new Bitmap(MapSize.X, MapSize.Y, System.Drawing.Imaging.PixelFormat.Format24bppRgb);     //水面だけの図柄
+            Bitmap GroundMaskPicture = new Bitmap(MapSize.X, MapSize.Y, System.Drawing.Imaging.PixelFormat.Format24bppRgb);     //マスクの図柄
             int OX, OY, TX, TY;
             System.Drawing.Graphics G1;
             G1 = System.Drawing.Graphics.FromImage(mapPicture);
@@ -3241,7 +3239,7 @@ namespace Planet
                     {
                         MapPictureMessage = string.Format("マップ{0} {1} {2}", i, k, j) + "のレンダリング";
                         bwMapPicture.ReportProgress(0);
-                        v1 = MapCenter(i, k * 8, j * 8, mtxTilt);
+                        v1 = MapCenter(i, k * clsCore.conTileVerts, j * clsCore.conTileVerts, mtxTilt);
 
                         Core.SatelliteMoveX = -v1.X;
                         Core.SatelliteMoveY = v1.Z;
@@ -3254,7 +3252,7 @@ namespace Planet
                         Core.MapRenderMode = clsCore.MapRender.GroundMask;
                         Render(0.0f);
                         mDXDevice.Present();
-                        SurfaceToPic(omapPicture, OX, OY);
+                        SurfaceToPic(GroundMaskPicture, OX, OY);
                         if (bwMapPicture.CancellationPending == true) break;
 
                         //②地表＋水面
@@ -3268,7 +3266,7 @@ namespace Planet
                         Core.MapRenderMode = clsCore.MapRender.Water;
                         Render(0.0f);         //河川の表示は水があるときのみ
                         mDXDevice.Present();
-                        SurfaceToPic(MaskPicture, OX, OY);
+                        SurfaceToPic(WaterPicture, OX, OY);
                         if (bwMapPicture.CancellationPending == true) break;
 
                     }
@@ -3285,8 +3283,8 @@ namespace Planet
             {
                 MapPictureMessage = string.Format("画像の加工中・・・", 0);
                 bwMapPicture.ReportProgress(0);
-                MapCenterMaxY = MapCenter(Core.PlaneSizeX - 1, Core.TileCount * 8, 0, mtxTilt) * MapmagnificationFactor;
-                MapCenterZX = MapCenter((Core.PlaneSizeZ - 1) * Core.PlaneSizeX, 0, Core.TileCount * 8, mtxTilt) * MapmagnificationFactor;
+                MapCenterMaxY = MapCenter(Core.PlaneSizeX - 1, Core.TileCount * clsCore.conTileVerts, 0, mtxTilt) * MapmagnificationFactor;
+                MapCenterZX = MapCenter((Core.PlaneSizeZ - 1) * Core.PlaneSizeX, 0, Core.TileCount * clsCore.conTileVerts, mtxTilt) * MapmagnificationFactor;
                 OX = (int)Math.Round(-MapCenterMaxY.X + Mc.X) + 400;
                 OY = (int)Math.Round(-MapCenterMaxY.Z + Mc.Y) + 300;
                 TX = (int)Math.Round(-MapCenterZX.X + Mc.X) + 400;
@@ -3298,7 +3296,7 @@ namespace Planet
                 {
                     for (int X = 0; X < mapPicture.Width; X++)
                     {
-                        px = omapPicture.GetPixel(X, Y);
+                        px = GroundMaskPicture.GetPixel(X, Y);
                         if (px.ToArgb() == Color.Magenta.ToArgb())
                         {
                             sl = (float)(X - OX) / (float)(Y - OY);
@@ -3308,17 +3306,17 @@ namespace Planet
                                 if (sl > ClipLimit || Y < OY)
                                 {
                                     //東側にある海と画像データ上部の北側の海は消さない
-                                    px = MaskPicture.GetPixel(X, Y);
+                                    px = WaterPicture.GetPixel(X, Y);
                                     if (px.ToArgb() == Color.Black.ToArgb())
                                     {
                                         mapPicture.SetPixel(X, Y, Core.MapBackColr);
-                                        MaskPicture.SetPixel(X, Y, Color.FromArgb(0));
+                                        WaterPicture.SetPixel(X, Y, Color.FromArgb(0));
                                     }
                                     continue;
                                 }
                             }
                             mapPicture.SetPixel(X, Y, Core.MapBackColr);
-                            MaskPicture.SetPixel(X, Y, Color.FromArgb(0));
+                            WaterPicture.SetPixel(X, Y, Color.FromArgb(0));
                         }
                     }
                 }
@@ -3331,27 +3329,27 @@ namespace Planet
                 FileStream fs = File.Open(Fil, FileMode.Create);
                 BinaryWriter w = new BinaryWriter(fs);
                 clsMap.cellData cdr;
-                for (int Z = 0; Z <= (Core.PlaneSizeZ) * Core.TileCount * 8; Z++)
+                for (int Z = 0; Z <= (Core.PlaneSizeZ) * Core.TileCount * clsCore.conTileVerts; Z++)
                 {
-                    for (int X = Core.PlaneSizeX * Core.TileCount * 8; X >= 0; X--)     //マップと反転
+                    for (int X = Core.PlaneSizeX * Core.TileCount * clsCore.conTileVerts; X >= 0; X--)     //マップと反転
                     {
-                        int fx = X / (Core.TileCount * 8);
+                        int fx = X / (Core.TileCount * clsCore.conTileVerts);
                         if (fx == Core.PlaneSizeX) fx--;        //境界でループ
-                        int ox = X - fx * Core.TileCount * 8;
-                        int fz = Z / (Core.TileCount * 8);
+                        int ox = X - fx * Core.TileCount * clsCore.conTileVerts;
+                        int fz = Z / (Core.TileCount * clsCore.conTileVerts);
                         if (fz == Core.PlaneSizeZ) fz--;        //境界でループ
-                        int oz = Z - fz * Core.TileCount * 8;
+                        int oz = Z - fz * Core.TileCount * clsCore.conTileVerts;
                         cdr = Core.Map[fx + fz * Core.PlaneSizeX].ConnectCell(ox, oz);   //８分の一のセル
-                        if (Z == 0 && X == Core.PlaneSizeX * Core.TileCount * 8)
+                        if (Z == 0 && X == Core.PlaneSizeX * Core.TileCount * clsCore.conTileVerts)
                         {
                             //マップのセーブ形式
                             float kx = 32;              // 8 * 4
                             float gx = 0.5f * Core.OneSide * MapmagnificationFactor / Core.FaceWidth;
                             float ky = 0;
                             float hx = MapmagnificationFactor * mtxTilt.M32;
-                            float lx = 0.8660254f * Core.OneSide * MapmagnificationFactor * mtxTilt.M33 / Core.FaceWidth;
+                            float lx = clsCore.conSin60 * Core.OneSide * MapmagnificationFactor * mtxTilt.M33 / Core.FaceWidth;
                             float ly = 0;
-                            int x = Core.PlaneSizeX * Core.TileCount * 8 - X;
+                            int x = Core.PlaneSizeX * Core.TileCount * clsCore.conTileVerts - X;
                             TX = (int)Math.Round((float)(x * kx + Z * gx));
                             TY = (int)Math.Round((float)(cdr.GroundHeight * hx + Z * lx));
                             ky = OX - TX;
@@ -3377,7 +3375,7 @@ namespace Planet
                 Fil = Path.Combine(Dir, FName + "G" + Ex);
                 mapPicture.Save(Fil, System.Drawing.Imaging.ImageFormat.Png);
                 Fil = Path.Combine(Dir, FName + "W" + Ex);
-                MaskPicture.Save(Fil, System.Drawing.Imaging.ImageFormat.Png);
+                WaterPicture.Save(Fil, System.Drawing.Imaging.ImageFormat.Png);
                 MapPictureMessage = MapPictureFileName + "を保存しました。";
             }
             //次の処理に備えて
@@ -3403,7 +3401,7 @@ namespace Planet
             clsMap.cellData cdr = Core.Map[MapNo].ConnectCell(j, i);         //８分の一のセル
             z0 = (float)j / (float)Core.FaceWidth;
             x0 = (float)i / (float)Core.FaceWidth;
-            vTIN = Vector3.Scale(new Vector3(-0.5f * x0 + z0, 0, 0.8660254f * -x0), Core.OneSide);
+            vTIN = Vector3.Scale(new Vector3(-0.5f * x0 + z0, 0, clsCore.conSin60 * -x0), Core.OneSide);
             vTIN.Y = cdr.GroundHeight;
             vTIN = vTIN + Core.Map[MapNo].topLeftDown;
             vTIN = Vector3.TransformCoordinate(vTIN, mtxTilt);
@@ -3414,11 +3412,11 @@ namespace Planet
         {
             int G, R, B;
             Microsoft.DirectX.GraphicsStream PixelColor;
-            int z;
+            int Pixel16;
             Microsoft.DirectX.Direct3D.Surface SurfaceBack;
-            Microsoft.DirectX.Direct3D.Surface BackR16 = mDXDevice.GetBackBuffer(0, 0, Microsoft.DirectX.Direct3D.BackBufferType.Mono);
-            SurfaceBack = mDXDevice.CreateOffscreenPlainSurface(BackR16.Description.Width, BackR16.Description.Height, BackR16.Description.Format, Microsoft.DirectX.Direct3D.Pool.SystemMemory);
-            BackR16.Dispose();
+            Microsoft.DirectX.Direct3D.Surface BackBuffer = mDXDevice.GetBackBuffer(0, 0, Microsoft.DirectX.Direct3D.BackBufferType.Mono);
+            SurfaceBack = mDXDevice.CreateOffscreenPlainSurface(BackBuffer.Description.Width, BackBuffer.Description.Height, BackBuffer.Description.Format, Microsoft.DirectX.Direct3D.Pool.SystemMemory);
+            BackBuffer.Dispose();
             mDXDevice.GetRenderTargetData(mDXDevice.GetRenderTarget(0), SurfaceBack);
 
             PixelColor = SurfaceBack.LockRectangle(Microsoft.DirectX.Direct3D.LockFlags.ReadOnly);
@@ -3429,12 +3427,12 @@ namespace Planet
                 {
                     for (int i = 0; i < SurfaceBack.Description.Width; i++)
                     {
-                        z = PixelColor.ReadByte() + PixelColor.ReadByte() * 0x100;
-                        R = (z & 0xf800) >> 8;      //0xf800=赤
+                        Pixel16 = PixelColor.ReadByte() + PixelColor.ReadByte() * 0x100;
+                        R = (Pixel16 & 0xf800) >> 8;      //0xf800=赤
                         if (R != 0) R += 7;             //0xff=赤
-                        G = (z & 0x7e0) >> 3;               //0x7e0=緑、6ビット
+                        G = (Pixel16 & 0x7e0) >> 3;               //0x7e0=緑、6ビット
                         if (G != 0) G += 3;         //0xff=緑
-                        B = (z & 0x1f) << 3;                //0x1F=青、*8で0x1fから0xffに
+                        B = (Pixel16 & 0x1f) << 3;                //0x1F=青、*8で0x1fから0xffに
                         if (B != 0) B += 7;
                         Pic.SetPixel(i + SX, j + SY, System.Drawing.Color.FromArgb(R, G, B));
                     }
