@@ -156,7 +156,7 @@ namespace Planet.ALife
             float y; //円の中心座標y
             float loopR; //円の半径
             int r; //色
-            float r2; //相対座標t用
+            float t; //相対座標t用
             float s; //相対座標s用
             int x2; //円中心座標の丸め
             int y2;
@@ -239,21 +239,21 @@ namespace Planet.ALife
                     grfMask.Clear(Color.White);
                     if (Math.Abs(Pt[1].X-Pt[0].X) > Math.Abs(Pt[1].Y-Pt[0].Y))
                     {
-                        r2 = 1;
+                        t = 1;
                         s = (Math.Abs(Pt[1].Y-Pt[0].Y) / Math.Abs(Pt[1].X-Pt[0].X));
                     }
                     else
                     {
                         s = 1;
-                        r2 = (Math.Abs(Pt[1].X - Pt[0].X) / Math.Abs(Pt[1].Y - Pt[0].Y));
+                        t = (Math.Abs(Pt[1].X - Pt[0].X) / Math.Abs(Pt[1].Y - Pt[0].Y));
                     }
 
                     for (float i = 0; i <= loopR; i+=0.5f)
                     {
-                        x = Pt[1].X - i * r2;
+                        x = Pt[1].X - i * t;
                         y = Pt[1].Y - i * s;
                         r = Convert.ToInt32(i / loopR * 255.4);
-                        using (Pen pen = new Pen(Color.FromArgb(r, r, r))) grfMask.DrawEllipse(pen, x, y, i * 2 * r2, i * 2 * s);
+                        using (Pen pen = new Pen(Color.FromArgb(r, r, r))) grfMask.DrawEllipse(pen, x, y, i * 2 * t, i * 2 * s);
                     }
                     x2 = Convert.ToInt32(Pt[1].X);
                     y2 = Convert.ToInt32(Pt[1].Y);
@@ -264,21 +264,21 @@ namespace Planet.ALife
                     grfMask.Clear(Color.Black);
                     if (Math.Abs(Pt[1].X - Pt[0].X) > Math.Abs(Pt[1].Y - Pt[0].Y))
                     {
-                        r2 = 1;
+                        t = 1;
                         s = (Math.Abs(Pt[1].Y - Pt[0].Y) / Math.Abs(Pt[1].X - Pt[0].X));
                     }
                     else
                     {
                         s = 1;
-                        r2 = (Math.Abs(Pt[1].X - Pt[0].X) / Math.Abs(Pt[1].Y - Pt[0].Y));
+                        t = (Math.Abs(Pt[1].X - Pt[0].X) / Math.Abs(Pt[1].Y - Pt[0].Y));
                     }
 
                     for (float i = 0; i <= loopR; i+=0.5f)
                     {
-                        x = Pt[1].X - i * r2;
+                        x = Pt[1].X - i * t;
                         y = Pt[1].Y - i * s;
                         r = Convert.ToInt32((1 - i / loopR) * 255.4);
-                        using (Pen pen = new Pen(Color.FromArgb(r, r, r))) grfMask.DrawEllipse(pen, x, y, i * 2 * r2, i * 2 * s);
+                        using (Pen pen = new Pen(Color.FromArgb(r, r, r))) grfMask.DrawEllipse(pen, x, y, i * 2 * t, i * 2 * s);
                     }
                     x2 = Convert.ToInt32(Pt[1].X);
                     y2 = Convert.ToInt32(Pt[1].Y);
@@ -290,27 +290,27 @@ namespace Planet.ALife
                     grfMask.Clear(Color.White);
                     if (Math.Abs(Pt[1].X - Pt[0].X) > Math.Abs(Pt[1].Y - Pt[0].Y))
                     {
-                        r2 = 1;
+                        t = 1;
                         s = (Math.Abs(Pt[1].Y - Pt[0].Y) / Math.Abs(Pt[1].X - Pt[0].X));
                     }
                     else
                     {
                         s = 1;
-                        r2 = (Math.Abs(Pt[1].X - Pt[0].X) / Math.Abs(Pt[1].Y - Pt[0].Y));
+                        t = (Math.Abs(Pt[1].X - Pt[0].X) / Math.Abs(Pt[1].Y - Pt[0].Y));
                     }
 
                     for (float i = loopR; i>= 0; i = i - 0.5f)
                     {
-                        x = Pt[1].X - i * r2;
+                        x = Pt[1].X - i * t;
                         y = Pt[1].Y - i * s;
                         r = Convert.ToInt32(i / loopR * 511.4) - 256;
                         if (r < 0)
                         {
-                            grfMask.DrawEllipse( new Pen(Color.Black),x, y, i * 2 * r2, i * 2 * s);
-                            grfMask.FillEllipse(Brushes.Black , x, y, i * 2 * r2, i * 2 * s);
+                            grfMask.DrawEllipse( new Pen(Color.Black),x, y, i * 2 * t, i * 2 * s);
+                            grfMask.FillEllipse(Brushes.Black , x, y, i * 2 * t, i * 2 * s);
                             break;
                         }
-                        using (Pen pen = new Pen(Color.FromArgb(r, r, r))) grfMask.DrawEllipse(pen, x, y, i * 2 * r2, i * 2 * s);
+                        using (Pen pen = new Pen(Color.FromArgb(r, r, r))) grfMask.DrawEllipse(pen, x, y, i * 2 * t, i * 2 * s);
                     }
                     break;
             }

@@ -383,17 +383,17 @@ namespace Planet.ALife
         {
             //衝突判定中かもしれないのでカレントの物を使うと話がおかしくなる
             float fv;
-            float x;
+            float sngOverlap;
             Vector3 v = mObsB - mObsA;
             Vector3 v2 = Life.Center - mObsA;
             fv = Vector3.Dot(v, v2);
 
             if (fv < 0)
             {
-                x = mObsR + Life.Radius - v2.Length();
-                if (x > 0)
+                sngOverlap = mObsR + Life.Radius - v2.Length();
+                if (sngOverlap > 0)
                 {
-                    vecAvoid = Vector3.Scale(Vector3.Normalize(v2), x);
+                    vecAvoid = Vector3.Scale(Vector3.Normalize(v2), sngOverlap);
                     return true;
                 }
                 else
@@ -406,10 +406,10 @@ namespace Planet.ALife
 
             if (fv < 0)
             {
-                x = mObsR + Life.Radius - v2.Length();
-                if (x > 0)
+                sngOverlap = mObsR + Life.Radius - v2.Length();
+                if (sngOverlap > 0)
                 {
-                    vecAvoid = Vector3.Scale(Vector3.Normalize(v2), x);
+                    vecAvoid = Vector3.Scale(Vector3.Normalize(v2), sngOverlap);
                     return true;
                 }
                 else
@@ -417,12 +417,12 @@ namespace Planet.ALife
             }
 
             float d = (float)System.Math.Sqrt(v2.LengthSq() - fv * fv / v.LengthSq());
-            x = mObsR + Life.Radius - d;
-            if (x > 0)
+            sngOverlap = mObsR + Life.Radius - d;
+            if (sngOverlap > 0)
             {
                 v.Normalize();
                 Vector3 v3 = v2 - Vector3.Dot(v2, v) * v;
-                vecAvoid = Vector3.Scale(Vector3.Normalize(v3), x);
+                vecAvoid = Vector3.Scale(Vector3.Normalize(v3), sngOverlap);
                 return true;
             }
             else

@@ -39,19 +39,18 @@ namespace Planet.ALife
 		private float popSingle(ladySub subNow)
 		{
 			int intSt;
-			float dblVal = 0;
+			float sngVal = 0;
 			float w;
 			float x;
 			float sngData;
 			int intVarNum;
-			int intNum2;
+			int intSeed;
 			ladyCmd cmdName;
-			bool boolEnd=true;
-			float r;
+			bool boolRunning=true;
 	
 			try
 			{
-				while (boolEnd)
+				while (boolRunning)
 				{
 					ladyCmd ladycmd = (ladyCmd)subNow.Br.ReadByte();
 					switch (ladycmd)
@@ -284,26 +283,26 @@ namespace Planet.ALife
 
 						case ladyCmd.VAL_NO:
 							intVarNum = subNow.Br.ReadByte();
-							mboolException = subNow.getValue(intVarNum, ref dblVal);
-							pushV(dblVal);
+							mboolException = subNow.getValue(intVarNum, ref sngVal);
+							pushV(sngVal);
 							break;
 
 						case ladyCmd.GEN_NO:
 							intVarNum = subNow.Br.ReadByte();
-							mboolException = mladyGrap.genSub.getValue(intVarNum, ref dblVal);
-							pushV(dblVal);
+							mboolException = mladyGrap.genSub.getValue(intVarNum, ref sngVal);
+							pushV(sngVal);
 							break;
 
 						case ladyCmd.VALSQ_NO:
 							intVarNum = subNow.Br.ReadByte();
-							mboolException = subNow.getValueSq(intVarNum, (int)popV(), ref dblVal);
-							pushV(dblVal);
+							mboolException = subNow.getValueSq(intVarNum, (int)popV(), ref sngVal);
+							pushV(sngVal);
 							break;
 
 						case ladyCmd.GENSQ_NO:
 							intVarNum = subNow.Br.ReadByte();
-							mboolException = mladyGrap.genSub.getValueSq(intVarNum, (int)popV(), ref dblVal);
-							pushV(dblVal);
+							mboolException = mladyGrap.genSub.getValueSq(intVarNum, (int)popV(), ref sngVal);
+							pushV(sngVal);
 							break;
 
 						case ladyCmd.NUM_VAL:
@@ -482,13 +481,13 @@ namespace Planet.ALife
 							break;
 
 						case ladyCmd.SQRT:
-							dblVal = popV();
-							if (dblVal < 0)
+							sngVal = popV();
+							if (sngVal < 0)
 							{
 								mboolException = true;
 								return 0;
 							}
-							pushV((float)System.Math.Sqrt(dblVal));
+							pushV((float)System.Math.Sqrt(sngVal));
 							break;
 
 						case ladyCmd.INT:
@@ -512,17 +511,16 @@ namespace Planet.ALife
 
 
 						case ladyCmd.FOLDXY:
-							intNum2 = popInt(subNow);
+							intSeed = popInt(subNow);
 							x = popSingle(subNow);
 							w = popSingle(subNow);
-							mboolException = mladyGrap.cmdFoldXY(intNum2, x, w, ref dblVal);
-							pushV(dblVal);
+							mboolException = mladyGrap.cmdFoldXY(intSeed, x, w, ref sngVal);
+							pushV(sngVal);
 							break;
 
 						case ladyCmd.ENDD:
-							boolEnd = false;
-							r = popV();
-							return r;
+							boolRunning = false;
+							return popV();
 
 					}
 				} //while end
@@ -647,17 +645,17 @@ namespace Planet.ALife
 		internal void TimerEventProcessor(ladyGraphicsPanel ladyGrap)
 		{
 			mladyGrap = ladyGrap;
-			ladySub o = mcolSub[mladyGrap.intTimeSub];
-			o.ReVariables();
-			o.VariableBaseSet();
+			ladySub subTimer = mcolSub[mladyGrap.intTimeSub];
+			subTimer.ReVariables();
+			subTimer.VariableBaseSet();
 
 			mboolSeparator = false;
 			mboolFlexor = false;
 			mladyGrap.SkipReset();
 
-			Execute(o);
+			Execute(subTimer);
 
-			o.VariableBaseFree();
+			subTimer.VariableBaseFree();
 			mladyGrap.ExecuteTerminated();
 
 			if (mboolException)
@@ -679,7 +677,7 @@ namespace Planet.ALife
 			ladyCmd ladycmd;
 			bool boolErr = false;
 			float sngData;
-			bool p;
+			bool boolHandled;
 			int intWS; 
 			int intWN;
 			int intWT;
@@ -720,12 +718,12 @@ namespace Planet.ALife
 					break;
 				}
 
-				p = false;
+				boolHandled = false;
 
 				switch (ladycmd)
 				{
 					case ladyCmd.SUB_NO:
-						p = true;
+						boolHandled = true;
 						intSubNo = subNow.Br.ReadByte();
 
 						subNext = mcolSub[intSubNo];
@@ -736,12 +734,12 @@ namespace Planet.ALife
 
 
 					case ladyCmd.SETT:
-						p = true;
+						boolHandled = true;
 						setValue(subNow, ref cmdVar, ref intVar, ref intSq);
 						break;
 
 					case ladyCmd.FORR:
-						p = true;
+						boolHandled = true;
 
 						sngData = setValue(subNow, ref cmdVar, ref intVar, ref intSq);
 
@@ -825,7 +823,7 @@ namespace Planet.ALife
 
 
 					case ladyCmd.REPEAT:
-						p = true;
+						boolHandled = true;
 						intWT = popInt(subNow);
 						if (mboolException)
 						{
@@ -852,7 +850,7 @@ namespace Planet.ALife
 						break;
 
 					case ladyCmd.WHILEE:
-						p = true;
+						boolHandled = true;
 
 						intWS = subNow.ProgramCt;
 
@@ -884,7 +882,7 @@ namespace Planet.ALife
 						break;
 
 					case ladyCmd.DOWHILE:
-						p = true;
+						boolHandled = true;
 
 						intWT = subNow.Br.ReadInt16();
 						intWN = subNow.ProgramCt;
@@ -907,9 +905,9 @@ namespace Planet.ALife
 						break;
 
 					case ladyCmd.IF_THEN:
-						p = true;
+						boolHandled = true;
 
-						p = true;
+						boolHandled = true;
 						bool boolEx = true;
 						bool boolEnd1 = false;
 						do
@@ -978,7 +976,7 @@ namespace Planet.ALife
 						break;
 
 					case ladyCmd.SELECTT:
-						p = true;
+						boolHandled = true;
 
 						x = popSingle(subNow);
 						bool boolCase = true;
@@ -1059,16 +1057,16 @@ namespace Planet.ALife
 						break;
 
 					case ladyCmd.RANDOMIZE:
-						p = true;
+						boolHandled = true;
 						mladyGrap.cmdRandomize(popInt(subNow));
 						break;
 
 					case ladyCmd.SHOW:
-						p = true;
+						boolHandled = true;
 						break;
 				}
 
-				if (!p)
+				if (!boolHandled)
 				{
 					if ((!mboolSeparator) && (!mboolFlexor))
 					{
@@ -1373,59 +1371,59 @@ namespace Planet.ALife
 						{
 
 							case ladyCmd.SENDMESSAGE:
-								p = true;
+								boolHandled = true;
 								mladyGrap.cmdRealSendMessage(subNow.Br.ReadString());
 
 								break;
 
 							case ladyCmd.PRUNE:
-								p = true;
+								boolHandled = true;
 								mladyGrap.cmdRealPrune();
 								break;
 
 
 							case ladyCmd.BENDRIGHT:
-								p = true;
+								boolHandled = true;
 								mladyGrap.cmdBendRight(popSingle(subNow));
 								break;
 
 							case ladyCmd.BENDLEFT:
-								p = true;
+								boolHandled = true;
 								mladyGrap.cmdBendLeft(popSingle(subNow));
 								break;
 
 							case ladyCmd.BENDUP:
-								p = true;
+								boolHandled = true;
 								mladyGrap.cmdBendUp(popSingle(subNow));
 								break;
 
 							case ladyCmd.BENDDOWN:
-								p = true;
+								boolHandled = true;
 								mladyGrap.cmdBendDown(popSingle(subNow));
 								break;
 
 							case ladyCmd.BENDRIGHTBANK:
-								p = true;
+								boolHandled = true;
 								mladyGrap.cmdBendRightBank(popSingle(subNow));
 								break;
 
 							case ladyCmd.BENDLEFTBANK:
-								p = true;
+								boolHandled = true;
 								mladyGrap.cmdBendLeftBank(popSingle(subNow));
 								break;
 
 							case ladyCmd.BENDUPRIGHT:
-								p = true;
+								boolHandled = true;
 								mladyGrap.cmdBendUpright(popSingle(subNow), popSingle(subNow), popSingle(subNow), popSingle(subNow));
 								break;
 
 							case ladyCmd.BENDSUNRIGHT:
-								p = true;
+								boolHandled = true;
 								mladyGrap.cmdBendSunright(popSingle(subNow));
 								break;
 						}
 
-						if (!p)
+						if (!boolHandled)
 						{
 							//Separator
 							if (mboolSeparator)
@@ -1625,16 +1623,13 @@ namespace Planet.ALife
 		private float RunFunction(ladySub subNow)
 		{
 			ladySub s;
-			byte b;
 			int intSubNo; 
 			ladyCmd cmdvar;
 			int intVN;
 
 			float sngRes = 0;
 
-			b = subNow.Br.ReadByte();
-
-			intSubNo = (int)b;
+			intSubNo = subNow.Br.ReadByte();
 			s = mcolSub[intSubNo];
 
 			s.ReVariables();

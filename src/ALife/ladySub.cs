@@ -93,16 +93,16 @@ namespace Planet.ALife
 		public void OpenKeep(BinaryReader r, ref object[] Keep)
 		{
 			LType eValueType;
-			int ParamCt, LocalCt, n,j;
-			bool booltype = false;
+			int SavedParamCt, SavedLocalCt, n,j;
+			bool boolMismatch = false;
 
 			/// Parameter ct [i :: Difference position[Next: Local Ct]]
-			ParamCt = r.ReadInt32();
+			SavedParamCt = r.ReadInt32();
 
 			/// Local variable ct [i]
-			LocalCt = r.ReadInt32();
+			SavedLocalCt = r.ReadInt32();
 		
-			if(Params.Length == ParamCt && this.LocalCt == LocalCt)
+			if(Params.Length == SavedParamCt && this.LocalCt == SavedLocalCt)
 			{
 				/// Params [byte array]
 				for(int i = this.LocalCt; i < Params.Length;i ++)
@@ -113,10 +113,10 @@ namespace Planet.ALife
 					{
 						case LType.Float:
 							/// I value [f]
-							if(booltype || getValueType(i) != eValueType)
+							if(boolMismatch || getValueType(i) != eValueType)
 							{
 								r.ReadSingle();
-								booltype = true;
+								boolMismatch = true;
 							}
 							else
 							{
@@ -125,10 +125,10 @@ namespace Planet.ALife
 							break;
 						case LType.Int:
 							/// I value [i]
-							if(booltype || getValueType(i) != eValueType)
+							if(boolMismatch || getValueType(i) != eValueType)
 							{
 								r.ReadInt32();
-								booltype = true;
+								boolMismatch = true;
 							}
 							else
 							{
@@ -138,23 +138,23 @@ namespace Planet.ALife
 						case LType.floatSq:
 							/// I count [byte]
 							n = r.ReadInt32();
-							if(booltype || getValueType(i) != eValueType)
+							if(boolMismatch || getValueType(i) != eValueType)
 							{
 								for(j = 0; j < n; j++)
 								{
 									r.ReadSingle();
 								}
-								booltype = true;
+								boolMismatch = true;
 							}
 							else
 							{
-								if(booltype || ((SngValueSq)Params[i]).Value.Length != n)
+								if(boolMismatch || ((SngValueSq)Params[i]).Value.Length != n)
 								{
 									for(j = 0; j < n; j++)
 									{
 										r.ReadSingle();
 									}
-									booltype = true;
+									boolMismatch = true;
 								}
 								else
 								{
@@ -169,23 +169,23 @@ namespace Planet.ALife
 						case LType.intSq:
 							/// I count [byte]
 							n = r.ReadInt32();
-							if(booltype || getValueType(i) != eValueType)
+							if(boolMismatch || getValueType(i) != eValueType)
 							{
 								for(j = 0; j < n; j++)
 								{
 									r.ReadInt32();
 								}
-								booltype = true;
+								boolMismatch = true;
 							}
 							else
 							{
-								if(booltype || ((IntValueSq)Params[i]).Value.Length != n)
+								if(boolMismatch || ((IntValueSq)Params[i]).Value.Length != n)
 								{
 									for(j = 0; j < n; j++)
 									{
 										r.ReadInt32();
 									}
-									booltype = true;
+									boolMismatch = true;
 								}
 								else
 								{
@@ -203,7 +203,7 @@ namespace Planet.ALife
 			else
 			{
 				/// Params [byte array]
-				for (int i = LocalCt; i < ParamCt; i++)
+				for (int i = SavedLocalCt; i < SavedParamCt; i++)
 				{
 					/// I type [enum]
 					eValueType = (LType)r.ReadInt32();
@@ -468,17 +468,17 @@ namespace Planet.ALife
 			int intVar = mintVariableSt + LocalCt + intParam;
 			if(Params[intVar] is SngValue)
 			{
-				((SngValue)Params[intVar]).Value = (float)Value;
+				((SngValue)Params[intVar]).Value = Value;
 			}
 			else
 			{
 				((IntValue)Params[intVar]).Value = Convert.ToInt32(Value);
 			}
 		}
-		public object getSq(int intParam)
+		public object getSq(int intVar)
 		{
-			intParam += mintVariableSt;
-			return Params[intParam];
+			intVar += mintVariableSt;
+			return Params[intVar];
 		}
 		public void setParamSq(int intParam, object Value)
 		{
