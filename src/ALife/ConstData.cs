@@ -5,7 +5,7 @@ namespace Planet.ALife
     {
         /// <summary>テープの面指定（twoSides のビット）</summary>
         [System.Flags] public enum CYLINDER2SIZE { NONE = 0, FLONT_BACK = 1, CENTER_OPEN = 2 }
-        /// <summary>つぼみの接続指定（boolJoin のビット）</summary>
+        /// <summary>つぼみの接続指定（intJoin のビット）</summary>
         [System.Flags] public enum BUD_JOIN { NONE = 0, TOP_OPEN = 1, CENTER_OPEN = 2 }
     }
 }

@@ -521,15 +521,15 @@ namespace Planet.ALife
 
 		public void Prune(bool boolPrune)
 		{
-			int offsetIndex;
+			int parentIndex;
 			bool boolKeep = false;
 			PruneSet(boolPrune);
-			offsetIndex = DrawCmd.Command[mSelectCommandIndex].ParentIndex;
-			if(DrawCmd.Command[offsetIndex].Type == DrawType.Stump)
+			parentIndex = DrawCmd.Command[mSelectCommandIndex].ParentIndex;
+			if(DrawCmd.Command[parentIndex].Type == DrawType.Stump)
 			{
 				// 手前の葉
-				int loop = offsetIndex;
-				while(DrawCmd.Command[loop + 1].ParentIndex == offsetIndex)
+				int loop = parentIndex;
+				while(DrawCmd.Command[loop + 1].ParentIndex == parentIndex)
 				{
 					loop ++;
 					if(!DrawCmd.Command[loop].boolPrune && DrawCmd.Command[loop].Type != DrawType.EndSub && DrawCmd.Command[loop].Type != DrawType.Nectar)
@@ -544,11 +544,11 @@ namespace Planet.ALife
 				}
 				if(boolKeep)
 				{
-					((PassCommand)(DrawCmd.Command[offsetIndex].Command)).TwoSides &= 254;
+					((PassCommand)(DrawCmd.Command[parentIndex].Command)).TwoSides &= 254;
 				}
 				else
 				{
-					((PassCommand)(DrawCmd.Command[offsetIndex].Command)).TwoSides |= 1;
+					((PassCommand)(DrawCmd.Command[parentIndex].Command)).TwoSides |= 1;
 				}
 			}
 		}
@@ -576,8 +576,8 @@ namespace Planet.ALife
 		/// <param name="Index">モデルのインデックス、終了後は最後の孫のインデックス。</param>
 		private void SkipChildren(ref int Index)
 		{
-			int offsetPt = Index;
-			while(DrawCmd.Command[Index + 1].ParentIndex == offsetPt)
+			int parentIndex = Index;
+			while(DrawCmd.Command[Index + 1].ParentIndex == parentIndex)
 			{
 				Index ++;
 				SkipChildren(ref Index);

@@ -85,7 +85,7 @@ namespace Planet.ALife
       MoveCommand Cmd;
       Quaternion Quat;
       Matrix Pos;
-      Vector3 Tow;
+      Vector3 actualDistance;
 
       Cmd = (MoveCommand)DrawCmd.Command[mCommandIndex].Command;
 
@@ -94,11 +94,11 @@ namespace Planet.ALife
         Quat = Quaternion.Multiply(DrawCmd.Command[mCommandIndex].RotateQuaternion, Quat);
       DrawCmd.Command[mCommandIndex].DeformQuaternion = Quat;
       if (DrawCmd.Command[mCommandIndex].YScale == 1f)
-        Tow = Cmd.Distance;
+        actualDistance = Cmd.Distance;
       else
-        Tow = Vector3.Scale(Cmd.Distance, DrawCmd.Command[mCommandIndex].YScale);
+        actualDistance = Vector3.Scale(Cmd.Distance, DrawCmd.Command[mCommandIndex].YScale);
       Pos = Lib.RotateTranslation(Matrix.RotationQuaternion(Quat), DrawCmd.Command[DrawCmd.Command[mCommandIndex].ParentIndex].Position1);
-      DrawCmd.Command[mCommandIndex].Position1 = Vector3.TransformCoordinate(Tow, Pos);
+      DrawCmd.Command[mCommandIndex].Position1 = Vector3.TransformCoordinate(actualDistance, Pos);
       DrawCmd.Command[mCommandIndex].WorldMatrix = Matrix.Multiply(Matrix.RotationQuaternion(DrawCmd.Command[DrawCmd.Command[mCommandIndex].ParentIndex].DeformQuaternion), ObjectMatrixDraw.Top);
     }
 
@@ -393,9 +393,9 @@ namespace Planet.ALife
           if (Index != DrawCmd.CommandNum)
           {
             DrawCmd.Command[Index].RotateQuaternion = Quaternion.Identity;
-            float F = DrawCmd.Command[Index].YScale;
+            float oldYScale = DrawCmd.Command[Index].YScale;
             DrawCmd.Command[Index].YScale = 1f;
-            YScaleCheck(Index, F);
+            YScaleCheck(Index, oldYScale);
           }
         }
         if (DrawCmd.Command[i].Type == DrawType.Flexor)
@@ -410,9 +410,9 @@ namespace Planet.ALife
           if (Index != DrawCmd.CommandNum)
           {
             DrawCmd.Command[Index].RotateQuaternion = Quaternion.Identity;
-            float F = DrawCmd.Command[Index].YScale;
+            float oldYScale = DrawCmd.Command[Index].YScale;
             DrawCmd.Command[Index].YScale = 1f;
-            YScaleCheck(Index, F);
+            YScaleCheck(Index, oldYScale);
           }
         }
       }
@@ -440,25 +440,25 @@ namespace Planet.ALife
         return;
       }
 
-      bool WaterFlow = false;
+      bool AirFlow = false;
       if (boolPony)
       {
         FVector = mALife.Core.AddedWind.WindVector(Vector3.Scale(Point, 1f / mALife.Core.MeterScale));
         FVector.Y = 0f;
-        if ((int)EcospherePony <= 4)
-          WaterFlow = true;
+        if (EcospherePony <= Ecosphere.TopWater)
+          AirFlow = true;
       }
       else
       {
         FVector = mLady.StreamSpeed;
         BodyVector = new Vector3(0, 0, 0);
-        WaterFlow = (mLady.WaterHeight < mLady.GroundHeight);
-        if (!WaterFlow)
+        AirFlow = (mLady.WaterHeight < mLady.GroundHeight);
+        if (!AirFlow)
         {
           if (mLady.WaterHeight < Point.Y * mLady.mtxScale.M22 + mLady.mapPosition.Z)
-            WaterFlow = true;
+            AirFlow = true;
         }
-        if (WaterFlow && mALife.Core.AddedWind.Enabled)
+        if (AirFlow && mALife.Core.AddedWind.Enabled)
           BodyVector = mALife.Core.AddedWind.WindVector(Vector3.Scale(Point, 1f / mALife.Core.MeterScale));
         else if (mALife.Core.AddedStream.Enabled)
           BodyVector = mALife.Core.AddedStream.WindVector(Vector3.Scale(Point, 1f / mALife.Core.MeterScale));
@@ -468,7 +468,7 @@ namespace Planet.ALife
         FVector = FVector + BodyVector;
         FVector = Vector3.TransformNormal(FVector, mLady.mtxSouth);
       }
-      if (WaterFlow)
+      if (AirFlow)
         FPow = FVector.Length() / 50f;
       else
         FPow = FVector.Length() / 4.1666f;
@@ -511,13 +511,13 @@ namespace Planet.ALife
 
     protected void DrawCurve(CurveCommand cmd, Matrix FMtx)
     {
-      int i;
+      int LevelIndex;
 
       PrimitiveMaterial(cmd.Mat, cmd.Pencolor, 0.5f, boolColor);
       SetEffectWaight(ref DrawCmd.Command[DrawCmd.Command[mCommandIndex].ParentIndex], ref DrawCmd.Command[mCommandIndex], FMtx);
-      i = Convert.ToInt32((4 - cmd.Level) * mDrawLevel + cmd.Level);
-      mDX.Device.SetStreamSource(0, DrawCmd.Vertex, cmd.LineIndex[i] * 36);
-      mDX.Device.DrawPrimitives(PrimitiveType.LineList, 0, cmd.LineNum[i]);
+      LevelIndex = Convert.ToInt32((4 - cmd.Level) * mDrawLevel + cmd.Level);
+      mDX.Device.SetStreamSource(0, DrawCmd.Vertex, cmd.LineIndex[LevelIndex] * 36);
+      mDX.Device.DrawPrimitives(PrimitiveType.LineList, 0, cmd.LineNum[LevelIndex]);
     }
 
     private void SetEffectWaight(ref DrawCommand.DrawData CmdParent, ref DrawCommand.DrawData Cmd, Matrix FMtx)

@@ -121,7 +121,7 @@ namespace Planet.ALife
                     else
                     {
                         SeparatorCommand SepCmd = (SeparatorCommand)(DrawCmd.Command[mNectarIndex].Command);
-                        return DrawCmd.Nectar[(int)(SepCmd.Pos.NectarIndex)].FoodChain;
+                        return DrawCmd.Nectar[SepCmd.Pos.NectarIndex].FoodChain;
                     }
                 }
                 else
@@ -139,7 +139,7 @@ namespace Planet.ALife
                     else
                     {
                         SeparatorCommand SepCmd = (SeparatorCommand)(DrawCmd.Command[mNectarIndex].Command);
-                        DrawCmd.Nectar[(int)(SepCmd.Pos.NectarIndex)].FoodChain = value;
+                        DrawCmd.Nectar[SepCmd.Pos.NectarIndex].FoodChain = value;
                     }
                 }
             }
@@ -349,10 +349,8 @@ namespace Planet.ALife
                         BaseDirection = Microsoft.DirectX.Vector3.TransformCoordinate(Base.ForceDirection, Microsoft.DirectX.Matrix.Multiply(Microsoft.DirectX.Matrix.RotationZ((float)Math.Atan2(BasePosition.Y, Math.Sqrt(Math.Pow(BasePosition.X, 2) + Math.Pow(BasePosition.Z, 2)))), Microsoft.DirectX.Matrix.RotationY((float)-Math.Atan2(BasePosition.Z, BasePosition.X))));
                         break;
                 }
-                Microsoft.DirectX.Quaternion VecQuat;
                 Microsoft.DirectX.Vector3 BaseVec = Microsoft.DirectX.Vector3.TransformCoordinate(Distance, Microsoft.DirectX.Matrix.Multiply(BaseMatrix, Microsoft.DirectX.Matrix.RotationQuaternion(Base.ForceQuaternion)));
-                VecQuat = forceCalculation(BaseVec, BaseDirection, Base.ForceStrength);
-                Base.ForceQuaternion = Microsoft.DirectX.Quaternion.Multiply(Base.ForceQuaternion, VecQuat);
+                Base.ForceQuaternion = Microsoft.DirectX.Quaternion.Multiply(Base.ForceQuaternion, forceCalculation(BaseVec, BaseDirection, Base.ForceStrength));
                 BaseMatrix = Microsoft.DirectX.Matrix.Multiply(BaseMatrix, Microsoft.DirectX.Matrix.RotationQuaternion(Base.ForceQuaternion));
                 Distance = Microsoft.DirectX.Vector3.TransformCoordinate(Distance, BaseMatrix);
             } else {

@@ -37,7 +37,7 @@ namespace Planet.ALife
 
             //座標変形作業変数(構造体宣言簡略化のため事前宣言)
             int i, VertSum;
-            float Weight0 = 0f;
+            float tStep = 0f;
             int VertU = 0;
             int VertV = 0;
             Vector3 v = new Vector3(0f, 0f, 0f);
@@ -62,7 +62,7 @@ namespace Planet.ALife
             cmd.Notch = new int[4 + 1];
 
             //ループ合理化、中心点先行
-            for (int hieless = 4; hieless >= Base.Level; hieless--)
+            for (int Level = 4; Level >= Base.Level; Level--)
             {
                 ParallelFrame = Base.ParallelFrame;
                 Theta = Base.Theta;
@@ -71,17 +71,17 @@ namespace Planet.ALife
 
                 //添え字集合テーブル
                 ALifeEffect.LevelSet(
-                    DrawType.Stump, DistanceY, hieless,
-                    out Weight0, out VertU, out VertV, out cmd.Notch[hieless]);
-                VertSum = mDX.PassIndex[hieless, cmd.Notch[hieless]].VertexNum;
+                    DrawType.Stump, DistanceY, Level,
+                    out tStep, out VertU, out VertV, out cmd.Notch[Level]);
+                VertSum = mDX.PassIndex[Level, cmd.Notch[Level]].VertexNum;
                 int VertNext = DrawCmd.ResizeVerts(VertSum);
-                cmd.VertexIndex[hieless] = VertNext;
+                cmd.VertexIndex[Level] = VertNext;
                 i = 0;
 
                 //副線先頭頂点格納
                 v = new Vector3(0, 0, 0);
                 vLast = VecStart;
-                if (hieless != 4)
+                if (Level != 4)
                 {
                     DrawCmd.verts[VertNext + VertSum - 2].v = v;
                     DrawCmd.verts[VertNext + VertSum - 2].weight0 = 0f;
@@ -141,7 +141,7 @@ namespace Planet.ALife
                 DrawCmd.verts[VertNext + i].weight0 = 0f;
                 ++i;
 
-                if (hieless == 4 && null != Point)
+                if (Level == 4 && null != Point)
                 {
                     nIndex0 = 0;
                     nIndex1 = 1;
@@ -158,9 +158,9 @@ namespace Planet.ALife
                 }
 
                 //中段点群
-                for (t = 0f + Weight0; t <= 1d + Weight0 * 0.5d; t += Weight0)
+                for (t = 0f + tStep; t <= 1d + tStep * 0.5d; t += tStep)
                 {
-                    if (Math.Abs(t - 1f) < Weight0 * 0.5d) t = 1f;
+                    if (Math.Abs(t - 1f) < tStep * 0.5d) t = 1f;
                     h = (float)Math.Sqrt((double)t);
                     vHermite = new Vector3(Hermite.x(t), Hermite.y(t), Hermite.z(t));
                     tEase = (float)(-2 * Math.Pow(t, 3) + 3 * Math.Pow(t, 2));
@@ -216,13 +216,13 @@ namespace Planet.ALife
                     vLast = vNormal1;
                     ++i;
                 } //中段点群終
-                if (hieless != 4)
+                if (Level != 4)
                 {
                     DrawCmd.verts[VertNext + VertSum - 1].v = vHermite;
                     DrawCmd.verts[VertNext + VertSum - 1].weight0 = 1f;
                 } //先端描画制御
 
-                if (hieless == 4 && null != Point)
+                if (Level == 4 && null != Point)
                 {
                     for (i = 0; i <= 3; i++)
                     {
@@ -235,7 +235,7 @@ namespace Planet.ALife
                 }
 
                 //参照三角平面で頂点法線を累積
-                if (hieless != 4)
+                if (Level != 4)
                 {
                     for (i = 0; i < VertU; i++)
                     {
@@ -300,14 +300,14 @@ namespace Planet.ALife
                         DrawCmd.verts[VertNext + nIndex1].n.Add(vLast);
                         DrawCmd.verts[VertNext + nIndex2].n.Add(vLast);
                         DrawCmd.verts[VertNext + nIndex3].n.Add(vLast);
-                        if (hieless == 4)
+                        if (Level == 4)
                         {
                             break;
                         }
                     }
                     i += VertU + 1;
                 }
-                if (hieless != 4)
+                if (Level != 4)
                 {
                     for (i = 0; i < VertU; i++)
                     {
@@ -360,7 +360,7 @@ namespace Planet.ALife
                     i = 0;
                     float xx, yy;
                     Lib.TextureParameter tex = cmd.Mat.Tex;
-                    if (hieless != 4)
+                    if (Level != 4)
                     {
                         DrawCmd.verts[VertNext + VertSum - 2].Tu =
                             tex.UVPart.X + tex.UVPart.Width * TextUV(0.5f, Base.u0, Base.u1);
@@ -368,7 +368,7 @@ namespace Planet.ALife
                             tex.UVPart.Y + tex.UVPart.Height * 1f;
                     }
                     t = 0;
-                    while (t <= 1f + Weight0 * 0.5f)
+                    while (t <= 1f + tStep * 0.5f)
                     {
                         yy = tex.UVPart.Y + tex.UVPart.Height * TextUV(1f - t, Base.v0, Base.v1);
                         for (int jCircle = 0; jCircle <= VertU; jCircle++)
@@ -378,9 +378,9 @@ namespace Planet.ALife
                             DrawCmd.verts[VertNext + i].Tv = yy;
                             ++i;
                         }
-                        t += Weight0;
+                        t += tStep;
                     }
-                    if (hieless != 4)
+                    if (Level != 4)
                     {
                         DrawCmd.verts[VertNext + VertSum - 1].Tu =
                             tex.UVPart.X + tex.UVPart.Width * TextUV(0.5f, Base.u0, Base.u1);

@@ -18,9 +18,9 @@ namespace Planet.ALife
             {
                 Tension = 2;
             }
-            Vector3 a, Bizier, e, f, i;
-            clsHermite h;
-            PassDistance(cmd, out a, out Bizier, out e, out f, out i, out h, DistanceY, Tension, twoSides, texflag, Angle);
+            Vector3 Distance, VecStart, VecEnd, BScale, LScale;
+            clsHermite Hermite;
+            PassDistance(cmd, out Distance, out VecStart, out VecEnd, out BScale, out LScale, out Hermite, DistanceY, Tension, twoSides, texflag, Angle);
             int k, n;
             float step = 0, zi;
             int Xi = 0;
@@ -30,7 +30,7 @@ namespace Planet.ALife
             float s, s1, s2;
             Matrix Tmatrix;
             float q, q1;
-            Quaternion lastQuaternion, qyuv;
+            Quaternion lastQuaternion, qParallel;
             Quaternion BaseQuaternion = Quaternion.Identity;
             int kk, k2, k3, k4;
             bool Ub = false;
@@ -48,8 +48,8 @@ namespace Planet.ALife
                 if (Tension > 1)
                 {
                     Matrix M = Matrix.RotationQuaternion(BaseQuaternion);
-                    int zinus = Math.Sign(f.Y);
-                    BaseQuaternion = Quaternion.Multiply(BaseQuaternion, Lib.ParallelQuaternion(Vector3.Scale(new Vector3(M.M21, M.M22, M.M23), zinus), e));
+                    int ySign = Math.Sign(BScale.Y);
+                    BaseQuaternion = Quaternion.Multiply(BaseQuaternion, Lib.ParallelQuaternion(Vector3.Scale(new Vector3(M.M21, M.M22, M.M23), ySign), VecEnd));
                 }
                 //------------- Check Point -----------------------
                 if (Level == 4 && Point != null)
@@ -63,69 +63,69 @@ namespace Planet.ALife
                     else
                     {
                         s = Base.lastAngle;
-                        Tmatrix = Matrix.Multiply(Matrix.Scaling(i), Matrix.RotationQuaternion(lastQuaternion));
+                        Tmatrix = Matrix.Multiply(Matrix.Scaling(LScale), Matrix.RotationQuaternion(lastQuaternion));
                         Tapevert = TapeVertex(s, 0 - 0.5f, twoSides, 1, 1);
                         Point[0] = Vector3.TransformCoordinate(Tapevert, Tmatrix);
                         Point[1] = new Vector3(0, 0, 0);
                         Tapevert = TapeVertex(s, 0 + 0.5f, twoSides, 1, 1);
                         Point[2] = Vector3.TransformCoordinate(Tapevert, Tmatrix);
                     }
-                    Vector3 dmmA = new Vector3(h.x(0.5f), h.y(0.5f), h.z(0.5f));
+                    Vector3 CurvePoint = new Vector3(Hermite.x(0.5f), Hermite.y(0.5f), Hermite.z(0.5f));
                     s = Angle * 0.5f + Base.lastAngle * 0.5f;
-                    Tmatrix = Matrix.Multiply(Matrix.Scaling(Vector3.Lerp(i, f, 0.5f)), Matrix.RotationQuaternion(Quaternion.Slerp(lastQuaternion, BaseQuaternion, 0.5f)));
+                    Tmatrix = Matrix.Multiply(Matrix.Scaling(Vector3.Lerp(LScale, BScale, 0.5f)), Matrix.RotationQuaternion(Quaternion.Slerp(lastQuaternion, BaseQuaternion, 0.5f)));
                     Tapevert = TapeVertex(s, 0 - 0.5f, twoSides, 1, 1);
-                    Point[3] = Vector3.Add(Vector3.TransformCoordinate(Tapevert, Tmatrix), dmmA);
-                    Point[4] = Vector3.Add(Vector3.TransformCoordinate(new Vector3(0, 0, 0), Tmatrix), dmmA);
+                    Point[3] = Vector3.Add(Vector3.TransformCoordinate(Tapevert, Tmatrix), CurvePoint);
+                    Point[4] = Vector3.Add(Vector3.TransformCoordinate(new Vector3(0, 0, 0), Tmatrix), CurvePoint);
                     Tapevert = TapeVertex(s, 0 + 0.5f, twoSides, 1, 1);
-                    Point[5] = Vector3.Add(Vector3.TransformCoordinate(Tapevert, Tmatrix), dmmA);
-                    dmmA = cmd.Distance;
+                    Point[5] = Vector3.Add(Vector3.TransformCoordinate(Tapevert, Tmatrix), CurvePoint);
+                    CurvePoint = cmd.Distance;
                     if ((twoSides & (int)ConstData.CYLINDER2SIZE.CENTER_OPEN) != 0)
                     {
-                        Point[6] = dmmA;
-                        Point[7] = dmmA;
-                        Point[8] = dmmA;
+                        Point[6] = CurvePoint;
+                        Point[7] = CurvePoint;
+                        Point[8] = CurvePoint;
                     }
                     else
                     {
                         s = Angle;
-                        Tmatrix = Matrix.Multiply(Matrix.Scaling(f), Matrix.RotationQuaternion(BaseQuaternion));
+                        Tmatrix = Matrix.Multiply(Matrix.Scaling(BScale), Matrix.RotationQuaternion(BaseQuaternion));
                         Tapevert = TapeVertex(s, 0 - 0.5f, twoSides, 1, 1);
-                        Point[6] = Vector3.Add(Vector3.TransformCoordinate(Tapevert, Tmatrix), dmmA);
-                        Point[7] = Vector3.Add(Vector3.TransformCoordinate(new Vector3(0, 0, 0), Tmatrix), dmmA);
+                        Point[6] = Vector3.Add(Vector3.TransformCoordinate(Tapevert, Tmatrix), CurvePoint);
+                        Point[7] = Vector3.Add(Vector3.TransformCoordinate(new Vector3(0, 0, 0), Tmatrix), CurvePoint);
                         Tapevert = TapeVertex(s, 0 + 0.5f, twoSides, 1, 1);
-                        Point[8] = Vector3.Add(Vector3.TransformCoordinate(Tapevert, Tmatrix), dmmA);
+                        Point[8] = Vector3.Add(Vector3.TransformCoordinate(Tapevert, Tmatrix), CurvePoint);
                     }
                 }
                 //------------- Vertex No1 X start -----------------------
                 s1 = 1;
                 s2 = 1;
-                for (float mtzi = 0f; mtzi <= 1d + step * 0.5; mtzi += step)
+                for (float t = 0f; t <= 1d + step * 0.5; t += step)
                 {
-                    if (Math.Abs(mtzi - 1f) < step * 0.5) { mtzi = 1f; }
-                    zi = (float)Math.Sqrt(mtzi);
-                    Ba = new Vector3(h.x(mtzi), h.y(mtzi), h.z(mtzi));
-                    q1 = (float)Math.Pow((double)mtzi, 3);
-                    if (mtzi == 0f)
+                    if (Math.Abs(t - 1f) < step * 0.5) { t = 1f; }
+                    zi = (float)Math.Sqrt(t);
+                    Ba = new Vector3(Hermite.x(t), Hermite.y(t), Hermite.z(t));
+                    q1 = (float)Math.Pow((double)t, 3);
+                    if (t == 0f)
                     {
-                        Bb = Bizier;
+                        Bb = VecStart;
                     }
                     else
                     {
                         Bb = Vector3.Subtract(Ba, pBa);
-                        qyuv = Lib.ParallelQuaternion(pBb, Bb);
-                        lastQuaternion = Quaternion.Multiply(lastQuaternion, qyuv);
+                        qParallel = Lib.ParallelQuaternion(pBb, Bb);
+                        lastQuaternion = Quaternion.Multiply(lastQuaternion, qParallel);
                     }
-                    Tmatrix = Matrix.Multiply(Matrix.Scaling(Vector3.Lerp(i, f, mtzi)), Matrix.RotationQuaternion(Quaternion.Slerp(lastQuaternion, BaseQuaternion, q1)));
-                    s = Angle * mtzi + Base.lastAngle * (1f - mtzi);
+                    Tmatrix = Matrix.Multiply(Matrix.Scaling(Vector3.Lerp(LScale, BScale, t)), Matrix.RotationQuaternion(Quaternion.Slerp(lastQuaternion, BaseQuaternion, q1)));
+                    s = Angle * t + Base.lastAngle * (1f - t);
                     if (s < 0.0001f) { s = 0.0001f; }
                     if ((twoSides & (int)ConstData.CYLINDER2SIZE.FLONT_BACK) != 0)
                     {
-                        if (mtzi > 0.5) { s1 = (float)(1 - Math.Pow((mtzi - 0.5) * 2, 4)); } else { s1 = 1f; }
+                        if (t > 0.5) { s1 = (float)(1 - Math.Pow((t - 0.5) * 2, 4)); } else { s1 = 1f; }
                         if (s1 < 0.01f) { s1 = 0.01f; }
                     }
                     if ((twoSides & (int)ConstData.CYLINDER2SIZE.CENTER_OPEN) != 0)
                     {
-                        if (mtzi < 0.5f) { s2 = (float)(1 - Math.Pow((1 - mtzi * 2), 4)); } else { s2 = 1f; }
+                        if (t < 0.5f) { s2 = (float)(1 - Math.Pow((1 - t * 2), 4)); } else { s2 = 1f; }
                         if (s2 < 0.01f) { s2 = 0.01f; }
                     }
                     //------------- Vertex No2 Z start -----------------------
@@ -134,7 +134,7 @@ namespace Planet.ALife
                         Tapevert = TapeVertex(s, (float)xi / (float)Zi - 0.5f, twoSides, s1, s2);
                         if (mboolFoldOrder)
                         {
-                            q = GetFoldDefome(1 - (float)xi / (float)Zi, 1 - mtzi) * s1 * s2;
+                            q = GetFoldDefome(1 - (float)xi / (float)Zi, 1 - t) * s1 * s2;
                             DrawCmd.verts[vi + k].v = Vector3.Add(Vector3.TransformCoordinate(new Vector3(-Tapevert.X, Tapevert.Y, Tapevert.Z + q), Tmatrix), Ba);
                         }
                         else
@@ -153,9 +153,9 @@ namespace Planet.ALife
                     k = 0;
                     float Tu, Tv;
                     Lib.TextureParameter TEX = cmd.Mat.Tex;
-                    for (float mtzi = 0f; mtzi <= 1d + step * 0.5; mtzi += step)
+                    for (float t = 0f; t <= 1d + step * 0.5; t += step)
                     {
-                        Tv = TEX.UVPart.Y + TEX.UVPart.Height * TextUV(1 - mtzi, Base.v0, Base.v1);
+                        Tv = TEX.UVPart.Y + TEX.UVPart.Height * TextUV(1 - t, Base.v0, Base.v1);
                         for (int xi = 0; xi <= Zi; xi++)
                         {
                             Tu = TEX.UVPart.X + TEX.UVPart.Width * TextUV(1 - (float)xi / (float)Zi, Base.u0, Base.u1);
@@ -167,9 +167,9 @@ namespace Planet.ALife
                     if (cmd.Mat.Tex.Back)
                     {
                         Ub = cmd.Mat.Tex.Back;
-                        for (float mtzi = 0f; mtzi <= 1d + step * 0.5; mtzi += step)
+                        for (float t = 0f; t <= 1d + step * 0.5; t += step)
                         {
-                            Tv = TEX.UVBack.Y + TEX.UVBack.Height * TextUV(1 - mtzi, Base.v0, Base.v1);
+                            Tv = TEX.UVBack.Y + TEX.UVBack.Height * TextUV(1 - t, Base.v0, Base.v1);
                             for (int xi = 0; xi <= Zi; xi++)
                             {
                                 Tu = TEX.UVBack.X + TEX.UVBack.Width * TextUV(1 - (float)xi / (float)Zi, Base.u0, Base.u1);
@@ -237,7 +237,7 @@ namespace Planet.ALife
             }
             DrawCmd.Add(DrawType.Tape, cmd, Base.ParentIndex);
             mboolMoveCancel = false;
-            VectorNew(e, a, Tension, Angle, BaseQuaternion);
+            VectorNew(VecEnd, Distance, Tension, Angle, BaseQuaternion);
             DrawCmd.SizeSet(Vector3.TransformCoordinate(Base.Position, ObjectMatrixCmd.Top));
             repaint();
             ResetFold();
@@ -279,11 +279,11 @@ namespace Planet.ALife
             }
             return Vc;
         }
-        internal bool cmdBud(float DistanceY, float Tension, float Ox, float Oy, float Tx, float Ty, int texflag, int boolJoin)
+        internal bool cmdBud(float DistanceY, float Tension, float Ox, float Oy, float Tx, float Ty, int texflag, int intJoin)
         {
-            return cmdBud(new PassCommand(), DistanceY, Tension, Ox, Oy, Tx, Ty, texflag, boolJoin, null);
+            return cmdBud(new PassCommand(), DistanceY, Tension, Ox, Oy, Tx, Ty, texflag, intJoin, null);
         }
-        protected bool cmdBud(PassCommand cmd, float DistanceY, float Tension, float Ox, float Oy, float Tx, float Ty, int texflag, int boolJoin, Vector3[] Point)
+        protected bool cmdBud(PassCommand cmd, float DistanceY, float Tension, float Ox, float Oy, float Tx, float Ty, int texflag, int intJoin, Vector3[] Point)
         {
             if (Tension < 0)
             {
@@ -294,9 +294,9 @@ namespace Planet.ALife
                 Tension = 2;
             }
             //--------------P2 level ---------------
-            Vector3 a, Bizier, e, f, i;
-            clsHermite h;
-            PassDistance(cmd, out a, out Bizier, out e, out f, out i, out h, DistanceY, Tension, 0, texflag, -1);
+            Vector3 Distance, VecStart, VecEnd, BScale, LScale;
+            clsHermite Hermite;
+            PassDistance(cmd, out Distance, out VecStart, out VecEnd, out BScale, out LScale, out Hermite, DistanceY, Tension, 0, texflag, -1);
             int k;
             float step;
             int Xi, Zi;
@@ -304,10 +304,10 @@ namespace Planet.ALife
             float q, s;
             Matrix Tmatrix;
             float si;
-            int alpha, ck2;
-            float lllX;
+            int MarkAlter, ySign;
+            float ringAngle;
             //--------------P2 rotation control -----
-            Quaternion lastQuaternion, qyuv;
+            Quaternion lastQuaternion, qParallel;
             Quaternion BaseQuaternion = Quaternion.Identity;
             //--------------P1 level ---------------
             int ss, tt, ss2, tt2;
@@ -322,34 +322,34 @@ namespace Planet.ALife
             {
                 lMatrix = Base.ParallelFrame;
                 Theta2 = Base.Theta;
-                alpha = Math.Sign(f.X * f.Y * f.Z);
+                MarkAlter = Math.Sign(BScale.X * BScale.Y * BScale.Z);
                 H.SetHermiteValuesXY(0f, 0f, 0f, 1f, Ox, Oy, -Tx, Ty);
-                PlaY = DistanceY * f.Y;
+                PlaY = DistanceY * BScale.Y;
                 ALifeEffect.LevelSet(DrawType.Bud, DistanceY, Level, out step, out Xi, out Zi, out cmd.Notch[Level]);
                 int TempVertexNum = mDX.PassIndex[Level, cmd.Notch[Level]].VertexNum;
                 int vi = DrawCmd.ResizeVerts(TempVertexNum);
                 cmd.VertexIndex[Level] = vi;
                 k = 0;
                 pBa = new Vector3(0, 0, 0);
-                pBb = Vector3.Normalize(Bizier);
+                pBb = Vector3.Normalize(VecStart);
                 lastQuaternion = Base.lastFrame;
                 BaseQuaternion = Quaternion.Multiply(Quaternion.Multiply(Base.LocalRotation, BaseQuaternionCmd), Base.ForceQuaternion);
                 if (Tension > 1)
                 {
                     Matrix M = Matrix.RotationQuaternion(BaseQuaternion);
-                    ck2 = Math.Sign(f.Y);
-                    BaseQuaternion = Quaternion.Multiply(BaseQuaternion, Lib.ParallelQuaternion(Vector3.Scale(new Vector3(M.M21, M.M22, M.M23), ck2), e));
+                    ySign = Math.Sign(BScale.Y);
+                    BaseQuaternion = Quaternion.Multiply(BaseQuaternion, Lib.ParallelQuaternion(Vector3.Scale(new Vector3(M.M21, M.M22, M.M23), ySign), VecEnd));
                 }
-                Tmatrix = Matrix.Multiply(Matrix.Scaling(i), Matrix.RotationQuaternion(lastQuaternion));
+                Tmatrix = Matrix.Multiply(Matrix.Scaling(LScale), Matrix.RotationQuaternion(lastQuaternion));
                 lMatrix = Matrix.Multiply(lMatrix, Lib.ParallelMatrix(new Vector3(lMatrix.M21, lMatrix.M22, lMatrix.M23), new Vector3(Tmatrix.M21, Tmatrix.M22, Tmatrix.M23)));
                 lMatrix = Matrix.Multiply(Matrix.RotationY(Theta2 - ThetaCal(Tmatrix, lMatrix)), lMatrix);
                 Theta2 = ThetaCal(Tmatrix, lMatrix);
                 for (int xi = 0; xi < Xi; xi++)
                 {
-                    if ((boolJoin & (int)ConstData.BUD_JOIN.CENTER_OPEN) != 0)
+                    if ((intJoin & (int)ConstData.BUD_JOIN.CENTER_OPEN) != 0)
                     {
-                        lllX = (float)(Math.PI * 2.0f * xi / Xi);
-                        Ring = new Vector3((float)(-Math.Cos((double)(lllX + Theta2 * alpha))), 0, (float)(-Math.Sin((double)(lllX + Theta2 * alpha))));
+                        ringAngle = (float)(Math.PI * 2.0f * xi / Xi);
+                        Ring = new Vector3((float)(-Math.Cos((double)(ringAngle + Theta2 * MarkAlter))), 0, (float)(-Math.Sin((double)(ringAngle + Theta2 * MarkAlter))));
                         if (mboolFoldOrder)
                         {
                             q = GetFoldDefome(1 - (float)xi / (float)Xi, 1) + 1;
@@ -362,8 +362,8 @@ namespace Planet.ALife
                     }
                     else
                     {
-                        lllX = (float)(Math.PI * 2.0f * xi / Xi);
-                        DrawCmd.verts[vi + k].v = new Vector3((float)(-Math.Cos((double)(lllX + Base.Theta * alpha))) * 0.01f, 0, -(float)Math.Sin((double)(lllX + Base.Theta * alpha)) * 0.01f);
+                        ringAngle = (float)(Math.PI * 2.0f * xi / Xi);
+                        DrawCmd.verts[vi + k].v = new Vector3((float)(-Math.Cos((double)(ringAngle + Base.Theta * MarkAlter))) * 0.01f, 0, -(float)Math.Sin((double)(ringAngle + Base.Theta * MarkAlter)) * 0.01f);
                     }
                     DrawCmd.verts[vi + k].weight0 = 0;
                     if (xi == 0) { Top = DrawCmd.verts[vi + k].v; }
@@ -376,42 +376,42 @@ namespace Planet.ALife
                 {
                     Point[0] = pBa;
                 }
-                for (float mtzi = 0f + step; mtzi <= 1d + step * 0.5; mtzi += step)
+                for (float t = 0f + step; t <= 1d + step * 0.5; t += step)
                 {
-                    if (Math.Abs(mtzi - 1f) < step * 0.5) { mtzi = 1f; }
-                    si = (float)Math.Sqrt(mtzi);
-                    Ba = new Vector3(h.x(mtzi), h.y(mtzi), h.z(mtzi));
-                    s = (float)(-2.0f * Math.Pow((double)mtzi, 3) + 3.0f * Math.Pow((double)mtzi, 2));
-                    s = s * Tension * 0.5f + mtzi * (1 - Tension * 0.5f);
-                    q = (float)Math.Pow((double)mtzi, 3);
+                    if (Math.Abs(t - 1f) < step * 0.5) { t = 1f; }
+                    si = (float)Math.Sqrt(t);
+                    Ba = new Vector3(Hermite.x(t), Hermite.y(t), Hermite.z(t));
+                    s = (float)(-2.0f * Math.Pow((double)t, 3) + 3.0f * Math.Pow((double)t, 2));
+                    s = s * Tension * 0.5f + t * (1 - Tension * 0.5f);
+                    q = (float)Math.Pow((double)t, 3);
                     Bb = Vector3.Subtract(Ba, pBa);
                     Bb.Normalize();
-                    qyuv = Lib.ParallelQuaternion(pBb, Bb);
-                    lastQuaternion = Quaternion.Multiply(lastQuaternion, qyuv);
-                    Tmatrix = Matrix.Multiply(Matrix.Scaling(Vector3.Lerp(i, f, s)), Matrix.RotationQuaternion(Quaternion.Slerp(lastQuaternion, BaseQuaternion, q)));
+                    qParallel = Lib.ParallelQuaternion(pBb, Bb);
+                    lastQuaternion = Quaternion.Multiply(lastQuaternion, qParallel);
+                    Tmatrix = Matrix.Multiply(Matrix.Scaling(Vector3.Lerp(LScale, BScale, s)), Matrix.RotationQuaternion(Quaternion.Slerp(lastQuaternion, BaseQuaternion, q)));
                     lMatrix = Matrix.Multiply(lMatrix, Lib.ParallelMatrix(new Vector3(lMatrix.M21, lMatrix.M22, lMatrix.M23), new Vector3(Tmatrix.M21, Tmatrix.M22, Tmatrix.M23)));
                     Theta2 = ThetaCal(Tmatrix, lMatrix);
-                    lMatrix = Matrix.Multiply(lMatrix, Matrix.RotationQuaternion(qyuv));
-                    PlaX = H.x(mtzi) * DistanceY;
+                    lMatrix = Matrix.Multiply(lMatrix, Matrix.RotationQuaternion(qParallel));
+                    PlaX = H.x(t) * DistanceY;
                     if (PlaX == 0) { PlaX = 0.01f; }
-                    PlaZ = (H.y(mtzi) - mtzi) * PlaY;
+                    PlaZ = (H.y(t) - t) * PlaY;
                     for (int xi = 0; xi < Xi; xi++)
                     {
-                        lllX = (float)(Math.PI * 2.0f * xi / Xi);
-                        Ring = new Vector3((float)(-Math.Cos((double)(lllX + Theta2 * alpha))), 0, (float)(-Math.Sin((double)(lllX + Theta2 * alpha))));
-                        switch (boolJoin)
+                        ringAngle = (float)(Math.PI * 2.0f * xi / Xi);
+                        Ring = new Vector3((float)(-Math.Cos((double)(ringAngle + Theta2 * MarkAlter))), 0, (float)(-Math.Sin((double)(ringAngle + Theta2 * MarkAlter))));
+                        switch (intJoin)
                         {
                             case 0:
                                 Ring.X = Ring.X * PlaX;
                                 Ring.Z = Ring.Z * PlaX;
                                 break;
                             case 1:
-                                Ring.X = Ring.X * mtzi + Ring.X * PlaX;
-                                Ring.Z = Ring.Z * mtzi + Ring.Z * PlaX;
+                                Ring.X = Ring.X * t + Ring.X * PlaX;
+                                Ring.Z = Ring.Z * t + Ring.Z * PlaX;
                                 break;
                             case 2:
-                                Ring.X = Ring.X * (1 - mtzi) + Ring.X * PlaX;
-                                Ring.Z = Ring.Z * (1 - mtzi) + Ring.Z * PlaX;
+                                Ring.X = Ring.X * (1 - t) + Ring.X * PlaX;
+                                Ring.Z = Ring.Z * (1 - t) + Ring.Z * PlaX;
                                 break;
                             case 3:
                                 Ring.X = Ring.X + Ring.X * PlaX;
@@ -420,7 +420,7 @@ namespace Planet.ALife
                         }
                         if (mboolFoldOrder)
                         {
-                            q = GetFoldDefome(1 - (float)xi / (float)Xi, 1 - mtzi) + 1;
+                            q = GetFoldDefome(1 - (float)xi / (float)Xi, 1 - t) + 1;
                             DrawCmd.verts[vi + k].v = Vector3.Add(Vector3.Add(Vector3.TransformCoordinate(Ring, Matrix.Multiply(Tmatrix, Matrix.Scaling(q, q, q))), Ba), Vector3.Scale(Bb, PlaZ));
                         }
                         else
@@ -440,16 +440,16 @@ namespace Planet.ALife
                 if (Level == 4 && Point != null)
                 {
                     Point[5] = Ba;
-                    Tmatrix = Matrix.Multiply(Matrix.Scaling(Vector3.Lerp(i, f, 0.5f)), Matrix.RotationQuaternion(Quaternion.Slerp(lastQuaternion, BaseQuaternion, 0.5f)));
-                    Ba = new Vector3(h.x(0.5f), h.y(0.5f), h.z(0.5f));
-                    Bb = Vector3.Normalize(e);
+                    Tmatrix = Matrix.Multiply(Matrix.Scaling(Vector3.Lerp(LScale, BScale, 0.5f)), Matrix.RotationQuaternion(Quaternion.Slerp(lastQuaternion, BaseQuaternion, 0.5f)));
+                    Ba = new Vector3(Hermite.x(0.5f), Hermite.y(0.5f), Hermite.z(0.5f));
+                    Bb = Vector3.Normalize(VecEnd);
                     PlaX = H.x(0.5f) * DistanceY;
                     PlaZ = (H.y(0.5f) - 0.5f) * PlaY;
                     for (int xi = 0; xi <= 3; xi++)
                     {
-                        lllX = (float)(Math.PI * 2.0f * xi / 4);
-                        pBa = new Vector3((float)(-Math.Cos((double)(lllX + Base.Theta * alpha))), 0, -(float)Math.Sin((double)(lllX + Base.Theta * alpha)));
-                        if (boolJoin != 0)
+                        ringAngle = (float)(Math.PI * 2.0f * xi / 4);
+                        pBa = new Vector3((float)(-Math.Cos((double)(ringAngle + Base.Theta * MarkAlter))), 0, -(float)Math.Sin((double)(ringAngle + Base.Theta * MarkAlter)));
+                        if (intJoin != 0)
                         {
                             pBa.X = pBa.X * 0.5f + pBa.X * PlaX;
                             pBa.Z = pBa.Z * 0.5f + pBa.Z * PlaX;
@@ -535,9 +535,9 @@ namespace Planet.ALife
                 {
                     k = 0;
                     Lib.TextureParameter TEX = cmd.Mat.Tex;
-                    for (float mtzi = 0f; mtzi <= 1d + step * 0.5; mtzi += step)
+                    for (float t = 0f; t <= 1d + step * 0.5; t += step)
                     {
-                        float Tv = TEX.UVPart.Y + TEX.UVPart.Height * TextUV(1 - mtzi, Base.v0, Base.v1);
+                        float Tv = TEX.UVPart.Y + TEX.UVPart.Height * TextUV(1 - t, Base.v0, Base.v1);
                         for (int xi = 0; xi <= Xi; xi++)
                         {
                             float Tu = TEX.UVPart.X + TEX.UVPart.Width * TextUV(1 - (float)xi / (float)Xi, Base.u0, Base.u1);
@@ -552,7 +552,7 @@ namespace Planet.ALife
             Base.Theta = Theta2;
             DrawCmd.Add(DrawType.Bud, cmd, Base.ParentIndex);
             mboolMoveCancel = false;
-            VectorNew(e, a, Tension, -1, BaseQuaternion);
+            VectorNew(VecEnd, Distance, Tension, -1, BaseQuaternion);
             DrawCmd.SizeSet(Vector3.TransformCoordinate(Base.Position, ObjectMatrixCmd.Top));
             repaint();
             ResetFold();

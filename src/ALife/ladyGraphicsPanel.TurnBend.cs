@@ -65,16 +65,16 @@ namespace Planet.ALife {
 			}
 
 			Gravity = Vector3.TransformNormal(Gravity, ObjectMatrixCmd.TopInvert);
-			float Axis1 = -(float)Math.Atan2(Gravity.X, Gravity.Z);
-			if (Axis1 > Math.PI/2) {
-				Axis1 = (float)(Axis1-Math.PI);
-			}	else if (Axis1 < -Math.PI/2) {
-				Axis1 = (float)(Axis1+Math.PI);
+			float Yaw = -(float)Math.Atan2(Gravity.X, Gravity.Z);
+			if (Yaw > Math.PI/2) {
+				Yaw = (float)(Yaw-Math.PI);
+			}	else if (Yaw < -Math.PI/2) {
+				Yaw = (float)(Yaw+Math.PI);
 			}
-			Gravity = Vector3.TransformNormal(Gravity, Matrix.RotationY(Axis1));
-			float Axis2 = (float)Math.Atan2(Gravity.Z, Gravity.Y);
-			Base.Rotation.X = Lib.ModPi(Axis1);
-			Base.Rotation.Y = Lib.ModPi(Axis2);
+			Gravity = Vector3.TransformNormal(Gravity, Matrix.RotationY(Yaw));
+			float Pitch = (float)Math.Atan2(Gravity.Z, Gravity.Y);
+			Base.Rotation.X = Lib.ModPi(Yaw);
+			Base.Rotation.Y = Lib.ModPi(Pitch);
 			Base.Rotation.Z = 0;
 			axisSet();
 		}
@@ -99,16 +99,16 @@ namespace Planet.ALife {
 
 			Vector3 Forward = new Vector3(BaseMatrixCmd.M21, BaseMatrixCmd.M22, BaseMatrixCmd.M23);
 				Forward -= Vector3.Dot(Direction, Forward)*Direction;
-			float Axis1 = -(float)Math.Atan2(Forward.X, Forward.Z);
-			if (Axis1 > Math.PI/2) {
-				Axis1 = (float)(Axis1-Math.PI);
-			}	else if (Axis1 < -Math.PI/2) {
-				Axis1 = (float)(Axis1+Math.PI);
+			float Yaw = -(float)Math.Atan2(Forward.X, Forward.Z);
+			if (Yaw > Math.PI/2) {
+				Yaw = (float)(Yaw-Math.PI);
+			}	else if (Yaw < -Math.PI/2) {
+				Yaw = (float)(Yaw+Math.PI);
 			}
-			Forward = Vector3.TransformNormal(Forward, Matrix.RotationY(Axis1));
-			float Axis2 = (float)Math.Atan2(Forward.Z, Forward.Y);
-			Base.Rotation.X = Lib.ModPi(Axis1);
-			Base.Rotation.Y = Lib.ModPi(Axis2);
+			Forward = Vector3.TransformNormal(Forward, Matrix.RotationY(Yaw));
+			float Pitch = (float)Math.Atan2(Forward.Z, Forward.Y);
+			Base.Rotation.X = Lib.ModPi(Yaw);
+			Base.Rotation.Y = Lib.ModPi(Pitch);
 			Base.Rotation.Z = 0;
 			axisSet();
 		}
@@ -411,7 +411,6 @@ namespace Planet.ALife {
 
 		private void cmdSepaUpright(Vector3 dir, float sngPow) {
 			Vector3 newdir, jikudir;
-			Quaternion Result;
 			SeparatorCommand Sep = (SeparatorCommand)DrawCmd.Command[mRealIndex].Command;
 
 			if (((SeparatorCommand)DrawCmd.Command[mRealIndex].Command).Center.Length() == 0) {
@@ -421,8 +420,7 @@ namespace Planet.ALife {
 				jikudir = Vector3.TransformCoordinate(Sep.Center, Matrix.RotationQuaternion(Sep.Rotation));
 			}
 			newdir = Vector3.TransformNormal(dir, Sep.MatrixDrawTopInvert);
-			Result = forceCalculation(jikudir, newdir, sngPow*6.25f*mStepTime);
-			Sep.Rotation = Quaternion.Multiply(Sep.Rotation, Result);
+			Sep.Rotation = Quaternion.Multiply(Sep.Rotation, forceCalculation(jikudir, newdir, sngPow*6.25f*mStepTime));
 		}
 
 		public virtual void cmdSepaSunright(float sngPow) {

@@ -250,35 +250,35 @@ namespace Planet.ALife {
             axisSet();
             VectorReset();
 
-            DrawSubTable[2] = DrawLine;
-            DrawSubTable[3] = DrawCurve;
-            DrawSubTable[4] = DrawPass;
-            DrawSubTable[5] = DrawPass;
-            DrawSubTable[6] = DrawPass;
-            DrawSubTable[7] = DrawModel;
-            DrawSubTable[8] = DrawMorph;
-            DrawSubTable[9] = DrawGroup;
-            DrawSubTable[10] = DrawGroupUse;
-            DrawSubTable[11] = DrawPart;
-            DrawSubTable[12] = DrawEndSub;
-            DrawSubTable[13] = DrawSeparator;
-            DrawSubTable[14] = DrawFlexor;
-            AnimateSubTable[0] = AnimateRoot;
-            AnimateSubTable[1] = AnimateMove;
-            AnimateSubTable[2] = AnimateLine;
-            AnimateSubTable[3] = AnimateCurve;
-            AnimateSubTable[4] = AnimatePass;
-            AnimateSubTable[5] = AnimatePass;
-            AnimateSubTable[6] = AnimatePass;
-            AnimateSubTable[7] = AnimateModel;
-            AnimateSubTable[8] = AnimateMorph;
-            AnimateSubTable[9] = AnimateGroup;
-            AnimateSubTable[10] = AnimateGroupUse;
-            AnimateSubTable[11] = AnimatePart;
-            AnimateSubTable[12] = AnimateEndSub;
-            AnimateSubTable[13] = AnimateSeparator;
-            AnimateSubTable[14] = AnimateFlexor;
-            AnimateSubTable[15] = AnimateNectar;
+            DrawSubTable[(int)DrawType.Line] = DrawLine;
+            DrawSubTable[(int)DrawType.Curve] = DrawCurve;
+            DrawSubTable[(int)DrawType.Stump] = DrawPass;
+            DrawSubTable[(int)DrawType.Tape] = DrawPass;
+            DrawSubTable[(int)DrawType.Bud] = DrawPass;
+            DrawSubTable[(int)DrawType.Model] = DrawModel;
+            DrawSubTable[(int)DrawType.Morph] = DrawMorph;
+            DrawSubTable[(int)DrawType.Group] = DrawGroup;
+            DrawSubTable[(int)DrawType.GroupUse] = DrawGroupUse;
+            DrawSubTable[(int)DrawType.Part] = DrawPart;
+            DrawSubTable[(int)DrawType.EndSub] = DrawEndSub;
+            DrawSubTable[(int)DrawType.Separator] = DrawSeparator;
+            DrawSubTable[(int)DrawType.Flexor] = DrawFlexor;
+            AnimateSubTable[(int)DrawType.Root] = AnimateRoot;
+            AnimateSubTable[(int)DrawType.Move] = AnimateMove;
+            AnimateSubTable[(int)DrawType.Line] = AnimateLine;
+            AnimateSubTable[(int)DrawType.Curve] = AnimateCurve;
+            AnimateSubTable[(int)DrawType.Stump] = AnimatePass;
+            AnimateSubTable[(int)DrawType.Tape] = AnimatePass;
+            AnimateSubTable[(int)DrawType.Bud] = AnimatePass;
+            AnimateSubTable[(int)DrawType.Model] = AnimateModel;
+            AnimateSubTable[(int)DrawType.Morph] = AnimateMorph;
+            AnimateSubTable[(int)DrawType.Group] = AnimateGroup;
+            AnimateSubTable[(int)DrawType.GroupUse] = AnimateGroupUse;
+            AnimateSubTable[(int)DrawType.Part] = AnimatePart;
+            AnimateSubTable[(int)DrawType.EndSub] = AnimateEndSub;
+            AnimateSubTable[(int)DrawType.Separator] = AnimateSeparator;
+            AnimateSubTable[(int)DrawType.Flexor] = AnimateFlexor;
+            AnimateSubTable[(int)DrawType.Nectar] = AnimateNectar;
         }
 
         public bool boolRealTimeAnim = true;
@@ -305,12 +305,12 @@ namespace Planet.ALife {
             LightInit();
         }
 
-        internal void Initialize(clsLady clsLady, ALifeEffect Shader) {
+        internal void Initialize(clsLady lady, ALifeEffect Shader) {
             InitializeGraphics(Shader);
-            mLady = clsLady;
-            mPrms = clsLady.lifPrms;
-            mState = clsLady.State;
-            mALife = clsLady.lifPrms.ALife;
+            mLady = lady;
+            mPrms = lady.lifPrms;
+            mState = lady.State;
+            mALife = lady.lifPrms.ALife;
             DrawCmd = new DrawCommand(mState.VertexSize);
             DrawCmd.boolFreeVerts = mState.FreeVertex;
 
@@ -383,10 +383,10 @@ namespace Planet.ALife {
                     PassCommand passCmd = (PassCommand)DrawCmd.Command[SelectIndex].Command;
 
                     for (int lv = passCmd.Level; lv <= 4; lv++) {
-                        int ptn = mDX.PassIndex[lv, passCmd.Notch[lv]].VertexNum;
+                        int vertexNum = mDX.PassIndex[lv, passCmd.Notch[lv]].VertexNum;
                         int p = passCmd.VertexIndex[lv];
 
-                        for (int i = 0; i < ptn; i++) {
+                        for (int i = 0; i < vertexNum; i++) {
                             // 重みをヨコ方向に尖らせる方向へ
                             DrawCmd.verts[p + i].weight0 = (float)Math.Pow(DrawCmd.verts[p + i].weight0, 2d);
                         }
@@ -397,10 +397,10 @@ namespace Planet.ALife {
                     CurveCommand curveCmd = (CurveCommand)DrawCmd.Command[SelectIndex].Command;
 
                     for (int lv = curveCmd.Level; lv <= 4; lv++) {
-                        int ptn = curveCmd.LineNum[lv] * 2;
+                        int vertexNum = curveCmd.LineNum[lv] * 2;
                         int p = curveCmd.LineIndex[lv];
 
-                        for (int i = 0; i < ptn; i++) {
+                        for (int i = 0; i < vertexNum; i++) {
                             // 重みをヨコ方向に尖らせる方向へ
                             DrawCmd.verts[p + i].weight0 = (float)Math.Pow(DrawCmd.verts[p + i].weight0, 2d);
                         }
@@ -424,10 +424,10 @@ namespace Planet.ALife {
                     PassCommand passCmd = (PassCommand)DrawCmd.Command[SelectIndex].Command;
 
                     for (int lv = passCmd.Level; lv <= 4; lv++) {
-                        int ptn = mDX.PassIndex[lv, passCmd.Notch[lv]].VertexNum;
+                        int vertexNum = mDX.PassIndex[lv, passCmd.Notch[lv]].VertexNum;
                         int p = passCmd.VertexIndex[lv];
 
-                        for (int i = 0; i < ptn; i++) {
+                        for (int i = 0; i < vertexNum; i++) {
                             // 重みをヨコ方向に膨らませる方向へ
                             DrawCmd.verts[p + i].weight0 = (float)Math.Sqrt(DrawCmd.verts[p + i].weight0);
                         }
@@ -438,10 +438,10 @@ namespace Planet.ALife {
                     CurveCommand curveCmd = (CurveCommand)DrawCmd.Command[SelectIndex].Command;
 
                     for (int lv = curveCmd.Level; lv <= 4; lv++) {
-                        int ptn = curveCmd.LineNum[lv] * 2;
+                        int vertexNum = curveCmd.LineNum[lv] * 2;
                         int p = curveCmd.LineIndex[lv];
 
-                        for (int i = 0; i < ptn; i++) {
+                        for (int i = 0; i < vertexNum; i++) {
                             // 重みをヨコ方向に膨らませる方向へ
                             DrawCmd.verts[p + i].weight0 = (float)Math.Sqrt(DrawCmd.verts[p + i].weight0);
                         }
