@@ -83,8 +83,8 @@ namespace Planet.ALife
 			}
 
 			for (i = 0; i <= 3; i++) {
-				mTubeSide[i].X = (float)fr.ReadSingle();
-				mTubeSide[i].Y = (float)fr.ReadSingle();
+				mTubeSide[i].X = fr.ReadSingle();
+				mTubeSide[i].Y = fr.ReadSingle();
 			}
 
 			mboolTubeF   = Convert.ToBoolean(fr.ReadInt16());  // Tube蓋フラグ
@@ -375,7 +375,7 @@ namespace Planet.ALife
 			float    width;                      // 現在幅 
 			Matrix   matTub  = Matrix.Identity;                  // Tube作成用マトリクス 
 			Vector3   fix;						// 固定基準ベクター 
-			bool     flag;                     //誤差防止用フラグ 
+			bool     boolFirst;                     //誤差防止用フラグ 
 
 			clsHermite hermi = new clsHermite();
 			int n;
@@ -394,7 +394,7 @@ namespace Planet.ALife
 						fix = new Vector3(0, 0, -1);
 						break;
 				}
-				flag = true;
+				boolFirst = true;
 
 				i = 0;
 				for(j = 0; j < TubeH - 1; j++) {
@@ -402,12 +402,12 @@ namespace Planet.ALife
 					start = now;
 					if (j != 0) {
 						bef = Vector3.Subtract(tubeFrame[j], tubeFrame[j - 1]);
-						start = Vector3.Scale(Vector3.Normalize(Vector3.Add(start, bef)), ((float)bef.Length() + start.Length()) / 2.0f);
+						start = Vector3.Scale(Vector3.Normalize(Vector3.Add(start, bef)), (bef.Length() + start.Length()) / 2.0f);
 					}
 					ba = now;
 					if (j != TubeH - 2) {
 						bef = Vector3.Subtract(tubeFrame[j + 2], tubeFrame[j + 1]);
-						ba = Vector3.Scale(Vector3.Normalize(Vector3.Add(ba, bef)), ((float)bef.Length() + ba.Length()) / 2.0f);
+						ba = Vector3.Scale(Vector3.Normalize(Vector3.Add(ba, bef)), (bef.Length() + ba.Length()) / 2.0f);
 					}
 
 					if	(boolSmooth) {
@@ -453,10 +453,10 @@ namespace Planet.ALife
 							pos = Vector3.Add(tubeFrame[j], Vector3.Scale(now, lrate));
 						}
 						vsection = Vector3.Add(Vector3.Scale(start, irate), Vector3.Scale(ba, lrate));
-						if (boolFixed || flag) {
+						if (boolFixed || boolFirst) {
 							matTub = Lib.FixedWayMatrix(vsection, fix);
-							if (flag) {
-								flag = false;
+							if (boolFirst) {
+								boolFirst = false;
 								if (addVtx != null) {
 									Vertex[mVertexNum-2] = Vector3.Add(Vertex[mVertexNum-2], Vector3.TransformCoordinate(Vector3.Scale(addVtx[mVertexNum-2], tubeWidth[0]), matTub));
 								}
@@ -686,8 +686,8 @@ namespace Planet.ALife
 			lifVertex current;
 			int       j, h;
 			Matrix   m1, m2;
-			Quaternion   m3;
-			bool   flag;
+			Quaternion   q;
+			bool   boolFirst;
 
 			Vector3[] tubeFrame = new Vector3[mintTubeH];
 			float[]   tubeWidth = new float[mintTubeH];
@@ -713,10 +713,10 @@ namespace Planet.ALife
 						tubeFrame[j] = Vector3.Add(tubeFrame[j], b);
 					}	
 				}
-				m3 = Quaternion.Identity;
+				q = Quaternion.Identity;
 				for (h = 1; h < mintTubeH; h++) {
-					m3 = Quaternion.Multiply(m3,next.Rotation[h]);
-					m2 = Matrix.RotationQuaternion(m3);
+					q = Quaternion.Multiply(q,next.Rotation[h]);
+					m2 = Matrix.RotationQuaternion(q);
 					a = Vector3.Subtract(tubeFrame[h], tubeFrame[h-1]);
 					b = Vector3.TransformCoordinate(a, m2);
 					b = Vector3.Subtract(b, a);
@@ -752,19 +752,19 @@ namespace Planet.ALife
 					break;
 			}
 
-			flag = true;
+			boolFirst = true;
 			ii = 0;
 			for(j = 0; j < mintTubeH - 1; j++) {
 				a = Vector3.Subtract(tubeFrame[j + 1], tubeFrame[j]);
 				balance = a;
 				if (j != 0) {
 					c = Vector3.Subtract(tubeFrame[j], tubeFrame[j - 1]);
-					balance = Vector3.Scale(Vector3.Normalize(Vector3.Add(balance, c)), ((float)c.Length() + balance.Length()) / 2.0f);
+					balance = Vector3.Scale(Vector3.Normalize(Vector3.Add(balance, c)), (c.Length() + balance.Length()) / 2.0f);
 				}
 				vsection = a;
 				if (j != mintTubeH - 2) {
 					c = Vector3.Subtract(tubeFrame[j + 2], tubeFrame[j + 1]);
-					vsection = Vector3.Scale(Vector3.Normalize(Vector3.Add(vsection, c)), ((float)c.Length() + vsection.Length()) / 2.0f);
+					vsection = Vector3.Scale(Vector3.Normalize(Vector3.Add(vsection, c)), (c.Length() + vsection.Length()) / 2.0f);
 				}
 				if	(boolSmooth) {
 					if (j == 0) { balance.TransformCoordinate(Lib.ParallelMatrix(vsection, balance, 0.5f));
@@ -814,11 +814,11 @@ namespace Planet.ALife
 						d = Vector3.Add(tubeFrame[j], Vector3.Scale(a, irate));
 					}
 					section = Vector3.Add(Vector3.Scale(balance, lrate), Vector3.Scale(vsection, irate));
-					if (boolFixed || flag) {
+					if (boolFixed || boolFirst) {
 						m1 = Lib.FixedWayMatrix(section, fix);
 						m2 = Matrix.Invert(m1);
-						if (flag) {
-							flag = false;
+						if (boolFirst) {
+							boolFirst = false;
 							subVtx[mVertexNum-2] = Vector3.TransformCoordinate(subVtx[mVertexNum-2], m2);
 						}
 					} else {

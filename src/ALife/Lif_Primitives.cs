@@ -542,11 +542,10 @@ namespace Planet.ALife {
 
         public bool LifeStreamOpen(System.IO.Stream fs) {
             lifPrimitive lifPrim;
-            lifPrimitive ParentPrim;
             float crtVersion;
             int Suffix;
             lifPrimitive.Kind Kind;
-            char[] strFileName = new char[49];
+            char[] strCopyright = new char[49];
             char[] chkStr = new char[48] {'C', 'o', 'p', 'y', 'r', 'i', 'g', 'h', 't', ' ', 
                 '9', '9', '9', '9', ' ', 'T', 'o', 'u', 'c', 'a', 'n', ' ', 'C', 'o', 'r', 
                 'p', '.', ' ', 'A', 'l', 'l', ' ', 'r', 'i', 'g', 'h', 't', 's', ' ', 'r', 
@@ -559,8 +558,8 @@ namespace Planet.ALife {
             System.IO.BinaryReader r = new System.IO.BinaryReader(fs);
 
             for (int i = (0); i <= (47); i++) {
-                strFileName[i] = r.ReadChar();
-                if (strFileName[i] != chkStr[i] && !Char.IsNumber(strFileName[i])) {
+                strCopyright[i] = r.ReadChar();
+                if (strCopyright[i] != chkStr[i] && !Char.IsNumber(strCopyright[i])) {
                     fs.Close();
                     return false;
                 }
@@ -652,8 +651,7 @@ namespace Planet.ALife {
                 if ((lifPrim.TreeParent == 0)) {
                     mRootPrimitive.Add(lifPrim);
                 } else {
-                    ParentPrim = ColPrimitive[lifPrim.TreeParent];
-                    ParentPrim.Add(lifPrim);
+                    ColPrimitive[lifPrim.TreeParent].Add(lifPrim);
                 }
 
                 if (lifPrim.PrimMat.Transparency != 0) {
@@ -819,15 +817,15 @@ namespace Planet.ALife {
             w.Write(mLifeIDCount);
         }
 
-        private void SortedListAdd(List<SortedPrimitive> SortedList, SortedPrimitive SidePrim) {
-            if (SidePrim.Prim != null) {
+        private void SortedListAdd(List<SortedPrimitive> SortedList, SortedPrimitive NewPrim) {
+            if (NewPrim.Prim != null) {
                 int i;
                 for (i = 0; i < SortedList.Count; i++) {
-                    if (SortedList[i].PointKey < SidePrim.PointKey) {
+                    if (SortedList[i].PointKey < NewPrim.PointKey) {
                         break;
                     }
                 }
-                SortedList.Insert(i, SidePrim);
+                SortedList.Insert(i, NewPrim);
             }
         }
 
@@ -876,7 +874,7 @@ namespace Planet.ALife {
             Bitmap[] Bitmap = new Bitmap[TexNum + 1];
             Bitmap[] BitBump = new Bitmap[TexNum + 1];
             System.IO.MemoryStream MS;
-            byte[] dummy;
+            byte[] ImageBytes;
             bool[] boolTexAlpha2Comp = new bool[TexNum + 1];
 
             Imagi = System.Convert.ToInt32(fr.ReadInt16());
@@ -916,8 +914,8 @@ namespace Planet.ALife {
                                 throw new System.IO.InvalidDataException();
                             }
                             int intLen = (int)(TextureP - fs.Position);
-                            dummy = fr.ReadBytes(intLen);
-                            MS = new System.IO.MemoryStream(dummy);
+                            ImageBytes = fr.ReadBytes(intLen);
+                            MS = new System.IO.MemoryStream(ImageBytes);
                             Bitmap[i] = new System.Drawing.Bitmap(MS);
                         } else {
                             mTextureList[i].boolComposite = false;
@@ -938,8 +936,8 @@ namespace Planet.ALife {
                                 throw new System.IO.InvalidDataException();
                             }
                             int intLen = (int)(TextureP - fs.Position);
-                            dummy = fr.ReadBytes(intLen);
-                            MS = new System.IO.MemoryStream(dummy);
+                            ImageBytes = fr.ReadBytes(intLen);
+                            MS = new System.IO.MemoryStream(ImageBytes);
                             BitBump[i] = new System.Drawing.Bitmap(MS);
                         } else {
                             mTextureList[i].boolBump = false;
@@ -999,9 +997,9 @@ namespace Planet.ALife {
 
                             Col = BitBump[i].GetPixel(itmpComp, itmpTexTure);
 
-                            itmpComp = System.Convert.ToInt32(Col.R -
+                            itmpComp = Col.R -
                                       System.Convert.ToInt32(BitBump[i].
-                                                  GetPixel(itmpComp - 1, itmpTexTure - 1).R));
+                                                  GetPixel(itmpComp - 1, itmpTexTure - 1).R);
                             Power = (float)itmpComp / 512;
                             Col = Bitmap[i].GetPixel(wX, wY);
 
@@ -1077,22 +1075,22 @@ namespace Planet.ALife {
             float x = Vector3.Dot(EyeWay, new Vector3(mtxWorld.M11, mtxWorld.M12, mtxWorld.M13)) * 0.7f;
             float y = Vector3.Dot(EyeWay, new Vector3(mtxWorld.M21, mtxWorld.M22, mtxWorld.M23)) * 0.7f;
             float z = Vector3.Dot(EyeWay, new Vector3(mtxWorld.M31, mtxWorld.M32, mtxWorld.M33));
-            int DrawType;
+            int intSortAxis;
             if (System.Math.Abs(x) > System.Math.Abs(y)) {
                 if (System.Math.Abs(x) > System.Math.Abs(z)) {
-                    DrawType = 0;
+                    intSortAxis = 0;
                 } else {
-                    DrawType = 2;
+                    intSortAxis = 2;
                 }
             } else {
                 if (System.Math.Abs(y) > System.Math.Abs(z)) {
-                    DrawType = 1;
+                    intSortAxis = 1;
                 } else {
-                    DrawType = 2;
+                    intSortAxis = 2;
                 }
             }
 
-            switch (DrawType) {
+            switch (intSortAxis) {
                 case 0:
                     if (x > 0) {
                         for (int i = 0; i < mSortedFront.Count; i++) {
@@ -1412,7 +1410,7 @@ namespace Planet.ALife {
             }
             if (LifeKind == Planet.ALife.clsALife.Kind.Swim & VRMLSaveMode == clsALife.SaveMode.Swim) {
                 sw.WriteLine("DEF Timer TimeSensor {");
-                sw.WriteLine(" cycleInterval {0:G7}", 0.6 / mOriginLife.CommonState.Speed[5]);
+                sw.WriteLine(" cycleInterval {0:G7}", 0.6 / mOriginLife.CommonState.Speed[(int)Ecosphere.UnderWater]);
                 sw.WriteLine(" loop TRUE");
                 sw.WriteLine("}");
             }
@@ -1497,7 +1495,7 @@ namespace Planet.ALife {
                             }
                             //***********************************
                             int intIndex;
-                            Vector3[] V1;
+                            Vector3[] Normals;
                             intIndex = 0;
                             foreach (lifPrimitive Prim in ColPrimitive.Values) {
                                 MsLV[intIndex] = new MemoryStream();
@@ -1506,10 +1504,10 @@ namespace Planet.ALife {
                                 swLV[intIndex].WriteLine(" key [0, 0.333333, 0.666666, 1]");
                                 swLV[intIndex].WriteLine(" keyValue [");
                                 swLV[intIndex].WriteLine(" #0");
-                                Prim.VRMLSaveVertex(LifeIndex, swLV[intIndex], VRMLPerspective, true, VRMLNormal, out V1);
+                                Prim.VRMLSaveVertex(LifeIndex, swLV[intIndex], VRMLPerspective, true, VRMLNormal, out Normals);
                                 MsLM[intIndex] = new MemoryStream();
                                 swLM[intIndex] = new StreamWriter(MsLM[intIndex]);
-                                Prim.VRMLSaveVertex(LifeIndex, swLM[intIndex], VRMLPerspective, true, VRMLNormal, out V1);
+                                Prim.VRMLSaveVertex(LifeIndex, swLM[intIndex], VRMLPerspective, true, VRMLNormal, out Normals);
                                 swLM[intIndex].Flush();
                                 if (VRMLNormal) {
                                     MemLN[intIndex] = new MemoryStream();
@@ -1518,10 +1516,10 @@ namespace Planet.ALife {
                                     swLN[intIndex].WriteLine(" key [0, 0.333333, 0.666666, 1]");
                                     swLN[intIndex].WriteLine(" keyValue [");
                                     swLN[intIndex].WriteLine(" #0");
-                                    Prim.VRMLSaveNormal(swLN[intIndex], VRMLPerspective, V1);
+                                    Prim.VRMLSaveNormal(swLN[intIndex], VRMLPerspective, Normals);
                                     MemNL[intIndex] = new MemoryStream();
                                     swNL[intIndex] = new StreamWriter(MemNL[intIndex]);
-                                    Prim.VRMLSaveNormal(swNL[intIndex], VRMLPerspective, V1);
+                                    Prim.VRMLSaveNormal(swNL[intIndex], VRMLPerspective, Normals);
                                     swNL[intIndex].Flush();
                                 }
                                 //***********************
@@ -1532,10 +1530,10 @@ namespace Planet.ALife {
                                     swRV[intIndex].WriteLine(" key [0, 0.333333, 0.666666, 1]");
                                     swRV[intIndex].WriteLine(" keyValue [");
                                     swRV[intIndex].WriteLine(" #0");
-                                    Prim.VRMLSaveVertex(LifeIndex, swRV[intIndex], VRMLPerspective, false, VRMLNormal, out V1);
+                                    Prim.VRMLSaveVertex(LifeIndex, swRV[intIndex], VRMLPerspective, false, VRMLNormal, out Normals);
                                     MsRM[intIndex] = new MemoryStream();
                                     swRM[intIndex] = new StreamWriter(MsRM[intIndex]);
-                                    Prim.VRMLSaveVertex(LifeIndex, swRM[intIndex], VRMLPerspective, false, VRMLNormal, out V1);
+                                    Prim.VRMLSaveVertex(LifeIndex, swRM[intIndex], VRMLPerspective, false, VRMLNormal, out Normals);
                                     swRM[intIndex].Flush();
                                     if (VRMLNormal) {
                                         MsRN[intIndex] = new MemoryStream();
@@ -1544,10 +1542,10 @@ namespace Planet.ALife {
                                         swRN[intIndex].WriteLine(" key [0, 0.333333, 0.666666, 1]");
                                         swRN[intIndex].WriteLine(" keyValue [");
                                         swRN[intIndex].WriteLine(" #0");
-                                        Prim.VRMLSaveNormal(swRN[intIndex], VRMLPerspective, V1);
+                                        Prim.VRMLSaveNormal(swRN[intIndex], VRMLPerspective, Normals);
                                         MemNR[intIndex] = new MemoryStream();
                                         swNR[intIndex] = new StreamWriter(MemNR[intIndex]);
-                                        Prim.VRMLSaveNormal(swNR[intIndex], VRMLPerspective, V1);
+                                        Prim.VRMLSaveNormal(swNR[intIndex], VRMLPerspective, Normals);
                                         swNR[intIndex].Flush();
                                     }
                                 }
@@ -1558,17 +1556,17 @@ namespace Planet.ALife {
                             foreach (lifPrimitive Prim in ColPrimitive.Values) {
                                 Cycle(LifeIndex, 0.33333334f, 0.75f, true);
                                 swLV[intIndex].WriteLine(" #0.333333");
-                                Prim.VRMLSaveVertex(LifeIndex, swLV[intIndex], VRMLPerspective, true, VRMLNormal, out V1);
+                                Prim.VRMLSaveVertex(LifeIndex, swLV[intIndex], VRMLPerspective, true, VRMLNormal, out Normals);
                                 if (VRMLNormal) {
                                     swLN[intIndex].WriteLine(" #0.333333");
-                                    Prim.VRMLSaveNormal(swLN[intIndex], VRMLPerspective, V1);
+                                    Prim.VRMLSaveNormal(swLN[intIndex], VRMLPerspective, Normals);
                                 }
                                 if (Prim.PrimMirror) {
                                     swRV[intIndex].WriteLine(" #0.333333");
-                                    Prim.VRMLSaveVertex(LifeIndex, swRV[intIndex], VRMLPerspective, false, VRMLNormal, out V1);
+                                    Prim.VRMLSaveVertex(LifeIndex, swRV[intIndex], VRMLPerspective, false, VRMLNormal, out Normals);
                                     if (VRMLNormal) {
                                         swRN[intIndex].WriteLine(" #0.333333");
-                                        Prim.VRMLSaveNormal(swRN[intIndex], VRMLPerspective, V1);
+                                        Prim.VRMLSaveNormal(swRN[intIndex], VRMLPerspective, Normals);
                                     }
                                 }
                                 intIndex++;
@@ -1578,17 +1576,17 @@ namespace Planet.ALife {
                             foreach (lifPrimitive Prim in ColPrimitive.Values) {
                                 Cycle(LifeIndex, 0.6666667f, 0.5f, true);
                                 swLV[intIndex].WriteLine(" #0.666666");
-                                Prim.VRMLSaveVertex(LifeIndex, swLV[intIndex], VRMLPerspective, true, VRMLNormal, out V1);
+                                Prim.VRMLSaveVertex(LifeIndex, swLV[intIndex], VRMLPerspective, true, VRMLNormal, out Normals);
                                 if (VRMLNormal) {
                                     swLN[intIndex].WriteLine(" #0.666666");
-                                    Prim.VRMLSaveNormal(swLN[intIndex], VRMLPerspective, V1);
+                                    Prim.VRMLSaveNormal(swLN[intIndex], VRMLPerspective, Normals);
                                 }
                                 if (Prim.PrimMirror) {
                                     swRV[intIndex].WriteLine(" #0.666666");
-                                    Prim.VRMLSaveVertex(LifeIndex, swRV[intIndex], VRMLPerspective, false, VRMLNormal, out V1);
+                                    Prim.VRMLSaveVertex(LifeIndex, swRV[intIndex], VRMLPerspective, false, VRMLNormal, out Normals);
                                     if (VRMLNormal) {
                                         swRN[intIndex].WriteLine(" #0.666666");
-                                        Prim.VRMLSaveNormal(swRN[intIndex], VRMLPerspective, V1);
+                                        Prim.VRMLSaveNormal(swRN[intIndex], VRMLPerspective, Normals);
                                     }
                                 }
                                 intIndex++;

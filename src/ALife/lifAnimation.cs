@@ -123,15 +123,15 @@ namespace Planet.ALife
 
         private float AnimationMorphL(clsAction.clsActionQue AQue, int intAction, float sngTime)
         {
-            float num2;
-            this.AnimationMorphCalculation(out num2, sngTime, this.Keys[intAction].MorphKeyL);
+            float MorphWeight;
+            this.AnimationMorphCalculation(out MorphWeight, sngTime, this.Keys[intAction].MorphKeyL);
             if (AQue.AlterAction[intAction] >= 0)
             {
-                float num;
-                this.AnimationMorphCalculation(out num, sngTime, this.Keys[AQue.AlterAction[intAction]].MorphKeyL);
-                num2 = (num * AQue.AlterRatio[intAction]) + (num2 * (1f - AQue.AlterRatio[intAction]));
+                float AlterWeight;
+                this.AnimationMorphCalculation(out AlterWeight, sngTime, this.Keys[AQue.AlterAction[intAction]].MorphKeyL);
+                MorphWeight = (AlterWeight * AQue.AlterRatio[intAction]) + (MorphWeight * (1f - AQue.AlterRatio[intAction]));
             }
-            return num2;
+            return MorphWeight;
         }
 
         public void AnimationMorphCalculation(out float MorphWeight, float sngTime, AnimationKey[] MorphKey)
@@ -194,15 +194,15 @@ namespace Planet.ALife
 
         private float AnimationMorphR(clsAction.clsActionQue AQue, int intAction, float sngTime)
         {
-            float num2;
-            this.AnimationMorphCalculation(out num2, sngTime, this.Keys[intAction].MorphKeyR);
+            float MorphWeight;
+            this.AnimationMorphCalculation(out MorphWeight, sngTime, this.Keys[intAction].MorphKeyR);
             if (AQue.AlterAction[intAction] >= 0)
             {
-                float num;
-                this.AnimationMorphCalculation(out num, sngTime, this.Keys[AQue.AlterAction[intAction]].MorphKeyR);
-                num2 = (num * AQue.AlterRatio[intAction]) + (num2 * (1f - AQue.AlterRatio[intAction]));
+                float AlterWeight;
+                this.AnimationMorphCalculation(out AlterWeight, sngTime, this.Keys[AQue.AlterAction[intAction]].MorphKeyR);
+                MorphWeight = (AlterWeight * AQue.AlterRatio[intAction]) + (MorphWeight * (1f - AQue.AlterRatio[intAction]));
             }
-            return num2;
+            return MorphWeight;
         }
 
         public void AnimationMorphLady(out float MorphWeight, out lifPrimitive.lifVertex MorphVtx0, out lifPrimitive.lifVertex MorphVtx1, float sngTime)
@@ -226,9 +226,9 @@ namespace Planet.ALife
 
         public Quaternion AnimationQuat(clsAction.clsActionQue AQue, bool boolLeft)
         {
-            Quaternion quaternion;
-            Quaternion quaternion3;
-            Quaternion quaternion4;
+            Quaternion QuatX;
+            Quaternion QuatY;
+            Quaternion QuatZ;
             float sngR;
             if (boolLeft)
             {
@@ -241,7 +241,7 @@ namespace Planet.ALife
                 {
                     sngR = (sngR * AQue.PastRatio) + (this.AnimationAxisXKeyL(AQue, AQue.PastAction, AQue.PastTime) * (1f - AQue.PastRatio));
                 }
-                quaternion = Quaternion.RotationAxis(this.vecAxisX, sngR);
+                QuatX = Quaternion.RotationAxis(this.vecAxisX, sngR);
                 sngR = this.AnimationAxisYKeyL(AQue, AQue.CurrentAction, AQue.CurrentTime);
                 if (AQue.CompositionAction >= 0)
                 {
@@ -251,7 +251,7 @@ namespace Planet.ALife
                 {
                     sngR = (sngR * AQue.PastRatio) + (this.AnimationAxisYKeyL(AQue, AQue.PastAction, AQue.PastTime) * (1f - AQue.PastRatio));
                 }
-                quaternion3 = Quaternion.RotationAxis(this.vecAxisY, sngR);
+                QuatY = Quaternion.RotationAxis(this.vecAxisY, sngR);
                 sngR = this.AnimationAxisZKeyL(AQue, AQue.CurrentAction, AQue.CurrentTime);
                 if (AQue.CompositionAction >= 0)
                 {
@@ -261,7 +261,7 @@ namespace Planet.ALife
                 {
                     sngR = (sngR * AQue.PastRatio) + (this.AnimationAxisZKeyL(AQue, AQue.PastAction, AQue.PastTime) * (1f - AQue.PastRatio));
                 }
-                quaternion4 = Quaternion.RotationAxis(this.vecAxisZ, sngR);
+                QuatZ = Quaternion.RotationAxis(this.vecAxisZ, sngR);
             }
             else
             {
@@ -274,7 +274,7 @@ namespace Planet.ALife
                 {
                     sngR = (sngR * AQue.PastRatio) + (this.AnimationAxisXKeyR(AQue, AQue.PastAction, AQue.PastTime) * (1f - AQue.PastRatio));
                 }
-                quaternion = Quaternion.RotationAxis(this.vecAxisX, sngR);
+                QuatX = Quaternion.RotationAxis(this.vecAxisX, sngR);
                 sngR = this.AnimationAxisYKeyR(AQue, AQue.CurrentAction, AQue.CurrentTime);
                 if (AQue.CompositionAction >= 0)
                 {
@@ -284,7 +284,7 @@ namespace Planet.ALife
                 {
                     sngR = (sngR * AQue.PastRatio) + (this.AnimationAxisYKeyR(AQue, AQue.PastAction, AQue.PastTime) * (1f - AQue.PastRatio));
                 }
-                quaternion3 = Quaternion.RotationAxis(this.vecAxisY, sngR);
+                QuatY = Quaternion.RotationAxis(this.vecAxisY, sngR);
                 sngR = this.AnimationAxisZKeyR(AQue, AQue.CurrentAction, AQue.CurrentTime);
                 if (AQue.CompositionAction >= 0)
                 {
@@ -294,211 +294,211 @@ namespace Planet.ALife
                 {
                     sngR = (sngR * AQue.PastRatio) + (this.AnimationAxisZKeyR(AQue, AQue.PastAction, AQue.PastTime) * (1f - AQue.PastRatio));
                 }
-                quaternion4 = Quaternion.RotationAxis(this.vecAxisZ, sngR);
+                QuatZ = Quaternion.RotationAxis(this.vecAxisZ, sngR);
             }
-            return Quaternion.Multiply(Quaternion.Multiply(quaternion4, quaternion3), quaternion);
+            return Quaternion.Multiply(Quaternion.Multiply(QuatZ, QuatY), QuatX);
         }
 
         private float AnimationAxisXKeyL(clsAction.clsActionQue AQue, int intAction, float sngTime)
         {
-            float num2;
+            float Pow;
             float angle = 0f;
-            this.AnimationAngle(out num2, out angle, sngTime, this.Keys[intAction].AxisXKeyL, this.sngAxisXMin, this.sngAxisXMax);
+            this.AnimationAngle(out Pow, out angle, sngTime, this.Keys[intAction].AxisXKeyL, this.sngAxisXMin, this.sngAxisXMax);
             if (AQue.AlterAction[intAction] >= 0)
             {
-                float num;
-                this.AnimationAngle(out num2, out num, sngTime, this.Keys[AQue.AlterAction[intAction]].AxisXKeyL, this.sngAxisXMin, this.sngAxisXMax);
-                angle = (num * AQue.AlterRatio[intAction]) + (angle * (1f - AQue.AlterRatio[intAction]));
+                float AlterAngle;
+                this.AnimationAngle(out Pow, out AlterAngle, sngTime, this.Keys[AQue.AlterAction[intAction]].AxisXKeyL, this.sngAxisXMin, this.sngAxisXMax);
+                angle = (AlterAngle * AQue.AlterRatio[intAction]) + (angle * (1f - AQue.AlterRatio[intAction]));
             }
             return angle;
         }
 
         private float AnimationAxisYKeyL(clsAction.clsActionQue AQue, int intAction, float sngTime)
         {
-            float num2;
+            float Pow;
             float angle = 0f;
-            this.AnimationAngle(out num2, out angle, sngTime, this.Keys[intAction].AxisYKeyL, this.sngAxisYMin, this.sngAxisYMax);
+            this.AnimationAngle(out Pow, out angle, sngTime, this.Keys[intAction].AxisYKeyL, this.sngAxisYMin, this.sngAxisYMax);
             if (AQue.AlterAction[intAction] >= 0)
             {
-                float num;
-                this.AnimationAngle(out num2, out num, sngTime, this.Keys[AQue.AlterAction[intAction]].AxisYKeyL, this.sngAxisYMin, this.sngAxisYMax);
-                angle = (num * AQue.AlterRatio[intAction]) + (angle * (1f - AQue.AlterRatio[intAction]));
+                float AlterAngle;
+                this.AnimationAngle(out Pow, out AlterAngle, sngTime, this.Keys[AQue.AlterAction[intAction]].AxisYKeyL, this.sngAxisYMin, this.sngAxisYMax);
+                angle = (AlterAngle * AQue.AlterRatio[intAction]) + (angle * (1f - AQue.AlterRatio[intAction]));
             }
             return angle;
         }
 
         private float AnimationAxisZKeyL(clsAction.clsActionQue AQue, int intAction, float sngTime)
         {
-            float num2;
+            float Pow;
             float angle = 0f;
-            this.AnimationAngle(out num2, out angle, sngTime, this.Keys[intAction].AxisZKeyL, this.sngAxisZMin, this.sngAxisZMax);
+            this.AnimationAngle(out Pow, out angle, sngTime, this.Keys[intAction].AxisZKeyL, this.sngAxisZMin, this.sngAxisZMax);
             if (AQue.AlterAction[intAction] >= 0)
             {
-                float num;
-                this.AnimationAngle(out num2, out num, sngTime, this.Keys[AQue.AlterAction[intAction]].AxisZKeyL, this.sngAxisZMin, this.sngAxisZMax);
-                angle = (num * AQue.AlterRatio[intAction]) + (angle * (1f - AQue.AlterRatio[intAction]));
+                float AlterAngle;
+                this.AnimationAngle(out Pow, out AlterAngle, sngTime, this.Keys[AQue.AlterAction[intAction]].AxisZKeyL, this.sngAxisZMin, this.sngAxisZMax);
+                angle = (AlterAngle * AQue.AlterRatio[intAction]) + (angle * (1f - AQue.AlterRatio[intAction]));
             }
             return angle;
         }
 
         private float AnimationAxisXKeyR(clsAction.clsActionQue AQue, int intAction, float sngTime)
         {
-            float num2;
+            float Pow;
             float angle = 0f;
-            this.AnimationAngle(out num2, out angle, sngTime, this.Keys[intAction].AxisXKeyR, this.sngAxisXMin, this.sngAxisXMax);
+            this.AnimationAngle(out Pow, out angle, sngTime, this.Keys[intAction].AxisXKeyR, this.sngAxisXMin, this.sngAxisXMax);
             if (AQue.AlterAction[intAction] >= 0)
             {
-                float num;
-                this.AnimationAngle(out num2, out num, sngTime, this.Keys[AQue.AlterAction[intAction]].AxisXKeyR, this.sngAxisXMin, this.sngAxisXMax);
-                angle = (num * AQue.AlterRatio[intAction]) + (angle * (1f - AQue.AlterRatio[intAction]));
+                float AlterAngle;
+                this.AnimationAngle(out Pow, out AlterAngle, sngTime, this.Keys[AQue.AlterAction[intAction]].AxisXKeyR, this.sngAxisXMin, this.sngAxisXMax);
+                angle = (AlterAngle * AQue.AlterRatio[intAction]) + (angle * (1f - AQue.AlterRatio[intAction]));
             }
             return angle;
         }
 
         private float AnimationAxisYKeyR(clsAction.clsActionQue AQue, int intAction, float sngTime)
         {
-            float num2;
+            float Pow;
             float angle = 0f;
-            this.AnimationAngle(out num2, out angle, sngTime, this.Keys[intAction].AxisYKeyR, this.sngAxisYMin, this.sngAxisYMax);
+            this.AnimationAngle(out Pow, out angle, sngTime, this.Keys[intAction].AxisYKeyR, this.sngAxisYMin, this.sngAxisYMax);
             if (AQue.AlterAction[intAction] >= 0)
             {
-                float num;
-                this.AnimationAngle(out num2, out num, sngTime, this.Keys[AQue.AlterAction[intAction]].AxisYKeyR, this.sngAxisYMin, this.sngAxisYMax);
-                angle = (num * AQue.AlterRatio[intAction]) + (angle * (1f - AQue.AlterRatio[intAction]));
+                float AlterAngle;
+                this.AnimationAngle(out Pow, out AlterAngle, sngTime, this.Keys[AQue.AlterAction[intAction]].AxisYKeyR, this.sngAxisYMin, this.sngAxisYMax);
+                angle = (AlterAngle * AQue.AlterRatio[intAction]) + (angle * (1f - AQue.AlterRatio[intAction]));
             }
             return angle;
         }
 
         private float AnimationAxisZKeyR(clsAction.clsActionQue AQue, int intAction, float sngTime)
         {
-            float num2;
+            float Pow;
             float angle = 0f;
-            this.AnimationAngle(out num2, out angle, sngTime, this.Keys[intAction].AxisZKeyR, this.sngAxisZMin, this.sngAxisZMax);
+            this.AnimationAngle(out Pow, out angle, sngTime, this.Keys[intAction].AxisZKeyR, this.sngAxisZMin, this.sngAxisZMax);
             if (AQue.AlterAction[intAction] >= 0)
             {
-                float num;
-                this.AnimationAngle(out num2, out num, sngTime, this.Keys[AQue.AlterAction[intAction]].AxisZKeyR, this.sngAxisZMin, this.sngAxisZMax);
-                angle = (num * AQue.AlterRatio[intAction]) + (angle * (1f - AQue.AlterRatio[intAction]));
+                float AlterAngle;
+                this.AnimationAngle(out Pow, out AlterAngle, sngTime, this.Keys[AQue.AlterAction[intAction]].AxisZKeyR, this.sngAxisZMin, this.sngAxisZMax);
+                angle = (AlterAngle * AQue.AlterRatio[intAction]) + (angle * (1f - AQue.AlterRatio[intAction]));
             }
             return angle;
         }
 
         public Quaternion AnimationQuatLady(float sngTime)
         {
-            float num;
+            float Pow;
             float angle = 0f;
-            this.AnimationAngle(out num, out angle, sngTime, this.Keys[0].AxisXKeyL, this.sngAxisXMin, this.sngAxisXMax);
-            Quaternion quaternion = Quaternion.RotationAxis(this.vecAxisX, angle);
-            this.AnimationAngle(out num, out angle, sngTime, this.Keys[0].AxisYKeyL, this.sngAxisYMin, this.sngAxisYMax);
-            Quaternion quaternion2 = Quaternion.RotationAxis(this.vecAxisY, angle);
-            this.AnimationAngle(out num, out angle, sngTime, this.Keys[0].AxisZKeyL, this.sngAxisZMin, this.sngAxisZMax);
-            Quaternion quaternion3 = Quaternion.RotationAxis(this.vecAxisZ, angle);
-            return Quaternion.Multiply(Quaternion.Multiply(quaternion3, quaternion2), quaternion);
+            this.AnimationAngle(out Pow, out angle, sngTime, this.Keys[0].AxisXKeyL, this.sngAxisXMin, this.sngAxisXMax);
+            Quaternion QuatX = Quaternion.RotationAxis(this.vecAxisX, angle);
+            this.AnimationAngle(out Pow, out angle, sngTime, this.Keys[0].AxisYKeyL, this.sngAxisYMin, this.sngAxisYMax);
+            Quaternion QuatY = Quaternion.RotationAxis(this.vecAxisY, angle);
+            this.AnimationAngle(out Pow, out angle, sngTime, this.Keys[0].AxisZKeyL, this.sngAxisZMin, this.sngAxisZMax);
+            Quaternion QuatZ = Quaternion.RotationAxis(this.vecAxisZ, angle);
+            return Quaternion.Multiply(Quaternion.Multiply(QuatZ, QuatY), QuatX);
         }
 
         public void LifeOpen(System.IO.BinaryReader fr, clsAction Action)
         {
-            int num2 = fr.ReadInt16();
-            this.MorphNumL = new int[num2];
+            int intCount = fr.ReadInt16();
+            this.MorphNumL = new int[intCount];
             int index = 0;
             while (index < this.MorphNumL.Length)
             {
                 this.MorphNumL[index] = fr.ReadInt16();
                 index++;
             }
-            num2 = fr.ReadInt16();
-            this.MorphNumR = new int[num2];
-            int num3 = 0;
-            while (num3 < this.MorphNumR.Length)
+            intCount = fr.ReadInt16();
+            this.MorphNumR = new int[intCount];
+            int iMorphNumR = 0;
+            while (iMorphNumR < this.MorphNumR.Length)
             {
-                this.MorphNumR[num3] = fr.ReadInt16();
-                num3++;
+                this.MorphNumR[iMorphNumR] = fr.ReadInt16();
+                iMorphNumR++;
             }
             this.Keys = new AnimationKeys[Action.ActionNum];
-            int num4 = 0;
-            while (num4 < this.Keys.Length)
+            int intAction = 0;
+            while (intAction < this.Keys.Length)
             {
-                num2 = fr.ReadInt16();
-                this.Keys[num4].MorphKeyL = new AnimationKey[num2];
-                int num5 = 0;
-                while (num5 < this.Keys[num4].MorphKeyL.Length)
+                intCount = fr.ReadInt16();
+                this.Keys[intAction].MorphKeyL = new AnimationKey[intCount];
+                int iMorphL = 0;
+                while (iMorphL < this.Keys[intAction].MorphKeyL.Length)
                 {
-                    this.Keys[num4].MorphKeyL[num5].Time = fr.ReadSingle();
-                    this.Keys[num4].MorphKeyL[num5].Volume = fr.ReadSingle();
-                    this.Keys[num4].MorphKeyL[num5].Kind = (KKind)fr.ReadInt16();
-                    num5++;
+                    this.Keys[intAction].MorphKeyL[iMorphL].Time = fr.ReadSingle();
+                    this.Keys[intAction].MorphKeyL[iMorphL].Volume = fr.ReadSingle();
+                    this.Keys[intAction].MorphKeyL[iMorphL].Kind = (KKind)fr.ReadInt16();
+                    iMorphL++;
                 }
-                num2 = fr.ReadInt16();
-                this.Keys[num4].MorphKeyR = new AnimationKey[num2];
-                int num6 = 0;
-                while (num6 < this.Keys[num4].MorphKeyR.Length)
+                intCount = fr.ReadInt16();
+                this.Keys[intAction].MorphKeyR = new AnimationKey[intCount];
+                int iMorphR = 0;
+                while (iMorphR < this.Keys[intAction].MorphKeyR.Length)
                 {
-                    this.Keys[num4].MorphKeyR[num6].Time = fr.ReadSingle();
-                    this.Keys[num4].MorphKeyR[num6].Volume = fr.ReadSingle();
-                    this.Keys[num4].MorphKeyR[num6].Kind = (KKind)fr.ReadInt16();
-                    num6++;
+                    this.Keys[intAction].MorphKeyR[iMorphR].Time = fr.ReadSingle();
+                    this.Keys[intAction].MorphKeyR[iMorphR].Volume = fr.ReadSingle();
+                    this.Keys[intAction].MorphKeyR[iMorphR].Kind = (KKind)fr.ReadInt16();
+                    iMorphR++;
                 }
-                num2 = fr.ReadInt16();
-                this.Keys[num4].AxisXKeyL = new AnimationKey[num2];
-                int num7 = 0;
-                while (num7 < this.Keys[num4].AxisXKeyL.Length)
+                intCount = fr.ReadInt16();
+                this.Keys[intAction].AxisXKeyL = new AnimationKey[intCount];
+                int iAxisXL = 0;
+                while (iAxisXL < this.Keys[intAction].AxisXKeyL.Length)
                 {
-                    this.Keys[num4].AxisXKeyL[num7].Time = fr.ReadSingle();
-                    this.Keys[num4].AxisXKeyL[num7].Volume = fr.ReadSingle();
-                    this.Keys[num4].AxisXKeyL[num7].Kind = (KKind)fr.ReadInt16();
-                    num7++;
+                    this.Keys[intAction].AxisXKeyL[iAxisXL].Time = fr.ReadSingle();
+                    this.Keys[intAction].AxisXKeyL[iAxisXL].Volume = fr.ReadSingle();
+                    this.Keys[intAction].AxisXKeyL[iAxisXL].Kind = (KKind)fr.ReadInt16();
+                    iAxisXL++;
                 }
-                num2 = fr.ReadInt16();
-                this.Keys[num4].AxisXKeyR = new AnimationKey[num2];
-                int num8 = 0;
-                while (num8 < this.Keys[num4].AxisXKeyR.Length)
+                intCount = fr.ReadInt16();
+                this.Keys[intAction].AxisXKeyR = new AnimationKey[intCount];
+                int iAxisXR = 0;
+                while (iAxisXR < this.Keys[intAction].AxisXKeyR.Length)
                 {
-                    this.Keys[num4].AxisXKeyR[num8].Time = fr.ReadSingle();
-                    this.Keys[num4].AxisXKeyR[num8].Volume = fr.ReadSingle();
-                    this.Keys[num4].AxisXKeyR[num8].Kind = (KKind)fr.ReadInt16();
-                    num8++;
+                    this.Keys[intAction].AxisXKeyR[iAxisXR].Time = fr.ReadSingle();
+                    this.Keys[intAction].AxisXKeyR[iAxisXR].Volume = fr.ReadSingle();
+                    this.Keys[intAction].AxisXKeyR[iAxisXR].Kind = (KKind)fr.ReadInt16();
+                    iAxisXR++;
                 }
-                num2 = fr.ReadInt16();
-                this.Keys[num4].AxisYKeyL = new AnimationKey[num2];
-                int num9 = 0;
-                while (num9 < this.Keys[num4].AxisYKeyL.Length)
+                intCount = fr.ReadInt16();
+                this.Keys[intAction].AxisYKeyL = new AnimationKey[intCount];
+                int iAxisYL = 0;
+                while (iAxisYL < this.Keys[intAction].AxisYKeyL.Length)
                 {
-                    this.Keys[num4].AxisYKeyL[num9].Time = fr.ReadSingle();
-                    this.Keys[num4].AxisYKeyL[num9].Volume = fr.ReadSingle();
-                    this.Keys[num4].AxisYKeyL[num9].Kind = (KKind)fr.ReadInt16();
-                    num9++;
+                    this.Keys[intAction].AxisYKeyL[iAxisYL].Time = fr.ReadSingle();
+                    this.Keys[intAction].AxisYKeyL[iAxisYL].Volume = fr.ReadSingle();
+                    this.Keys[intAction].AxisYKeyL[iAxisYL].Kind = (KKind)fr.ReadInt16();
+                    iAxisYL++;
                 }
-                num2 = fr.ReadInt16();
-                this.Keys[num4].AxisYKeyR = new AnimationKey[num2];
-                int num10 = 0;
-                while (num10 < this.Keys[num4].AxisYKeyR.Length)
+                intCount = fr.ReadInt16();
+                this.Keys[intAction].AxisYKeyR = new AnimationKey[intCount];
+                int iAxisYR = 0;
+                while (iAxisYR < this.Keys[intAction].AxisYKeyR.Length)
                 {
-                    this.Keys[num4].AxisYKeyR[num10].Time = fr.ReadSingle();
-                    this.Keys[num4].AxisYKeyR[num10].Volume = fr.ReadSingle();
-                    this.Keys[num4].AxisYKeyR[num10].Kind = (KKind)fr.ReadInt16();
-                    num10++;
+                    this.Keys[intAction].AxisYKeyR[iAxisYR].Time = fr.ReadSingle();
+                    this.Keys[intAction].AxisYKeyR[iAxisYR].Volume = fr.ReadSingle();
+                    this.Keys[intAction].AxisYKeyR[iAxisYR].Kind = (KKind)fr.ReadInt16();
+                    iAxisYR++;
                 }
-                num2 = fr.ReadInt16();
-                this.Keys[num4].AxisZKeyL = new AnimationKey[num2];
-                int num11 = 0;
-                while (num11 < this.Keys[num4].AxisZKeyL.Length)
+                intCount = fr.ReadInt16();
+                this.Keys[intAction].AxisZKeyL = new AnimationKey[intCount];
+                int iAxisZL = 0;
+                while (iAxisZL < this.Keys[intAction].AxisZKeyL.Length)
                 {
-                    this.Keys[num4].AxisZKeyL[num11].Time = fr.ReadSingle();
-                    this.Keys[num4].AxisZKeyL[num11].Volume = fr.ReadSingle();
-                    this.Keys[num4].AxisZKeyL[num11].Kind = (KKind)fr.ReadInt16();
-                    num11++;
+                    this.Keys[intAction].AxisZKeyL[iAxisZL].Time = fr.ReadSingle();
+                    this.Keys[intAction].AxisZKeyL[iAxisZL].Volume = fr.ReadSingle();
+                    this.Keys[intAction].AxisZKeyL[iAxisZL].Kind = (KKind)fr.ReadInt16();
+                    iAxisZL++;
                 }
-                num2 = fr.ReadInt16();
-                this.Keys[num4].AxisZKeyR = new AnimationKey[num2];
-                int num12 = 0;
-                while (num12 < this.Keys[num4].AxisZKeyR.Length)
+                intCount = fr.ReadInt16();
+                this.Keys[intAction].AxisZKeyR = new AnimationKey[intCount];
+                int iAxisZR = 0;
+                while (iAxisZR < this.Keys[intAction].AxisZKeyR.Length)
                 {
-                    this.Keys[num4].AxisZKeyR[num12].Time = fr.ReadSingle();
-                    this.Keys[num4].AxisZKeyR[num12].Volume = fr.ReadSingle();
-                    this.Keys[num4].AxisZKeyR[num12].Kind = (KKind)fr.ReadInt16();
-                    num12++;
+                    this.Keys[intAction].AxisZKeyR[iAxisZR].Time = fr.ReadSingle();
+                    this.Keys[intAction].AxisZKeyR[iAxisZR].Volume = fr.ReadSingle();
+                    this.Keys[intAction].AxisZKeyR[iAxisZR].Kind = (KKind)fr.ReadInt16();
+                    iAxisZR++;
                 }
-                num4++;
+                intAction++;
             }
         }
 
@@ -512,91 +512,91 @@ namespace Planet.ALife
                 index++;
             }
             sr.Write(Convert.ToInt16(this.MorphNumR.Length));
-            int num2 = 0;
-            while (num2 < this.MorphNumR.Length)
+            int iMorphNumR = 0;
+            while (iMorphNumR < this.MorphNumR.Length)
             {
-                sr.Write(Convert.ToInt16(this.MorphNumR[num2]));
-                num2++;
+                sr.Write(Convert.ToInt16(this.MorphNumR[iMorphNumR]));
+                iMorphNumR++;
             }
-            int num3 = 0;
-            while (num3 < this.Keys.Length)
+            int intAction = 0;
+            while (intAction < this.Keys.Length)
             {
-                if (Action.boolActive[num3])
+                if (Action.boolActive[intAction])
                 {
-                    sr.Write(Convert.ToInt16(this.Keys[num3].MorphKeyL.Length));
-                    int num4 = 0;
-                    while (num4 < this.Keys[num3].MorphKeyL.Length)
+                    sr.Write(Convert.ToInt16(this.Keys[intAction].MorphKeyL.Length));
+                    int iMorphL = 0;
+                    while (iMorphL < this.Keys[intAction].MorphKeyL.Length)
                     {
-                        sr.Write(this.Keys[num3].MorphKeyL[num4].Time);
-                        sr.Write(this.Keys[num3].MorphKeyL[num4].Volume);
-                        sr.Write(Convert.ToInt16((int)this.Keys[num3].MorphKeyL[num4].Kind));
-                        num4++;
+                        sr.Write(this.Keys[intAction].MorphKeyL[iMorphL].Time);
+                        sr.Write(this.Keys[intAction].MorphKeyL[iMorphL].Volume);
+                        sr.Write(Convert.ToInt16((int)this.Keys[intAction].MorphKeyL[iMorphL].Kind));
+                        iMorphL++;
                     }
-                    sr.Write(Convert.ToInt16(this.Keys[num3].MorphKeyR.Length));
-                    int num5 = 0;
-                    while (num5 < this.Keys[num3].MorphKeyR.Length)
+                    sr.Write(Convert.ToInt16(this.Keys[intAction].MorphKeyR.Length));
+                    int iMorphR = 0;
+                    while (iMorphR < this.Keys[intAction].MorphKeyR.Length)
                     {
-                        sr.Write(this.Keys[num3].MorphKeyR[num5].Time);
-                        sr.Write(this.Keys[num3].MorphKeyR[num5].Volume);
-                        sr.Write(Convert.ToInt16((int)this.Keys[num3].MorphKeyR[num5].Kind));
-                        num5++;
+                        sr.Write(this.Keys[intAction].MorphKeyR[iMorphR].Time);
+                        sr.Write(this.Keys[intAction].MorphKeyR[iMorphR].Volume);
+                        sr.Write(Convert.ToInt16((int)this.Keys[intAction].MorphKeyR[iMorphR].Kind));
+                        iMorphR++;
                     }
-                    sr.Write(Convert.ToInt16(this.Keys[num3].AxisXKeyL.Length));
-                    int num6 = 0;
-                    while (num6 < this.Keys[num3].AxisXKeyL.Length)
+                    sr.Write(Convert.ToInt16(this.Keys[intAction].AxisXKeyL.Length));
+                    int iAxisXL = 0;
+                    while (iAxisXL < this.Keys[intAction].AxisXKeyL.Length)
                     {
-                        sr.Write(this.Keys[num3].AxisXKeyL[num6].Time);
-                        sr.Write(this.Keys[num3].AxisXKeyL[num6].Volume);
-                        sr.Write(Convert.ToInt16((int)this.Keys[num3].AxisXKeyL[num6].Kind));
-                        num6++;
+                        sr.Write(this.Keys[intAction].AxisXKeyL[iAxisXL].Time);
+                        sr.Write(this.Keys[intAction].AxisXKeyL[iAxisXL].Volume);
+                        sr.Write(Convert.ToInt16((int)this.Keys[intAction].AxisXKeyL[iAxisXL].Kind));
+                        iAxisXL++;
                     }
-                    sr.Write(Convert.ToInt16(this.Keys[num3].AxisXKeyR.Length));
-                    int num7 = 0;
-                    while (num7 < this.Keys[num3].AxisXKeyR.Length)
+                    sr.Write(Convert.ToInt16(this.Keys[intAction].AxisXKeyR.Length));
+                    int iAxisXR = 0;
+                    while (iAxisXR < this.Keys[intAction].AxisXKeyR.Length)
                     {
-                        sr.Write(this.Keys[num3].AxisXKeyR[num7].Time);
-                        sr.Write(this.Keys[num3].AxisXKeyR[num7].Volume);
-                        sr.Write(Convert.ToInt16((int)this.Keys[num3].AxisXKeyR[num7].Kind));
-                        num7++;
+                        sr.Write(this.Keys[intAction].AxisXKeyR[iAxisXR].Time);
+                        sr.Write(this.Keys[intAction].AxisXKeyR[iAxisXR].Volume);
+                        sr.Write(Convert.ToInt16((int)this.Keys[intAction].AxisXKeyR[iAxisXR].Kind));
+                        iAxisXR++;
                     }
-                    sr.Write(Convert.ToInt16(this.Keys[num3].AxisYKeyL.Length));
-                    int num8 = 0;
-                    while (num8 < this.Keys[num3].AxisYKeyL.Length)
+                    sr.Write(Convert.ToInt16(this.Keys[intAction].AxisYKeyL.Length));
+                    int iAxisYL = 0;
+                    while (iAxisYL < this.Keys[intAction].AxisYKeyL.Length)
                     {
-                        sr.Write(this.Keys[num3].AxisYKeyL[num8].Time);
-                        sr.Write(this.Keys[num3].AxisYKeyL[num8].Volume);
-                        sr.Write(Convert.ToInt16((int)this.Keys[num3].AxisYKeyL[num8].Kind));
-                        num8++;
+                        sr.Write(this.Keys[intAction].AxisYKeyL[iAxisYL].Time);
+                        sr.Write(this.Keys[intAction].AxisYKeyL[iAxisYL].Volume);
+                        sr.Write(Convert.ToInt16((int)this.Keys[intAction].AxisYKeyL[iAxisYL].Kind));
+                        iAxisYL++;
                     }
-                    sr.Write(Convert.ToInt16(this.Keys[num3].AxisYKeyR.Length));
-                    int num9 = 0;
-                    while (num9 < this.Keys[num3].AxisYKeyR.Length)
+                    sr.Write(Convert.ToInt16(this.Keys[intAction].AxisYKeyR.Length));
+                    int iAxisYR = 0;
+                    while (iAxisYR < this.Keys[intAction].AxisYKeyR.Length)
                     {
-                        sr.Write(this.Keys[num3].AxisYKeyR[num9].Time);
-                        sr.Write(this.Keys[num3].AxisYKeyR[num9].Volume);
-                        sr.Write(Convert.ToInt16((int)this.Keys[num3].AxisYKeyR[num9].Kind));
-                        num9++;
+                        sr.Write(this.Keys[intAction].AxisYKeyR[iAxisYR].Time);
+                        sr.Write(this.Keys[intAction].AxisYKeyR[iAxisYR].Volume);
+                        sr.Write(Convert.ToInt16((int)this.Keys[intAction].AxisYKeyR[iAxisYR].Kind));
+                        iAxisYR++;
                     }
-                    sr.Write(Convert.ToInt16(this.Keys[num3].AxisZKeyL.Length));
-                    int num10 = 0;
-                    while (num10 < this.Keys[num3].AxisZKeyL.Length)
+                    sr.Write(Convert.ToInt16(this.Keys[intAction].AxisZKeyL.Length));
+                    int iAxisZL = 0;
+                    while (iAxisZL < this.Keys[intAction].AxisZKeyL.Length)
                     {
-                        sr.Write(this.Keys[num3].AxisZKeyL[num10].Time);
-                        sr.Write(this.Keys[num3].AxisZKeyL[num10].Volume);
-                        sr.Write(Convert.ToInt16((int)this.Keys[num3].AxisZKeyL[num10].Kind));
-                        num10++;
+                        sr.Write(this.Keys[intAction].AxisZKeyL[iAxisZL].Time);
+                        sr.Write(this.Keys[intAction].AxisZKeyL[iAxisZL].Volume);
+                        sr.Write(Convert.ToInt16((int)this.Keys[intAction].AxisZKeyL[iAxisZL].Kind));
+                        iAxisZL++;
                     }
-                    sr.Write(Convert.ToInt16(this.Keys[num3].AxisZKeyR.Length));
-                    int num11 = 0;
-                    while (num11 < this.Keys[num3].AxisZKeyR.Length)
+                    sr.Write(Convert.ToInt16(this.Keys[intAction].AxisZKeyR.Length));
+                    int iAxisZR = 0;
+                    while (iAxisZR < this.Keys[intAction].AxisZKeyR.Length)
                     {
-                        sr.Write(this.Keys[num3].AxisZKeyR[num11].Time);
-                        sr.Write(this.Keys[num3].AxisZKeyR[num11].Volume);
-                        sr.Write(Convert.ToInt16((int)this.Keys[num3].AxisZKeyR[num11].Kind));
-                        num11++;
+                        sr.Write(this.Keys[intAction].AxisZKeyR[iAxisZR].Time);
+                        sr.Write(this.Keys[intAction].AxisZKeyR[iAxisZR].Volume);
+                        sr.Write(Convert.ToInt16((int)this.Keys[intAction].AxisZKeyR[iAxisZR].Kind));
+                        iAxisZR++;
                     }
                 }
-                num3++;
+                intAction++;
             }
         }
 

@@ -181,7 +181,7 @@ namespace Planet.ALife
 			int intVert;
 			int intVert2;
 			int intEdgeVert;
-			int i;
+			int intFaceNum;
 			int[] TailFace = new int[3];
 			int[] HeadFace = new int[3];
 			if (FinF > FinV - 2)
@@ -206,13 +206,13 @@ namespace Planet.ALife
 			}
 			if (mboolUpper)
 			{
-				i = (FinH - 1) * (FinV - 1) * 2 + intTF + (FinH + FinF + FinB - 1) * 4;
+				intFaceNum = (FinH - 1) * (FinV - 1) * 2 + intTF + (FinH + FinF + FinB - 1) * 4;
 			}
 			else
 			{
-				i = (FinH - 1) * (FinV - 1) * 2 + intTF;
+				intFaceNum = (FinH - 1) * (FinV - 1) * 2 + intTF;
 			}
-			Face = new short[i*3];
+			Face = new short[intFaceNum*3];
 			intTF = 0;
 			intVert = 0;
 			for (int ih = 0; ih < FinH - 1; ih++)
@@ -464,7 +464,7 @@ namespace Planet.ALife
             {
                 if (mThickSize != 0 && mboolThick == true)
                 {
-                    int FC0, FC1, FC2, FC3, FC4, VN, FN, HweightC, TweightC, Vertices;
+                    int FC0, FC1, FC2, FC3, FC4, VN, FN, HweightC, TweightC, intFaceCount;
                     int[] HSide = new int[mintFinV];
                     int[] TSide = new int[mintFinV];
                     switch (PLevel)
@@ -496,7 +496,7 @@ namespace Planet.ALife
                     {
                         FC0 = mintFinH * mintFinV;
                         VN = mVertexNum;
-                        Vertices = PFace[PLevel].F.Length / 3;
+                        intFaceCount = PFace[PLevel].F.Length / 3;
                         FN = ((mintFinH - 1) + (mintFinV - 1) * 2) * 2;
                         if (mboolUpper)
                         {
@@ -521,23 +521,23 @@ namespace Planet.ALife
                             TweightC = TweightC + ((int)(mintFinV - 1 - ((float)(mintFinV - 1) * (float)(i + 1) / (mintFinB + 1))))+1;
                         }
                         FC0 = FC0 + HweightC + TweightC;
-                        Array.Resize(ref PFace[PLevel].F, ((Vertices + FN) * 3));
+                        Array.Resize(ref PFace[PLevel].F, ((intFaceCount + FN) * 3));
                         for (int i = 0; i < mintFinH - 1; i++)
                         {
                             FC1 = mintFinV * i + (mintFinV - 1);
                             FC2 = mintFinV * (i + 1) + (mintFinV - 1);
                             if (mboolUpper)
                             {
-                                ThickFace(FC1, FC0, VN, PLevel, ref Vertices);
-                                ThickFace(FC0, FC0 + 1, VN, PLevel, ref Vertices);
-                                ThickFace(FC0 + 1, FC0 + 2, VN, PLevel, ref Vertices);
-                                ThickFace(FC0 + 2, FC0 + 3, VN, PLevel, ref Vertices);
-                                ThickFace(FC0 + 3, FC2, VN, PLevel, ref Vertices);
+                                ThickFace(FC1, FC0, VN, PLevel, ref intFaceCount);
+                                ThickFace(FC0, FC0 + 1, VN, PLevel, ref intFaceCount);
+                                ThickFace(FC0 + 1, FC0 + 2, VN, PLevel, ref intFaceCount);
+                                ThickFace(FC0 + 2, FC0 + 3, VN, PLevel, ref intFaceCount);
+                                ThickFace(FC0 + 3, FC2, VN, PLevel, ref intFaceCount);
                                 FC0 = FC0 + 4;
                             }
                             else
                             {
-                                ThickFace(FC1, FC2, VN, PLevel, ref Vertices);
+                                ThickFace(FC1, FC2, VN, PLevel, ref intFaceCount);
                             }
                         }
                         if (mintFinF == 0)
@@ -546,7 +546,7 @@ namespace Planet.ALife
                             {
                                 FC1 = iv;
                                 FC2 = iv + 1;
-                                ThickFace(FC1, FC2, VN, PLevel, ref Vertices);
+                                ThickFace(FC1, FC2, VN, PLevel, ref intFaceCount);
                             }
                         }
                         else
@@ -558,22 +558,22 @@ namespace Planet.ALife
                                 FN = ((int)(mintFinV - 1 - ((float)(mintFinV - 1) * (float)(f + 1) / (mintFinF + 1))));
                                 for (int iv = FN + 1; iv < FC3 - 1; iv++)
                                 {
-                                    ThickFace(FC1 + iv, FC1 + iv + 1, VN, PLevel, ref Vertices);
+                                    ThickFace(FC1 + iv, FC1 + iv + 1, VN, PLevel, ref intFaceCount);
                                 }
                                 FC2 = VtF[f, 0] + 1;
                                 FC4 = VtF[f, 1] + 1;
                                 if (mboolUpper)
                                 {
-                                    ThickFace(FC2, FC0, VN, PLevel, ref Vertices);
-                                    ThickFace(FC0, FC0 + 1, VN, PLevel, ref Vertices);
-                                    ThickFace(FC0 + 1, FC0 + 2, VN, PLevel, ref Vertices);
-                                    ThickFace(FC0 + 2, FC0 + 3, VN, PLevel, ref Vertices);
-                                    ThickFace(FC0 + 3, FC4, VN, PLevel, ref Vertices);
+                                    ThickFace(FC2, FC0, VN, PLevel, ref intFaceCount);
+                                    ThickFace(FC0, FC0 + 1, VN, PLevel, ref intFaceCount);
+                                    ThickFace(FC0 + 1, FC0 + 2, VN, PLevel, ref intFaceCount);
+                                    ThickFace(FC0 + 2, FC0 + 3, VN, PLevel, ref intFaceCount);
+                                    ThickFace(FC0 + 3, FC4, VN, PLevel, ref intFaceCount);
                                     FC0 = FC0 + 4;
                                 }
                                 else
                                 {
-                                    ThickFace(FC2, FC4, VN, PLevel, ref Vertices);
+                                    ThickFace(FC2, FC4, VN, PLevel, ref intFaceCount);
                                 }
                                 if (f == 0)
                                 {
@@ -587,7 +587,7 @@ namespace Planet.ALife
                             }
                             for (int iv = 0; iv < FC3 - 1; iv++)
                             {
-                                ThickFace(FC1 + iv, FC1 + iv + 1, VN, PLevel, ref Vertices);
+                                ThickFace(FC1 + iv, FC1 + iv + 1, VN, PLevel, ref intFaceCount);
                             }
                         }
                         if (mintFinB == 0)
@@ -596,7 +596,7 @@ namespace Planet.ALife
                             {
                                 FC1 = mintFinH * mintFinV - 1 - iv;
                                 FC2 = mintFinH * mintFinV - 1 - (iv + 1);
-                                ThickFace(FC1, FC2, VN, PLevel, ref Vertices);
+                                ThickFace(FC1, FC2, VN, PLevel, ref intFaceCount);
                             }
                         }
                         else
@@ -608,22 +608,22 @@ namespace Planet.ALife
                                 FN = ((int)(mintFinV - 1 - ((float)(mintFinV - 1) * (float)(f + 1) / (mintFinB + 1))));
                                 for (int iv = FN + 1; iv < FC3 - 1; iv++)
                                 {
-                                    ThickFace(FC1 + iv + 1, FC1 + iv, VN, PLevel, ref Vertices);
+                                    ThickFace(FC1 + iv + 1, FC1 + iv, VN, PLevel, ref intFaceCount);
                                 }
                                 FC2 = VtB[f, 0] + 1;
                                 FC4 = VtB[f, 1] + 1;
                                 if (mboolUpper)
                                 {
-                                    ThickFace(FC2, FC0, VN, PLevel, ref Vertices);
-                                    ThickFace(FC0, FC0 + 1, VN, PLevel, ref Vertices);
-                                    ThickFace(FC0 + 1, FC0 + 2, VN, PLevel, ref Vertices);
-                                    ThickFace(FC0 + 2, FC0 + 3, VN, PLevel, ref Vertices);
-                                    ThickFace(FC0 + 3, FC4, VN, PLevel, ref Vertices);
+                                    ThickFace(FC2, FC0, VN, PLevel, ref intFaceCount);
+                                    ThickFace(FC0, FC0 + 1, VN, PLevel, ref intFaceCount);
+                                    ThickFace(FC0 + 1, FC0 + 2, VN, PLevel, ref intFaceCount);
+                                    ThickFace(FC0 + 2, FC0 + 3, VN, PLevel, ref intFaceCount);
+                                    ThickFace(FC0 + 3, FC4, VN, PLevel, ref intFaceCount);
                                     FC0 = FC0 + 4;
                                 }
                                 else
                                 {
-                                    ThickFace(FC2, FC4, VN, PLevel, ref Vertices);
+                                    ThickFace(FC2, FC4, VN, PLevel, ref intFaceCount);
                                 }
                                 if (f == 0)
                                 {
@@ -637,7 +637,7 @@ namespace Planet.ALife
                             }
                             for (int iv = 0; iv < FC3 - 1; iv++)
                             {
-                                ThickFace(FC1 + iv + 1, FC1 + iv, VN, PLevel, ref Vertices);
+                                ThickFace(FC1 + iv + 1, FC1 + iv, VN, PLevel, ref intFaceCount);
                             }
                         }
                         return;
@@ -670,26 +670,26 @@ namespace Planet.ALife
                         TweightC = mintFinV;
                     }
                     FC0 = HweightC * TweightC;
-                    Vertices = PFace[PLevel].F.Length / 3;
+                    intFaceCount = PFace[PLevel].F.Length / 3;
                     FN = ((HweightC - 1) + (TweightC - 1) * 2) * 2;
-                    Array.Resize(ref PFace[PLevel].F, ((Vertices + FN) * 3));
+                    Array.Resize(ref PFace[PLevel].F, ((intFaceCount + FN) * 3));
                     for (int i = 0; i < HweightC - 1; i++)
                     {
                         FC1 = TweightC * i + (TweightC - 1);
                         FC2 = TweightC * (i + 1) + (TweightC - 1);
-                        ThickFace(FC1, FC2, FC0, PLevel, ref Vertices);
+                        ThickFace(FC1, FC2, FC0, PLevel, ref intFaceCount);
                     }
                     for (int i = 0; i < TweightC - 1; i++)
                     {
                         FC1 = i;
                         FC2 = i + 1;
-                        ThickFace(FC1, FC2, FC0, PLevel, ref Vertices);
+                        ThickFace(FC1, FC2, FC0, PLevel, ref intFaceCount);
                     }
                     for (int i = 0; i < TweightC - 1; i++)
                     {
                         FC1 = HweightC * TweightC-1 - i;
                         FC2 = HweightC * TweightC-1 - (i +1);
-                        ThickFace(FC1, FC2, FC0, PLevel, ref Vertices);
+                        ThickFace(FC1, FC2, FC0, PLevel, ref intFaceCount);
                     }
                 }
             }
@@ -720,15 +720,12 @@ namespace Planet.ALife
         {
             float alfa;
             float beta;
-            float c;
-            float d;
             if (U != 0 && U != 1)
             {
                 alfa = U;
                 for (int i = 0; i <= 10; i++)
                 {
-                    c = mHermiteH.x(alfa);
-                    alfa = alfa + (U - c);
+                    alfa = alfa + (U - mHermiteH.x(alfa));
                 }
                 ThickH = mHermiteH.y(alfa);
                 if (ThickH < 0)
@@ -753,8 +750,7 @@ namespace Planet.ALife
                 beta = V;
                 for (int i = 0; i <= 10; i++)
                 {
-                    d = mHermiteV.y(beta);
-                    beta = beta + (V - d);
+                    beta = beta + (V - mHermiteV.y(beta));
                 }
                 ThickV = mHermiteV.x(beta);
                 if (ThickV < 0)

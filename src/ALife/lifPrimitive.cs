@@ -356,40 +356,40 @@ namespace Planet.ALife
                         sngWeightR0 + LifeBuffer[LifeIndex].MorphVtxR1.Level *
                         LifeBuffer[LifeIndex].MorphWeightR1), LODLevel);
             }
-            foreach (lifPrimitive VC in mcolChildren)
+            foreach (lifPrimitive Child in mcolChildren)
             {
-                if (VC.mintParentMorphVC >= 0)
+                if (Child.mintParentMorphVC >= 0)
                 {
                     if (sngWeightL0 == 1)
                     {
-                        VC.LifeBuffer[LifeIndex].vecParentMorphL = LifeBuffer[LifeIndex].MorphVtxL0.V[VC.mintParentMorphVC];
+                        Child.LifeBuffer[LifeIndex].vecParentMorphL = LifeBuffer[LifeIndex].MorphVtxL0.V[Child.mintParentMorphVC];
                     }
                     else
                     {
-                        VC.LifeBuffer[LifeIndex].vecParentMorphL =
-                            Vector3.Add(Vector3.Multiply(LifeBuffer[LifeIndex].MorphVtxL0.V[VC.mintParentMorphVC],
+                        Child.LifeBuffer[LifeIndex].vecParentMorphL =
+                            Vector3.Add(Vector3.Multiply(LifeBuffer[LifeIndex].MorphVtxL0.V[Child.mintParentMorphVC],
                                 sngWeightL0),
-                            Vector3.Multiply(LifeBuffer[LifeIndex].MorphVtxL1.V[VC.mintParentMorphVC],
+                            Vector3.Multiply(LifeBuffer[LifeIndex].MorphVtxL1.V[Child.mintParentMorphVC],
                                 LifeBuffer[LifeIndex].MorphWeightL1));
                     }
                     if (PrimMirror == true)
                     {
                         if (sngWeightR0 == 1)
                         {
-                            VC.LifeBuffer[LifeIndex].vecParentMorphR = LifeBuffer[LifeIndex].MorphVtxR0.V[VC.mintParentMorphVC];
+                            Child.LifeBuffer[LifeIndex].vecParentMorphR = LifeBuffer[LifeIndex].MorphVtxR0.V[Child.mintParentMorphVC];
                         }
                         else
                         {
-                            VC.LifeBuffer[LifeIndex].vecParentMorphR =
-                                Vector3.Add(Vector3.Multiply(LifeBuffer[LifeIndex].MorphVtxR0.V[VC.mintParentMorphVC],
+                            Child.LifeBuffer[LifeIndex].vecParentMorphR =
+                                Vector3.Add(Vector3.Multiply(LifeBuffer[LifeIndex].MorphVtxR0.V[Child.mintParentMorphVC],
                                     sngWeightR0),
-                                Vector3.Multiply(LifeBuffer[LifeIndex].MorphVtxR1.V[VC.mintParentMorphVC],
+                                Vector3.Multiply(LifeBuffer[LifeIndex].MorphVtxR1.V[Child.mintParentMorphVC],
                                     LifeBuffer[LifeIndex].MorphWeightR1));
                         }
                     }
                     else
                     {
-                        VC.LifeBuffer[LifeIndex].vecParentMorphR = VC.LifeBuffer[LifeIndex].vecParentMorphL;
+                        Child.LifeBuffer[LifeIndex].vecParentMorphR = Child.LifeBuffer[LifeIndex].vecParentMorphL;
                     }
                 }
             }
@@ -415,7 +415,7 @@ namespace Planet.ALife
         }
         private void AnimationMatrix(int LifeIndex, clsLife Alife)
         {
-            Vector3 plaScale;
+            Vector3 plaPosition;
             Matrix mtxAnimation;
             Quaternion Quat;
 
@@ -423,13 +423,13 @@ namespace Planet.ALife
             Quat = Quaternion.Multiply(Quat, Quaternion.RotationMatrix(mmtxRotateL));
             if (mintParentMorphVC >= 0)
             {
-                plaScale = Vector3.Add(mvecCenter, Vector3.Subtract(LifeBuffer[LifeIndex].vecParentMorphL, mvecParentMorph));
+                plaPosition = Vector3.Add(mvecCenter, Vector3.Subtract(LifeBuffer[LifeIndex].vecParentMorphL, mvecParentMorph));
             }
             else
             {
-                plaScale = mvecCenter;
+                plaPosition = mvecCenter;
             }
-            mtxAnimation = Matrix.Multiply(Matrix.RotationQuaternion(Quat), Matrix.Translation(plaScale));
+            mtxAnimation = Matrix.Multiply(Matrix.RotationQuaternion(Quat), Matrix.Translation(plaPosition));
             LifeBuffer[LifeIndex].mtxFrameL = Matrix.Multiply(mtxAnimation, Parent.mtxFrameL(LifeIndex));
 
             if (PrimMirror == true)
@@ -438,16 +438,16 @@ namespace Planet.ALife
                 Quat = Quaternion.Multiply(Quat, Quaternion.RotationMatrix(mmtxRotateL));
                 if (mintParentMorphVC >= 0)
                 {
-                    plaScale = Vector3.Add(mvecCenter, Vector3.Subtract(LifeBuffer[LifeIndex].vecParentMorphR, mvecParentMorph));
+                    plaPosition = Vector3.Add(mvecCenter, Vector3.Subtract(LifeBuffer[LifeIndex].vecParentMorphR, mvecParentMorph));
                 }
                 else
                 {
-                    plaScale = mvecCenter;
+                    plaPosition = mvecCenter;
                 }
-                plaScale.Z = -plaScale.Z;
+                plaPosition.Z = -plaPosition.Z;
                 Quat.Z = -Quat.Z;
                 Quat.W = -Quat.W;
-                mtxAnimation = Matrix.Multiply(Matrix.RotationQuaternion(Quat), Matrix.Translation(plaScale));
+                mtxAnimation = Matrix.Multiply(Matrix.RotationQuaternion(Quat), Matrix.Translation(plaPosition));
                 if (Parent.PrimMirror == true)
                 {
                     LifeBuffer[LifeIndex].mtxFrameR = Matrix.Multiply(mtxAnimation, Parent.mtxFrameR(LifeIndex));
@@ -480,7 +480,7 @@ namespace Planet.ALife
             bool boolDraw;
 
             boolDraw = false;
-            if (mPrims.Life(LifeIndex).LODLevel > 0.8f)
+            if (mPrims.Life(LifeIndex).LODLevel > clsALife.gconTransparencyZSortLODLevel)
             {
                 boolDraw = true;
             }
@@ -510,7 +510,7 @@ namespace Planet.ALife
             VertexMorph[] srcVerts;
             VertexMorph[] dstVerts;
             VertexBuffer DestVertexBuffer;
-            float TexSuffix;
+            float sngTransparency;
             bool boolblend;
 
             if (PMat.Transparency == 0f)
@@ -544,23 +544,23 @@ namespace Planet.ALife
             mtxWorldBase = mEffect.World;
             if (mPrims.boolTextureAlpha(PMat.Tex.Suffix) == true)
             {
-                TexSuffix = 0f;
+                sngTransparency = 0f;
             }
             else
             {
-                TexSuffix = PMat.Transparency;
+                sngTransparency = PMat.Transparency;
             }
 
             MatDraw = new Material();
             if (PMat.TexUse == true)
             {
                 mPrims.SetTexture(mEffect, PMat.Tex.Suffix);
-                MatDraw.Diffuse = System.Drawing.Color.FromArgb((int)((1f - TexSuffix) * 255), 255, 255, 255);
+                MatDraw.Diffuse = System.Drawing.Color.FromArgb((int)((1f - sngTransparency) * 255), 255, 255, 255);
             }
             else
             {
                 mPrims.SetTexture(mEffect, -1);
-                MatDraw.Diffuse = System.Drawing.Color.FromArgb((int)((1f - TexSuffix) * 255), PMat.Diffuse.R, PMat.Diffuse.G, PMat.Diffuse.B);
+                MatDraw.Diffuse = System.Drawing.Color.FromArgb((int)((1f - sngTransparency) * 255), PMat.Diffuse.R, PMat.Diffuse.G, PMat.Diffuse.B);
                 MatDraw.Emissive = PMat.Emissive;
             }
             MatDraw.Ambient = System.Drawing.Color.FromArgb((int)(MatDraw.Diffuse.R * PMat.Ambient), (int)(MatDraw.Diffuse.G * PMat.Ambient), (int)(MatDraw.Diffuse.B * PMat.Ambient));
@@ -825,9 +825,9 @@ namespace Planet.ALife
             }
             ComputeNormals();
 
-            foreach (lifPrimitive VC in mcolChildren)
+            foreach (lifPrimitive Child in mcolChildren)
             {
-                AnimationParent(VC.mvecCenter, VC);
+                AnimationParent(Child.mvecCenter, Child);
             }
 
             MakeMesh();
@@ -892,19 +892,19 @@ namespace Planet.ALife
             float sngStart;
             float sngEnd;
             Vector3 V1;
-            Vector3 ParMat;
+            Vector3 plaPosition;
             Matrix mtxLocal;
             Matrix mtxWay;
-            lifPrimitive ChildWeight;
+            lifPrimitive Child;
             if (mintParentMorphVC >= 0)
             {
-                ParMat = Vector3.Add(mvecCenter, Vector3.Subtract(LifeBuffer[0].vecParentMorphL, mvecParentMorph));
+                plaPosition = Vector3.Add(mvecCenter, Vector3.Subtract(LifeBuffer[0].vecParentMorphL, mvecParentMorph));
             }
             else
             {
-                ParMat = mvecCenter;
+                plaPosition = mvecCenter;
             }
-            mtxLocal = Matrix.Multiply(Matrix.Multiply(mmtxRotateL, Matrix.Translation(ParMat)), Parent.mtxFrameL(0));
+            mtxLocal = Matrix.Multiply(Matrix.Multiply(mmtxRotateL, Matrix.Translation(plaPosition)), Parent.mtxFrameL(0));
             LifeBuffer[0].mtxFrameL = mtxLocal;
 
             mtxWay = Matrix.Translation(new Vector3(conHalfSize, 0, 0));
@@ -913,10 +913,10 @@ namespace Planet.ALife
             mtxLocal = Matrix.Multiply(mtxLocal, mtxWay);
             for (int I = 0; I < mcolChildren.Count; I++)
             {
-                ChildWeight = mcolChildren[I];
-                if (ChildWeight.mintParentMorphVC >= 0)
+                Child = mcolChildren[I];
+                if (Child.mintParentMorphVC >= 0)
                 {
-                    ChildWeight.LifeBuffer[0].vecParentMorphL = aryVertex[0].V[ChildWeight.mintParentMorphVC];
+                    Child.LifeBuffer[0].vecParentMorphL = aryVertex[0].V[Child.mintParentMorphVC];
                 }
             }
 
@@ -1954,14 +1954,14 @@ namespace Planet.ALife
         internal void VRMLSave(int LifeIndex, int cmdRev, StreamWriter sw, Lib.Perspective VRMLPerspective, bool VRMLNormal, 
             float VRMLCreaseAngle, string VRMLTextureName, List<string> useSuffix, string VRMLTexKind)
         {
-            Vector3[] gvctNot;
+            Vector3[] gvctNormal;
 
             sw.WriteLine(" Shape {");
             VRMLSaveAppearance(sw, VRMLTextureName, useSuffix, VRMLTexKind);
             sw.WriteLine(" geometry IndexedFaceSet {");
             sw.WriteLine(" coord DEF LVT" + TreeKey.ToString() + " Coordinate {");
             sw.WriteLine(" point [");
-            VRMLSaveVertex(LifeIndex, sw, VRMLPerspective, true, VRMLNormal, out gvctNot);
+            VRMLSaveVertex(LifeIndex, sw, VRMLPerspective, true, VRMLNormal, out gvctNormal);
             sw.WriteLine(" ]");
             sw.WriteLine(" }");
             sw.WriteLine(" coordIndex [");
@@ -1986,7 +1986,7 @@ namespace Planet.ALife
             {
                 sw.WriteLine(" normal DEF LNL" + TreeKey.ToString() + " Normal {");
                 sw.WriteLine(" vector [");
-                VRMLSaveNormal(sw, VRMLPerspective, gvctNot);
+                VRMLSaveNormal(sw, VRMLPerspective, gvctNormal);
                 sw.WriteLine(" ]");
                 sw.WriteLine(" }");
             }
@@ -2004,7 +2004,7 @@ namespace Planet.ALife
                 sw.WriteLine(" geometry IndexedFaceSet {");
                 sw.WriteLine(" coord DEF RVT" + TreeKey.ToString() + " Coordinate {");
                 sw.WriteLine(" point [");
-                VRMLSaveVertex(LifeIndex, sw, VRMLPerspective, false, VRMLNormal, out gvctNot);
+                VRMLSaveVertex(LifeIndex, sw, VRMLPerspective, false, VRMLNormal, out gvctNormal);
                 sw.WriteLine(" ]");
                 sw.WriteLine(" }");
                 sw.WriteLine(" coordIndex [");
@@ -2025,7 +2025,7 @@ namespace Planet.ALife
                 {
                     sw.WriteLine(" normal DEF RNL" + TreeKey.ToString() + " Normal {");
                     sw.WriteLine(" vector [");
-                    VRMLSaveNormal(sw, VRMLPerspective, gvctNot);
+                    VRMLSaveNormal(sw, VRMLPerspective, gvctNormal);
                     sw.WriteLine(" ]");
                     sw.WriteLine(" }");
                 }
@@ -2041,8 +2041,6 @@ namespace Planet.ALife
         }
         private void VRMLSaveAppearance(StreamWriter sw, string VRMLTextureName, List<string> useSuffix, string VRMLTexKind)
         {
-            string a;
-
             if (PrimMat.TexUse == true)
             {
                 sw.WriteLine(" appearance DEF APP" + TreeKey.ToString() + " Appearance {");
@@ -2072,9 +2070,7 @@ namespace Planet.ALife
                 }
                 sw.WriteLine(" }");
                 sw.WriteLine(" texture ImageTexture {");
-                a = useSuffix[PrimMat.Tex.Suffix];
-                a = " url \"" + VRMLTextureName + a + "." + VRMLTexKind + "\"";
-                sw.WriteLine(a);
+                sw.WriteLine(" url \"" + VRMLTextureName + useSuffix[PrimMat.Tex.Suffix] + "." + VRMLTexKind + "\"");
                 sw.WriteLine(" }");
                 sw.WriteLine(" }");
             }
@@ -2385,7 +2381,7 @@ namespace Planet.ALife
             Vector3 VctDist;
             float sngDist;
             float sngRatio;
-            int intCnt;
+            int vertsOffset;
 
             if (aryCountAnimation != 1)
             {
@@ -2410,8 +2406,8 @@ namespace Planet.ALife
             cmd.VertexIndex = new int[5];
             for (int L = cmd.Level; L <= 4; L++)
             {
-                intCnt = DrawCmd.ResizeVerts(levVertexCnt[L]);
-                cmd.VertexIndex[L] = intCnt;
+                vertsOffset = DrawCmd.ResizeVerts(levVertexCnt[L]);
+                cmd.VertexIndex[L] = vertsOffset;
                 for (int I = 0; I < levVertexCnt[L]; I++)
                 {
                     Vpt = PFace[L].Vpt[I];
@@ -2435,23 +2431,23 @@ namespace Planet.ALife
                             cmd.Distance = VctDist;
                         }
                     }
-                    DrawCmd.verts[intCnt + I].v = Vc;
-                    DrawCmd.verts[intCnt + I].Tu = TextureUV[Vpt].u;
-                    DrawCmd.verts[intCnt + I].Tv = TextureUV[Vpt].v;
-                    DrawCmd.verts[intCnt + I].n = new Vector3(0, 0, 0);
+                    DrawCmd.verts[vertsOffset + I].v = Vc;
+                    DrawCmd.verts[vertsOffset + I].Tu = TextureUV[Vpt].u;
+                    DrawCmd.verts[vertsOffset + I].Tv = TextureUV[Vpt].v;
+                    DrawCmd.verts[vertsOffset + I].n = new Vector3(0, 0, 0);
                 }
                 cmd.Distance.X = 0;
                 Matrix Afin = Matrix.RotationX(-Convert.ToSingle(Math.Atan2(cmd.Distance.Z, cmd.Distance.Y)));
                 sngDist = cmd.Distance.Length();
                 for (int I = 0; I < levVertexCnt[L]; I++)
                 {
-                    if (DrawCmd.verts[intCnt + I].v.Y > 0)
+                    if (DrawCmd.verts[vertsOffset + I].v.Y > 0)
                     {
-                        Vc = Vector3.TransformCoordinate(DrawCmd.verts[intCnt + I].v, Afin);
-                        DrawCmd.verts[intCnt + I].weight0 = Vc.Y  / sngDist;
-                        if (DrawCmd.verts[intCnt + I].weight0 < 0)
+                        Vc = Vector3.TransformCoordinate(DrawCmd.verts[vertsOffset + I].v, Afin);
+                        DrawCmd.verts[vertsOffset + I].weight0 = Vc.Y  / sngDist;
+                        if (DrawCmd.verts[vertsOffset + I].weight0 < 0)
                         {
-                            DrawCmd.verts[intCnt + I].weight0 = 0;
+                            DrawCmd.verts[vertsOffset + I].weight0 = 0;
                         }
                     }
                 }
@@ -2465,7 +2461,7 @@ namespace Planet.ALife
             int s;
             clsHermite mknHer;
             int Vpt;
-            int intCC, intCntOtr, intDelta;
+            int vertsOffset, intCntOtr, intDelta;
             Vector3 vecP, vecSum, vecOfs, vecVerts;
             float sngSct;
             Matrix[] mtxLocal = new Matrix[11];
@@ -2482,10 +2478,10 @@ namespace Planet.ALife
                         BaseMatrix = Matrix.Multiply(Matrix.Scaling(BScale), Matrix.RotationQuaternion(QuatEnd));
                         cmd.Distance = Vector3.TransformCoordinate(cmd.Distance, BaseMatrix);
                     }
-                    intCC = cmd.VertexIndex[L];
+                    vertsOffset = cmd.VertexIndex[L];
                     for (int I = 0; I < levVertexCnt[L]; I++)
                     {
-                        DrawCmd.verts[intCC + I].v = Vector3.TransformCoordinate(DrawCmd.verts[intCC + I].v, BaseMatrix);
+                        DrawCmd.verts[vertsOffset + I].v = Vector3.TransformCoordinate(DrawCmd.verts[vertsOffset + I].v, BaseMatrix);
                     }
                 }
                 else
@@ -2517,22 +2513,22 @@ namespace Planet.ALife
                         }
                         cmd.Distance = Vector3.TransformCoordinate(cmd.Distance, mtxLocal[10]);
                     }
-                    intCC = cmd.VertexIndex[L];
+                    vertsOffset = cmd.VertexIndex[L];
                     for (int I = 0; I < levVertexCnt[L]; I++)
                     {
-                        sngSct = DrawCmd.verts[intCC + I].weight0;
+                        sngSct = DrawCmd.verts[vertsOffset + I].weight0;
                         s = (int)(sngSct / 0.1f);
                         if (s > 9)
                         {
                             s = 9;
                         }
                         sngRatio = sngSct * 10 - s;
-                        vecVerts = DrawCmd.verts[intCC + I].v;
-                        DrawCmd.verts[intCC + I].v = Vector3.Lerp(Vector3.TransformCoordinate(vecVerts, mtxLocal[s]),
+                        vecVerts = DrawCmd.verts[vertsOffset + I].v;
+                        DrawCmd.verts[vertsOffset + I].v = Vector3.Lerp(Vector3.TransformCoordinate(vecVerts, mtxLocal[s]),
                             Vector3.TransformCoordinate(vecVerts, mtxLocal[s + 1]), sngRatio);
                     }
                 }
-                LadyModelNormal(L, cmd.Rev, DrawCmd.verts, intCC);
+                LadyModelNormal(L, cmd.Rev, DrawCmd.verts, vertsOffset);
                 sngH = (PVertexMax.X - PVertexMin.X + (PVertexMax.Y - PVertexMin.Y) + (PVertexMax.Z - PVertexMin.Z)) / 3;
                 sngRatio = BScale.Y * sngH / 5;
                 if (boolFoldOrder == true)
@@ -2554,14 +2550,14 @@ namespace Planet.ALife
                         v = (TextureUV[Vpt].v - PrimMat.Tex.UVPart.Y) / PrimMat.Tex.UVPart.Height;
 
                         FoldDefome(u, v, sngRatio, sortFold,
-                            ref DrawCmd.verts[intCC + s].v, DrawCmd.verts[intCC + intDelta].n);
+                            ref DrawCmd.verts[vertsOffset + s].v, DrawCmd.verts[vertsOffset + intDelta].n);
                     }
-                    LadyModelNormal(L, cmd.Rev, DrawCmd.verts, intCC);
+                    LadyModelNormal(L, cmd.Rev, DrawCmd.verts, vertsOffset);
 
                 }
             }
         }
-        private void FoldDefome(float u, float v, float scl, SortedList<int, ladyFold> sortFold, ref Vector3 Vec, Vector3 Nom)
+        private void FoldDefome(float u, float v, float scl, SortedList<int, ladyFold> sortFold, ref Vector3 Vec, Vector3 Normal)
         {
             float dist;
 
@@ -2573,7 +2569,7 @@ namespace Planet.ALife
                     dist = dist + LFolder.Deform(u, v);
                 }
             }
-            Vec = Vector3.Add(Vec, Vector3.Scale(Nom, dist * scl));
+            Vec = Vector3.Add(Vec, Vector3.Scale(Normal, dist * scl));
         }
         private void LadyModelNormal(int cmdLevel, int cmdRev, ALifeEffect.VertexWeight2[] verts, int vertsOffset)
         {
@@ -2610,25 +2606,25 @@ namespace Planet.ALife
 
         public void LadyVRMLSaveFace(StreamWriter VRMLSw, ref int VRMLBaseVC, int cmdLevel, int cmdRev )
         {
-            short[] Draw;
+            short[] FIndex;
             if (cmdRev >= 0)
             {
-                Draw = GetData(ModelIndexBufferL[cmdLevel]);
+                FIndex = GetData(ModelIndexBufferL[cmdLevel]);
                 for (int i = 0; i < levFaceCnt[cmdLevel] * 3; i = i + 3)
                 {
-                    VRMLSw.WriteLine(" " + (Draw[i] + VRMLBaseVC).ToString() + " " + 
-                        (Draw[i + 2] + VRMLBaseVC).ToString() + " " + 
-                        (Draw[i + 1] + VRMLBaseVC).ToString() + " -1");
+                    VRMLSw.WriteLine(" " + (FIndex[i] + VRMLBaseVC).ToString() + " " + 
+                        (FIndex[i + 2] + VRMLBaseVC).ToString() + " " + 
+                        (FIndex[i + 1] + VRMLBaseVC).ToString() + " -1");
                 }
             }
             else
             {
-                Draw = GetData(ModelIndexBufferR[cmdLevel]);
+                FIndex = GetData(ModelIndexBufferR[cmdLevel]);
                 for (int i = 0; i < levFaceCnt[cmdLevel] * 3; i = i + 3)
                 {
-                    VRMLSw.WriteLine(" " + (Draw[i] + VRMLBaseVC).ToString() + " " +
-                        (Draw[i + 2] + VRMLBaseVC).ToString() + " " +  
-                        (Draw[i + 1] + VRMLBaseVC).ToString() + " -1");
+                    VRMLSw.WriteLine(" " + (FIndex[i] + VRMLBaseVC).ToString() + " " +
+                        (FIndex[i + 2] + VRMLBaseVC).ToString() + " " +  
+                        (FIndex[i + 1] + VRMLBaseVC).ToString() + " -1");
                 }
             }
             VRMLBaseVC = VRMLBaseVC + levVertexCnt[cmdLevel];
@@ -2675,8 +2671,7 @@ namespace Planet.ALife
             }
             for (int I = 0; I < mcolChildren.Count; I++)
             {
-                lifPrimitive LItem = mcolChildren[I];
-                LItem.CheckSizeChild(sngTime, mtxLocal, ref Distance);
+                mcolChildren[I].CheckSizeChild(sngTime, mtxLocal, ref Distance);
             }
         }
         public void Add(lifPrimitive Item)
@@ -2687,27 +2682,27 @@ namespace Planet.ALife
             if (Item.PrimMirror == true)
 
             {
-                Vector3 gvctCrossSection;
-                gvctCrossSection = new Vector3(Item.mvecCenter.X, Item.mvecCenter.Y, -Item.mvecCenter.Z);
+                Vector3 gvctMirrorCenter;
+                gvctMirrorCenter = new Vector3(Item.mvecCenter.X, Item.mvecCenter.Y, -Item.mvecCenter.Z);
                 if (PrimMirror == true)
                 {
-                    Item.CenterR = gvctCrossSection + CenterR;
+                    Item.CenterR = gvctMirrorCenter + CenterR;
                 }
                 else
                 {
-                    Item.CenterR = gvctCrossSection + CenterL;
+                    Item.CenterR = gvctMirrorCenter + CenterL;
                 }
             }
         }
         public void MakeChildren()
         {
-            foreach (lifPrimitive VC in mcolChildren)
+            foreach (lifPrimitive Child in mcolChildren)
             {
-                VC.Make();
+                Child.Make();
                 switch (mPrims.LifeKind)
                 {
                     case clsALife.Kind.Swim:
-                        VC.ComputeWeight();
+                        Child.ComputeWeight();
                         break;
                     case clsALife.Kind.Simple:
                         break;
@@ -2716,15 +2711,15 @@ namespace Planet.ALife
                     case clsALife.Kind.Insect:
                         break;
                 }
-                VC.MakeChildren();
+                Child.MakeChildren();
             }
         }
         public void AnimationChildren(int LifeIndex, float LODLevel, clsLife Alife)
         {
-            foreach (lifPrimitive VC in mcolChildren)
+            foreach (lifPrimitive Child in mcolChildren)
             {
-                VC.Animation(LifeIndex, LODLevel, Alife);
-                VC.AnimationChildren(LifeIndex, LODLevel, Alife);
+                Child.Animation(LifeIndex, LODLevel, Alife);
+                Child.AnimationChildren(LifeIndex, LODLevel, Alife);
             }
         }
         public void DrawChildren(int LifeIndex, DrawType DrawType)
@@ -2775,7 +2770,7 @@ namespace Planet.ALife
         }
         private int PortSearch(Vector3 vctWay, int LifeIndex, clsLife Life)
         {
-            float sngFrameW;
+            float sngBestDot;
             float sngDot;
             int ID = -1;
             Vector3 VctNormal;
@@ -2784,7 +2779,7 @@ namespace Planet.ALife
             int VC;
             System.Random Random1 = new System.Random();
 
-            sngFrameW = 0.5f;
+            sngBestDot = 0.5f;
             Animation(LifeIndex, mPrims.Life(LifeIndex).LODLevel, Life);
             vctWay.Normalize();
             if ((mPrimUnit == true) || (mPrimUnitEdit == true))
@@ -2809,9 +2804,9 @@ namespace Planet.ALife
                 VctNormal = Vector3.TransformNormal(VctNormal + VWork, LifeBuffer[LifeIndex].mtxFrameL * Life.PostureMatrix);
                 VctNormal.Normalize();
                 sngDot = Vector3.Dot(vctWay, VctNormal);
-                if (sngFrameW < sngDot)
+                if (sngBestDot < sngDot)
                 {
-                    sngFrameW = sngDot;
+                    sngBestDot = sngDot;
                     ID = VC;
                 }
             }
@@ -2848,7 +2843,7 @@ namespace Planet.ALife
                 case clsALife.Kind.Swim:
                     VRMLSaveSwim(ref V0, ref N0, PFace[PrimLevel].Vpt[PartsID], mPrims.LifeSwim(LifeIndex).SwimMatrix);
                     mtxMatrix = Matrix.Multiply(Matrix.Scaling(mPrims.LifeSwim(LifeIndex).Scale), Life.Frame);
-                    V0.X = V0.X - 0.5f;
+                    V0.X = V0.X - conHalfSize;
                     V0 = Vector3.TransformCoordinate(V0, mtxMatrix);
                     N0 = Vector3.TransformNormal(N0, mtxMatrix);
                     break;

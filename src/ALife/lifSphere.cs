@@ -253,13 +253,13 @@ namespace Planet.ALife
                 }
 
                 // クラックの個所を修正するのみ
-                int num = section * 4;
+                int ringVertexNum = section * 4;
                 int segNum = PFace[PLevel].F.Length / 3;
                 int index = SpVc[section];
-                int lastIndex = index + num - 1;
+                int lastIndex = index + ringVertexNum - 1;
 
 
-                for (int j = 0; j < num; j++)
+                for (int j = 0; j < ringVertexNum; j++)
                 {
                     CrackFace(index, ref lastIndex, PLevel, MirVertex, ref segNum, false);
 
@@ -277,9 +277,9 @@ namespace Planet.ALife
 
                     segNum = sv_n;
                     index = SpVc[section];
-                    lastIndex = index + num - 1;
+                    lastIndex = index + ringVertexNum - 1;
 
-                    for (int j = 0; j < num; j++)
+                    for (int j = 0; j < ringVertexNum; j++)
                     {
                         CrackFace(index, ref lastIndex, PLevel, MirVertex, ref segNum, true);
 
